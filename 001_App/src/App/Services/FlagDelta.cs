@@ -1,0 +1,14 @@
+namespace App.Services;
+
+/// <summary>
+/// Members carry implicit values 0 to 5, so inserting or reordering shifts stored numbers.
+/// </summary>
+public enum FlagDelta
+{
+    Initial,
+    Secondary,
+    Third,
+    Fourth,
+    Fifth,
+    Sixth
+}

@@ -1,0 +1,24 @@
+using Localization;
+
+namespace App.Windowing;
+
+/// <summary>
+/// 远端游戏文件分区名: rules / terrain / art / engine / none。
+/// </summary>
+public static class AssetKinds
+{
+    /// <summary>
+    /// Partition names as plain lowercase ASCII words. IsAssetKind compares against Messages
+    /// values, not against these constants.
+    /// </summary>
+    public const string RulesKind = "rules";
+    public const string TerrainKind = "terrain";
+    public const string ArtKind = "art";
+    public const string EngineKind = "engine";
+    public const string NoneKind = "none";
+
+    /// <summary>判定给定的 game 值是否属于需要单独处理的资源分区。</summary>
+    public static bool IsAssetKind(string game) =>
+        game == Messages.AssetKindRules() || game == Messages.AssetKindTerrain()
+        || game == Messages.AssetKindArt() || game == Messages.AssetKindNone();
+}

@@ -1,0 +1,13 @@
+namespace App.Windowing;
+
+
+/// <summary>
+/// Positional record: equality compares all six values, so two entries match only when title, flag
+/// and every text agree.
+/// </summary>
+public sealed record ReleaseInfo(string Title,
+                                 bool IsActive,
+                                 string Owner,
+                                 string Source,
+                                 string Edition,
+                                 string Note);
