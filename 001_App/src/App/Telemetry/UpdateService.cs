@@ -105,7 +105,7 @@ public sealed partial class UpdateService : IMerger
                 }
                 catch (Exception exception)
                 {
-                    _logger.WriteWarning(Messages.ManifestCorruptPrefix + candidate + Messages.MessageSeparator + exception.Message);
+                    _logger.WriteWarning(Messages.ManifestCorruptPrefix + candidate + Messages.MessageSeparator() + exception.Message);
                     try
                     {
                         Directory.Delete(candidate, true);
@@ -172,7 +172,7 @@ public sealed partial class UpdateService : IMerger
     /// </summary>
     public PendingPlan? TakePendingPlan()
     {
-        var filePath = Path.Combine(_install.CacheMetaPath, Messages.PendingPlanFileName);
+        var filePath = Path.Combine(GetBaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.PendingPlanFileName);
         try
         {
             if (!File.Exists(filePath))
@@ -194,14 +194,14 @@ public sealed partial class UpdateService : IMerger
 
             if (plan != null)
             {
-                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{plan.Version}{Messages.PendingPlanCodeLabel}{plan.ExitCode}{Messages.DetailSeparator}{plan.Reason}");
+                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{plan.Version}{Messages.PendingPlanCodeLabel}{plan.ExitCode}{Messages.DetailSeparator()}{plan.Reason}");
             }
 
             return plan;
         }
         catch (Exception exception)
         {
-            _logger.WriteWarning(Messages.PendingPlanReadFailedPrefix + filePath + Messages.MessageSeparator + exception.Message);
+            _logger.WriteWarning(Messages.PendingPlanReadFailedPrefix + filePath + Messages.MessageSeparator() + exception.Message);
             try
             {
                 File.Delete(filePath);
@@ -295,7 +295,7 @@ public sealed partial class UpdateService : IMerger
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
-            _logger.WriteWarning(Messages.ManifestDownloadFailedPrefix + exception.Message);
+            _logger.WriteWarning(Messages.ManifestDownloadFailedPrefix() + exception.Message);
             return null;
         }
 
@@ -424,7 +424,7 @@ public sealed partial class UpdateService : IMerger
                 // after the loop.
                 if (attempt == MaxDownloadAttempts)
                 {
-                    _logger.WriteError($"{Messages.FilePrefix}{entry.RelativePath}{Messages.RetriesExhaustedLabel}{MaxDownloadAttempts}{Messages.DetailSeparator}{exception.Message}", null);
+                    _logger.WriteError($"{Messages.FilePrefix}{entry.RelativePath}{Messages.RetriesExhaustedLabel}{MaxDownloadAttempts}{Messages.DetailSeparator()}{exception.Message}", null);
                     return false;
                 }
             }
@@ -585,7 +585,7 @@ public sealed partial class UpdateService : IMerger
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            _logger.WriteWarning(Messages.DeleteFailedPrefix + path + Messages.MessageSeparator + exception.Message);
+            _logger.WriteWarning(Messages.DeleteFailedPrefix + path + Messages.MessageSeparator() + exception.Message);
         }
     }
 

@@ -1,0 +1,1072 @@
+namespace Localization;
+
+/// <summary>The shell core's strings: file and folder names, API paths, formats and log text.</summary>
+public static class Messages
+{
+    public static string AbsentLabel() => "absent";
+    public static string AcceptSuffix() => "/accept";
+    public static string AcceptedFamiliesLabel() => ", families: ";
+    public static string AcceptedFilesLabel() => ", files: ";
+    public static string AcceptedKeyEnd() => ")";
+    public static string AcceptedKeyLabel() => " (key ";
+    public static string AcceptedRevisionPrefix() => "Game file manifest accepted: revision ";
+    public static string AcceptedSuffix() => ".";
+    public static string AddressPortSeparator() => ":";
+    // read by the updater's ValueOf(args, "--plan")
+    public static string ApplyArgument => "--plan";
+    public static string ArchiveSearchPattern() => "*.mix"; // Directory.GetFiles pattern for family extras
+    public static string ArtifactInfix() => ", artifact ";
+    public static string ArtifactMissing() => "The replay has no artifact to download.";
+    public static string AssetKindArt() => "art"; // equals AssetKinds.ArtKind
+    public static string AssetKindNone() => "none"; // equals AssetKinds.NoneKind
+    public static string AssetKindRules() => "rules"; // equals AssetKinds.RulesKind
+    public static string AssetKindTerrain() => "terrain"; // equals AssetKinds.TerrainKind
+    public static string AttemptFailedLabel => ": download failed on attempt ";
+    public static string AttemptQuery() => "&attempt=";
+    public static string AttemptSeparator => " of ";
+    public static string AttemptVerifyFailedLabel => ": hash check failed on attempt ";
+    public static string AuxCacheHitInfix() => " aux file taken from cache (";
+    public static string AuxCacheHitSuffix() => " bytes)";
+    public static string AuxCacheStaleInfix() => " cached aux file is out of date";
+    public static string AuxCacheStaleSuffix() => ", downloading it again";
+    public static string AuxCacheSuffix() => ".aux";
+    public static string AuxDownloadedBytes() => " bytes, ";
+    public static string AuxDownloadedInfix() => " aux file downloaded (";
+    public static string AuxFileName() => "replay.aux";
+    public static string AuxFileStatePrefix() => "Aux file: ";
+    public static string AuxKind() => "aux";
+    public static string AuxPartialRemoved() => " partial aux file removed";
+    public static string AuxRemoveFailedInfix() => " could not remove partial aux file ";
+    public static string AuxSourceLabel() => "source: ";
+    // the shell runs from <install root>/Data/bin (the updater checks Data/bin)
+    public static string BaseDirectoryRelativePath => "../..";
+    public static string Bt() => "yes";
+    public static string BytesSuffix() => " bytes)";
+    // search pattern for EnumerateFiles
+    public static string CK() => "*";
+    // CL, Ck, Cl: map extensions compared with Path.GetExtension
+    public static string CL() => ".mpr";
+    public static string CM() => "Downloading map...";
+    public static string CN() => "Opponent found";
+    public static string CO() => "Game finished";
+    public static string CP() => "Result submitted";
+    public static string CQ() => "No result found";
+    public static string CR() => "Working...";
+    public static string CU() => "Spawn ";
+    public static string CV() => ": could not queue the result for retry (";
+    public static string CacheHitInfix() => " replay taken from cache (";
+    public static string CachePrefix() => "cache_";
+    public static string CacheStaleInfix() => " cached replay is out of date";
+    public static string CacheStaleSuffix() => ", downloading it again";
+    public static string CachedPath() => "/api/v1/cache/release";
+    public static string CheckStatusPassed() => "passed"; // preflight check status left out of the checks list
+    public static string ChunkDownloadFailed() => "Live chunk download failed: HTTP ";
+    public static string ChunkKindSegment() => "&kind=";
+    public static string ChunkOffsetSegment() => "/chunks?offset=";
+    public static string ChunkUploadFailed() => "Live chunk upload failed for session ";
+    public static string ChunksPath() => "/api/v1/live/";
+    public static string Ck() => ".map";
+    public static string Cl() => ".yrm";
+    public static string CleanupFailedPrefix => "Could not clean up old staged updates: ";
+    public static string CloseParen() => ")";
+    public static string ClosingSuffix() => ")";
+    public static string Cm() => "Map downloaded";
+    public static string Cn() => "Game started";
+    public static string Co() => "Uploading result...";
+    public static string CompletedSummaryPrefix() => "Completed: ";
+    public static string Corrupt() => "corrupt"; // IntegrityChecker2.StatusCorrupt
+    public static string CorruptCountSuffix() => " corrupt";
+    public static string CouldNotCheck() => "could_not_check"; // IntegrityChecker2.StatusCouldNotCheck
+    public static string Cp() => "Match aborted";
+    public static string Cq() => "Result abandoned";
+    public static string CryptographyKeyPath() => @"SOFTWARE\Microsoft\Cryptography";
+    public static string Cu() => ": result not queued for retry, no account id";
+    public static string CushionFramesKey() => "CushionFrames";
+    public static string DK() => "ruleset=";
+    public static string DL() => "fragment=";
+    // parameter name of BuildDocument(parts)
+    public static string DM() => "parts";
+    public static string DN() => "INI/Rulesets/Fragments";
+    public static string DO() => "INI/Rulesets/Modes";
+    public static string DU() => "]";
+    public static string Dc() => ", Sha1 = ";
+    public static string DefaultHostLabel() => "default";
+    public static string DefaultModeValue() => "Standard";
+    public static string DefaultTunnelHost() => "127.0.0.1";
+    public static string DeleteFailedInfix() => " could not delete the replay: ";
+    public static string DeleteFailedPrefix => "Could not delete ";
+    public static string DeleteFailedSuffix() => " (it will be removed on a later run)";
+    public static string DetailAcceptedPrefix() => "Matches accepted version ";
+    public static string DetailAcceptedSuffix() => ".";
+    public static string DetailEmptyFile() => "File is empty.";
+    public static string DetailForeignPrefix() => "Matches known foreign version ";
+    public static string DetailForeignSuffix() => " (advisory only).";
+    public static string DetailHashFailed() => "Couldn't compute the file hash.";
+    public static string DetailHashMismatch() => "Neither size nor hash matches an accepted version.";
+    public static string DetailIgnored() => "Ignored by policy.";
+    public static string DetailMissing() => "File is missing.";
+    public static string DetailNoReferenceHash() => "No reference hash to compare against.";
+    public static string DetailOptionalAbsent() => "Optional file is not installed.";
+    public static string DetailOtherEditionPrefix() => "Replaced by known foreign version ";
+    public static string DetailOtherEditionSuffix() => ".";
+    public static string DetailReadErrorPrefix() => "Couldn't read the file: ";
+    public static string DetailSameSizeHashMismatch() => "Size matches, but the hash doesn't match any accepted version.";
+    public static string DetailSeparator() => " — ";
+    public static string DetailSizeMatches() => "Size matches an accepted version.";
+    public static string DetailSizeMismatch() => "Size doesn't match any accepted version.";
+    public static string DetailUnrecognized() => "Unrecognised version (advisory only).";
+    public static string DiagnosticsPath() => "/api/v1/diagnostics";
+    public static string DirectP2PReason() => "Every NAT type is known and none is symmetric; using direct P2P.";
+    public static string DisabledLabel() => "disabled";
+    public static string DiskFieldSeparator() => ":";
+    public static string DiskPrefix() => "disk:";
+    // equals RulesetDocument.RulesetFormatTag
+    public static string Dj() => "ruleset/2";
+    public static string Dk() => "mode=";
+    public static string Dl() => "spawn.";
+    public static string Dm() => "Rulesets/Fragments";
+    public static string Dn() => "Rulesets/Modes";
+    public static string DownloadAbortedSuffix => "; the current install is unchanged.";
+    public static string DownloadFailed() => "Replay download failed.";
+    public static string DownloadFailedPrefix => "Update ";
+    public static string DownloadFailedProgressLabel => " stopped after ";
+    public static string DownloadFailedProgressSuffix => " files";
+    public static string DownloadingMap() => "Downloading map...";
+    // EA, EB, Ea, Eb, dz: LogParser stat keys, upper case like the parsed key
+    public static string EA() => "LOST";
+    public static string EB() => "BUILT";
+    public static string EI() => "|frame=";
+    public static string EJ() => "Loss";
+    public static string EK() => "Opponent disconnected";
+    public static string EL() => "Quit";
+    public static string EM() => "Unknown";
+    // pending report file extension
+    public static string ET() => ".json";
+    public static string EW() => " could not be deleted: ";
+    public static string EY() => "Pending result ";
+    // DateTimeOffset/DateTime format string
+    public static string EZ() => "u";
+    public static string Ea() => "KILLS";
+    public static string Eb() => "SCORE";
+    public static string Ei() => "Win";
+    public static string Ej() => "Draw";
+    public static string Ek() => "You disconnected";
+    public static string El() => "Crash";
+    public static string EmptyMacAddress() => "000000000000";
+    public static string EnabledLabel() => "enabled";
+    public static string EnforcementStrict() => "strict"; // resolved enforcement value
+    public static string EntriesSuffix() => " entries";
+    public static string EnumerateFailedPrefix() => "Couldn't list the game folder: ";
+    public static string ErrorMessageSeparator() => " - ";
+    public static string ErrorSeparator => ": ";
+    // a partly written report file
+    public static string Eu() => ET() + av();
+    public static string Ew() => "inventory";
+    public static string ExcludedAdapterFirst() => "Virtual";
+    public static string ExcludedAdapterSecond() => "VPN";
+    public static string ExcludedAdapterThird() => "Bluetooth";
+    public static string ExpectedLabel => ", expected ";
+    public static string ExtraCacheHitInfix() => " extra file taken from cache (";
+    public static string ExtraCacheSuffix() => ".extra";
+    public static string ExtraCopyFailedInfix() => " could not copy the cached extra file: ";
+    public static string ExtraDownloadFailedInfix() => " extra file download failed";
+    public static string ExtraDownloadedInfix() => " extra file downloaded (";
+    public static string ExtraFailedInfix() => " extra file failed (";
+    public static string ExtraFailedSuffix() => "), continuing without it";
+    public static string ExtraFallbackInfix() => " no extra file for the perspective player";
+    public static string ExtraFallbackSuffix() => ", using another player's file";
+    public static string ExtraFileDetail() => "Extra file found in the game folder.";
+    public static string ExtraFileName() => "replay.extra";
+    public static string ExtraFileWhy() => "Not listed in the manifest; matches a known file family.";
+    public static string ExtraKind() => "extra";
+    public static string ExtraMissingInfix() => " no extra file on the server";
+    public static string ExtraMissingSuffix() => ", continuing without it";
+    public static string Ey() => " queued, retrying until ";
+    public static string Ez() => "Could not expire overdue pending results: ";
+    public static string FP() => " may still be running";
+    public static string FailureSeparator() => ": ";
+    public static string FallbackPrefix() => "fallback:";
+    public static string FetchingPayload() => "Fetching spawn data...";
+    public static string FetchingSpawnPayload() => "Fetching spawn data...";
+    public static string Ff() => "the game";
+    public static string Fg() => "spawn.log";
+    public static string FieldSeparator() => ", ";
+    public static string FileDownloadPath() => "/api/v1/files/";
+    public static string FileFieldName() => "file";
+    public static string FilePrefix => "File ";
+    public static string FileSizeInfix() => " replay bytes, file size ";
+    public static string FilesSuffix() => "/files";
+    public static string FlagHeader() => "X-Stream-Live";
+    public static string GJ() => "name = ";
+    public static string GameRunning() => "Game running.";
+    public static string HT() => "OptionSet";
+    public static string HU() => ", value = ";
+    public static string HV() => ", prefix = ";
+    public static string HW() => ", note = ";
+    public static string HX() => ", enabled = ";
+    public static string HashFailedPrefix() => "Couldn't hash ";
+    public static string HashMismatchLabel => ": hash mismatch, got ";
+    public static string HeartbeatFailed() => " heartbeat failed: ";
+    public static string HeartbeatRetry() => ", retrying in ";
+    public static string HeartbeatRetrySuffix() => " s";
+    public static string Ht() => "key = ";
+    public static string Hu() => ", label = ";
+    public static string Hv() => ", suffix = ";
+    public static string Hw() => ", separator = ";
+    public static string IA() => "ra2md.mix"; // required base file
+    public static string IC() => "thememd01.mix";
+    public static string ID() => "thememd03.mix";
+    public static string IE() => "thememd05.mix";
+    public static string IF() => "thememd07.mix";
+    public static string IG() => "thememd09.mix";
+    public static string IH() => "thememd11.mix";
+    public static string II() => "thememd13.mix";
+    public static string IJ() => "thememd15.mix";
+    public static string IK() => "thememd17.mix";
+    public static string IL() => "thememd19.mix";
+    public static string IY() => "*.mix";
+    public static string Ia() => "SeltaTix-Spawner.dll";
+    public static string Ib() => "ra2.mix"; // required base file
+    public static string Ic() => "thememd02.mix";
+    public static string Id() => "thememd04.mix";
+    public static string Ie() => "thememd06.mix";
+    public static string If() => "thememd08.mix";
+    public static string Ig() => "thememd10.mix";
+    public static string Ih() => "thememd12.mix";
+    public static string Ii() => "thememd14.mix";
+    public static string Ij() => "thememd16.mix";
+    public static string Ik() => "thememd18.mix";
+    public static string Il() => "thememd20.mix";
+    public static string InvalidPackageNameSuffix() => "\" is not a valid manifest name";
+    public static string InvalidPathPrefix() => "Skipping unsafe manifest path '";
+    public static string InvalidPathSuffix() => "'.";
+    public static string IsActiveField() => "IsActive = ";
+    public static string IsObserverLabel() => "observer=";
+    // = PayloadRepairer.BackupSuffix
+    public static string Iy() => ".before-ironcurtain";
+    public static string J() => "Ares.dll";
+    public static string JA() => "path";
+    public static string JB() => "gamemd-spawn.exe"; // local copy restored from V
+    public static string JC() => "ddraw.ini";
+    public static string JD() => "Resources";
+    public static string JE() => "content-index.json";
+    public static string JF() => "TorveNo"; // launcher folder: install root and Maps/
+    public static string JG() => "default";
+    public static string JH() => "Maps";
+    public static string JI() => ".installed";
+    public static string JJ() => "The game archive is missing from ";
+    public static string JK() => "Couldn't copy ";
+    public static string JL() => "Some game files failed to sync.";
+    public static string JM() => "lastSync";
+    public static string Ja() => "langmd.mix";
+    public static string Jb() => "RA2MD.ini";
+    public static string Jc() => "language.mix";
+    public static string Jd() => "Client";
+    public static string Je() => "content-state.json";
+    public static string Jf() => "data";
+    public static string Jg() => "hash-cache.json";
+    public static string Jh() => "meta";
+    public static string Ji() => "state";
+    public static string Jj() => ".";
+    public static string Jk() => "game.exe";
+    public static string Jl() => "Some game files are missing.";
+    public static string K() => "Phobos.dll";
+    public static string KJ() => Missing(); // IntegrityChecker2 status
+    public static string KK() => "are";
+    public static string KL() => " from the game's installer, so the fix leaves ";
+    public static string KM() => "it";
+    public static string KN() => ", reinstall the game, which puts ";
+    // report status
+    public static string KO() => "problems"; // GameIntegrityChecker.StateProblems
+    public static string KP() => "Couldn't fully check your game files: ";
+    public static string KQ() => " missing or damaged";
+    public static string KR() => ". The files that could be checked look fine.";
+    public static string KS() => " game files match version ";
+    public static string KT() => " with problems. ";
+    public static string KU() => "— restore ";
+    public static string KV() => "it from the game's installer.";
+    public static string KW() => ". Restore ";
+    public static string KX() => " with problems:";
+    public static string KY() => ".";
+    public static string KZ() => " files, ";
+    public static string KindFieldName() => "kind";
+    public static string Kj() => "player_owned"; // OwnershipTags.PlayerOwnedTag; category and status
+    public static string Kk() => "is";
+    public static string Kl() => "them";
+    public static string Km() => " alone. To repair ";
+    public static string Kn() => " back.";
+    public static string Kp() => "— found ";
+    public static string Kq() => "; fixing needs the update info, so try again later.";
+    public static string Kr() => "All ";
+    public static string Ks() => ".";
+    public static string Kt() => " of them will be repaired by Fix; these need attention: ";
+    public static string Ku() => "them from the game's installer.";
+    public static string Kv() => " with problems the fix can't repair: ";
+    public static string Kw() => " Then check the files again.";
+    public static string Kx() => " with problems — use Fix to repair ";
+    public static string Ky() => "integrity: ";
+    public static string Kz() => " missing, ";
+    public static string L() => " { ";
+    public static string LL() => "sourceIndex";
+    public static string LM() => " is missing.";
+    public static string LN() => " doesn't match any accepted version.";
+    public static string LO() => ") at ";
+    public static string LP() => ".repair-tmp";
+    public static string LQ() => " copied from ";
+    public static string LR() => "The copied file didn't match the expected version, so the original was kept.";
+    public static string LS() => " from ";
+    public static string LT() => "Restored from ";
+    public static string LU() => "; the original was kept as ";
+    public static string LV() => "Couldn't replace the file: ";
+    public static string LW() => "repair: couldn't back up ";
+    public static string LX() => Corrupt(); // IntegrityChecker2 status
+    public static string LY() => "not_flagged"; // status
+    public static string LZ() => "This file isn't flagged as damaged, so nothing was changed.";
+    public static string LabelField() => ", Label = ";
+    public static string LatestSourceLabel() => "latest";
+    public static string LaunchPlanWritten() => "Launch plan written.";
+    public static string LaunchingGame() => "Starting the game...";
+    public static string LeaveFailed() => "Leaving match failed for ";
+    public static string LeaveSuffix() => "/leave";
+    public static string LengthHeader() => "X-Stream-Length";
+    public static string LimitHeader() => "X-Stream-Limit";
+    public static string ListSeparator() => ", ";
+    public static string Ll() => " has no accepted version in the manifest.";
+    public static string Lm() => " couldn't be read: ";
+    public static string Ln() => "local copy (";
+    public static string Lo() => "download";
+    // nameof the constructor parameter
+    public static string LoggerParamName() => "logger";
+    public static string Lp() => "repair: ";
+    public static string Lq() => " failed verification after copying; the original was kept.";
+    public static string Lr() => "repair: restored ";
+    public static string Ls() => "repaired"; // PayloadRepairer.StatusRepaired
+    public static string Lt() => "Restored from a verified ";
+    public static string Lu() => "repair: couldn't replace ";
+    public static string Lv() => ".before-ironcurtain"; // equals PayloadRepairer.BackupSuffix
+    public static string Lw() => Modified(); // IntegrityChecker2 status
+    public static string Lx() => "repair: no manifest entry for ";
+    public static string Ly() => "The manifest doesn't list this file.";
+    public static string Lz() => " couldn't be repaired";
+    public static string MA() => ", extension = ";
+    public static string MB() => ", summary = ";
+    public static string MC() => ", ForeignLabel = ";
+    public static string MD() => ", DefaultAction = ";
+    public static string MS() => "westwood_required"; // OwnershipTags.WestwoodRequiredTag; category
+    public static string Ma() => ", category = ";
+    public static string MacPrefix() => "mac:";
+    public static string MachineGuidPrefix() => "guid:";
+    public static string MachineGuidValue() => "MachineGuid";
+    // same as MachineIdProvider.machineIdFile
+    public static string MachineIdFileName() => "machine-id";
+    public static string ManifestCorruptPrefix => "Discarding the unreadable update plan in ";
+    public static string ManifestDownloadFailedPrefix() => "manifest download failed: ";
+    public static string ManifestDownloadFailedSuffix() => " (check your internet connection)";
+    public static string ManifestDownloadTimedOut() => "the manifest download timed out";
+    public static string ManifestEmpty => "The update plan is empty.";
+    public static string ManifestUrlMissing => "The release names no update manifest; skipping the update.";
+    public static string ManifestVersionExpectedLabel => " but the release is ";
+    public static string ManifestVersionMismatchPrefix => "The update manifest is for version ";
+    public static string ManifestVersionMismatchSuffix => "; not staging it.";
+    // {ApiBaseUrl}/manifests/{name}/version.json, as RebaseManifestUrl expects
+    public static string ManifestsPathSegment() => "/manifests/";
+    public static string MapComposedPrefix() => "Map composed with ";
+    public static string MapPreparationFailed() => "Map preparation failed.";
+    public static string MapPreparationFailedPrefix() => "Map preparation failed: ";
+    public static string MapServicesMissing() => "Map services are not available; skipping map preparation.";
+    public static string Mb() => ", isHidden = ";
+    public static string Mc() => ", isReadOnly = ";
+    public static string MessageSeparator() => ": ";
+    public static string MinimumVersionLabel => " is below the minimum ";
+    public static string Missing() => "missing"; // IntegrityChecker2.StatusMissing
+    public static string MissingCountSuffix() => " missing";
+    public static string ModeKey() => "GameMode";
+    public static string ModeOwned() => "owned";
+    public static string ModeUnowned() => "unowned";
+    public static string Modified() => "modified"; // IntegrityChecker2.StatusModified
+    public static string ModifiedCountSuffix() => " modified";
+    public static string MoreItemsPrefix() => ", and ";
+    public static string MoreItemsSuffix() => " more";
+    public static string NB() => "$1<user>";
+    public static string NC() => "$1<user>";
+    public static string ND() => "Bearer <redacted>";
+    public static string NE() => "<jwt>";
+    public static string NF() => "<email>";
+    public static string NG() => "<guid>";
+    public static string NH() => "<hex>";
+    public static string NI() => "#";
+    public static string NJ() => "*.log";
+    public static string NK() => "support bundle: deleted ";
+    public static string NL() => "language.dat";
+    public static string NM() => "another launcher instance";
+    // must equal LogCipher.Prefix, tested by Decrypt
+    public static string NN() => "~";
+    public static string NO() => "(no file)";
+    public static string NP() => " UTC";
+    public static string NQ() => "' (";
+    public static string NR() => "directory";
+    public static string NS() => "currentAccount";
+    public static string NV() => ", reason: ";
+    public static string NW() => "startup: ";
+    public static string NX() => "[AutoUpdate]";
+    // suffix of TrustedHosts.Domain; covers the default api base url host
+    public static string NY() => ".platform.example";
+    public static string NZ() => ".platform.example";
+    public static string Na() => @"(?i)([a-z]:\\(?:Users|Documents and Settings)\\)[^\\\r\n]+";
+    public static string Nb() => @"(/(?:home|Users)/)[^/\s]+";
+    public static string Nc() => @"(?i)\bbearer\s+[A-Za-z0-9\-._~+/]+=*";
+    public static string Nd() => @"\beyJ[A-Za-z0-9_-]+\.[A-Za-z0-9_-]+\.[A-Za-z0-9_-]*";
+    public static string Ne() => @"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}";
+    public static string Nf() => @"(?i)\b[0-9a-f]{8}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{4}-[0-9a-f]{12}\b";
+    public static string Ng() => @"(?i)\b0x[0-9a-f]+\b";
+    public static string Nh() => @"\d+";
+    public static string Ni() => "|";
+    public static string Nj() => ".log";
+    public static string Nk() => "support bundle: could not delete ";
+    public static string Nl() => ".exe";
+    public static string Nm() => "torveno-log-cipher-v1";
+    // a line that starts with LogCipher.Prefix
+    public static string Nn() => "\n~";
+    public static string No() => "yyyy-MM-dd HH:mm:ss";
+    public static string NoExternalEndpointReason() => "No external endpoint was found; peers cannot reach us directly.";
+    public static string NoMissingFiles() => "none";
+    public static string NoRemoteEndpoint() => "No peer endpoint is known yet; wait for a reply first.";
+    public static string NoRoomValue() => "none";
+    public static string NoneValue() => "none";
+    public static string NotAvailable() => "n/a";
+    public static string NotObserverDetail() => "Only observers can join a match to watch it.";
+    public static string NotObserverLog() => " this seat is not an observer";
+    public static string NotObserverLogSuffix() => ", refusing to spectate";
+    public static string NotObserverMessage() => "You are not an observer in this match.";
+    public static string NoteField() => ", Note = ";
+    public static string Np() => "'";
+    public static string Nq() => ")";
+    public static string Nr() => "sendReport";
+    public static string Ns() => "pending report: ";
+    // stamp format; its length is the stamp length IsValidStem expects
+    public static string Nt() => "yyyyMMddHHmmssfff";
+    public static string Nu() => "\n\n[queued ";
+    public static string Nv() => "pending report folder could not be listed: ";
+    public static string Nw() => "repair: ";
+    public static string Nx() => "localhost";
+    // TrustedHosts.Domain
+    public static string Ny() => "platform.example";
+    public static string Nz() => ".localhost";
+    public static string OctetStreamMediaType() => "application/octet-stream";
+    public static string OffsetField() => ", Offset = ";
+    public static string OffsetHeader() => "X-Stream-Offset";
+    public static string Ok() => "ok"; // IntegrityChecker2.StatusOk
+    public static string OpenBrace() => " { ";
+    public static string OpenParen() => " (";
+    public static string OverlayHideFailedPrefix() => "Could not hide the overlay: ";
+    public static string OverlayShowFailedPrefix() => "Could not show the overlay: ";
+    public static string PH() => "Map ";
+    public static string PI() => "Downloading map ";
+    public static string PJ() => " does not match the expected hash ";
+    // abort reason codes sent to the server, snake_case like the enum converter (PK..PN, Pk..Pm)
+    public static string PK() => "map_missing";
+    public static string PL() => "launch_failed";
+    public static string PM() => "opponent_never_spawned";
+    public static string PN() => "user_cancelled";
+    public static string PO() => "Abort diagnostics upload";
+    public static string PR() => "Parsed outcome ";
+    public static string PS() => "Result queued after ";
+    public static string PT() => ": result submit failed (";
+    public static string PU() => "Game log upload";
+    public static string PV() => "Replay upload";
+    public static string PW() => "ICW1 replay upload";
+    public static string PX() => "Diagnostics upload";
+    public static string PY() => "No result posted";
+    public static string PZ() => ": live replay stream failed: ";
+    public static string PackageSourceUnavailable => "Update packages can't be verified: no signing key is configured.";
+    public static string PackedReplayInfix() => " packed replay with ";
+    public static string PackedReplaySuffix() => " bytes";
+    public static string PackedSizeInfix() => " entries, ";
+    public static string PackedSummaryPrefix() => "Packed replay ready: ";
+    public static string PackedSummarySuffix() => " entries";
+    // read by the updater's ValueOf(args, "--wait-for-pid")
+    public static string ParentProcessArgument => "--wait-for-pid";
+    // parent-directory segment rejected in names and globs
+    public static string ParentSegment() => "..";
+    public static string PayloadHostLabel() => "payload";
+    public static string PayloadMissing() => "The server returned no spawn data.";
+    public static string PayloadParameterName() => "payload";
+    public static string PendingEmptyInfix() => " pending replay has no records, upload skipped";
+    public static string PendingInvalidInfix() => " pending file is not a valid replay (";
+    public static string PendingInvalidSuffix() => " bytes), skipped";
+    public static string PendingPlanCodeLabel => " failed; code ";
+    public static string PendingPlanFileName => "update-failed.json"; // written by the updater under <install root>/Updater
+    public static string PendingPlanPrefix => "The last update to ";
+    public static string PendingPlanReadFailedPrefix => "Could not read the failed-update report ";
+    public static string PendingUploadFailedInfix() => " pending replay upload failed: ";
+    public static string PendingUploadPrefix() => "pending_";
+    public static string PendingUploadRejected() => " pending replay upload was not accepted; file kept for a later attempt";
+    public static string PendingUploadSuffix() => ".icx";
+    public static string PendingUploadedInfix() => " pending replay uploaded, records ";
+    public static string PerspectiveSourceLabel() => "perspective player";
+    public static string Ph() => " is not available and could not be downloaded";
+    public static string Pi() => "Downloaded map hash ";
+    public static string Pj() => "Map downloaded: ";
+    public static string Pk() => "map_hash_mismatch";
+    public static string Pl() => "integrity_failed";
+    // the plan file passed to the updater's --plan
+    public static string PlanFileName => "update-plan.json"; // UpdateService.UpdatePlanFileName
+    public static string PlayerKeyPrefix() => "Player";
+    public static string PlayersLabel() => ", players ";
+    public static string PlayersSectionName() => "Players";
+    public static string Pm() => "tunnel_unreachable";
+    public static string Pn() => "Abort report";
+    public static string PolicyAdvisory() => "advisory"; // manifest policy value
+    public static string PolicyIgnore() => "ignore"; // manifest policy value
+    public static string Pr() => ": match already closed on the server, result not submitted";
+    public static string PreparingReplayDirectory() => "Preparing the replay folder...";
+    public static string PreparingSpawn() => "Preparing spawn...";
+    public static string PresentLabel() => "present";
+    public static string PrimaryFlagKey() => "Record";
+    public static string PriorityField() => ", Priority = ";
+    public static string ProbeListening() => "Probe listening on port ";
+    public static string ProblemCountSuffix() => " problems";
+    public static string Problems() => "problems"; // IntegrityChecker2.StatusProblems
+    public static string ProgressSeparator => " of ";
+    public static string ProgressStepInfix() => " step ";
+    public static string Ps() => "; retrying until ";
+    public static string Pt() => "), not queued for retry";
+    public static string Pu() => ": replay upload skipped (keep_replay is false)";
+    public static string Pv() => "ICPK replay upload";
+    public static string Pw() => "Housekeeping";
+    public static string Px() => "Result posted: ";
+    public static string Py() => "Elapsed time report";
+    public static string QA() => "Pending result sweep failed: ";
+    public static string QB() => ", reconciliation: ";
+    public static string QC() => ": could not save the postponed retry: ";
+    public static string QD() => ": rejected on attempt ";
+    public static string QE() => "Result rejected by the server";
+    public static string QF() => " failed (";
+    public static string QG() => ": could not save the retry schedule: ";
+    public static string Qa() => "Delivered on attempt ";
+    public static string Qb() => ": session changed, retry postponed (";
+    public static string Qc() => "Match already closed on the server, nothing to resend";
+    public static string Qd() => "), giving up";
+    public static string Qe() => ": attempt ";
+    public static string Qf() => "), next attempt at ";
+    public static string QuoteMark() => "\"";
+    public static string QuotedPathPrefix() => ": \"";
+    public static string R() => ")";
+    public static string RecordTypeName() => "ProbeRecord";
+    public static string RejectedPrefix() => "Game file manifest rejected: ";
+    public static string RelayRequiredReason() => "A relay is required for this match.";
+    public static string ReleaseFailed() => "Releasing match failed for ";
+    public static string ReleaseInfoEmpty => "The update server returned no release information.";
+    public static string ReleasePath() => "/api/v1/releases/";
+    public static string ReleaseSuffix() => "/release";
+    public static string ReplayCacheSuffix() => ".icx";
+    public static string ReplayDeleteFailedInfix() => " could not delete the previous replay: ";
+    // Replay folder under the install root; eD() returns this.
+    public static string ReplayDirectoryName() => "Replays";
+    public static string ReplayEmpty() => "The replay contains no data.";
+    public static string ReplayFileName() => "replay.icx";
+    public static string ReplayKind() => "replay";
+    public static string ReplayParseFailedPrefix() => "Could not read the replay: ";
+    public static string ReplayParsedBytesSuffix() => " bytes";
+    public static string ReplayParsedInfix() => " replay parsed, version ";
+    public static string ReplayReadFailedPrefix() => "Could not open the replay: ";
+    public static string ReplyReceived() => "Reply received from ";
+    public static string ReplyTimedOut() => "No reply before the timeout.";
+    public static string ReportKey() => "game_environment"; // top-level JSON key of the error-log body
+    public static string ReportKind() => "preflight_not_ready";
+    public static string RequiredUpdateStageFailed => "A required update could not be downloaded.";
+    public static string ResultSuffix() => "/results";
+    public static string ResultsDeleteFailed() => "Could not delete the results file: ";
+    public static string ResultsDeleteFailedPrefix() => "Could not delete the old results file ";
+    public static string ResultsDeleteFailedSuffix() => " (it may be read again)";
+    public static string ResultsMissing() => "No results file was written.";
+    public static string ResultsParsedFifth() => ", checksum ";
+    public static string ResultsParsedFourth() => "frames ";
+    public static string ResultsParsedPrefix() => "Results parsed: players ";
+    public static string ResultsParsedSecond() => ", local slot ";
+    public static string ResultsParsedThird() => ", winner slot ";
+    public static string ResultsUnreadablePrefix() => "Results file could not be read (";
+    public static string ResultsUnreadableSuffix() => " bytes).";
+    public static string RetriesExhaustedLabel => " could not be downloaded; attempts: ";
+    public static string RetriesExhaustedSuffix => " (the hash never matched)";
+    public static string RoomIdLabel() => "room=";
+    public static string SC() => "CacheEntry";
+    public static string SD() => ", length = ";
+    public static string SF() => "; not trusting it.";
+    public static string SG() => "a game file from the update";
+    public static string SN() => " doesn't match the installed game";
+    public static string SO() => "can_restore_from_release";
+    public static string SP() => " modified, ";
+    public static string SQ() => "source_damaged";
+    public static string SR() => " from the game folder copy";
+    public static string SS() => "The game isn't installed, so game files were fetched from the project's release. ";
+    public static string ST() => "install_game";
+    public static string SZ() => " failed";
+    public static string SameExternalAddressReason() => "All peers share our external address; using LAN.";
+    public static string Sc() => "lastWriteUtc = ";
+    public static string ScanLogCorrupt() => ", corrupt ";
+    public static string ScanLogElapsed() => ") in ";
+    public static string ScanLogEnd() => " ms";
+    public static string ScanLogItems() => " items (";
+    public static string ScanLogMissing() => ", missing ";
+    public static string ScanLogModified() => ", modified ";
+    public static string ScanLogNotOk() => ", not ok ";
+    public static string ScanLogOkLabel() => "ok ";
+    public static string ScanLogPrefix() => "integrity scan r";
+    public static string ScanLogProblems() => ", problem paths ";
+    public static string ScanLogStatus() => ": status ";
+    public static string SchemaExpectedPrefix() => "expected ";
+    public static string SchemaGotPrefix() => " (got ";
+    public static string Sd() => ", hash = ";
+    public static string Se() => "local: the update info lists an unsafe path ";
+    public static string SecondaryFlagKey() => "Skirmish";
+    // .NET numeric format for HeartbeatInterval.TotalSeconds.
+    public static string SecondsFormat() => "0";
+    public static string SeedLabel() => ", seed ";
+    public static string SendFailed() => "Send failed: ";
+    public static string Separator() => ": ";
+    public static string SessionsFolderName() => "Sessions";
+    public static string SettingsSectionName() => "Settings";
+    public static string Sf() => "the update info lists an unsafe path";
+    public static string Sg() => "can_redownload";
+    public static string ShellTooOldMiddle => ") is too old for the update";
+    public static string ShellTooOldPrefix => "This launcher (";
+    public static string ShellTooOldRequiredLabel => "; it needs at least ";
+    public static string ShellTooOldSuffix => ". Install the new launcher by hand.";
+    public static string SignatureInvalidPrefix() => "signature check failed: ";
+    public static string SingleProblem() => "1 problem";
+    public static string SizeInfix() => ", size ";
+    public static string Sn() => "release check: skipped — ";
+    public static string SnapshotParamName() => "snapshot";
+    public static string So() => "release check: ";
+    public static string SourceLabel() => "source: ";
+    // nameof the constructor parameter
+    public static string SourceParamName() => "source";
+    public static string Sp() => " corrupt";
+    public static string SpawnAcceptedLog() => " spawn accepted, launching";
+    public static string SpawnLogPrefix() => "[Spawn] ";
+    public static string SpawnNotReadyDetail() => "The server did not confirm the spawn in time. Try again.";
+    public static string SpawnNotReadyLog() => " spawn was not ready in time";
+    public static string SpawnNotReadyMessage() => "The match is not ready.";
+    public static string SpawnPayloadMissing() => "The server returned no spawn data.";
+    public static string SpawnReadyFailed() => "Spawn ready signal failed for match ";
+    public static string SpawnReadySuffix() => "/spawn/ready";
+    public static string SpawnSuffix() => "/spawn";
+    public static string SpawnWaitQuery() => "?refresh=true";
+    public static string SpawnWaitSuffix() => "/spawn/wait";
+    public static string SpectateFlagKey() => "IsSpectator";
+    public static string SpectateOverlayMode() => "spectate";
+    public static string SpectatePluginInfix() => " spectate plugin: ";
+    public static string SpectatePluginKey() => "SpectatePlugin";
+    public static string SpectatorRunning() => "Spectating.";
+    public static string Sq() => "repair: restored ";
+    public static string Ss() => "All requested files came through.";
+    public static string StageFailedMessage => "The update could not be downloaded. Try again later.";
+    public static string StageSeparator() => " stage ";
+    public static string StagedCheckFailedPrefix => "Could not look for a staged update: ";
+    public static string StagedPathLabel => " staged in ";
+    public static string StagedPrefix => "Update ";
+    public static string StagedSuffix => "; it will be applied on restart.";
+    // staged_files_root; the updater keeps attempts.txt in its parent
+    public static string StagingDirectoryName => "files";
+    public static string StagingFailedPrefix => "Could not stage the update: ";
+    public static string StagingMissingPrefix => "Staged update in ";
+    public static string StagingMissingSuffix => " has no files; discarding it.";
+    public static string StaleFile1() => "session.lock";
+    public static string StaleFile2() => "session.json";
+    public static string StaleFile3() => "viewer.lock";
+    public static string StaleFile4() => "viewer.json";
+    public static string StaleFileAccessPrefix() => "Access denied deleting stale file ";
+    public static string StaleFileIoPrefix() => "Could not delete stale file ";
+    // matches TempFileSuffix leftovers
+    public static string StaleFilePattern => "*.download";
+    public static string StatusPath() => "/api/v1/status";
+    public static string StatusSeparator() => ": HTTP ";
+    public static string SummaryAllOkInfix() => " files; ";
+    public static string SummaryAllOkSuffix() => " verified by hash.";
+    public static string SummaryBytesInfix() => " players, bytes: ";
+    public static string SummaryCheckedPrefix() => "Checked ";
+    public static string SummaryCloseSuffix() => " bytes";
+    public static string SummaryFilesPrefix() => "provenance: ";
+    public static string SummaryMissingListPrefix() => " missing: ";
+    public static string SummaryMissingPrefix() => " files, ";
+    public static string SummaryNoFiles() => "The manifest lists no files, so nothing could be checked.";
+    public static string SummaryNoProblemPaths() => ".";
+    public static string SummaryNotOkInfix() => " verified, ";
+    public static string SummaryNotOkSuffix() => " couldn't be fully verified.";
+    public static string SummaryOkInfix() => " files: ";
+    public static string SummaryProblemPathsPrefix() => ". Needs attention: ";
+    public static string SummaryProblemPathsSuffix() => ".";
+    public static string SummaryProblemsInfix() => " found (";
+    public static string SummarySuffix() => ".";
+    public static string Sw() => " fixed, ";
+    public static string Sy() => "release repair: ";
+    public static string SymmetricLocalReason() => "Our NAT is symmetric; using relay.";
+    public static string SymmetricPeerReason() => "A peer is behind a symmetric NAT; using relay.";
+    public static string T() => "log";
+    public static string TM() => "/api/v1/client-errors";
+    public static string TN() => " log file(s) skipped as older than the cutoff";
+    public static string TO() => ".uploaded";
+    public static string TP() => "spawnmap";
+    public static string TQ() => "cncnet.log";
+    public static string TR() => "cncnet_direct_log";
+    public static string TS() => "ddraw.ini";
+    public static string TT() => "*.dmp";
+    public static string TU() => "support bundle collection failed: ";
+    public static string TV() => " upload failed for ";
+    public static string TW() => "support bundle: could not upload ";
+    public static string TX() => "Bundle id: ";
+    public static string TY() => "Install path: ";
+    public static string TZ() => "OS: ";
+    // GameIntegrityChecker.RestoreFileAsync cleans up path + ".download"
+    public static string TempFileSuffix => ".download";
+    public static string TextDownloadPath() => "/api/v1/texts/";
+    public static string Tm() => "support bundle: ";
+    public static string Tn() => "log";
+    public static string To() => "except.txt";
+    public static string Tp() => "except";
+    public static string Tq() => "cncnet_log";
+    public static string Tr() => "support bundle: direct CnCNet log skipped (not modified since the cutoff)";
+    public static string Ts() => "ddraw_ini";
+    public static string Tt() => "uninstaller";
+    public static string Tu() => "support bundle: local cleanup skipped because ";
+    public static string TunnelConfiguredPrefix() => "Tunnel configured (host ";
+    public static string TunnelErrorPrefix() => "Tunnel: ";
+    public static string TunnelHostKey() => "Ip";
+    public static string TunnelPortInfix() => ", port ";
+    public static string TunnelPortKey() => "Port";
+    public static string TunnelSectionName() => "Tunnel";
+    public static string TunnelShimUnavailable() => "Tunnel shim could not be created; continuing without a relay.";
+    public static string Tv() => "support bundle: uploaded ";
+    public static string Tw() => "Support bundle report";
+    public static string Tx() => "[Install]";
+    public static string Ty() => "Under a protected folder: ";
+    public static string Tz() => "64-bit OS: ";
+    public static string Unknown() => "unknown"; // IntegrityChecker2.StatusUnknown
+    public static string UnknownEdition() => "unknown edition";
+    public static string UnknownFailure() => "Unknown failure.";
+    // PackageSource.VerifySignature's unknown-key code
+    public static string UnknownKeyReason() => "manifest_signature_key_unknown";
+    public static string UnknownNatReason() => "A NAT type could not be determined; using relay.";
+    public static string UnpackedDetailInfix() => " unpacked entries/players: ";
+    public static string UnpackedReplayInfix() => " replay unpacked: ";
+    public static string UnpackedReplaySuffix() => " entries";
+    public static string UnpackedTotalInfix() => " bytes, compressed ";
+    public static string UnsafeDeletionPrefix => "The update manifest has an unsafe deletion path: ";
+    public static string UnsafeFamilyGlob() => "unsafe file family pattern in the manifest";
+    public static string UnsafeFilePath() => "unsafe file path in the manifest";
+    public static string UnsafePathPrefix => "The update manifest has an unsafe file path: ";
+    public static string UnsafePathReason => "unsafe path in the update manifest";
+    public static string UnsafePathSuffix => "; discarding the update.";
+    public static string UnsupportedSchema() => "unsupported manifest schema";
+    public static string UntrustedManifestUrl() => "the manifest address isn't trusted";
+    public static string UntrustedManifestUrlPrefix() => "Refusing manifest address ";
+    public static string UntrustedManifestUrlSuffix() => ": its host is not trusted";
+    public static string UpdateAbortedPrefix => "Update aborted: ";
+    public static string UpdateAbortedVersionLabel => "; version ";
+    public static string UpdateCheckDisabled => "Update check is turned off in the settings.";
+    public static string UpdateCheckFailedPrefix => "Update check failed: ";
+    public static string UpdateDirectoryName => "updates";
+    public static string UpdateFoundPrefix => "Update required: launcher version ";
+    // the updater's folder; it writes Updater/update-failed.json there
+    public static string UpdaterDirectoryName => "Updater";
+    // AssemblyName of 003_TorveNo
+    public static string UpdaterExecutableName => "TorveNo.Updater.exe";
+    public static string UpdaterMissingPrefix => "Updater not found at ";
+    public static string UpdaterMissingSuffix => "; the update can't be applied.";
+    public static string UpdaterStartFailedPrefix => "Could not start the updater: ";
+    public static string UpdaterStarted => "Updater started; the launcher will close so the update can be applied.";
+    // The pending file is the game's replay; uploaded under the kind that is later looked up.
+    public static string UploadKind() => ReplayKind();
+    public static string UploadTooLarge() => "Upload rejected as too large for match ";
+    public static string UploadTooLargeSize() => " (";
+    public static string UploadTooLargeTail() => " bytes)";
+    public static string V() => "spawner.xdp"; // archive; GameInstall.Locate marker
+    public static string ValueSeparator() => ": ";
+    public static string VerifierNotReady() => "the package source is not ready";
+    public static string VersionCheckPath() => "/api/v1/agents/me/version-check";
+    // last URL segment RebaseManifestUrl checks
+    public static string VersionJsonFileName() => "version.json";
+    public static string VersionJsonSuffix() => "/version.json";
+    public static string VersionProbeFailedPrefix() => "Release lookup failed, using the default manifest address: ";
+    public static string ViewerLiveLabel() => "live=";
+    public static string ViewerNotLiveDetail() => "This match can no longer be watched live.";
+    public static string ViewerNotLiveMessage() => "The match is not live.";
+    public static string ViewerOriginLabel() => " viewer origin=";
+    public static string W() => "Readme.txt";
+    public static string X() => "manifest.json";
+    public static string Y() => "except.txt";
+    // same default channel as ShellApiClient.GetReleaseAsync
+    public static string aD() => "stable";
+    public static string aL() => ", size = ";
+    public static string aO() => ": ";
+    public static string ak() => ", timestamp = ";
+    public static string al() => ", Detail = ";
+    public static string ao() => "manifest";
+    public static string at() => ".";
+    public static string av() => ".tmp";
+    public static string bK() => " ";
+    public static string bk() => ": ";
+    public static string bn() => ", bytes ";
+    public static string cL() => ", ";
+    // 32 hex digits, as IsValidStem expects
+    public static string dS() => "N";
+    // removed from every log line; must be non-empty
+    public static string dW() => "\0";
+    public static string dX() => "Connection lost";
+    public static string dY() => "Out of sync";
+    // matches the (Winner|Loser) group of PlayerHeaderRegex
+    public static string dZ() => "Winner";
+    public static string dw() => "MPlayer_Defeated";
+    public static string dx() => "Desync";
+    public static string dy() => "has left the game";
+    public static string dz() => "SCHEME";
+    public static string eA() => " expired after ";
+    public static string eB() => "), result dropped";
+    public static string eC() => ": could not post the outcome notification: ";
+    // Same folder as ReplayDirectoryName (ResultFiles, SpawnSynchronizer).
+    public static string eD() => ReplayDirectoryName();
+    public static string eE() => ".results";
+    public static string eF() => " state ";
+    public static string ea() => " attempts (deadline ";
+    public static string eb() => "Retry window expired, result not delivered";
+    public static string ec() => "Pending result callback failed: ";
+    public static string ed() => "game_";
+    // Separator HostEndpoint.Parse splits at (last ':'); also the FileHashCache line separator.
+    public static string eo() => ":";
+    public static string fA() => "spawnmap.ini";
+    public static string fZ() => "1";
+    public static string fz() => "true";
+    public static string g() => "catalog";
+    public static string gB() => "0.#";
+    public static string h() => "manifest loaded";
+    public static string hD() => "RA2SkirmishWidescreenHD.dll";
+    public static string hc() => "RA2MP.dll";
+    public static string hz() => " (unreadable)";
+    public static string iC() => "SeltaTix-Engine.dll";
+    public static string iV() => "gamemd";
+    public static string ic() => "ddraw.dll";
+    public static string ij() => "Syringe.exe";
+    public static string im() => ": sha1 ";
+    public static string iu() => "SeltaTix-Game";
+    public static string iv() => "Syringe";
+    public static string iz() => "The install path must not be empty.";
+    public static string j() => "gamemd.exe"; // preferred game executable
+    public static string jf() => "; ";
+    public static string jv() => "\n";
+    public static string kA() => " damaged, ";
+    public static string kB() => "Repaired ";
+    public static string kC() => "Couldn't fix ";
+    public static string kF() => "repair_failed"; // report reason
+    public static string kG() => "copy_failed"; // PayloadRepairer.StatusCopyFailed
+    public static string kH() => "access_denied"; // PayloadRepairer.StatusAccessDenied
+    public static string kI() => "Couldn't restore ";
+    public static string kJ() => " more couldn't be fixed";
+    public static string kL() => "not_in_manifest"; // status
+    // file status
+    public static string kM() => "wrong_hash"; // GameIntegrityChecker.FileWrongHash
+    public static string kP() => "the game's help and tooltips";
+    public static string kS() => "ours"; // OwnershipTags.OursTag; category
+    public static string kY() => ", folder = ";
+    public static string kZ() => ", path = ";
+    public static string ka() => "no manifest (";
+    public static string kb() => " couldn't be fixed";
+    public static string kc() => " — everything checks out now.";
+    public static string kg() => "verify_failed"; // PayloadRepairer.StatusVerifyFailed
+    public static string kh() => "in_use"; // PayloadRepairer.StatusInUse
+    public static string ki() => " from the project's release";
+    public static string kj() => "no_legitimate_source";
+    public static string kk() => "; skipping it.";
+    // file status
+    public static string kl() => "wrong_size"; // GameIntegrityChecker.FileWrongSize
+    // core-file source
+    public static string kn() => "retail"; // GameIntegrityChecker.SourceRetail
+    public static string ko() => "third_party"; // OwnershipTags.ThirdPartyTag; category
+    // installer / release file source
+    public static string ks() => "installer"; // GameIntegrityChecker.SourceInstaller
+    public static string ku() => "RA2SkirmishWidescreenHD.dll";
+    public static string kv() => "the game's version file";
+    public static string kx() => ", owner = ";
+    public static string kz() => ", isArchived = ";
+    public static string lA() => " repaired.";
+    public static string lB() => ".";
+    public static string lC() => "repair finished: ";
+    public static string lD() => " failed, no legitimate source";
+    public static string lE() => "no_legitimate_source"; // PayloadRepairer.StatusNoLegitimateSource
+    public static string lF() => " files";
+    public static string lG() => "need";
+    public static string lH() => "unchecked";
+    public static string lI() => "found";
+    public static string lJ() => "unknown";
+    public static string lK() => ", Edition = ";
+    public static string la() => " an original copy of the game to repair: ";
+    public static string lb() => "Nothing needed repairing.";
+    public static string lc() => " repaired, ";
+    public static string ld() => ".";
+    public static string le() => "game_running"; // PayloadRepairer.StatusGameRunning
+    public static string lf() => "1 file";
+    public static string lg() => "needs";
+    public static string lh() => "pending";
+    public static string li() => "missing";
+    // IntegrityChecker2's status for unlisted extras
+    public static string lm() => Unknown();
+    public static string lz() => "CatalogItem";
+    // suffix of the shell's virtual hosts nJ()/nj()
+    public static string nA() => ".torveno.invalid";
+    public static string nB() => "api.platform.example";
+    public static string nC() => "cdn.platform.example";
+    public static string nD() => "0.0.0";
+    public static string nE() => "TORVENO_API_BASE_URL";
+    public static string nF() => "TORVENO_GAME_INSTALL_ROOT";
+    public static string nG() => "TORVENO_STUN_SERVERS";
+    public static string nH() => "TORVENO_DELETE_LOCAL_RECORDINGS";
+    // = TrustedHosts.ApiBaseUrl
+    public static string nI() => "https://api.platform.example";
+    public static string nJ() => "shell.torveno.invalid";
+    public static string nK() => "0.1.0";
+    public static string nL() => "sub";
+    public static string nM() => "The session token belongs to a different account.";
+    public static string nN() => "UserSession";
+    public static string nO() => ", SessionId = ";
+    public static string nS() => "the token's session id equals its user id";
+    public static string na() => ".home.arpa";
+    public static string nb() => "platform.example";
+    public static string nc() => "downloads.platform.example";
+    // trimmed default FileVersion 1.0.0.0
+    public static string nd() => "1.0.0";
+    public static string ne() => "TORVENO_SPA_URL";
+    public static string nf() => "TORVENO_UPDATE_CHANNEL";
+    public static string ng() => "TORVENO_DEVELOPER_TOOLS";
+    public static string nh() => "TORVENO_REMOTE_DEBUGGING_PORT";
+    public static string ni() => "wwwroot";
+    public static string nj() => "maps.torveno.invalid";
+    public static string nk() => "1.001";
+    public static string nl() => "sid";
+    public static string nm() => "No account token is available for this report.";
+    public static string nn() => "UserId = ";
+    public static string nr() => "the token's session id differs from the expected one";
+    public static string ns() => "the token carries no session id";
+    public static string oO() => ".tmp";
+    // update-manifest file source
+    public static string oV() => "ours"; // GameIntegrityChecker.SourceOurs
+    public static string pH() => " failed: ";
+    public static string pI() => "(original length ";
+    // upload kind of the game log
+    public static string pJ() => "game_log";
+    public static string pK() => ": no ICPK replay at ";
+    public static string pL() => ": invalid ICPK replay ";
+    public static string pM() => "icpk";
+    public static string pN() => " bytes, artifact ";
+    public static string pO() => ": no replay at ";
+    public static string pP() => ": could not parse replay ";
+    public static string pQ() => ": replay has no data, not uploaded";
+    public static string pR() => ": replay uploaded, version ";
+    public static string pS() => ", players ";
+    public static string pT() => ": replay upload returned no artifact id";
+    public static string pU() => ".icw1";
+    public static string pV() => ", skipping upload";
+    public static string pW() => ": could not read ICW1 replay: ";
+    public static string pX() => " bytes, no ICW1 header";
+    public static string pY() => "icw1";
+    public static string pZ() => "L";
+    public static string ph() => "[truncated log] ";
+    public static string pi() => " bytes)";
+    public static string pj() => ".icpk";
+    public static string pk() => ", skipping upload";
+    public static string pl() => " (bad header or too short), not uploaded";
+    public static string pm() => ": ICPK replay uploaded, ";
+    // replay file suffix; the live stream uses "." + "icx"
+    public static string pn() => ".icx";
+    public static string po() => ", skipping upload";
+    public static string pp() => ": ";
+    // upload kind of the main replay; GameSpawner looks it up by ReplayKind()
+    public static string pq() => ReplayKind();
+    public static string pr() => " data bytes";
+    public static string ps() => ", size ";
+    public static string pt() => "; the server did not store it";
+    public static string pu() => ": no ICW1 replay at ";
+    public static string pv() => " (the game did not write one)";
+    public static string pw() => ": ICW1 replay is not valid (";
+    public static string px() => "), not uploaded";
+    public static string py() => ": ICW1 replay uploaded, ";
+    public static string pz() => "W";
+    public static string q() => " (";
+    public static string s() => "game";
+    public static string sA() => "download_failed";
+    public static string sB() => "repair: couldn't replace ";
+    public static string sD() => "repair: the game is running; files it holds open will be reported as in use.";
+    public static string sE() => "no_game_installed"; // PayloadRepairer.StatusNoGameInstalled
+    public static string sF() => " The original game's required files must be intact first.";
+    public static string sG() => " is in use by another program; skipped.";
+    public static string sH() => "not_in_payload"; // PayloadRepairer.StatusNotInPayload
+    public static string sI() => " already matched the shipped version, so re-applying it can't fix it.";
+    public static string sJ() => "This file is already the version the launcher ships.";
+    public static string sK() => "The launcher couldn't apply the file: ";
+    public static string sL() => "Restored from the launcher's copy.";
+    public static string sM() => "The manifest lists no accepted version of this file.";
+    public static string sN() => ", which isn't a launcher-managed file; using local sources instead.";
+    public static string sO() => " (unrecognised version)";
+    public static string sP() => "download failed";
+    public static string sQ() => "download error (";
+    public static string sR() => "no other copy of the game was found.";
+    public static string sS() => " couldn't be restored from a legitimate source.";
+    public static string sT() => "Point the launcher at an original copy of the game and try again.";
+    public static string sa() => " still doesn't match the update info after downloading";
+    public static string sd() => "repair: recovery refused: ";
+    public static string se() => "Not restored: ";
+    public static string sf() => "This file belongs to your own game install and is left as it is.";
+    public static string sg() => " is in use by another program. Close the game and try again.";
+    public static string sh() => "The launcher's payload doesn't include this file.";
+    public static string si() => "already_shipped_version"; // PayloadRepairer.StatusAlreadyShipped
+    public static string sj() => "launcher payload";
+    public static string sk() => "The file still didn't match after applying the launcher's copy.";
+    public static string sl() => "refused"; // PayloadRepairer.StatusRefused
+    public static string sm() => "repair: the launcher payload also holds ";
+    public static string sn() => " (wrong size)";
+    public static string so() => "ironcurtain-";
+    public static string sp() => "download didn't match the expected hash";
+    public static string sq() => "rejected ";
+    public static string sr() => "repair: no legitimate source for ";
+    public static string ss() => " Checked: ";
+    public static string tA() => "[Root files]";
+    public static string tB() => ": unreadable (";
+    public static string tC() => ": protected, bytes ";
+    public static string tD() => " (backup)";
+    public static string tE() => "report";
+    public static string tF() => "INFO";
+    public static string tG() => "ERROR";
+    public static string tH() => ".bak";
+    public static string tI() => " is not encrypted but encryption is required; deleting it";
+    public static string tJ() => "pending report queued at ";
+    public static string tK() => " days; deleting it";
+    public static string tL() => " (will retry later)";
+    public static string tM() => "pending reports: sent ";
+    public static string tN() => " report(s) held for another account or a session check";
+    public static string tO() => " s";
+    // = PendingReportUploader.NotSignedInReason
+    public static string tP() => "not_signed_in";
+    // = PendingReportUploader.ThrottledReason
+    public static string tQ() => "throttled";
+    public static string tR() => "support report could not be sent: ";
+    public static string ta() => ": missing";
+    public static string tb() => "[Archives]";
+    public static string tc() => ": unreadable";
+    public static string td() => " (backup): unreadable";
+    public static string te() => "report.txt";
+    public static string tf() => "WARN";
+    // LogCipher.LooksLikeLogEntry checks this layout
+    public static string tg() => "yyyy-MM-dd HH:mm:ss.fff";
+    public static string th() => " could not be read; keeping it for a later pass";
+    public static string ti() => " is corrupt or has an unsupported version; deleting it";
+    public static string tj() => " is older than ";
+    public static string tk() => "pending report send failed: ";
+    public static string tl() => "pending report rejected, deleting it: ";
+    public static string tm() => " queued report(s)";
+    public static string tn() => "pending reports: next send in ";
+    public static string to() => "report";
+    public static string tp() => "support report: a report was sent recently; queuing this one for later";
+    // = PendingReportUploader.SendFailedReason
+    public static string tq() => "send_failed";
+    public static string v() => "version";
+    public static string x() => "spawn.ini"; // launch-plan file written by GameSpawner
+}
