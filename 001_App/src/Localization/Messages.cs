@@ -928,7 +928,7 @@ public static class Messages
     public static string nM() => "The session token belongs to a different account.";
     public static string nN() => "UserSession";
     public static string nO() => ", SessionId = ";
-    public static string nS() => "the token's session id equals its user id";
+    public static string nS() => "the token's session differs from the expected one";
     public static string na() => ".home.arpa";
     public static string nb() => "platform.example";
     public static string nc() => "downloads.platform.example";
@@ -944,8 +944,8 @@ public static class Messages
     public static string nl() => "sid";
     public static string nm() => "No account token is available for this report.";
     public static string nn() => "UserId = ";
-    public static string nr() => "the token's session id differs from the expected one";
-    public static string ns() => "the token carries no session id";
+    public static string nr() => "the token belongs to another user";
+    public static string ns() => "the token carries no user id";
     public static string oO() => ".tmp";
     // update-manifest file source
     public static string oV() => "ours"; // GameIntegrityChecker.SourceOurs

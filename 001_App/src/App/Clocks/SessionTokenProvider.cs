@@ -11,9 +11,9 @@ public sealed class SessionTokenProvider : IStringProvider
         this.token = value;
     }
     public Guid? TokenId => JwtReader.GetUserId(this.token);
-    public ValueTask<string> ReadTextAsync(CancellationToken cancellation = default)
+    public ValueTask<string?> ReadTextAsync(CancellationToken cancellation = default)
     {
         // Returns whatever token is current, null if SetToken was never called.
-        return ValueTask.FromResult<string>(this.token);
+        return ValueTask.FromResult(this.token);
     }
 }

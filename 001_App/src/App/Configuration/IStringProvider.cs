@@ -8,5 +8,5 @@ namespace App.Configuration;
 /// </summary>
 public interface IStringProvider
 {
-    ValueTask<string> ReadTextAsync(CancellationToken cancellationToken = default);
+    ValueTask<string?> ReadTextAsync(CancellationToken cancellationToken = default);
 }

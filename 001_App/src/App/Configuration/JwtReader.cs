@@ -98,6 +98,14 @@ public sealed class SessionTokenException : Exception
 
 public sealed class TokenMismatchException : Exception
 {
+    public TokenMismatchException(Guid userId, Guid? sessionId, Guid? expectedSessionId, Guid? actualSessionId)
+    {
+        UserId = userId;
+        SessionId = sessionId;
+        ExpectedSessionId = expectedSessionId;
+        ActualSessionId = actualSessionId;
+    }
+
     public Guid UserId { get; }
 
     public Guid? SessionId { get; }

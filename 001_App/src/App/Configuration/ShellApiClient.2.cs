@@ -54,4 +54,45 @@ public sealed partial class ShellApiClient
         // when one was read.
         throw new ApiException(response.StatusCode, envelope, detail);
     }
+
+    private async Task<T> FetchAsync<T>(string path, bool auth, CancellationToken ct)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Get, path);
+        if (auth)
+        {
+            await AttachAuthAsync(req, ct).ConfigureAwait(false);
+        }
+
+        using HttpResponseMessage resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
+        return await ReadResponseAsync<T>(resp, ct).ConfigureAwait(false);
+    }
+
+    private async Task PostAsync<TRequest>(string path, TRequest body, CancellationToken ct)
+    {
+        using HttpResponseMessage resp = await SendPostAsync(path, body, ct).ConfigureAwait(false);
+        await EnsureAgentSucceededAsync(resp, ct).ConfigureAwait(false);
+    }
+
+    private async Task<TResponse> PostAsync<TRequest, TResponse>(string path, TRequest body, CancellationToken ct)
+    {
+        using HttpResponseMessage resp = await SendPostAsync(path, body, ct).ConfigureAwait(false);
+        return await ReadResponseAsync<TResponse>(resp, ct).ConfigureAwait(false);
+    }
+
+    private async Task<HttpResponseMessage> SendPostAsync<TRequest>(string path, TRequest body, CancellationToken ct)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Post, path)
+        {
+            Content = JsonContent.Create(body, options: PlatformJson.Options),
+        };
+        await AttachAuthAsync(req, ct).ConfigureAwait(false);
+        return await _http.SendAsync(req, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>A non-2xx response ends in ApiException; a 2xx body is read with the platform's JSON options.</summary>
+    private async Task<T> ReadResponseAsync<T>(HttpResponseMessage response, CancellationToken ct)
+    {
+        await EnsureAgentSucceededAsync(response, ct).ConfigureAwait(false);
+        return (await response.Content.ReadFromJsonAsync<T>(PlatformJson.Options, ct).ConfigureAwait(false))!;
+    }
 }

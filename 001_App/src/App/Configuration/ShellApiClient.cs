@@ -33,7 +33,7 @@ public sealed partial class ShellApiClient
         {
             throw new InvalidOperationException(
                 $"HttpClient BaseAddress '{http.BaseAddress}' is not safe to send bearer tokens to. " +
-                $"Refuse to send Authorization to non-{TrustedHosts.PlatformHost}/localhost destinations.");
+                $"Refuse to send Authorization to non-{TrustedHosts.Domain}/localhost destinations.");
         }
         _http = http;
         _cfg = cfg;
@@ -403,7 +403,7 @@ public sealed partial class ShellApiClient
 
     public async ValueTask<UserSession?> GetAccountIdAsync(CancellationToken ct = default)
     {
-        string token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
         return JwtReader.GetIdentity(token);
     }
 
@@ -415,7 +415,7 @@ public sealed partial class ShellApiClient
     {
         // The token is read once and the same string is both checked and sent, so a rotation
         // between the check and the send cannot put a different identity on the report.
-        string token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
         Guid? userId = JwtReader.GetUserId(token);
         Guid? sessionId = JwtReader.GetSessionId(token);
         // A token with no session id yields null, which matches only when expectedSessionId is
@@ -473,7 +473,7 @@ public sealed partial class ShellApiClient
 
     public async Task SubmitRecordAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
     {
-        string token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
         // The identity check runs only when an expected user is given; with null, the report goes
         // out under whatever token is present, or without auth if the token is empty.
         if (expectedUserId is Guid expected)

@@ -299,7 +299,7 @@ public sealed class IntegrityReport
     /// </summary>
     public bool AllFailed() => MissingFiles().Count == 0
         && FileErrors().Count > 0
-        && FileErrors().All(file => file.B() == Localization.Messages.le());
+        && FileErrors().All(file => file.GetReason() == Localization.Messages.le());
 
     /// <summary>True when any file is missing.</summary>
     public bool HasMissingFiles() => MissingFiles().Count > 0;
@@ -335,7 +335,7 @@ public sealed class IntegrityChecker
     /// <summary>Pure check: reads the install, writes nothing.</summary>
     public IntegrityReport Check() => new IntegrityReport(
         installation.GetMissingFiles(),
-        lastSyncSource.Invoke()?.C() ?? Array.Empty<InstalledFile>());
+        lastSyncSource.Invoke()?.GetFailures() ?? Array.Empty<InstalledFile>());
 
     /// <summary>
     /// Checks, and when there are issues and a repair is wanted, re-syncs
