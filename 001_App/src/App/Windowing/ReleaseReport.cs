@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// </summary>
 public sealed record ReleaseReport(bool Succeeded,
                                    IReadOnlyList<ReleaseInfo> Items,
-                                   IReadOnlyList<global::App.Configuration.SourceLocation> Warnings,
+                                   IReadOnlyList<SourceLocation> Warnings,
                                    string Message,
                                    string? Reason = null,
                                    bool IsComplete = false);
