@@ -305,6 +305,50 @@ public sealed partial class PendingReportUploader
         }
     }
 
+    /// <summary>
+    /// Writes the report to the folder under a stamped name, encrypted when encryption is
+    /// required, and returns Stale; Broken when the file cannot be written.
+    /// </summary>
+    private ProbeStatus Enqueue(DiagnosticReport report, Guid? account, string reason)
+    {
+        DateTimeOffset now = utcNow();
+        string json = JsonSerializer.Serialize(new PendingSupportReport
+        {
+            QueuedAt = now,
+            Account = account,
+            Description = report.Description,
+            HeldBecause = reason,
+            ClientVersion = report.ClientVersion,
+            Route = report.Route,
+            MachineProfile = report.MachineProfile,
+            ShellLog = report.ShellLog,
+            GameLog = report.GameLog,
+            SyringeLog = report.SyringeLog,
+            ExtraJson = report.ExtraJson
+        }, PlatformJson.Options);
+        string name = now.UtcDateTime.ToString(Messages.Nt(), CultureInfo.InvariantCulture) + "-"
+            + Guid.NewGuid().ToString(Messages.dS()) + Messages.ET();
+        string path = Path.Combine(directory, name);
+        try
+        {
+            lock (fileGate)
+            {
+                Directory.CreateDirectory(directory);
+                // Written to a temp sibling and moved into place, so a pass never reads a
+                // half-written report; a leftover temp is deleted when the folder is listed.
+                File.WriteAllText(path + Messages.av(), requireEncrypted ? LogCipher.Encrypt(json) : json, new UTF8Encoding(false));
+                File.Move(path + Messages.av(), path);
+            }
+            log.WriteInfo(Messages.Ns() + name + " queued (" + reason + ")");
+            return ProbeStatus.Stale;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            log.WriteWarning("support report could not be queued: " + error.Message);
+            return ProbeStatus.Broken;
+        }
+    }
+
     private DateTimeOffset? TryReserveSendSlot()
     {
         lock (throttleGate)
