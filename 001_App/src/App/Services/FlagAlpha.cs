@@ -6,6 +6,6 @@ namespace App.Services;
 public enum FlagAlpha
 {
     Alpha,
-    Beta,
+    Transient,
     Gamma
 }

@@ -51,7 +51,7 @@ public sealed class PendingResultQueue : IDisposable
         DateTimeOffset queuedAt = utcNow();
         // The window starts at savedAt rather than now, so any time between saving and enqueuing
         // uses up retry time.
-        DateTimeOffset deadline = savedAt + RetryPolicy.RetryWindow();
+        DateTimeOffset deadline = savedAt + RetryPolicy.RetryWindow;
         var entry = new PendingResultEntry
         {
             MatchId = matchId,
@@ -133,9 +133,9 @@ public sealed class PendingResultQueue : IDisposable
                     // never runs after the deadline.
                     entry.Attempts--; // do not count a session mismatch as a report attempt
                     entry.NextAttemptAt = Min(
-                        Max(sweepNow + RetryPolicy.MaxBackoff(), entry.HoldUntil ?? sweepNow),
+                        Max(sweepNow + RetryPolicy.MaxBackoff, entry.HoldUntil ?? sweepNow),
                         entry.Deadline);
-                    log.WriteInfo($"{Messages.EY()}{entry.MatchId}{Messages.Qb()}{mismatch.Describe()}{Messages.R()}");
+                    log.WriteInfo($"{Messages.EY()}{entry.MatchId}{Messages.Qb()}{mismatch.Describe}{Messages.R()}");
                     // If the save fails, the stored copy keeps its old schedule, but the in-memory
                     // time still drives this loop's sleep.
                     try { store.Save(entry); }
@@ -348,7 +348,7 @@ public sealed class PendingResultQueue : IDisposable
     /// <summary>Whether a status belongs to the given session; statuses without an owner match every session.</summary>
     public static bool Matches(SessionStatus status, UserSession? session)
     {
-        if (status.Outcome() is not { } owner)
+        if (status.Outcome is not { } owner)
         {
             return true;
         }
@@ -363,7 +363,7 @@ public sealed class PendingResultQueue : IDisposable
 
     private static string Describe(Exception error) =>
         error is ApiException api
-            ? $"{(int)api.StatusCode()}{Messages.bK()}{api.Error()?.Code}"
+            ? $"{(int)api.StatusCode}{Messages.bK()}{api.Error?.Error}"
             : error.GetType().Name;
 
     private static DateTimeOffset Min(DateTimeOffset a, DateTimeOffset b) => a <= b ? a : b;

@@ -52,4 +52,20 @@ public enum ClientState
     /// No retry possible; tray/UI should show a soft 'abandoned' informer.
     /// </summary>
     ResultAbandoned = 10,
+    /// <summary>
+    /// A queued result was delivered by the pending results queue.
+    /// </summary>
+    ResultSubmitted = 11,
+    /// <summary>
+    /// A queued result was refused by the server or its retry window ran out.
+    /// </summary>
+    ResultRejected = 12,
+    /// <summary>
+    /// The game's log and results file were read into a match report.
+    /// </summary>
+    ResultParsed = 13,
+    /// <summary>
+    /// The result post failed transiently and the report was queued for retry.
+    /// </summary>
+    ResultQueued = 14,
 }
