@@ -24,11 +24,11 @@ public sealed class ShellContext
     public required FileHashCache Host { get; init; }
     public required IVersionSource Auth { get; init; }
 
-    public required CatalogService Catalog { get; init; }
+    public required HostDiscoveryService Catalog { get; init; }
 
-    public required ProfileStore Profiles { get; init; }
+    public required TunnelDiscoveryService Profiles { get; init; }
 
-    public required DownloadQueue Downloads { get; init; }
+    public required RelayRegistry Downloads { get; init; }
 
     public required ConnectionPlanner Updates { get; init; }
 

@@ -15,7 +15,7 @@ public sealed class TunnelClient
         _log = log;
     }
 
-    public async Task<IReadOnlyList<int>> FetchValidPortsAsync(
+    public async Task<IReadOnlyList<int>?> FetchValidPortsAsync(
         Tunnel tunnel, int minCount, CancellationToken cancellationToken = default)
     {
         // Only version 2 relays are queried; any other version throws instead of returning an
@@ -24,9 +24,9 @@ public sealed class TunnelClient
         {
             throw new NotSupportedException($"隧道 {tunnel.Name} 是 v{tunnel.Version} 不支持版本查询");
         }
-        // A set RequestUrl replaces the built URL entirely, and minCount is then not sent.
+        // A set RequestUrl replaces the built URL entirely, and the version is then not sent.
         string url = tunnel.RequestUrl
-            ?? string.Create(CultureInfo.InvariantCulture, $"http://{tunnel.Host}:{tunnel.Port}/ping?tunnelver={minCount}");
+            ?? string.Create(CultureInfo.InvariantCulture, $"http://{tunnel.Host}:{tunnel.Port}/ping?tunnelver={tunnel.Version}");
 
         try
         {
@@ -42,7 +42,7 @@ public sealed class TunnelClient
             if (inst.Length < minCount)
             {
                 _log.WriteWarning($"隧道 {tunnel.Name} 可用实例数 {inst.Length} < 需求 {minCount}");
-                return null!;
+                return null;
             }
             return inst;
         }
@@ -51,7 +51,7 @@ public sealed class TunnelClient
             // Timeouts and cancellation both arrive as TaskCanceledException and are handled like
             // HTTP errors.
             _log.WriteWarning($"隧道 {tunnel.Name} 查询实例列表失败: {ex.Message}");
-            return null!;
+            return null;
         }
     }
 
