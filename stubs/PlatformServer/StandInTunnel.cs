@@ -2,13 +2,8 @@
 // rebuilt here). On 127.0.0.1 at the port it is given (or a free one), GET /ping?tunnelver=N answers
 // the tunnel's free port instances, comma-separated, from Ports; every request is kept, path and
 // query, in Requests. Any other path answers 404.
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs;
 
