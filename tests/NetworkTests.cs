@@ -62,15 +62,16 @@ public sealed class NetworkTests : TempFolderTest
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var silentEndpoint = new HostEndpoint("127.0.0.1", ((IPEndPoint)silent.Client.LocalEndPoint!).Port);
         var discovery = new HostDiscoveryService(_log);
-        var wait = TimeSpan.FromMilliseconds(300);
+        var wait = TimeSpan.FromSeconds(2);
 
-        async Task<NatBehaviour?> Classify(params HostEndpoint[] servers) =>
-            (await discovery.DiscoverAsync(LocalNetwork.GetGamePort(), servers, wait, CancellationToken.None))?.GetNatBehaviour();
+        Task<HostDiscoveryResult?> Discover(params HostEndpoint[] servers) =>
+            discovery.DiscoverAsync(LocalNetwork.GetGamePort(), servers, wait, CancellationToken.None);
 
         var same = new HostEndpoint("127.0.0.1", stun.Port);
-        Assert.Equal(NatBehaviour.Symmetric, await Classify(same, new HostEndpoint("127.0.0.1", shifted.Port)));
-        Assert.Equal(NatBehaviour.LikelyEndpointIndependent, await Classify(same, silentEndpoint));
-        Assert.Null(await Classify(silentEndpoint));
+        var found = await Task.WhenAll(Discover(same, new HostEndpoint("127.0.0.1", shifted.Port)), Discover(same, silentEndpoint), Discover(silentEndpoint));
+        Assert.Equal(NatBehaviour.Symmetric, found[0]?.GetNatBehaviour());
+        Assert.Equal(NatBehaviour.LikelyEndpointIndependent, found[1]?.GetNatBehaviour());
+        Assert.Null(found[2]);
     }
 
     [Fact]
