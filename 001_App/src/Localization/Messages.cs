@@ -240,7 +240,7 @@ public static class Messages
     public static string InvalidPackageNameSuffix() => "\" is not a valid manifest name";
     public static string InvalidPathPrefix() => "Skipping unsafe manifest path '";
     public static string InvalidPathSuffix() => "'.";
-    public static string IsActiveField() => "IsActive = ";
+    public static string IsActiveField() => "Succeeded = ";
     public static string IsObserverLabel() => "observer=";
     // = PayloadRepairer.BackupSuffix
     public static string Iy() => ".before-ironcurtain";
@@ -322,7 +322,7 @@ public static class Messages
     public static string LX() => Corrupt(); // IntegrityChecker2 status
     public static string LY() => "not_flagged"; // status
     public static string LZ() => "This file isn't flagged as damaged, so nothing was changed.";
-    public static string LabelField() => ", Label = ";
+    public static string LabelField() => ", Error = ";
     public static string LatestSourceLabel() => "latest";
     public static string LaunchPlanWritten() => "Launch plan written.";
     public static string LaunchingGame() => "Starting the game...";
@@ -438,7 +438,7 @@ public static class Messages
     public static string NotObserverLog() => " this seat is not an observer";
     public static string NotObserverLogSuffix() => ", refusing to spectate";
     public static string NotObserverMessage() => "You are not an observer in this match.";
-    public static string NoteField() => ", Note = ";
+    public static string NoteField() => ", Detail = ";
     public static string Np() => "'";
     public static string Nq() => ")";
     public static string Nr() => "sendReport";
@@ -453,7 +453,7 @@ public static class Messages
     public static string Ny() => "platform.example";
     public static string Nz() => ".localhost";
     public static string OctetStreamMediaType() => "application/octet-stream";
-    public static string OffsetField() => ", Offset = ";
+    public static string OffsetField() => ", ReplayBytes = ";
     public static string OffsetHeader() => "X-Stream-Offset";
     public static string Ok() => "ok"; // IntegrityChecker2.StatusOk
     public static string OpenBrace() => " { ";
@@ -523,7 +523,7 @@ public static class Messages
     public static string PreparingSpawn() => "Preparing spawn...";
     public static string PresentLabel() => "present";
     public static string PrimaryFlagKey() => "Record";
-    public static string PriorityField() => ", Priority = ";
+    public static string PriorityField() => ", ExitCode = ";
     public static string ProbeListening() => "Probe listening on port ";
     public static string ProblemCountSuffix() => " problems";
     public static string Problems() => "problems"; // IntegrityChecker2.StatusProblems
@@ -552,7 +552,7 @@ public static class Messages
     public static string QuoteMark() => "\"";
     public static string QuotedPathPrefix() => ": \"";
     public static string R() => ")";
-    public static string RecordTypeName() => "ProbeRecord";
+    public static string RecordTypeName() => "SpawnOutcome";
     public static string RejectedPrefix() => "Game file manifest rejected: ";
     public static string RelayRequiredReason() => "A relay is required for this match.";
     public static string ReleaseFailed() => "Releasing match failed for ";

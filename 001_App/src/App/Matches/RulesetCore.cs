@@ -80,6 +80,30 @@ namespace App.Matches
         }
     }
 
+    /// <summary>
+    /// One resolved part of a ruleset: a fragment, or the game mode when D() is true, with its id
+    /// (a()) and the SHA-1 of its normalized text (C()).
+    /// </summary>
+    public sealed class S
+    {
+        private readonly string id;
+        private readonly string sha1;
+        private readonly bool isMode;
+
+        public S(string id, string sha1, bool isMode)
+        {
+            this.id = id;
+            this.sha1 = sha1;
+            this.isMode = isMode;
+        }
+
+        public string a() => id;
+
+        public string C() => sha1;
+
+        public bool D() => isMode;
+    }
+
     public static class RulesetDocument
     {
         public const string RulesetFormatTag = "ruleset/2";

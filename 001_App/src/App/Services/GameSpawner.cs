@@ -673,7 +673,7 @@ public sealed class GameSpawner
 
         _isSpectateRun = _spectatePlugin();
         _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_isSpectateRun ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
-        _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent, forceRefresh), _install.LauncherPath());
+        _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LauncherPath());
         _log.WriteInfo(string.Concat(Messages.AuxFileStatePrefix(), auxPresent ? Messages.PresentLabel() : Messages.AbsentLabel()));
         Report(FlagDelta.Third, Messages.LaunchingGame());
         Report(FlagDelta.Fourth, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());

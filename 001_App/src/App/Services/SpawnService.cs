@@ -29,24 +29,24 @@ public sealed class SpawnService
         _logger = logger;
     }
 
-    public async Task<AttachOutcome> SpawnAsync(
+    public async Task<SpawnOutcome> SpawnAsync(
         Guid spawnId,
-        IProgress<AttachProgress>? progress = null,
+        IProgress<SpawnProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // Each stage is logged and reported with a fixed zero value in the third AttachProgress
+        // Each stage is logged and reported with a fixed zero value in the third SpawnProgress
         // field.
         void Report(FlagDelta stage, string message)
         {
             _logger.WriteInfo($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.StageSeparator()}{stage}{Messages.MessageSeparator()}{message}");
-            progress?.Report(new AttachProgress(stage, message, 0u));
+            progress?.Report(new SpawnProgress(stage, message, 0u));
         }
 
         Report(FlagDelta.Initial, Messages.FetchingSpawnPayload());
         var spawn = await _gateway.GetSpawnPayloadAsync(spawnId, cancellationToken).ConfigureAwait(false);
         if (spawn is null)
         {
-            return new AttachOutcome(false, Messages.SpawnPayloadMissing(), 0, null, null);
+            return new SpawnOutcome(false, Messages.SpawnPayloadMissing(), 0, null, null);
         }
 
         var viewer = spawn.Viewer;
@@ -59,29 +59,29 @@ public sealed class SpawnService
         // A null viewer passes this check. Only a viewer that exists and is not live is refused.
         if (viewer is not null && !viewer.Live)
         {
-            return new AttachOutcome(false, Messages.ViewerNotLiveMessage(), 0, null, Messages.ViewerNotLiveDetail());
+            return new SpawnOutcome(false, Messages.ViewerNotLiveMessage(), 0, null, Messages.ViewerNotLiveDetail());
         }
 
         if (!spawn.Settings.IsObserver)
         {
             _logger.WriteWarning($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.NotObserverLog()}" + Messages.NotObserverLogSuffix());
-            return new AttachOutcome(false, Messages.NotObserverMessage(), 0, null, Messages.NotObserverDetail());
+            return new SpawnOutcome(false, Messages.NotObserverMessage(), 0, null, Messages.NotObserverDetail());
         }
 
         return await ExecuteAsync(spawnId, spawn, viewer, progress, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<AttachOutcome> ExecuteAsync(
+    private async Task<SpawnOutcome> ExecuteAsync(
         Guid spawnId,
         SpawnPayload spawn,
         ViewerSpec? viewer,
-        IProgress<AttachProgress>? progress,
+        IProgress<SpawnProgress>? progress,
         CancellationToken cancellationToken)
     {
         void Report(FlagDelta stage, string message)
         {
             _logger.WriteInfo($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.StageSeparator()}{stage}{Messages.MessageSeparator()}{message}");
-            progress?.Report(new AttachProgress(stage, message, 0u));
+            progress?.Report(new SpawnProgress(stage, message, 0u));
         }
 
         var sessionsDir = Path.Combine(_install.InstallPath(), Messages.SessionsFolderName());
@@ -102,7 +102,7 @@ public sealed class SpawnService
             if (!await _gateway.WaitForSpawnAsync(spawnId, cancellationToken).ConfigureAwait(false))
             {
                 _logger.WriteWarning($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.SpawnNotReadyLog()}");
-                return new AttachOutcome(false, Messages.SpawnNotReadyMessage(), 0, null, Messages.SpawnNotReadyDetail());
+                return new SpawnOutcome(false, Messages.SpawnNotReadyMessage(), 0, null, Messages.SpawnNotReadyDetail());
             }
 
             _logger.WriteInfo($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.SpawnAcceptedLog()}");
@@ -142,11 +142,12 @@ public sealed class SpawnService
         {
             // The first heartbeat goes out immediately. Later ones follow every HeartbeatInterval,
             // for example at 30 s and 60 s after start.
-            await SendHeartbeatAsync(spawnId, cancellationToken).ConfigureAwait(false);
+            var startedAt = DateTimeOffset.UtcNow;
+            await SendHeartbeatAsync(spawnId, startedAt, cancellationToken).ConfigureAwait(false);
             using var timer = new PeriodicTimer(HeartbeatInterval);
             while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
             {
-                await SendHeartbeatAsync(spawnId, cancellationToken).ConfigureAwait(false);
+                await SendHeartbeatAsync(spawnId, startedAt, cancellationToken).ConfigureAwait(false);
             }
         }
         catch (Exception ex) when (ex is OperationCanceledException || cancellationToken.IsCancellationRequested)
@@ -154,11 +155,11 @@ public sealed class SpawnService
         }
     }
 
-    private async Task SendHeartbeatAsync(Guid spawnId, CancellationToken cancellationToken)
+    private async Task SendHeartbeatAsync(Guid spawnId, DateTimeOffset startedAt, CancellationToken cancellationToken)
     {
         try
         {
-            await _gateway.SendHeartbeatAsync(spawnId, cancellationToken).ConfigureAwait(false);
+            await _gateway.HeartbeatAsync(spawnId, (int)(DateTimeOffset.UtcNow - startedAt).TotalSeconds, null, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {

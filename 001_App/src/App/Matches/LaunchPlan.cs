@@ -1,0 +1,7 @@
+namespace App.Matches;
+
+/// <summary>
+/// What the game is started with: the sections of the INI file the shell writes at
+/// <see cref="App.Windowing.GameInstall.LauncherPath"/> for the game to read.
+/// </summary>
+public sealed class LaunchPlan : IniDocument;
