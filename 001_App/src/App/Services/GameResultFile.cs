@@ -63,9 +63,9 @@ public sealed class GameResultFile
 
     /// <summary>
     /// A run that ended before its first frame did not take place and fails; otherwise the outcome
-    /// tells whether the local player won, lost, or no one won.
+    /// tells whether the local player won or lost, or that no one won or the run was watched.
     /// </summary>
     public SpawnOutcome ApplyTo(SpawnOutcome outcome) => frameCount <= 0
         ? outcome with { Succeeded = false, Error = "The game ended before its first frame." }
-        : outcome with { Detail = winnerSlot < 0 ? "no winner" : winnerSlot == localSlot ? "won" : "lost" };
+        : outcome with { Detail = winnerSlot < 0 ? "no winner" : localSlot < 0 ? "watched" : winnerSlot == localSlot ? "won" : "lost" };
 }
