@@ -89,34 +89,14 @@ public static class ReplayArchive
     }
 }
 
-public sealed class PackedReplay
+public sealed class PackedReplay(int entryCount)
 {
-    private readonly int entryCount;
-
-    public PackedReplay(int entryCount)
-    {
-        this.entryCount = entryCount;
-    }
-
     public int EntryCount() => entryCount;
 }
 
 /// <summary>An unpacked replay's records: their number, the players, and their size inflated and as stored.</summary>
-public sealed class UnpackedReplay
+public sealed class UnpackedReplay(int entryCount, int playerCount, long byteCount, long compressedByteCount)
 {
-    private readonly int entryCount;
-    private readonly int playerCount;
-    private readonly long byteCount;
-    private readonly long compressedByteCount;
-
-    public UnpackedReplay(int entryCount, int playerCount, long byteCount, long compressedByteCount)
-    {
-        this.entryCount = entryCount;
-        this.playerCount = playerCount;
-        this.byteCount = byteCount;
-        this.compressedByteCount = compressedByteCount;
-    }
-
     public int EntryCount() => entryCount;
 
     public int PlayerCount() => playerCount;

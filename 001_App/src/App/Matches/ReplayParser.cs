@@ -30,23 +30,8 @@ public static class ReplayParser
 }
 
 /// <summary>A replay's header, and how many bytes of records follow it.</summary>
-public sealed class ReplayInfo
+public sealed class ReplayInfo(int version, int playerCount, long dataLength, int seed, uint recordCount)
 {
-    private readonly int version;
-    private readonly int playerCount;
-    private readonly long dataLength;
-    private readonly int seed;
-    private readonly uint recordCount;
-
-    public ReplayInfo(int version, int playerCount, long dataLength, int seed, uint recordCount)
-    {
-        this.version = version;
-        this.playerCount = playerCount;
-        this.dataLength = dataLength;
-        this.seed = seed;
-        this.recordCount = recordCount;
-    }
-
     public int Version() => version;
 
     public int PlayerCount() => playerCount;

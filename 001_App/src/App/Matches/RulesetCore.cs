@@ -84,19 +84,8 @@ namespace App.Matches
     /// One resolved part of a ruleset: a fragment, or the game mode when D() is true, with its id
     /// (a()) and the SHA-1 of its normalized text (C()).
     /// </summary>
-    public sealed class S
+    public sealed class S(string id, string sha1, bool isMode)
     {
-        private readonly string id;
-        private readonly string sha1;
-        private readonly bool isMode;
-
-        public S(string id, string sha1, bool isMode)
-        {
-            this.id = id;
-            this.sha1 = sha1;
-            this.isMode = isMode;
-        }
-
         public string a() => id;
 
         public string C() => sha1;

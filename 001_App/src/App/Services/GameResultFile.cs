@@ -7,26 +7,11 @@ namespace App.Services;
 /// int32s for the player count, the local player's slot, the winner's slot (-1 for none), the
 /// frame count and the game's final checksum, then reserved bytes.
 /// </summary>
-public sealed class GameResultFile
+public sealed class GameResultFile(int playerCount, int localSlot, int winnerSlot, int frameCount, uint checksum)
 {
     public const int HeaderLength = 80;
 
     public static ReadOnlySpan<byte> Magic => "ICRS"u8;
-
-    private readonly int playerCount;
-    private readonly int localSlot;
-    private readonly int winnerSlot;
-    private readonly int frameCount;
-    private readonly uint checksum;
-
-    private GameResultFile(int playerCount, int localSlot, int winnerSlot, int frameCount, uint checksum)
-    {
-        this.playerCount = playerCount;
-        this.localSlot = localSlot;
-        this.winnerSlot = winnerSlot;
-        this.frameCount = frameCount;
-        this.checksum = checksum;
-    }
 
     /// <summary>False when the file is missing, cannot be read or holds no results header.</summary>
     public static bool TryRead(string path, out GameResultFile results)
