@@ -69,11 +69,12 @@ public static class ReplayArchive
     /// <summary>The offset after the length-prefixed entry at <paramref name="offset"/>.</summary>
     private static long Skip(byte[] bytes, long offset)
     {
-        if (offset + 4 > bytes.Length || offset + 4 + BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan((int)offset)) > bytes.Length)
+        long next = offset + 4 > bytes.Length ? long.MaxValue : offset + 4 + BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan((int)offset));
+        if (next > bytes.Length)
         {
             throw new InvalidDataException($"The replay is cut off at byte {offset}.");
         }
-        return offset + 4 + BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan((int)offset));
+        return next;
     }
 
     private static long CountBytes(Stream stream)
