@@ -80,6 +80,19 @@ namespace App.Matches
         }
     }
 
+    /// <summary>
+    /// One resolved part of a ruleset: a fragment, or the game mode when D() is true, with its id
+    /// (a()) and the SHA-1 of its normalized text (C()).
+    /// </summary>
+    public sealed class S(string id, string sha1, bool isMode)
+    {
+        public string a() => id;
+
+        public string C() => sha1;
+
+        public bool D() => isMode;
+    }
+
     public static class RulesetDocument
     {
         public const string RulesetFormatTag = "ruleset/2";
