@@ -494,7 +494,7 @@ public static class Messages
     public static string PendingEmptyInfix() => " pending replay has no records, upload skipped";
     public static string PendingInvalidInfix() => " pending file is not a valid replay (";
     public static string PendingInvalidSuffix() => " bytes), skipped";
-    public static string PendingPlanCodeLabel => " failed; code ";
+    public static string PendingPlanCodeLabel => " failed; attempts: ";
     public static string PendingPlanFileName => "update-failed.json"; // written by the updater under <install root>/Updater
     public static string PendingPlanPrefix => "The last update to ";
     public static string PendingPlanReadFailedPrefix => "Could not read the failed-update report ";

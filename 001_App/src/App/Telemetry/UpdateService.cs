@@ -51,7 +51,7 @@ public sealed partial class UpdateService : IMerger
     public Action<UpdateProgress>? Progress { get; set; }
 
     /// <summary>更新暂存根目录。</summary>
-    public string GetWorkRoot => Path.Combine(_install.CacheMetaPath, Messages.UpdateDirectoryName);
+    public string GetWorkRoot => Path.Combine(_install.CacheMetaPath(), Messages.UpdateDirectoryName);
 
     /// <summary>应用更新的目标根目录。</summary>
     public static string GetBaseDirectoryPath => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, Messages.BaseDirectoryRelativePath));
@@ -194,7 +194,7 @@ public sealed partial class UpdateService : IMerger
 
             if (plan != null)
             {
-                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{plan.Version}{Messages.PendingPlanCodeLabel}{plan.ExitCode}{Messages.DetailSeparator()}{plan.Reason}");
+                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{plan.Version}{Messages.PendingPlanCodeLabel}{plan.Attempts}{Messages.DetailSeparator()}{plan.Reason}");
             }
 
             return plan;
@@ -276,7 +276,7 @@ public sealed partial class UpdateService : IMerger
     /// </summary>
     private async Task<string?> StagePackageAsync(UpdateInfo release, CancellationToken cancellationToken)
     {
-        if (!_source.IsAvailable())
+        if (!_source.HasAnyKey)
         {
             _logger.WriteError(Messages.PackageSourceUnavailable, null);
             return null;
@@ -348,7 +348,7 @@ public sealed partial class UpdateService : IMerger
 
             foreach (var file in package.Files)
             {
-                if (!PackageSource.IsSafePath(file.RelativePath))
+                if (!PackageSource.IsSafeRelativePath(file.RelativePath))
                 {
                     _logger.WriteError(Messages.UnsafePathPrefix + file.RelativePath + Messages.UnsafePathSuffix, null);
                     await ReportAbortAsync(Messages.UnsafePathReason, package.Version, cancellationToken).ConfigureAwait(false);
@@ -358,7 +358,7 @@ public sealed partial class UpdateService : IMerger
                     return null;
                 }
 
-                if (!await DownloadWithRetryAsync(file, directory, cancellationToken).ConfigureAwait(false))
+                if (!await TryMergeAsync(file, Path.Combine(directory, Messages.StagingDirectoryName, file.RelativePath), cancellationToken).ConfigureAwait(false))
                 {
                     _logger.WriteWarning($"{Messages.DownloadFailedPrefix}{package.Version}{Messages.DownloadFailedProgressLabel}{completed}{Messages.ProgressSeparator}{total}{Messages.DownloadFailedProgressSuffix}" + Messages.DownloadAbortedSuffix);
                     return null;
@@ -373,7 +373,7 @@ public sealed partial class UpdateService : IMerger
             // discards the downloaded files and writes no plan.
             foreach (var deletion in package.Deletions)
             {
-                if (!PackageSource.IsSafePath(deletion))
+                if (!PackageSource.IsSafeRelativePath(deletion))
                 {
                     _logger.WriteError(Messages.UnsafeDeletionPrefix + deletion + Messages.UnsafePathSuffix, null);
                     Directory.Delete(directory, true);
@@ -595,11 +595,11 @@ public sealed partial class UpdateService : IMerger
         var manifest = new UpdateManifest
         {
             Version = package.Version,
-            TargetDirectory = GetBaseDirectoryPath,
-            StagingDirectory = Path.Combine(directory, Messages.StagingDirectoryName),
+            InstallRoot = GetBaseDirectoryPath,
+            StagedFilesRoot = Path.Combine(directory, Messages.StagingDirectoryName),
             Files = package.Files.Select(file => file.RelativePath).ToArray(),
-            Deletions = package.Deletions,
-            RestartPath = Environment.ProcessPath ?? string.Empty,
+            DeletePaths = package.Deletions,
+            RelaunchExecutable = Environment.ProcessPath ?? string.Empty,
         };
 
         await using var stream = File.Create(Path.Combine(directory, Messages.PlanFileName));
