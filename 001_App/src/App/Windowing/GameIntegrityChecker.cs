@@ -80,7 +80,7 @@ public sealed class GameIntegrityChecker
 
     private readonly ManifestUpdater? _gameFiles;
 
-    public static readonly IReadOnlyList<MergeConflict> KnownFiles = new ArrayReadOnlyList<MergeConflict>(new MergeConflict[]
+    public static readonly IReadOnlyList<MergeConflict> KnownFiles = Array.AsReadOnly(new MergeConflict[]
     {
         new MergeConflict("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
         new MergeConflict("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
@@ -112,33 +112,33 @@ public sealed class GameIntegrityChecker
         _isGameRunning = gameIsRunning ?? new Func<bool>(IsGameRunning);
     }
 
-    public async Task<p> VerifyAsync(CancellationToken cancellationToken = default(CancellationToken), IProgress<P>? progress = null)
+    public async Task<IntegrityCheckResult> VerifyAsync(CancellationToken cancellationToken = default(CancellationToken), IProgress<IntegrityProgress>? progress = null)
     {
         List<ValidationIssue> files = new List<ValidationIssue>(640);
         (UpdatePackage? manifest, string? manifestError) = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // The expected total excludes release files, which are only known later. Reports therefore
         // use Math.Max against the real count.
-        int expected = ((manifest == null) ? 0 : manifest.C.Count) + KnownFiles.Count;
+        int expected = ((manifest == null) ? 0 : manifest.Files.Count) + KnownFiles.Count;
         int checkedCount = 0;
         if (manifest != null)
         {
-            foreach (PackageEntry item in manifest.C)
+            foreach (PackageEntry item in manifest.Files)
             {
-                progress?.Report(new P("Checking files…", checkedCount, expected, item.A));
+                progress?.Report(new IntegrityProgress("Checking files…", checkedCount, expected, item.RelativePath));
                 checkedCount++;
                 // One unsafe path makes the whole manifest untrusted. Results gathered so far are
                 // dropped, the report becomes could_not_check, and core files below are then
                 // checked with no manifest entries, by existence only.
-                if (!PackageSource.IsSafeRelativePath(item.A))
+                if (!PackageSource.IsSafeRelativePath(item.RelativePath))
                 {
-                    _log.WriteError(Messages.Se() + item.A + Messages.SF(), null);
+                    _log.WriteError(Messages.Se() + item.RelativePath + Messages.SF(), null);
                     manifest = null;
                     manifestError = Messages.Sf();
                     files.Clear();
                     break;
                 }
-                VerifyResult result = await UpdateService.VerifyFileAsync(ToFullPath(item.A), item, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue(item.A, StatusFor(result.A()), result.a(), result.B(), Messages.oV(), true, Messages.SG(), result.b(), Messages.kS(), (result.A() == SyncRole.Primary) ? "" : Messages.Sg(), null));
+                VerifyResult result = await UpdateService.VerifyFileAsync(ToFullPath(item.RelativePath), item, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                files.Add(new ValidationIssue(item.RelativePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, Messages.SG(), result.Error, Messages.kS(), (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
             }
         }
         // Resets progress to what was kept. After an unsafe path this is 0, so the core-file
@@ -148,44 +148,44 @@ public sealed class GameIntegrityChecker
         files.AddRange(coreFiles);
         await ApplyGameFilesAsync(files, cancellationToken, progress).ConfigureAwait(continueOnCapturedContext: false);
         // The count may exceed expected once release files are merged in.
-        progress?.Report(new P("Checking files…", files.Count, Math.Max(expected, files.Count), null));
+        progress?.Report(new IntegrityProgress("Checking files…", files.Count, Math.Max(expected, files.Count), null));
         return BuildReport(files, manifest != null, manifestError);
     }
 
-    private async Task<List<ValidationIssue>> CheckCoreFilesAsync(UpdatePackage? manifest, CancellationToken cancellationToken, IProgress<P>? progress = null, int startIndex = 0, int expected = 0)
+    private async Task<List<ValidationIssue>> CheckCoreFilesAsync(UpdatePackage? manifest, CancellationToken cancellationToken, IProgress<IntegrityProgress>? progress = null, int startIndex = 0, int expected = 0)
     {
         List<ValidationIssue> files = new List<ValidationIssue>(KnownFiles.Count);
         foreach (MergeConflict coreFile in KnownFiles)
         {
-            progress?.Report(new P("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), "game/" + coreFile.GetBasePath()));
+            progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), "game/" + coreFile.BasePath));
             // Core files live under the install path, not the game directory used for manifest
             // files.
-            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.GetBasePath());
+            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
             // Core files without a manifest path, or with no manifest, are only checked for
             // existence. Such files report a size of 0 expected.
             PackageEntry? entry = (coreFile.ManifestPath == null) ? null : FindEntry(manifest, coreFile.ManifestPath);
             if (entry != null)
             {
                 VerifyResult result = await UpdateService.VerifyFileAsync(gameFilePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue("game/" + coreFile.GetBasePath(), StatusFor(result.A()), result.a(), result.B(), Messages.oV(), true, coreFile.GetTheirsPath(), result.b(), coreFile.GetStrategy(), (result.A() == SyncRole.Primary) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
                 continue;
             }
             FileInfo fileInfo = new FileInfo(gameFilePath);
             bool exists = fileInfo.Exists;
             // A missing core file whose strategy is Messages.Kj() gets no "could_not_restore"
             // reason, because reinstalling from the installer is the only remedy.
-            files.Add(new ValidationIssue("game/" + coreFile.GetBasePath(), exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.GetOursPath(), false, coreFile.GetTheirsPath(), exists ? null : ((!(coreFile.GetStrategy() == Messages.Kj())) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.GetStrategy(), exists ? "" : ((!(coreFile.GetStrategy() == Messages.Kj())) ? "could_not_restore" : ""), (string?)null));
+            files.Add(new ValidationIssue("game/" + coreFile.BasePath, exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.OursPath, false, coreFile.TheirsPath, exists ? null : ((!(coreFile.Strategy == Messages.Kj())) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.Strategy, exists ? "" : ((!(coreFile.Strategy == Messages.Kj())) ? "could_not_restore" : ""), (string?)null));
         }
         return files;
     }
 
-    private async Task ApplyGameFilesAsync(List<ValidationIssue> files, CancellationToken cancellationToken, IProgress<P>? progress)
+    private async Task ApplyGameFilesAsync(List<ValidationIssue> files, CancellationToken cancellationToken, IProgress<IntegrityProgress>? progress)
     {
         if (_gameFiles == null)
         {
             return;
         }
-        u result;
+        CatalogInventory result;
         try
         {
             // A failure here only logs a warning and leaves the report without release files.
@@ -231,7 +231,7 @@ public sealed class GameIntegrityChecker
             ValidationIssue entry = new ValidationIssue(path, status, item.GetTimestamp(), item.GetSize(), Messages.ks(), item.IsArchived(), item.GetOwner(), item.Detail, item.GetFolder(), (item.GetPath() == "ok") ? "" : (item.IsArchived() ? Messages.SO() : ""), null);
             // A release result replaces an earlier entry with the same path, compared without
             // case, so the release verdict wins over the manifest or core check for that file.
-            int index = files.FindIndex((ValidationIssue f) => f.GetCode().Equals(path, StringComparison.OrdinalIgnoreCase));
+            int index = files.FindIndex((ValidationIssue f) => f.Code.Equals(path, StringComparison.OrdinalIgnoreCase));
             if (index >= 0)
             {
                 files[index] = entry;
@@ -241,11 +241,11 @@ public sealed class GameIntegrityChecker
                 files.Add(entry);
             }
         }
-        progress?.Report(new P("Checking files…", files.Count, files.Count, null));
+        progress?.Report(new IntegrityProgress("Checking files…", files.Count, files.Count, null));
         _log.WriteInfo(Messages.So() + result.b() + Messages.aO() + result.c() + Messages.KZ() + result.f().Count + Messages.Kz() + result.G().Count + Messages.SP() + result.g().Count + Messages.Sp());
     }
 
-    private p BuildReport(IReadOnlyList<ValidationIssue> files, bool hasManifest, string? manifestError)
+    private IntegrityCheckResult BuildReport(IReadOnlyList<ValidationIssue> files, bool hasManifest, string? manifestError)
     {
         List<string> missingFiles = new List<string>();
         List<string> damagedFiles = new List<string>();
@@ -254,28 +254,28 @@ public sealed class GameIntegrityChecker
         bool hasWarnings = false;
         foreach (ValidationIssue file in files)
         {
-            if (file.GetMessage() == "ok")
+            if (file.Message == "ok")
             {
                 continue;
             }
-            if (file.GetMessage() == Messages.KJ())
+            if (file.Message == Messages.KJ())
             {
-                missingFiles.Add(file.GetCode());
+                missingFiles.Add(file.Code);
             }
             else
             {
-                damagedFiles.Add(file.GetCode());
+                damagedFiles.Add(file.Code);
             }
-            if (file.GetIsWarning())
+            if (file.IsWarning)
             {
                 hasWarnings = true;
             }
             else
             {
-                attentionFiles.Add(file.GetCode());
+                attentionFiles.Add(file.Code);
                 if (file.Category == Messages.Kj())
                 {
-                    ownFiles.Add(file.GetCode());
+                    ownFiles.Add(file.Code);
                 }
             }
         }
@@ -301,7 +301,7 @@ public sealed class GameIntegrityChecker
         }
         else if (repairable.Count > 0 && hasWarnings)
         {
-            summary = CountFiles(problemCount) + Messages.KT() + files.Count((ValidationIssue f) => f.GetMessage() != "ok" && f.GetIsWarning()) + Messages.Kt() + string.Join(Messages.cL(), repairable.Select(FileName)) + Messages.bK() + Messages.KU() + ((repairable.Count == 1) ? Messages.KV() : Messages.Ku()) + ownNote;
+            summary = CountFiles(problemCount) + Messages.KT() + files.Count((ValidationIssue f) => f.Message != "ok" && f.IsWarning) + Messages.Kt() + string.Join(Messages.cL(), repairable.Select(FileName)) + Messages.bK() + Messages.KU() + ((repairable.Count == 1) ? Messages.KV() : Messages.Ku()) + ownNote;
         }
         else if (repairable.Count > 0)
         {
@@ -317,13 +317,13 @@ public sealed class GameIntegrityChecker
         }
         _log.WriteInfo(Messages.Ky() + status + Messages.aO() + files.Count + Messages.KZ() + missingFiles.Count + Messages.Kz() + damagedFiles.Count + Messages.kA() + (hasManifest ? Messages.h() : (Messages.ka() + manifestError + Messages.R())));
         // The running state is read when the report is built, not when checking started.
-        return new p(status == "ok", files.Count, missingFiles, damagedFiles, _localVersion, files, hasWarnings, summary, status, hasManifest, manifestError, attentionFiles, _isGameRunning(), ownFiles);
+        return new IntegrityCheckResult(status == "ok", files.Count, missingFiles, damagedFiles, _localVersion, files, hasWarnings, summary, status, hasManifest, manifestError, attentionFiles, _isGameRunning(), ownFiles);
     }
 
-    public async Task<q> RepairAsync(IReadOnlyList<string>? only = null, CancellationToken cancellationToken = default(CancellationToken), IProgress<P>? progress = null)
+    public async Task<RepairResult> RepairAsync(IReadOnlyList<string>? only = null, CancellationToken cancellationToken = default(CancellationToken), IProgress<IntegrityProgress>? progress = null)
     {
         List<string> repaired = new List<string>();
-        List<Q> blocked = new List<Q>();
+        List<BlockedFile> blocked = new List<BlockedFile>();
         // Release-only mode skips both the running-game check and the manifest. It succeeds only
         // when at least one file was fixed, nothing is blocked and no release fetch failed.
         if (_useGitHubGameFiles)
@@ -332,21 +332,21 @@ public sealed class GameIntegrityChecker
             (string filesVersion, int filesFailures) tuple = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             string item = tuple.filesVersion;
             int item2 = tuple.filesFailures;
-            return new q(blocked.Count == 0 && repaired.Count > 0 && item2 == 0, repaired, blocked, Messages.SS() + ((item.Length > 0) ? item : Messages.Ss()), Messages.ST(), repaired.Count > 0);
+            return new RepairResult(blocked.Count == 0 && repaired.Count > 0 && item2 == 0, repaired, blocked, Messages.SS() + ((item.Length > 0) ? item : Messages.Ss()), Messages.ST(), repaired.Count > 0);
         }
         // Checked before anything is downloaded or written, because the game holds its own files
         // open.
         if (_isGameRunning())
         {
             _log.WriteWarning("repair: the game is running, so it can't be fixed yet.");
-            return new q(false, repaired, blocked, "Close the game first — the game's own files are in use right now, so they can't be fixed. Once the game is closed, run the fix again.", "retry_when_closed", false);
+            return new RepairResult(false, repaired, blocked, "Close the game first — the game's own files are in use right now, so they can't be fixed. Once the game is closed, run the fix again.", "retry_when_closed", false);
         }
         (UpdatePackage?, string?) tuple2 = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         UpdatePackage? item3 = tuple2.Item1;
         string? item4 = tuple2.Item2;
         if (item3 == null)
         {
-            return new q(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + item4 + ").Check your internet connection and try the fix again.", "could_not_check", false);
+            return new RepairResult(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + item4 + ").Check your internet connection and try the fix again.", "could_not_check", false);
         }
         IReadOnlyList<PackageEntry> files = SelectFilesToRepair(item3, only, blocked);
         int done = 0;
@@ -356,17 +356,17 @@ public sealed class GameIntegrityChecker
             // or cleans up first.
             cancellationToken.ThrowIfCancellationRequested();
             // Reports the index before it is incremented, so the first file shows 0 of N.
-            progress?.Report(new P("Repairing…", done++, files.Count, current.A));
-            VerifyResult check = await UpdateService.VerifyFileAsync(ToFullPath(current.A), current, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            progress?.Report(new IntegrityProgress("Repairing…", done++, files.Count, current.RelativePath));
+            VerifyResult check = await UpdateService.VerifyFileAsync(ToFullPath(current.RelativePath), current, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // Files that already verify are skipped and are not reported as repaired.
-            if (check.A() == SyncRole.Primary)
+            if (check.Status == SyncRole.Primary)
             {
                 continue;
             }
-            Q? failure = await RestoreFileAsync(current, ToFullPath(current.A), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            BlockedFile? failure = await RestoreFileAsync(current, ToFullPath(current.RelativePath), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             if (failure == null)
             {
-                repaired.Add(current.A);
+                repaired.Add(current.RelativePath);
             }
             else
             {
@@ -379,26 +379,26 @@ public sealed class GameIntegrityChecker
         (string filesVersion, int filesFailures) tuple3 = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         string item5 = tuple3.filesVersion;
         int item6 = tuple3.filesFailures;
-        progress?.Report(new P("Repairing…", files.Count, files.Count, null));
+        progress?.Report(new IntegrityProgress("Repairing…", files.Count, files.Count, null));
         _log.WriteInfo(string.Format("{0}{1}{2}{3}{4}{5}{6}", "repair finished: ", repaired.Count, " fixed, ", blocked.Count, " need attention, ", item6, " optional game files couldn't start."));
         return BuildRepairResult(repaired, blocked, item5, item6);
     }
 
-    internal static q BuildRepairResult(List<string> repaired, List<Q> blocked, string filesVersion, int filesFailures)
+    internal static RepairResult BuildRepairResult(List<string> repaired, List<BlockedFile> blocked, string filesVersion, int filesFailures)
     {
         // Any blocked file whose reason equals Messages.kh() adds the note below to the summary.
-        bool flag = blocked.Any((Q f) => f.B() == Messages.kh());
+        bool flag = blocked.Any((BlockedFile f) => f.Reason == Messages.kh());
         string str;
         if (blocked.Count != 0)
         {
             if (repaired.Count != 0)
             {
                 // At most five blocked names are listed, here and below.
-                str = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((Q f) => FileName(f.a()))) + Messages.Ks();
+                str = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path))) + Messages.Ks();
             }
             else
             {
-                str = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((Q f) => FileName(f.a()) + Messages.q() + f.B() + Messages.R())) + Messages.at();
+                str = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path) + Messages.q() + f.Reason + Messages.R())) + Messages.at();
             }
         }
         else
@@ -417,10 +417,10 @@ public sealed class GameIntegrityChecker
         bool flag2 = filesFailures > 0;
         // Blocked files take priority and point to the installer. Release failures alone lead to a
         // retry.
-        return new q(blocked.Count == 0 && !flag2, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (flag2 ? "retry" : null), repaired.Count > 0);
+        return new RepairResult(blocked.Count == 0 && !flag2, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (flag2 ? "retry" : null), repaired.Count > 0);
     }
 
-    private async Task<(string message, int failures)> RepairGameFilesAsync(IReadOnlyList<string>? only, List<string> repaired, List<Q> blocked, CancellationToken cancellationToken)
+    private async Task<(string message, int failures)> RepairGameFilesAsync(IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
     {
         if (_gameFiles == null)
         {
@@ -431,7 +431,7 @@ public sealed class GameIntegrityChecker
         {
             List<string> list = new List<string>();
             list.AddRange(only.Where((string name) => name.StartsWith("game/", StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring("game/".Length)));
-            IReadOnlyList<string> readOnlyList = new ReadOnlyListWrapper<string>(list);
+            IReadOnlyList<string> readOnlyList = list.AsReadOnly();
             removeEntries = readOnlyList;
         }
         else
@@ -460,27 +460,27 @@ public sealed class GameIntegrityChecker
         {
             return (message: "", failures: 0);
         }
-        int fixedCount = report.GetItems().Count((ReleaseInfo f) => f.GetIsActive());
-        _log.WriteInfo(Messages.Sy() + fixedCount + Messages.Sw() + (report.GetItems().Count - fixedCount) + Messages.SZ());
-        return CollectRetailFailures(report.GetItems(), repaired, blocked);
+        int fixedCount = report.Items.Count((ReleaseInfo f) => f.IsActive);
+        _log.WriteInfo(Messages.Sy() + fixedCount + Messages.Sw() + (report.Items.Count - fixedCount) + Messages.SZ());
+        return CollectRetailFailures(report.Items, repaired, blocked);
     }
 
-    internal static (string message, int failures) CollectRetailFailures(IReadOnlyList<ReleaseInfo> files, List<string> repaired, List<Q> blocked)
+    internal static (string message, int failures) CollectRetailFailures(IReadOnlyList<ReleaseInfo> files, List<string> repaired, List<BlockedFile> blocked)
     {
         List<ReleaseInfo> list2 = new List<ReleaseInfo>();
         foreach (ReleaseInfo item in files)
         {
-            if (item.GetIsActive())
+            if (item.IsActive)
             {
-                repaired.Add("game/" + item.GetTitle());
+                repaired.Add("game/" + item.Title);
                 continue;
             }
-            string text2 = item.GetOwner();
+            string text2 = item.Owner;
             // These four reasons are shown to the player as blocked files. Any other failure is
             // collected as a release failure.
             if (text2 == Messages.kG() || text2 == Messages.kg() || text2 == Messages.kH() || text2 == Messages.kh())
             {
-                blocked.Add(new Q("game/" + item.GetTitle(), item.GetOwner()));
+                blocked.Add(new BlockedFile("game/" + item.Title, item.Owner));
             }
             else
             {
@@ -489,7 +489,7 @@ public sealed class GameIntegrityChecker
         }
         // Counts every failed item, including the blocked ones. Example: three failed, two with a
         // blocking reason, gives num2 = 3 but failures = 1.
-        int num2 = files.Count((ReleaseInfo f) => !f.GetIsActive());
+        int num2 = files.Count((ReleaseInfo f) => !f.IsActive);
         if (num2 == 0 && list2.Count == 0)
         {
             return (message: "", failures: 0);
@@ -497,13 +497,13 @@ public sealed class GameIntegrityChecker
         List<string> list3 = new List<string>(2);
         if (num2 > 0)
         {
-            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.GetIsActive()).Take(4).Select((ReleaseInfo f) => FileName(f.GetTitle()))) + Messages.Ks());
+            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.IsActive).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
         }
         if (list2.Count > 0)
         {
             // Only the first unrecognised failure's note is shown. With three such failures the
             // message adds the note and a count of 2 more.
-            list3.Add(list2[0].GetNote() ?? "");
+            list3.Add(list2[0].Note ?? "");
             if (list2.Count > 1)
             {
                 list3.Add(Messages.bk() + (list2.Count - 1) + Messages.kJ());
@@ -513,16 +513,16 @@ public sealed class GameIntegrityChecker
         return (message: string.Join(Messages.bK(), list3.Where((string m) => m.Length > 0)), failures: list2.Count);
     }
 
-    private IReadOnlyList<PackageEntry> SelectFilesToRepair(UpdatePackage manifest, IReadOnlyList<string>? only, List<Q> blocked)
+    private IReadOnlyList<PackageEntry> SelectFilesToRepair(UpdatePackage manifest, IReadOnlyList<string>? only, List<BlockedFile> blocked)
     {
         Dictionary<string, PackageEntry> dictionary = new Dictionary<string, PackageEntry>(StringComparer.OrdinalIgnoreCase);
         // Unsafe paths are never repaired. When the manifest repeats a path, compared without
         // case, the later entry wins.
-        foreach (PackageEntry f2 in manifest.C)
+        foreach (PackageEntry f2 in manifest.Files)
         {
-            if (PackageSource.IsSafeRelativePath(f2.A))
+            if (PackageSource.IsSafeRelativePath(f2.RelativePath))
             {
-                dictionary[f2.A] = f2;
+                dictionary[f2.RelativePath] = f2;
             }
         }
         // No selection means every safe manifest file.
@@ -538,11 +538,11 @@ public sealed class GameIntegrityChecker
             if (text.StartsWith("game/", StringComparison.OrdinalIgnoreCase))
             {
                 string relative = text.Substring("game/".Length, text.Length - "game/".Length);
-                MergeConflict? obj = KnownFiles.FirstOrDefault((MergeConflict c) => c.GetBasePath().Equals(relative, StringComparison.OrdinalIgnoreCase));
+                MergeConflict? obj = KnownFiles.FirstOrDefault((MergeConflict c) => c.BasePath.Equals(relative, StringComparison.OrdinalIgnoreCase));
                 // A "game/" name with no manifest path can't be restored from the manifest.
                 if (obj?.ManifestPath == null)
                 {
-                    blocked.Add(new Q(text, Messages.kj()));
+                    blocked.Add(new BlockedFile(text, Messages.kj()));
                     continue;
                 }
                 text = obj.ManifestPath;
@@ -552,7 +552,7 @@ public sealed class GameIntegrityChecker
             if (!dictionary.TryGetValue(text, out var value))
             {
                 _log.WriteWarning("repair: manifest no longer lists " + item + " — ignoring it.");
-                blocked.Add(new Q(text, Messages.kL()));
+                blocked.Add(new BlockedFile(text, Messages.kL()));
             }
             else if (!list.Contains(value))
             {
@@ -562,7 +562,7 @@ public sealed class GameIntegrityChecker
         return list;
     }
 
-    private async Task<Q?> RestoreFileAsync(PackageEntry file, string destination, CancellationToken cancellationToken)
+    private async Task<BlockedFile?> RestoreFileAsync(PackageEntry file, string destination, CancellationToken cancellationToken)
     {
         // Content is written and verified under a side name first, so the real file is replaced
         // only by a copy that matches the manifest, and never by a partial one.
@@ -571,13 +571,13 @@ public sealed class GameIntegrityChecker
         {
             if (!await _merger.TryMergeAsync(file, path, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
             {
-                return new Q(file.A, Messages.sA());
+                return new BlockedFile(file.RelativePath, Messages.sA());
             }
             VerifyResult m = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (m.A() != SyncRole.Primary)
+            if (m.Status != SyncRole.Primary)
             {
-                _log.WriteError(Messages.Ky() + file.A + Messages.sa(), null);
-                return new Q(file.A, Messages.kg());
+                _log.WriteError(Messages.Ky() + file.RelativePath + Messages.sa(), null);
+                return new BlockedFile(file.RelativePath, Messages.kg());
             }
             File.Move(path, destination, overwrite: true);
             return null;
@@ -585,8 +585,8 @@ public sealed class GameIntegrityChecker
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
             string text = ((ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh());
-            _log.WriteWarning(Messages.sB() + file.A + Messages.aO() + text + Messages.aO() + ex.Message);
-            return new Q(file.A, text);
+            _log.WriteWarning(Messages.sB() + file.RelativePath + Messages.aO() + text + Messages.aO() + ex.Message);
+            return new BlockedFile(file.RelativePath, text);
         }
         finally
         {
@@ -613,7 +613,7 @@ public sealed class GameIntegrityChecker
         }
     }
 
-    private async Task RepairCoreFilesAsync(UpdatePackage manifest, IReadOnlyList<string>? only, List<string> repaired, List<Q> blocked, CancellationToken cancellationToken)
+    private async Task RepairCoreFilesAsync(UpdatePackage manifest, IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
     {
         foreach (MergeConflict coreFile in KnownFiles)
         {
@@ -629,28 +629,28 @@ public sealed class GameIntegrityChecker
                 continue;
             }
             string sourcePath = ToFullPath(coreFile.ManifestPath);
-            string targetPath = Path.Combine(_install.InstallPath(), coreFile.GetBasePath());
+            string targetPath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
             VerifyResult current = await UpdateService.VerifyFileAsync(targetPath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (current.A() == SyncRole.Primary)
+            if (current.Status == SyncRole.Primary)
             {
                 continue;
             }
             VerifyResult source = await UpdateService.VerifyFileAsync(sourcePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // The source copy must match the manifest itself, or copying would spread a bad file.
-            if (source.A() != SyncRole.Primary)
+            if (source.Status != SyncRole.Primary)
             {
-                blocked.Add(new Q("game/" + coreFile.GetBasePath(), Messages.SQ()));
+                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, Messages.SQ()));
                 continue;
             }
             try
             {
                 File.Copy(sourcePath, targetPath, overwrite: true);
-                repaired.Add("game/" + coreFile.GetBasePath());
-                _log.WriteInfo(Messages.Sq() + coreFile.GetBasePath() + Messages.SR());
+                repaired.Add("game/" + coreFile.BasePath);
+                _log.WriteInfo(Messages.Sq() + coreFile.BasePath + Messages.SR());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                blocked.Add(new Q("game/" + coreFile.GetBasePath(), (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
+                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
             }
         }
     }
@@ -665,7 +665,7 @@ public sealed class GameIntegrityChecker
             {
                 return true;
             }
-            if (text.Equals("game/" + coreFile.GetBasePath(), StringComparison.OrdinalIgnoreCase))
+            if (text.Equals("game/" + coreFile.BasePath, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -676,26 +676,26 @@ public sealed class GameIntegrityChecker
     private async Task<(UpdatePackage? manifest, string? manifestError)> LoadManifestAsync(CancellationToken cancellationToken)
     {
         // Without any key the manifest is never fetched.
-        if (!_packageSource.HasAnyKey())
+        if (!_packageSource.HasAnyKey)
         {
             return (manifest: null, manifestError: "couldn't reach the update server");
         }
         FetchResult item = await _fetcher.FetchAsync(_localVersion, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        if (item.GetError() != null || item.GetContent() == null)
+        if (item.Error != null || item.Content == null)
         {
-            return (manifest: null, manifestError: item.GetError() ?? "no update file");
+            return (manifest: null, manifestError: item.Error ?? "no update file");
         }
-        UpdatePackage? file = _packageSource.Parse(item.GetContent(), out var reason);
+        UpdatePackage? file = _packageSource.Parse(item.Content, out var reason);
         if (file == null)
         {
-            _log.WriteError("local: couldn't read the update info from " + item.GetUrl() + (" — " + reason), null);
+            _log.WriteError("local: couldn't read the update info from " + item.Url + (" — " + reason), null);
             return (manifest: null, manifestError: "couldn't read the update info (" + reason + ")");
         }
         // The manifest must be for exactly this version (ordinal comparison). A manifest for
         // another version is rejected, not used.
-        if (!string.Equals(file.A, _localVersion, StringComparison.Ordinal))
+        if (!string.Equals(file.Version, _localVersion, StringComparison.Ordinal))
         {
-            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + file.A);
+            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + file.Version);
             return (manifest: null, manifestError: "update info for " + _localVersion + Messages.SN());
         }
         return (manifest: file, manifestError: null);
@@ -714,7 +714,7 @@ public sealed class GameIntegrityChecker
             return null;
         }
         // Lookup ignores case. When paths repeat, the first entry wins.
-        return manifest.C.FirstOrDefault((PackageEntry f) => f.A.Equals(path, StringComparison.OrdinalIgnoreCase));
+        return manifest.Files.FirstOrDefault((PackageEntry f) => f.RelativePath.Equals(path, StringComparison.OrdinalIgnoreCase));
     }
 
     private static string StatusFor(SyncRole status)
