@@ -26,7 +26,7 @@ public sealed partial class FileHashCache : CacheBase
     }
 
     /// <summary>当文件大小和最后写入时间都等于缓存值时返回缓存的哈希。</summary>
-    public bool TryGetHash(string path, long length, DateTime lastWriteTimeUtc, out string sha256)
+    public override bool TryGetHash(string path, long length, DateTime lastWriteTimeUtc, out string sha256)
     {
         lock (_sync)
         {
@@ -45,7 +45,7 @@ public sealed partial class FileHashCache : CacheBase
     }
 
     /// <summary>存储哈希值；条目数达到上限且路径为新路径时先清空缓存。</summary>
-    public void Store(string path, long length, DateTime lastWriteTimeUtc, string sha256)
+    public override void Store(string path, long length, DateTime lastWriteTimeUtc, string sha256)
     {
         // Null or empty hashes are never stored, so a lookup cannot return one.
         if (string.IsNullOrEmpty(sha256))
@@ -69,12 +69,12 @@ public sealed partial class FileHashCache : CacheBase
     }
 
     /// <summary>当缓存有未保存的变更时，将缓存持久化到磁盘。</summary>
-    public async Task SaveAsync(CancellationToken cancellationToken = default)
+    public override async Task SaveAsync(CancellationToken cancellationToken = default)
     {
         Dictionary<string, string> snapshot;
         lock (_sync)
         {
-            if (!_dirty)
+            if (!_dirty || _cachePath == null)
             {
                 return;
             }

@@ -9,13 +9,18 @@ namespace App.Configuration;
 /// </summary>
 public interface IRegistryReader
 {
-    string ReadValue(RegistryHive hive, RegistryView view, string subKeyPath, string valueName);
+    /// <summary>The string value, or null when the key or value is absent or unreadable.</summary>
+    string? ReadValue(RegistryHive hive, RegistryView view, string subKeyPath, string valueName);
 
+    /// <summary>The keys, under HKLM, of the game's products that may name an install folder.</summary>
     IReadOnlyList<string> ListSubkeys();
 
+    /// <summary>The folder the retail installer installs to by default.</summary>
     string GetDefaultPath();
 
+    /// <summary>The folder of the game's later collection release.</summary>
     string GetFallbackPath();
 
+    /// <summary>The player's own copy of the default folder, where Windows redirects what the game writes there.</summary>
     string GetProfilePath();
 }

@@ -19,7 +19,7 @@ public sealed class PackageVerifier
         this.logger = logger ?? throw new ArgumentNullException(Messages.LoggerParamName());
     }
 
-    public bool IsReady => source.IsReady();
+    public bool IsReady => source.HasAnyKey;
 
     /// <summary>
     /// 解析并校验名册文本;通过时返回已校验的 <see cref="Manifest"/>,否则返回 null 并给出失败原因。
@@ -69,7 +69,7 @@ public sealed class PackageVerifier
         // A single unsafe entry path rejects the whole manifest.
         foreach (var entry in manifest.Files)
         {
-            if (!PackageSource.IsSafeEntryPath(entry.Path))
+            if (!PackageSource.IsSafeRelativePath(entry.Path))
             {
                 failure = Messages.UnsafeFilePath();
                 return Fail(failure + Messages.QuotedPathPrefix() + entry.Path + Messages.QuoteMark());

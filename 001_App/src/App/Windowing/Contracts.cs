@@ -21,4 +21,13 @@ public sealed record ValidationIssue(
     string? Action = null,
     string? SourcePath = null);
 
-public sealed record SourceLocation(string Label, int Line, int Column, string Path);
+/// <summary>
+/// A folder that may hold legitimate copies of game files (another install, or one the player
+/// named), with what probing it found.
+/// </summary>
+public sealed record SourceLocation(string Label, App.Configuration.ProbeKind Kind, string Root)
+{
+    public string GetRoot() => Root;
+
+    public App.Configuration.ProbeKind GetKind() => Kind;
+}

@@ -192,13 +192,13 @@ public sealed class FileHashCache
     {
         // A missing file becomes an empty string rather than null, so every required report
         // property gets a non-null value.
-        string sourceHash = GetCachedFileHash(install.LocalCopyPath) ?? string.Empty;
-        string archiveHash = GetCachedFileHash(install.ArchivePath) ?? string.Empty;
-        string contentHash = GetCachedFileHash(install.LogPath) ?? string.Empty;
+        string sourceHash = GetCachedFileHash(install.LocalCopyPath()) ?? string.Empty;
+        string archiveHash = GetCachedFileHash(install.ArchivePath()) ?? string.Empty;
+        string contentHash = GetCachedFileHash(install.LogPath()) ?? string.Empty;
         string executableHash = GetExecutableHash();
-        string manifestHash = GetCachedFileHash(install.ExecutablePath) ?? string.Empty;
-        string settingsHash = GetCachedFileHash(install.SettingsPath) ?? string.Empty;
-        string resourceHash = GetCachedFileHash(install.ConfigPath) ?? string.Empty;
+        string manifestHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
+        string settingsHash = GetCachedFileHash(install.SettingsPath()) ?? string.Empty;
+        string resourceHash = GetCachedFileHash(install.ConfigPath()) ?? string.Empty;
         string platform = versionSource.GetVersion();
         string osVersion = Environment.OSVersion.VersionString;
         FingerprintReport report = new FingerprintReport

@@ -52,7 +52,7 @@ namespace App.Windowing
         /// <param name="mode">
         /// When <see cref="OwnershipState.Unowned"/>, cached hashes are reused and non-asset files are checked by size only.
         /// </param>
-        public async Task<IntegrityReport> VerifyAsync(
+        public async Task<CatalogInventory> VerifyAsync(
             Manifest manifest,
             OwnershipState mode = OwnershipState.Unowned,
             System.Threading.CancellationToken cancellationToken = default)
@@ -107,9 +107,9 @@ namespace App.Windowing
             // cancellation before this point leaves hashes stored during the run unsaved.
             await cache.SaveAsync(cancellationToken).ConfigureAwait(false);
             run.Stop();
-            IntegrityReport report = BuildReport(manifest, mode, rows, okN, nonOkN, totalInstalledBytes, run.ElapsedMilliseconds);
+            CatalogInventory report = BuildReport(manifest, mode, rows, okN, nonOkN, totalInstalledBytes, run.ElapsedMilliseconds);
             logSink.WriteInfo(
-                $"{Messages.ScanLogPrefix()}{manifest.Revision}{Messages.ScanLogStatus()}{report.GetStatus()}{Messages.Separator()}{report.GetItemCount()}{Messages.ScanLogItems()}{Messages.ScanLogOkLabel()}{okN}{Messages.ScanLogNotOk()}{nonOkN}{Messages.ScanLogMissing()}{report.GetMissing().Count}{Messages.ScanLogModified()}{report.GetModified().Count}{Messages.ScanLogCorrupt()}{report.GetCorrupt().Count}{Messages.ScanLogProblems()}{report.GetProblemPaths().Count}{Messages.ScanLogElapsed()}{run.ElapsedMilliseconds}{Messages.ScanLogEnd()}");
+                $"{Messages.ScanLogPrefix()}{manifest.Revision}{Messages.ScanLogStatus()}{report.Status}{Messages.Separator()}{report.ItemCount}{Messages.ScanLogItems()}{Messages.ScanLogOkLabel()}{okN}{Messages.ScanLogNotOk()}{nonOkN}{Messages.ScanLogMissing()}{report.Missing.Count}{Messages.ScanLogModified()}{report.Modified.Count}{Messages.ScanLogCorrupt()}{report.Corrupt.Count}{Messages.ScanLogProblems()}{report.ProblemPaths.Count}{Messages.ScanLogElapsed()}{run.ElapsedMilliseconds}{Messages.ScanLogEnd()}");
             return report;
         }
 
@@ -479,7 +479,7 @@ namespace App.Windowing
             return MatchesPattern(glob, 0, file, 0);
         }
 
-        private IntegrityReport BuildReport(
+        private CatalogInventory BuildReport(
             Manifest catalog,
             OwnershipState mode,
             System.Collections.Generic.IReadOnlyList<CatalogItem> combined,
@@ -551,7 +551,7 @@ namespace App.Windowing
                     break;
             }
 
-            return new IntegrityReport(
+            return new CatalogInventory(
                 allGood && status == Messages.Ok(),
                 status,
                 catalog.Revision,

@@ -36,7 +36,7 @@ public sealed class ManifestUpdater
     public async Task<Manifest?> FetchManifest(CancellationToken ct)
     {
         // Checked before any network call, so nothing is fetched until the verifier reports ready.
-        if (!packageVerifier.IsReady())
+        if (!packageVerifier.IsReady)
         {
             log.WriteWarning("Stock game files must be cleaned before RepairNow can build a verified inventory.");
             return null;
@@ -85,7 +85,7 @@ public sealed class ManifestUpdater
     /// Returns null despite the non-nullable type when no manifest is available, so callers must
     /// check for it.
     /// </summary>
-    public async Task<IntegrityReport> FetchVerifiedManifest(OwnershipState options = OwnershipState.Unowned, CancellationToken ct = default)
+    public async Task<CatalogInventory> FetchVerifiedManifest(OwnershipState options = OwnershipState.Unowned, CancellationToken ct = default)
     {
         Manifest? inventory = await FetchManifest(ct).ConfigureAwait(false);
         if (inventory == null)
@@ -94,7 +94,7 @@ public sealed class ManifestUpdater
         }
 
         IntegrityChecker2 planner = new(gameInstall, log, null);
-        IntegrityReport plan = await planner.VerifyAsync(inventory, options, ct).ConfigureAwait(false);
+        CatalogInventory plan = await planner.VerifyAsync(inventory, options, ct).ConfigureAwait(false);
         return plan;
     }
 
@@ -111,14 +111,14 @@ public sealed class ManifestUpdater
         }
 
         IntegrityChecker2 planner = new(gameInstall, log, null);
-        IntegrityReport plan = await planner.VerifyAsync(inventory, OwnershipState.Owned, ct).ConfigureAwait(false);
+        CatalogInventory plan = await planner.VerifyAsync(inventory, OwnershipState.Owned, ct).ConfigureAwait(false);
         PayloadRepairer engine = new(gameInstall, fileSystem, installLocation, log, gameIsRunning, SendTextAsync);
         ReleaseReport result = await engine.RepairAsync(inventory, plan, only, null, ct).ConfigureAwait(false);
         return result;
     }
 
-    private Task<bool> SendTextAsync(string gameRoot, string relativePath, CancellationToken ct)
-        => apiClient.SendTextAsync(gameRoot, relativePath, ct);
+    private Task<bool> SendTextAsync(string sha1, string tempPath, CancellationToken ct)
+        => apiClient.SendTextAsync(sha1, tempPath, ct);
 }
 
 public sealed class Manifest

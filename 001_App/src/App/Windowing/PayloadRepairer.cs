@@ -54,7 +54,7 @@ namespace App.Windowing
             this.catalog = catalog ?? throw new ArgumentNullException(Messages.g());
             this.sourceIndex = sourceIndex ?? throw new ArgumentNullException(Messages.LL());
             this.log = log ?? throw new ArgumentNullException(Messages.T());
-            this.gameIsRunning = gameIsRunning ?? Win32GameProcessProbe.IsInstalledGameRunning;
+            this.gameIsRunning = gameIsRunning ?? ProcessDetector.IsAnyRunning;
             this.fetchBlob = fetchBlob;
         }
 
@@ -405,7 +405,7 @@ namespace App.Windowing
 
                 // A checksum already recorded in the inventory for the hidden item is preferred.
                 // The file is hashed only when no checksum was recorded.
-                string? hash = inventory.GetItems().FirstOrDefault(item =>
+                string? hash = inventory.Items.FirstOrDefault(item =>
                     NormalizeRel(item.GetName()).Equals(required, StringComparison.OrdinalIgnoreCase)
                     && item.IsHidden()
                     && !string.IsNullOrEmpty(item.Checksum))?.Checksum;
@@ -530,7 +530,7 @@ namespace App.Windowing
             {
                 // Only paths the package source manages are kept, keyed with forward slashes and
                 // ignoring case. Later duplicates overwrite earlier ones.
-                if (PackageSource.IsManagedPath(entry.Path))
+                if (PackageSource.IsSafeRelativePath(entry.Path))
                 {
                     entries[entry.Path.Replace('\\', '/')] = entry;
                 }
@@ -543,7 +543,7 @@ namespace App.Windowing
                 : null;
 
             var matches = new List<FileMatch>();
-            foreach (CatalogItem item in inventory.GetItems())
+            foreach (CatalogItem item in inventory.Items)
             {
                 string kind = item.GetPath();
                 if (kind != Messages.KJ() && kind != Messages.Lw() && kind != Messages.LX())
@@ -582,7 +582,7 @@ namespace App.Windowing
 
             // Results are keyed by their title, which for matched files is the catalog item's
             // name.
-            var reported = new HashSet<string>(results.Select(r => r.GetTitle()), StringComparer.OrdinalIgnoreCase);
+            var reported = new HashSet<string>(results.Select(r => r.Title), StringComparer.OrdinalIgnoreCase);
             var known = new HashSet<string>(manifest.Files.Select(e => e.Path.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase);
             foreach (string requested in only)
             {
@@ -602,9 +602,9 @@ namespace App.Windowing
         {
             // Repaired counts active results. Skipped-category and known-but-unreported entries
             // are left out of the failure count.
-            int repaired = results.Count(r => r.GetIsActive());
-            List<ReleaseInfo> unsourced = results.Where(r => r.GetOwner() == Messages.lE()).ToList();
-            int failed = results.Count(r => !r.GetIsActive() && r.GetOwner() != Messages.LY() && r.GetOwner() != Messages.Kj());
+            int repaired = results.Count(r => r.IsActive);
+            List<ReleaseInfo> unsourced = results.Where(r => r.Owner == Messages.lE()).ToList();
+            int failed = results.Count(r => !r.IsActive && r.Owner != Messages.LY() && r.Owner != Messages.Kj());
 
             // The summary prefers naming up to five unsourced files over a plain failure count,
             // since those need the player to supply a source.
@@ -612,7 +612,7 @@ namespace App.Windowing
                 ? repaired == 0 ? Messages.lb() : Messages.kB() + CountFiles(repaired) + Messages.at()
                 : unsourced.Count > 0
                     ? CountFiles(unsourced.Count) + Messages.bK() + Verb(unsourced.Count) + Messages.la()
-                        + string.Join(Messages.cL(), unsourced.Take(5).Select(r => Path.GetFileName(r.GetTitle())))
+                        + string.Join(Messages.cL(), unsourced.Take(5).Select(r => Path.GetFileName(r.Title)))
                         + Messages.lB() + (repaired > 0 ? Messages.bK() + CountFiles(repaired) + Messages.lA() : string.Empty)
                     : CountFiles(failed) + Messages.Lz() + (repaired > 0 ? Messages.jf() + CountFiles(repaired) + Messages.lA() : Messages.at());
 
