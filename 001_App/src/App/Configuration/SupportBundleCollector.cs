@@ -93,7 +93,7 @@ public sealed class SupportBundleCollector
                 cncnetLogUploaded = await UploadFileAsync(bundleId, Messages.Tq(), cncnetLog, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
-            string cncnetDirectLog = Path.Combine(_installLayout.ShortcutPath(), HousekeepingService.bjb);
+            string cncnetDirectLog = Path.Combine(_installLayout.ShortcutPath(), HousekeepingService.DirectLogFileName);
             if (File.Exists(cncnetDirectLog))
             {
                 if (IsModifiedSince(cncnetDirectLog, cutoff))
@@ -155,7 +155,7 @@ public sealed class SupportBundleCollector
                     TryDeleteFile(_installLayout.UninstallerPath() + Messages.av());
                     TryDeleteFile(Path.Combine(_installLayout.InstallPath(), Messages.x()));
                     TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
-                    foreach (string leftover in HousekeepingService.A(_installLayout))
+                    foreach (string leftover in HousekeepingService.LeftoverFiles(_installLayout))
                     {
                         TryDeleteFile(leftover);
                     }

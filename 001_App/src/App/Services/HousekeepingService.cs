@@ -23,6 +23,9 @@ public sealed class HousekeepingService
 
     public const string SecondaryStaleFile = "spawn.json";
 
+    /// <summary>The direct-connection log the game's client writes beside cncnet.log.</summary>
+    public const string DirectLogFileName = "cncnet_direct.log";
+
     private readonly GameInstall _install;
     private readonly ILogSink _log;
     private readonly bool _deleteLocalRecordings;
@@ -38,8 +41,15 @@ public sealed class HousekeepingService
         _install = install;
         _log = log;
         _deleteLocalRecordings = deleteLocalRecordings;
-        _listPath = listPath ?? Path.Combine(install.InstallPath(), Messages.SessionsFolderName(), "leftovers.txt");
+        _listPath = listPath ?? ListPathOf(install);
     }
+
+    /// <summary>The leftover-files list kept at its default place for the install.</summary>
+    public static IReadOnlyList<string> LeftoverFiles(GameInstall install) =>
+        File.Exists(ListPathOf(install)) ? File.ReadAllLines(ListPathOf(install)).Where(line => line.Length > 0).ToList() : [];
+
+    private static string ListPathOf(GameInstall install) =>
+        Path.Combine(install.InstallPath(), Messages.SessionsFolderName(), "leftovers.txt");
 
     /// <summary>
     /// After a game: its replay, aux and extra files move into the replay cache under the game's
