@@ -75,7 +75,7 @@ public sealed class MachineIdProvider : IVersionSource
             using var key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(Messages.CryptographyKeyPath());
             return key?.GetValue(Messages.MachineGuidValue()) as string;
         }
-        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException or PlatformNotSupportedException)
         {
             return null;
         }
