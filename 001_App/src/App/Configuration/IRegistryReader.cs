@@ -21,6 +21,6 @@ public interface IRegistryReader
     /// <summary>The folder of the game's later collection release.</summary>
     string GetFallbackPath();
 
-    /// <summary>The player's own copy of the default folder, where Windows redirects what the game writes there.</summary>
+    /// <summary>The player's own copy of the fallback folder, where Windows redirects what the game writes under Program Files.</summary>
     string GetProfilePath();
 }

@@ -32,5 +32,5 @@ public sealed class RegistryReader : IRegistryReader
 
     public string GetProfilePath() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VirtualStore",
-            Path.GetRelativePath(Path.GetPathRoot(GetDefaultPath())!, GetDefaultPath()));
+            Path.GetRelativePath(Path.GetPathRoot(GetFallbackPath())!, GetFallbackPath()));
 }
