@@ -201,7 +201,7 @@ public sealed class GameIntegrityChecker
         {
             return;
         }
-        foreach (CatalogItem item in result.F())
+        foreach (CatalogItem item in result.Items)
         {
             // Items with the Messages.lm() status are left out of the report.
             if (item.GetPath() == Messages.lm())
@@ -242,7 +242,7 @@ public sealed class GameIntegrityChecker
             }
         }
         progress?.Report(new IntegrityProgress("Checking files…", files.Count, files.Count, null));
-        _log.WriteInfo(Messages.So() + result.b() + Messages.aO() + result.c() + Messages.KZ() + result.f().Count + Messages.Kz() + result.G().Count + Messages.SP() + result.g().Count + Messages.Sp());
+        _log.WriteInfo(Messages.So() + result.Revision + Messages.aO() + result.ItemCount + Messages.KZ() + result.Missing.Count + Messages.Kz() + result.Modified.Count + Messages.SP() + result.Corrupt.Count + Messages.Sp());
     }
 
     private IntegrityCheckResult BuildReport(IReadOnlyList<ValidationIssue> files, bool hasManifest, string? manifestError)
