@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Serialization;
+using App.Windowing;
 
 namespace App.Matches;
 
@@ -30,37 +31,30 @@ public sealed class UpdatePackage
 
     /// <summary>
     /// The text the signature covers: one key=value line per field, then one file= line per entry
-    /// (path:url:sha256:size) and one delete= line per deletion, in list order, each ending in '\n'.
-    /// Signature is never part of it.
+    /// (path:url:sha256:size) and one delete= line per deletion, in list order, each ending in '\n',
+    /// with the fields escaped as in the game-files manifest. Signature is never part of it.
     /// </summary>
     public string CanonicalPayload()
     {
         var sb = new StringBuilder(1024);
-        sb.Append("version=").Append(Escape(Version)).Append('\n');
-        sb.Append("minimum_shell_version=").Append(Escape(MinimumShellVersion)).Append('\n');
-        sb.Append("key_id=").Append(Escape(KeyId)).Append('\n');
+        sb.Append("version=").Append(Manifest.EscapeField(Version)).Append('\n');
+        sb.Append("minimum_shell_version=").Append(Manifest.EscapeField(MinimumShellVersion)).Append('\n');
+        sb.Append("key_id=").Append(Manifest.EscapeField(KeyId)).Append('\n');
         foreach (var file in Files)
         {
-            sb.Append("file=").Append(Escape(file.RelativePath)).Append(':')
-              .Append(Escape(file.Url)).Append(':')
-              .Append(Escape(file.Sha256)).Append(':')
+            sb.Append("file=").Append(Manifest.EscapeField(file.RelativePath)).Append(':')
+              .Append(Manifest.EscapeField(file.Url)).Append(':')
+              .Append(Manifest.EscapeField(file.Sha256)).Append(':')
               .Append(file.SizeBytes.ToString(CultureInfo.InvariantCulture)).Append('\n');
         }
 
         foreach (var deletion in Deletions)
         {
-            sb.Append("delete=").Append(Escape(deletion)).Append('\n');
+            sb.Append("delete=").Append(Manifest.EscapeField(deletion)).Append('\n');
         }
 
         return sb.ToString();
     }
-
-    /// <summary>Fields are ':'-separated, so '%', ':', CR and LF are percent-encoded, '%' first.</summary>
-    private static string Escape(string? value) => (value ?? string.Empty)
-        .Replace("%", "%25", StringComparison.Ordinal)
-        .Replace(":", "%3A", StringComparison.Ordinal)
-        .Replace("\r", "%0D", StringComparison.Ordinal)
-        .Replace("\n", "%0A", StringComparison.Ordinal);
 }
 
 /// <summary>一个更新包文件：相对路径、下载地址、SHA-256 与字节数。</summary>
