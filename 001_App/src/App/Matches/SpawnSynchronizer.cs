@@ -73,6 +73,66 @@ public sealed class SpawnSynchronizer
         pendingResults = results;
     }
 
+    /// <summary>
+    ///     Plays the match: fetches its spawn payload, gets and composes the map, writes the launch
+    ///     plan and runs the game while elapsed-time reports and the live replay stream go out,
+    ///     then reports the result. A map, ruleset or launch that fails, or a game that exits with
+    ///     an error, aborts the match on the server and is rethrown.
+    /// </summary>
+    public async System.Threading.Tasks.Task<SpawnRunResult> RunSpawnAsync(
+        System.Guid spawnId,
+        bool isObserver = false,
+        System.IProgress<SessionStatus> progress = null,
+        System.Threading.CancellationToken token = default,
+        UserSession? ticket = null)
+    {
+        void ReportSpawnStatus(ClientState state, string detail)
+        {
+            log.WriteInfo(Messages.CU() + spawnId + Messages.eF() + state + Messages.aO() + detail);
+            progress?.Report(new SessionStatus(state, detail, spawnId));
+        }
+
+        SpawnPayload payload = await api.GetSpawnPayloadAsync(spawnId, token).ConfigureAwait(false);
+        MapLayout layout;
+        RemoteSession session;
+        try
+        {
+            string mapPath = await DownloadMapAsync(payload, ReportSpawnStatus, token).ConfigureAwait(false);
+            layout = mapComposer.Compose(mapPath, payload, strict: true);
+            ReportSpawnStatus(ClientState.MapDownloadFinished, mapPath);
+
+            tunnelShim.WritePlan(tunnelShim.BuildPlan(payload, null), install.LauncherPath());
+            ReportSpawnStatus(ClientState.GameSpawned, install.LauncherPath());
+            using (System.Threading.CancellationTokenSource live = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                System.Threading.Tasks.Task elapsed = RunLivePushAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
+                System.Threading.Tasks.Task replay = StreamReplayFileAsync(spawnId, payload.Settings.GameID, GetLivePushInterval(payload), live.Token);
+                try
+                {
+                    session = await launcher.LaunchAsync(payload.Launch, token).ConfigureAwait(false);
+                }
+                finally
+                {
+                    live.Cancel();
+                    await System.Threading.Tasks.Task.WhenAll(elapsed, replay).ConfigureAwait(false);
+                }
+            }
+
+            if (session.ExitCode() != 0)
+            {
+                throw new SessionAbortException("The game exited with code " + session.ExitCode(), AbortReason.LaunchFailed);
+            }
+        }
+        catch (SessionAbortException ex)
+        {
+            await NotifyAbortAsync(spawnId, ex.Reason, ex.Message, ReportSpawnStatus, token).ConfigureAwait(false);
+            throw;
+        }
+
+        ReportSpawnStatus(ClientState.GameFinished, "exit code 0");
+        return await RunSpawnWithPayloadAsync(spawnId, payload, session, layout, isObserver, progress, token, ticket).ConfigureAwait(false);
+    }
+
     internal async System.Threading.Tasks.Task<SpawnRunResult> RunSpawnWithPayloadAsync(
         System.Guid spawnId,
         SpawnPayload payload,
@@ -90,13 +150,13 @@ public sealed class SpawnSynchronizer
         }
 
         // Without a game log path the result is built from an empty parse rather than failing.
-        ParseResult parse = session.D() == null
-            ? ParseResult.Empty()
-            : LogParser.ParseFile(session.D());
+        ParseResult parse = session.GameLogPath() == null
+            ? ParseResult.Empty
+            : LogParser.ParseFile(session.GameLogPath());
         ResultContext context = new ResultContext();
-        context.dnh = payload.Settings.Name;
-        context.B = payload.Settings.Side;
-        context.q_ = BuildParticipantMap(payload);
+        context.PlayerName = payload.Settings.Name;
+        context.Side = payload.Settings.Side;
+        context.Participants = BuildParticipantMap(payload);
 
         // Any of the three observer flags counts. Observers have no result file to read and are
         // never queued for retry.
@@ -104,7 +164,7 @@ public sealed class SpawnSynchronizer
         byte[] resultBytes = observer
             ? null
             : await ResultFiles.ReadFileAsync(install, payload.Settings.GameID, log, token).ConfigureAwait(false);
-        MatchReport report = context.ayv(session, parse, resultBytes);
+        MatchReport report = context.BuildReport(session, parse, resultBytes);
         ReportSpawnStatus(ClientState.ResultParsed, Messages.PR() + report.Outcome + Messages.aO() + report.ShellInference);
 
         ExceptionDispatchInfo failure = null;
@@ -118,7 +178,7 @@ public sealed class SpawnSynchronizer
             if (user.HasValue)
             {
                 UserSession account = user.GetValueOrDefault();
-                posted = await api.SubmitSessionAsync(spawnId, report, account.UserId(), account.SessionId(), token).ConfigureAwait(false);
+                posted = await api.SubmitSessionAsync(spawnId, report, account.UserId, account.SessionId, token).ConfigureAwait(false);
             }
             else
             {
@@ -136,7 +196,7 @@ public sealed class SpawnSynchronizer
                 log.WriteInfo(Messages.CU() + spawnId + Messages.Pr());
             }
             else if (kind == FlagAlpha.Transient && !observer && pendingResults != null
-                && (entry = TryEnqueuePendingResult(spawnId, user, report, session.B(), ex)) != null)
+                && (entry = TryEnqueuePendingResult(spawnId, user, report, session.EndedAt(), ex)) != null)
             {
                 queued = true;
                 ReportSpawnStatus(
@@ -151,9 +211,9 @@ public sealed class SpawnSynchronizer
             }
         }
 
-        if (session.D() != null)
+        if (session.GameLogPath() != null)
         {
-            await RunLoggedAsync(() => UploadLogTailAsync(spawnId, session.D(), token), Messages.PU()).ConfigureAwait(false);
+            await RunLoggedAsync(() => UploadLogTailAsync(spawnId, session.GameLogPath(), token), Messages.PU()).ConfigureAwait(false);
         }
 
         // A null KeepReplay counts as keep. Only an explicit false skips the three replay uploads.
@@ -171,12 +231,12 @@ public sealed class SpawnSynchronizer
 
         if (housekeeping != null)
         {
-            await RunLoggedAsync(() => housekeeping.A(payload.Settings.GameID, token), Messages.Pw()).ConfigureAwait(false);
+            await RunLoggedAsync(() => housekeeping.ProcessGameAsync(payload.Settings.GameID, token), Messages.Pw()).ConfigureAwait(false);
         }
 
         // Diagnostics are always collected after a result, whether or not the submit succeeded.
         await RunLoggedAsync(
-            () => new SupportBundleCollector(api, install, log, collectDiagnostics, null).CollectAsync(spawnId, session.a(), token),
+            () => new SupportBundleCollector(api, install, log, collectDiagnostics, null).CollectAsync(spawnId, session.StartedAt(), token),
             Messages.PX()).ConfigureAwait(false);
 
         // Rethrow only after log, replay, housekeeping and diagnostic uploads have run, so a
@@ -200,7 +260,7 @@ public sealed class SpawnSynchronizer
         System.Guid spawnId,
         UserSession? user,
         MatchReport report,
-        DateTimeOffset deadline,
+        DateTimeOffset savedAt,
         Exception failure)
     {
         // A retry needs an account id, so anonymous submits cannot be queued.
@@ -215,11 +275,11 @@ public sealed class SpawnSynchronizer
         {
             return pendingResults.Enqueue(
                 spawnId,
-                account.UserId(),
+                account.UserId,
                 report,
-                deadline,
+                savedAt,
                 RetryPolicy.GetRetryAfter(failure),
-                account.SessionId());
+                account.SessionId);
         }
         catch (Exception ex)
         {
@@ -256,7 +316,7 @@ public sealed class SpawnSynchronizer
                     // as 61.
                     int elapsedSeconds = (int)(DateTimeOffset.UtcNow - startedAt).TotalSeconds;
                     await RunLoggedAsync(
-                        () => api.ReportElapsedAsync(spawnId, elapsedSeconds, null, token),
+                        () => api.HeartbeatAsync(spawnId, elapsedSeconds, null, token),
                         Messages.Py()).ConfigureAwait(false);
                 }
             }
@@ -377,7 +437,7 @@ public sealed class SpawnSynchronizer
         ReplayInfo info;
         try
         {
-            info = ReplayParser.A(bytes);
+            info = ReplayParser.Parse(bytes);
         }
         catch (Exception ex)
         {
@@ -385,8 +445,8 @@ public sealed class SpawnSynchronizer
             return;
         }
 
-        // A replay whose parsed B() value is zero or negative is not uploaded.
-        if (info.B() <= 0L)
+        // A replay whose parsed data length is zero or negative is not uploaded.
+        if (info.DataLength() <= 0L)
         {
             log.WriteWarning(Messages.CU() + spawnId + Messages.pQ());
             return;
@@ -396,8 +456,8 @@ public sealed class SpawnSynchronizer
         // An upload counts as stored only when the server returns a non-empty artifact id.
         // Otherwise a warning follows the info line.
         bool stored = artifact?.ArtifactId is Guid artifactId && artifactId != Guid.Empty;
-        log.WriteInfo(Messages.CU() + spawnId + Messages.pR() + info.A() + Messages.cL() + info.B() + Messages.pr()
-            + Messages.pS() + info.a() + Messages.ps() + bytes.Length + Messages.pN() + artifact?.ArtifactId);
+        log.WriteInfo(Messages.CU() + spawnId + Messages.pR() + info.Version() + Messages.cL() + info.DataLength() + Messages.pr()
+            + Messages.pS() + info.PlayerCount() + Messages.ps() + bytes.Length + Messages.pN() + artifact?.ArtifactId);
         if (!stored)
         {
             log.WriteWarning(Messages.CU() + spawnId + Messages.pT() + Messages.pt());

@@ -26,6 +26,13 @@ public sealed class GameResultFile(int playerCount, int localSlot, int winnerSlo
         {
             return false;
         }
+        return TryRead(bytes, out results);
+    }
+
+    /// <summary>False when the bytes hold no results header.</summary>
+    public static bool TryRead(byte[] bytes, out GameResultFile results)
+    {
+        results = null!;
         if (bytes.Length < HeaderLength || !bytes.AsSpan(0, Magic.Length).SequenceEqual(Magic))
         {
             return false;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using App.Configuration;
 using App.Windowing;
 using Localization;
 
@@ -17,4 +18,25 @@ public static class ResultFiles
             install.InstallPath(),
             Messages.eD(),
             Messages.ed() + number.ToString(CultureInfo.InvariantCulture) + Messages.eE());
+
+    /// <summary>
+    /// The game's results file for the game id, or null when the game left none or it is larger
+    /// than <see cref="FileSizeLimit"/>.
+    /// </summary>
+    public static async Task<byte[]?> ReadFileAsync(GameInstall install, int gameId, ILogSink log, CancellationToken ct = default)
+    {
+        string path = BuildPath(install, gameId);
+        var file = new FileInfo(path);
+        if (!file.Exists)
+        {
+            log.WriteInfo($"No results file at {path}.");
+            return null;
+        }
+        if (file.Length > FileSizeLimit)
+        {
+            log.WriteWarning($"Results file {path} is {file.Length} bytes, over the {FileSizeLimit} byte limit; not read.");
+            return null;
+        }
+        return await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
+    }
 }
