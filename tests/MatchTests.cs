@@ -1,0 +1,183 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using App.Clocks;
+using App.Configuration;
+using App.Logging;
+using App.Matches;
+using App.Services;
+using App.Windowing;
+using Stubs;
+using TorveNo.Shell.Core.HttpApi;
+using TorveNo.Shell.Core.Results;
+using TorveNo.Shell.Core.Rules;
+using TorveNo.Shell.Core.Session;
+using Xunit;
+
+namespace TorveNo.Tests;
+
+/// <summary>
+/// Job 16: a match played through SpawnSynchronizer joined as App.cs joins it, against the
+/// stand-in platform server and the stand-in game.
+/// </summary>
+public sealed class MatchTests : TempFolderTest, IAsyncLifetime
+{
+    private const string Map = "[Basic]\r\nName=Arena\r\n";
+
+    private readonly Guid _match = Guid.NewGuid();
+    private readonly Guid _self = Guid.NewGuid();
+    private readonly Guid _alpha = Guid.NewGuid();
+    private readonly ListLog _log = new();
+    private readonly List<SessionStatus> _states = [];
+    private StandInPlatformServer _server = null!;
+    private PendingResultQueue _results = null!;
+    private SpawnSynchronizer _match16 = null!;
+
+    private string Game => Path.Combine(Root, "game");
+
+    private string ResultPath => $"/api/v1/matches/{_match}/results";
+
+    public async Task InitializeAsync()
+    {
+        _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
+        Directory.CreateDirectory(Path.Combine(Game, "Maps"));
+        File.WriteAllText(Path.Combine(Game, "Maps", "arena.map"), Map);
+        string exe = Path.Combine(Game, Localization.Messages.j());
+        File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var tokens = new SessionTokenProvider();
+        tokens.SetToken(Tokens.Make(Guid.NewGuid(), Guid.NewGuid()));
+        var api = new ShellApiClient(new HttpClient { BaseAddress = new Uri(_server.Url), Timeout = TimeSpan.FromSeconds(10) }, tokens, _log, false);
+        var paths = new GameInstall(Game);
+        HousekeepingService? housekeeping = null;
+        var launchGate = new GameLauncher(paths, _log, () => housekeeping?.OnGameExited());
+        var rules = new MapComposer(paths, new RulesetManifest(), _log, RulesetCatalog.Open(Path.Combine(Root, "rulesets"), _log));
+        housekeeping = new HousekeepingService(paths, _log, false, null);
+        _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitSessionAsync, _log, null);
+        _match16 = new SpawnSynchronizer(api, paths, rules, new TunnelShim(), launchGate,
+            new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", housekeeping, false,
+            new FileSystemAccess(paths, _log, api, "1.0.0"), _results);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _results.Dispose();
+        await _server.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Places the spawn payload: the local player "Ace" against "Alpha", recorded. With two players
+    /// the stand-in game makes slot (seed mod 2) the winner, and Ace is slot 0.
+    /// </summary>
+    private void Serve(int seed, string settings = "") => _server.Put($"/api/v1/matches/{_match}/spawn.json", $$"""
+        {
+          "match_id": "{{_match}}",
+          "tunnel": { "Ip": "0.0.0.0", "Port": 0 },
+          "others": [ { "multi_index": 1, "Name": "Alpha", "participant_id": "{{_alpha}}" } ],
+          "settings": { "Name": "Ace", "participant_id": "{{_self}}", "Side": 2, "GameID": 77, "Seed": {{seed}},
+                        "MapSHA1": "{{SpawnTests.Sha1(Map)}}", "Record": true {{settings}} }
+        }
+        """);
+
+    private Task<SpawnRunResult> PlayAsync() =>
+        _match16.RunSpawnAsync(_match, progress: new Progress(_states), token: new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
+
+    private JsonNode PostedResult() => JsonNode.Parse(Assert.Single(_server.Posted(ResultPath)))!;
+
+    private JsonArray Uploads() => JsonNode.Parse(File.ReadAllText(Path.Combine(_server.DataDirectory, "_uploads", $"{_match}.json")))!.AsArray();
+
+    /// <summary>Records states as they come, on the reporting thread.</summary>
+    private sealed class Progress(List<SessionStatus> states) : IProgress<SessionStatus>
+    {
+        public void Report(SessionStatus value)
+        {
+            lock (states)
+            {
+                states.Add(value);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task A_match_is_played_and_its_result_replay_and_log_reach_the_server()
+    {
+        Serve(seed: 4);
+
+        var run = await PlayAsync();
+
+        var result = PostedResult();
+        Assert.Equal("win", (string?)result["outcome"]);
+        Assert.Equal("results file", (string?)result["shell_inference"]);
+        Assert.Equal(_self, Guid.Parse((string)result["winner_participant_ids"]![0]!));
+        Assert.Equal(2, (int)result["self_reported_side"]!);
+        Assert.Equal(604, (int)result["final_frame"]!);
+        Assert.Equal(11, (int)result["units_killed"]!);
+        Assert.False(run.Queued);
+        // The game's log, its replay, then the support bundle: its report and the files of the run.
+        Assert.Equal(
+            [("game_log", "debug.log"), ("replay", "game_77.icx"), ("report", "report.txt"), ("log", "debug.log"), ("spawnmap", "spawnmap.ini")],
+            Uploads().Select(upload => ((string)upload!["kind"]!, (string)upload["file_name"]!)));
+        Assert.Equal(
+            [ClientState.MapDownloadFinished, ClientState.GameSpawned, ClientState.GameFinished, ClientState.ResultParsed, ClientState.ResultPosted],
+            _states.Select(state => state.State));
+    }
+
+    [Fact]
+    public async Task A_result_the_server_fails_transiently_is_queued_from_the_games_end()
+    {
+        Serve(seed: 5);
+        _server.Refuse(ResultPath, 503, "unavailable");
+
+        var run = await PlayAsync();
+
+        Assert.True(run.Queued);
+        var entry = Assert.Single(_results.GetAllEntries());
+        Assert.Equal(ReportedOutcome.Loss, entry.Report!.Outcome);
+        Assert.Equal(run.Session.EndedAt() + RetryPolicy.RetryWindow, entry.Deadline);
+        Assert.Equal(ClientState.ResultQueued, _states.Last().State);
+        Assert.Contains(Uploads(), upload => (string?)upload!["kind"] == "replay");
+    }
+
+    [Fact]
+    public async Task A_match_the_server_already_closed_is_neither_queued_nor_thrown()
+    {
+        Serve(seed: 4);
+        _server.Refuse(ResultPath, 409, ApiErrorCodes.MatchAlreadyClosed);
+
+        var run = await PlayAsync();
+
+        Assert.Null(run.Posted);
+        Assert.False(run.Queued);
+        Assert.Empty(_results.GetAllEntries());
+        Assert.Equal((ClientState.ResultPosted, "No result posted"), (_states.Last().State, _states.Last().Message));
+    }
+
+    [Fact]
+    public async Task An_observer_reports_from_the_log_alone_and_a_failed_post_is_not_queued()
+    {
+        Serve(seed: 4, """, "IsObserver": true""");
+        _server.Refuse(ResultPath, 503, "unavailable");
+
+        var failure = await Assert.ThrowsAsync<ApiException>(PlayAsync);
+
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, failure.StatusCode);
+        Assert.Empty(_results.GetAllEntries());
+        Assert.DoesNotContain(_log.Lines, line => line.Contains("Results file") || line.Contains("No results file"));
+        Assert.Contains(_states, state => state.State == ClientState.ResultParsed && state.Message.EndsWith(": game log"));
+    }
+
+    [Fact]
+    public async Task A_game_that_exits_with_an_error_aborts_the_match_without_a_result()
+    {
+        Serve(seed: 4, """, "ExitCode": 3""");
+
+        var abort = await Assert.ThrowsAsync<SessionAbortException>(PlayAsync);
+
+        Assert.Equal(AbortReason.LaunchFailed, abort.Reason);
+        var posted = JsonNode.Parse(Assert.Single(_server.Posted($"/api/v1/matches/{_match}/abort")))!;
+        Assert.Equal("launch_failed", (string?)posted["reason"]);
+        Assert.Empty(_server.Posted(ResultPath));
+        Assert.Equal(ClientState.Aborted, _states.Last().State);
+        Assert.Contains(Uploads(), upload => (string?)upload!["kind"] == "report");
+    }
+}
