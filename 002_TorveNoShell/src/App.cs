@@ -1,3 +1,10 @@
+using App.Clocks;
+using App.Configuration;
+using App.Logging;
+using App.Matches;
+using App.Services;
+using App.Telemetry;
+using App.Windowing;
 using TorveNo.Shell.Core.Rules;
 using TorveNo.Shell.Overlay;
 
@@ -12,20 +19,20 @@ namespace TorveNo.Shell;
 
 public partial class App:Application
 {
-	d.S _log;
+	FileLogger _log;
 
 	HttpClient? _http;
 
-	b.F? _reporter;
+	ErrorReporter? _reporter;
 
 	string? _rulesetsDirectory;
 	bool _rulesetsOpened;
 
 	bool _wipeRulesetsOnExit;
 
-	a.H? _housekeeping;
+	HousekeepingService? _housekeeping;
 
-	a.C? _results;
+	PendingResultQueue? _results;
 
 	protected override void OnStartup(StartupEventArgs e)
 	{
@@ -78,22 +85,22 @@ public partial class App:Application
 
 		var appDirectory = AppContext.BaseDirectory;
 
-		var options = b.j.e(Path.Combine(appDirectory, Strings.StringTable.CachedText71()));
+		var options = ShellSettings.Load(Path.Combine(appDirectory, Strings.StringTable.CachedText71()));
 		var paths = ResolveGamePaths(options, appDirectory);
 
-		Directory.CreateDirectory(paths.K());
+		Directory.CreateDirectory(paths.CacheMetaPath());
 
-		ShellStrings.UseDataDirectory(paths.K());
+		ShellStrings.UseDataDirectory(paths.CacheMetaPath());
 
-		_log = new d.S(Path.Combine(paths.K(), Strings.StringTable.CachedText72()), options.j());
-		_log.A(Strings.StringTable.CachedText73() + options.D() + Strings.StringTable.CachedText74() + paths.A());
+		_log = new FileLogger(Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText72()), options.EncryptShellLog);
+		_log.WriteInfo(Strings.StringTable.CachedText73() + options.ClientVersion + Strings.StringTable.CachedText74() + paths.InstallPath());
 
 		// Leftover transient files from an earlier run are removed; a file that cannot be deleted
 		// is skipped so startup is not blocked.
 		foreach (var transient in new[]
 		{
-			Path.Combine(paths.h(), Strings.StringTable.CachedText75()),
-			Path.Combine(paths.A(), Strings.StringTable.CachedText76())
+			Path.Combine(paths.ShortcutPath(), Strings.StringTable.CachedText75()),
+			Path.Combine(paths.InstallPath(), Strings.StringTable.CachedText76())
 		})
 		{
 			try
@@ -113,31 +120,31 @@ public partial class App:Application
 		DispatcherUnhandledException += OnDispatcherUnhandledException;
 		AppDomain.CurrentDomain.UnhandledException +=
 			 (_, args) =>
-				  _log.A(Strings.StringTable.CachedText322(),
+				  _log.WriteError(Strings.StringTable.CachedText322(),
 					      args.ExceptionObject as Exception);
 
 		// The base address is built from the configured server with any trailing slash removed, so
 		// the appended path never yields a double slash. Requests give up after 30 seconds.
 		_http = new HttpClient
 		{
-			BaseAddress = new Uri(options.A().TrimEnd('/') + Strings.StringTable.CachedText77()),
+			BaseAddress = new Uri(options.ApiBaseUrl.TrimEnd('/') + Strings.StringTable.CachedText77()),
 			Timeout = TimeSpan.FromSeconds(30)
 		};
 
-		_http.DefaultRequestHeaders.UserAgent.ParseAdd(Strings.StringTable.CachedText78() + options.D());
+		_http.DefaultRequestHeaders.UserAgent.ParseAdd(Strings.StringTable.CachedText78() + options.ClientVersion);
 
-		var tokens = new E.P();
+		var tokens = new SessionTokenProvider();
 
 		// A failure to build the API client is reported and ends the app with code 2; the main
 		// window is never shown.
-		b.n api;
+		ShellApiClient api;
 		try
 		{
-			api = new b.n(_http, tokens, _log, false);
+			api = new ShellApiClient(_http, tokens, _log, false);
 		}
 		catch (InvalidOperationException invalidEx)
 		{
-			_log.A(Strings.StringTable.CachedText79(), invalidEx);
+			_log.WriteError(Strings.StringTable.CachedText79(), invalidEx);
 
 			MessageBox.Show(ShellStrings.T(Strings.StringTable.CachedText80(), invalidEx.Message),
 				ShellStrings.T(Strings.StringTable.CachedText69()), MessageBoxButton.OK,
@@ -147,82 +154,82 @@ public partial class App:Application
 			return;
 		}
 
-		var overlayPipe = new B.m();
-		var changeLog = new d.j(paths.K());
-		var sessionState = new A.O();
-		var launchGate = new B.i(paths,
+		var overlayPipe = new FileHashCache();
+		var changeLog = new MachineIdProvider(paths.CacheMetaPath());
+		var sessionState = new TunnelShim();
+		var launchGate = new GameLauncher(paths,
 			_log,
-			() => _housekeeping?.d());
+			() => _housekeeping?.OnGameExited());
 		var bestOverlay =
-			new a.o(_log);
-		var egosOverlay = new a.s(_log);
-		var tunnelSelector = new a.q(
-			 ct => api.a(null, ct),
-			 Path.Combine(paths.K(), Strings.StringTable.CachedText81()), _log, null);
-		var updater = new a.n(
+			new HostDiscoveryService(_log);
+		var egosOverlay = new TunnelDiscoveryService(_log);
+		var tunnelSelector = new RelayRegistry(
+			 ct => api.GetTunnelsAsync(null, ct),
+			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText81()), _log, null);
+		var updater = new ConnectionPlanner(
 			bestOverlay,
 			egosOverlay,
 			tunnelSelector,
 			_log);
 
-		var startupChecks = new b.U(_log, null);
-		_rulesetsDirectory = paths.J();
-		var cleanRulesetsOnStartup = paths.k();
+		var startupChecks = new ClockSync(_log, null);
+		_rulesetsDirectory = paths.CachePath();
+		var cleanRulesetsOnStartup = paths.HasPriorInstall();
 
-		if (cleanRulesetsOnStartup && options.J())
+		if (cleanRulesetsOnStartup && options.WipeRulesetsOnExit)
 		{
-			_log.a(Strings.StringTable.CachedText82());
+			_log.WriteWarning(Strings.StringTable.CachedText82());
 		}
 
 		// Rule sets are wiped on exit only when the option asks for it and they were not already
 		// cleaned at startup, so one session never cleans them twice.
-		_wipeRulesetsOnExit = options.J() && !cleanRulesetsOnStartup;
+		_wipeRulesetsOnExit = options.WipeRulesetsOnExit && !cleanRulesetsOnStartup;
 		// Remembered so the exit wipe in OnExit knows whether anything was opened; a count of zero
 		// means false.
 		_rulesetsOpened =
-			A.w.A(
-				 paths.J(), m => _log.A(m), _wipeRulesetsOnExit) > 0;
+			RulesetCleaner.Wipe(
+				 paths.CachePath(), m => _log.WriteInfo(m), _wipeRulesetsOnExit) > 0;
 		var loadedManifest = LoadManifest(paths, _log);
-		var rulesUpdater = A.W.A(
-			 Path.Combine(paths.J(), Strings.StringTable.CachedText83()), _log);
-		var rules = new A.r(paths, loadedManifest, _log,
+		var rulesUpdater = RulesetCatalog.Open(
+			 Path.Combine(paths.CachePath(), Strings.StringTable.CachedText83()), _log);
+		var rules = new MapComposer(paths, loadedManifest, _log,
 			 rulesUpdater);
-		var housekeeping = new a.H(paths, _log,
-			 options.i(), null);
+		var housekeeping = new HousekeepingService(paths, _log,
+			 options.DeleteLocalRecordings, null);
 		_housekeeping = housekeeping;
-		housekeeping.b();
-		housekeeping.E();
+		housekeeping.Load();
+		housekeeping.Sweep();
 
-		var results = new a.C(
-			 new a.b(
-				  Path.Combine(paths.K(), Strings.StringTable.CachedText84()),
-				  options.j(), _log),
-			 api.A, _log, null);
+		var results = new PendingResultQueue(
+			 new PendingResultStore(
+				  Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText84()),
+				  options.EncryptShellLog, _log),
+			 api.SubmitSessionAsync, _log, null);
 		_results = results;
 		// A failed index load on the results store is logged as a warning and startup continues.
 		try
 		{
-			results.b();
+			results.Start();
 		}
 		catch (Exception indexEx)
 		{
-			_log.a(Strings.StringTable.CachedText85() + indexEx.Message);
+			_log.WriteWarning(Strings.StringTable.CachedText85() + indexEx.Message);
 		}
 
-		var sync = new b.i(
-			 Path.Combine(paths.K(), Strings.StringTable.CachedText86()), options.j(), api.A,
-			 () => tokens.A(), _log, null, null);
-		var tunnelSynchronizer = new A.i(paths, _log,
+		var sync = new PendingReportUploader(
+			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
+			 () => tokens.TokenId, _log, null, null);
+		var tunnelSynchronizer = new FileSystemAccess(paths, _log,
 			api,
-			options.D(), null, null, null,
+			options.ClientVersion, null, null, null,
 			sync);
-		new B.M(paths.e(), _log).A(paths.K(), null);
-		var matchController = new A.q(api, paths, rules, sessionState, launchGate,
-			 overlayPipe, changeLog, _log, options.D(), housekeeping, options.I(),
+		new InstalledVersionStamp(paths.VersionPath(), _log).Record(paths.CacheMetaPath(), null);
+		var matchController = new SpawnSynchronizer(api, paths, rules, sessionState, launchGate,
+			 overlayPipe, changeLog, _log, options.ClientVersion, housekeeping, options.WipeMatchFiles,
 			 tunnelSynchronizer, results);
-		var overlayViewModel = new A.P(paths, overlayPipe);
+		var overlayViewModel = new MapDownloader(paths, overlayPipe);
 		var overlayHost = new WebOverlayHost(options, paths, _log);
-		var launcher = new a.e(api, sessionState, launchGate, paths,
+		var launcher = new GameSpawner(api, sessionState, launchGate, paths,
 			 _log,
 			 rules, overlayViewModel,
 			 overlayHost,
@@ -230,42 +237,42 @@ public partial class App:Application
 			 () => false
 		);
 		var appLauncher = new 
-			a.D(api, launcher, paths, _log);
-		var serverStatusMonitor = new A.n(_log, null);
-		var upnpPortForwarder = new C.G(api, _http,
+			SpawnService(api, launcher, paths, _log);
+		var serverStatusMonitor = new PackageSource(_log, null);
+		var upnpPortForwarder = new UpdateService(api, _http,
 			 serverStatusMonitor, paths, options, _log);
-	var bestUpdater = new B.V(api,
-		 new b.A(serverStatusMonitor, _log),
+	var bestUpdater = new ManifestUpdater(api,
+		 new PackageVerifier(serverStatusMonitor, _log),
 		 paths,
 		 tunnelSynchronizer,
-		 new b.d(new d.m(),
+		 new InstallLocation(new RegistryReader(),
 			  _log),
 		 _log, null);
-		var tunnelStats = new B.n(paths, C.G.B(), options.D(),
-			 new d.k(api, _http, options, _log),
+		var tunnelStats = new GameIntegrityChecker(paths, UpdateService.GetBaseDirectoryPath, options.ClientVersion,
+			 new ManifestFetcher(api, _http, options, _log),
 			upnpPortForwarder,
 			serverStatusMonitor, _log, null,
-			options.h(),
+			options.DisableUpdateCheck,
 			bestUpdater);
 
-		_reporter = new b.F(_http, options.A(), options.D());
+		_reporter = new ErrorReporter(_http, options.ApiBaseUrl, options.ClientVersion);
 		// From here on, logged errors are also forwarded to the reporter; the null-conditional
 		// calls keep this harmless after OnExit clears nothing but disposal.
-		d.S.A(
+		FileLogger.ErrorHandler =
 			 (
 				  message,
 				  ex
 			  ) =>
-			  _reporter?.A(message, ex, Strings.StringTable.CachedText323()));
+			  _reporter?.Report(message, ex, Strings.StringTable.CachedText323());
 		AppDomain.CurrentDomain.UnhandledException +=
 			 (
 				  _,
 				  e
 			  ) =>
 			  {
-				  _reporter?.A(Strings.StringTable.CachedText324(), e.ExceptionObject as Exception,
+				  _reporter?.Report(Strings.StringTable.CachedText324(), e.ExceptionObject as Exception,
 					       Strings.StringTable.CachedText325());
-				  _reporter?.A();
+				  _reporter?.Flush();
 			  };
 		System.Threading.Tasks.TaskScheduler.UnobservedTaskException +=
 			 (
@@ -273,38 +280,40 @@ public partial class App:Application
 				  e
 			  ) =>
 			  {
-				  _reporter?.A(Strings.StringTable.CachedText326(), e.Exception,
+				  _reporter?.Report(Strings.StringTable.CachedText326(), e.Exception,
 					       Strings.StringTable.CachedText327());
 				  // Marking the exception observed keeps an unobserved task fault from escalating
 				  // after it is reported.
 				  e.SetObserved();
 			  };
 
-		var context = new b.k();
-		context.A(options);
-		context.A(paths);
-		context.A(api);
-		context.A(tokens);
-		context.A(overlayPipe);
-		context.A((b.a)changeLog);
-		context.A(bestOverlay);
-		context.A(egosOverlay);
-		context.A(tunnelSelector);
-		context.A(updater);
-		context.A(startupChecks);
-		context.A(loadedManifest);
-		context.A(rulesUpdater);
-		context.A(sessionState);
-		context.A(matchController);
-		context.A(launcher);
-		context.A(appLauncher);
-		context.A(upnpPortForwarder);
-		context.A(serverStatusMonitor);
-		context.A(tunnelStats);
-		context.A(tunnelSynchronizer);
-		context.A(sync);
-		context.A(results);
-		context.A((b.g)_log);
+		var context = new ShellContext
+		{
+			Settings = options,
+			Window = paths,
+			Navigation = api,
+			Gateway = tokens,
+			Host = overlayPipe,
+			Auth = changeLog,
+			Catalog = bestOverlay,
+			Profiles = egosOverlay,
+			Downloads = tunnelSelector,
+			Updates = updater,
+			Launcher = startupChecks,
+			Rulesets = loadedManifest,
+			Matches = rulesUpdater,
+			Lobby = sessionState,
+			Replays = matchController,
+			Recordings = launcher,
+			Logs = appLauncher,
+			Telemetry = upnpPortForwarder,
+			Players = serverStatusMonitor,
+			Plugins = tunnelStats,
+			Sessions = tunnelSynchronizer,
+			Shell = sync,
+			Notifications = results,
+			Tray = _log,
+		};
 
 		// Every service is registered in the context before the window is built, so the window can
 		// resolve all of them.
@@ -313,42 +322,42 @@ public partial class App:Application
 		main.Show();
 
 		// Checks run after the window is shown, with no cancellation.
-		startupChecks.A(api, CancellationToken.None);
+		startupChecks.SyncAsync(api, CancellationToken.None);
 	}
 
-	static B.K ResolveGamePaths(b.j options, string baseDirectory)
+	static GameInstall ResolveGamePaths(ShellSettings options, string baseDirectory)
 	{
 		// An explicit game folder in the options wins; otherwise a folder is searched from the
 		// base directory, falling back to the base directory itself.
-		if (!string.IsNullOrWhiteSpace(options.c()))
+		if (!string.IsNullOrWhiteSpace(options.GameInstallRoot))
 		{
-			return new B.K(options.c()!);
+			return new GameInstall(options.GameInstallRoot!);
 		}
 
-		return B.K.A(baseDirectory) ?? new B.K(baseDirectory);
+		return GameInstall.Locate(baseDirectory) ?? new GameInstall(baseDirectory);
 	}
 
 	/// <summary>
 	/// Never throws: a missing or unreadable seed file is logged and an empty manifest is returned.
 	/// </summary>
-	static RulesetManifest LoadManifest(B.K paths, b.g log)
+	static RulesetManifest LoadManifest(GameInstall paths, ILogSink log)
 	{
-		var seed = Path.Combine(paths.J(), Strings.StringTable.CachedText87());
+		var seed = Path.Combine(paths.CachePath(), Strings.StringTable.CachedText87());
 		try
 		{
 			if (File.Exists(seed))
 			{
-				var manifest = A.r.A(seed);
-				log.A(
+				var manifest = MapComposer.LoadManifest(seed);
+				log.WriteInfo(
 					 $"{Strings.StringTable.CachedText88()}{manifest.Fragments.Count}{Strings.StringTable.CachedText89()}{manifest.Modes.Count}{Strings.StringTable.CachedText90()}");
 				return manifest;
 			}
 
-			log.a(Strings.StringTable.CachedText91() + seed + Strings.StringTable.CachedText92());
+			log.WriteWarning(Strings.StringTable.CachedText91() + seed + Strings.StringTable.CachedText92());
 		}
 		catch (Exception ex)
 		{
-			log.A(Strings.StringTable.CachedText93() + seed, ex);
+			log.WriteError(Strings.StringTable.CachedText93() + seed, ex);
 		}
 
 		return new RulesetManifest();
@@ -357,7 +366,7 @@ public partial class App:Application
 	void OnDispatcherUnhandledException(object sender,
 		 DispatcherUnhandledExceptionEventArgs e)
 	{
-		_log?.A(Strings.StringTable.CachedText94(), e.Exception);
+		_log?.WriteError(Strings.StringTable.CachedText94(), e.Exception);
 		MessageBox.Show(ShellStrings.T(Strings.StringTable.CachedText95(), e.Exception.Message),
 			 ShellStrings.T(Strings.StringTable.CachedText69()),
 			 MessageBoxButton.OK,
@@ -370,21 +379,21 @@ public partial class App:Application
 
 	protected override void OnExit(ExitEventArgs e)
 	{
-		_log?.A(Strings.StringTable.CachedText96());
+		_log?.WriteInfo(Strings.StringTable.CachedText96());
 		// Rule sets are wiped before housekeeping and disposal, while the log is still open to
 		// record messages.
 		if (_wipeRulesetsOnExit && _rulesetsDirectory != null)
 		{
-			A.w.A(_rulesetsDirectory,
+			RulesetCleaner.Wipe(_rulesetsDirectory,
 				_rulesetsOpened,
-				 message => _log?.A(message),
-				 b.G.a);
+				 message => _log?.WriteInfo(message),
+				 WipeReason.Exit);
 		}
 
-		_housekeeping?.E();
-		_housekeeping?.B();
+		_housekeeping?.Sweep();
+		_housekeeping?.Flush();
 		_results?.Dispose();
-		_reporter?.a();
+		_reporter?.Dispose2();
 		_http?.Dispose();
 		// The log is disposed last so the earlier cleanup steps can still write to it.
 		_log?.Dispose();

@@ -264,7 +264,7 @@ public static class Messages
     public static string Jd() => "Client";
     public static string Je() => "content-state.json";
     public static string Jf() => "data";
-    public static string Jg() => "hash-cache.json";
+    public static string Jg() => "rulesets"; // GameInstall.CachePath(): the rulesets folder the shell wipes and loads from
     public static string Jh() => "meta";
     public static string Ji() => "state";
     public static string Jj() => ".";

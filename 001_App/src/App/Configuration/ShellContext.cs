@@ -50,7 +50,7 @@ public sealed class ShellContext
 
     public required PackageSource Players { get; init; }
 
-    public required PluginHost Plugins { get; init; }
+    public required GameIntegrityChecker Plugins { get; init; }
 
     public required FileSystemAccess Sessions { get; init; }
 
