@@ -160,6 +160,7 @@ public partial class MainWindow : Window, IShellWindow
             case "forceUpdate": await ForceUpdateAsync(); return null;
             case "checkForUpdates": await CheckForUpdatesNowAsync(); return null;
             case "setToken": _context.Gateway.SetToken(args["token"]!.GetValue<string>()); return null;
+            case "playMatch": return await _context.Replays.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
             case "spectate": return await _context.Logs.SpawnAsync(IdOf(args, "matchId"));
             case "watchReplay": return await _context.Recordings.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));
             case "verifyGame": return await _context.Plugins.VerifyAsync();
