@@ -39,11 +39,9 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
+        StandInGameInstall.Into(Game);
         Directory.CreateDirectory(Path.Combine(Game, "Maps"));
         File.WriteAllText(Path.Combine(Game, "Maps", "arena.map"), Map);
-        string exe = Path.Combine(Game, Localization.Messages.j());
-        File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         var tokens = new SessionTokenProvider();
         tokens.SetToken(Tokens.Make(Guid.NewGuid(), Guid.NewGuid()));

@@ -36,10 +36,7 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
     public async Task InitializeAsync()
     {
         _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
-        Directory.CreateDirectory(Game);
-        string exe = Path.Combine(Game, Localization.Messages.j());
-        File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        StandInGameInstall.Into(Game);
         Directory.CreateDirectory(Path.Combine(Game, "Maps"));
         File.WriteAllText(Path.Combine(Game, "Maps", "arena.map"), Map);
 

@@ -34,6 +34,18 @@ internal static class Tokens
     }
 }
 
+internal static class StandInGameInstall
+{
+    /// <summary>Installs the stand-in game (stubs/Game) in a game folder under the executable name GameInstall expects.</summary>
+    public static void Into(string gameFolder)
+    {
+        Directory.CreateDirectory(gameFolder);
+        string exe = Path.Combine(gameFolder, Localization.Messages.j());
+        File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+}
+
 /// <summary>A temporary folder, removed with the test.</summary>
 public abstract class TempFolderTest : IDisposable
 {
