@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json.Nodes;
-using App.Clocks;
 using App.Configuration;
 using App.Logging;
 using App.Matches;
@@ -38,22 +37,11 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
-        StandInGameInstall.Into(Game);
-        Directory.CreateDirectory(Path.Combine(Game, "Maps"));
-        File.WriteAllText(Path.Combine(Game, "Maps", "arena.map"), Map);
-
-        var tokens = new SessionTokenProvider();
-        tokens.SetToken(Tokens.Make(Guid.NewGuid(), Guid.NewGuid()));
-        var api = new ShellApiClient(new HttpClient { BaseAddress = new Uri(_server.Url), Timeout = TimeSpan.FromSeconds(10) }, tokens, _log, false);
-        var paths = new GameInstall(Game);
-        HousekeepingService? housekeeping = null;
-        var launchGate = new GameLauncher(paths, _log, () => housekeeping?.OnGameExited());
-        var rules = new MapComposer(paths, new RulesetManifest(), _log, RulesetCatalog.Open(Path.Combine(Root, "rulesets"), _log));
-        housekeeping = new HousekeepingService(paths, _log, false, null);
+        var rig = await GameRig.StartAsync(Root, Map, Tokens.Make(Guid.NewGuid(), Guid.NewGuid()), _log);
+        (_server, var api, var paths) = (rig.Server, rig.Api, rig.Install);
         _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitSessionAsync, _log, null);
-        _match16 = new SpawnSynchronizer(api, paths, rules, new TunnelShim(), launchGate,
-            new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", housekeeping, false,
+        _match16 = new SpawnSynchronizer(api, paths, rig.Composer, new TunnelShim(), rig.Launcher,
+            new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", rig.Housekeeping, false,
             new FileSystemAccess(paths, _log, api, "1.0.0"), _results);
     }
 

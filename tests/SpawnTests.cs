@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using App.Clocks;
 using App.Configuration;
 using App.Matches;
 using App.Services;
@@ -12,7 +11,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using TorveNo.Shell.Core.Contracts;
-using TorveNo.Shell.Core.Rules;
 using Xunit;
 
 namespace TorveNo.Tests;
@@ -35,22 +33,11 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
-        StandInGameInstall.Into(Game);
-        Directory.CreateDirectory(Path.Combine(Game, "Maps"));
-        File.WriteAllText(Path.Combine(Game, "Maps", "arena.map"), Map);
-
-        var tokens = new SessionTokenProvider();
-        tokens.SetToken(Tokens.Make(Guid.NewGuid()));
-        var api = new ShellApiClient(new HttpClient { BaseAddress = new Uri(_server.Url.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(10) }, tokens, _log, false);
-        _install = new GameInstall(Game);
-        HousekeepingService? housekeeping = null;
-        var launchGate = new GameLauncher(_install, _log, () => housekeeping?.OnGameExited());
-        var rules = new MapComposer(_install, new RulesetManifest(), _log, RulesetCatalog.Open(Path.Combine(Root, "rulesets"), _log));
-        housekeeping = new HousekeepingService(_install, _log, false, null);
+        var rig = await GameRig.StartAsync(Root, Map, Tokens.Make(Guid.NewGuid()), _log);
+        (_server, var api, _install, var housekeeping) = (rig.Server, rig.Api, rig.Install, rig.Housekeeping);
         housekeeping.Load();
         housekeeping.Sweep();
-        _spawner = new GameSpawner(api, new TunnelShim(), launchGate, _install, _log, rules, new MapDownloader(_install, new FileHashCache()), null, housekeeping, () => false);
+        _spawner = new GameSpawner(api, new TunnelShim(), rig.Launcher, _install, _log, rig.Composer, new MapDownloader(_install, new FileHashCache()), null, housekeeping, () => false);
         _service = new SpawnService(api, _spawner, _install, _log);
     }
 

@@ -1,5 +1,11 @@
 using System.Text;
+using App.Clocks;
 using App.Configuration;
+using App.Matches;
+using App.Services;
+using App.Windowing;
+using Stubs;
+using TorveNo.Shell.Core.Rules;
 
 namespace TorveNo.Tests;
 
@@ -34,15 +40,32 @@ internal static class Tokens
     }
 }
 
-internal static class StandInGameInstall
+/// <summary>
+/// What a match needs, joined as App.cs joins it: the stand-in platform server, the stand-in game in
+/// root/game with the map, the API client signed in with the token, the launcher, the map composer
+/// and housekeeping.
+/// </summary>
+internal sealed record GameRig(StandInPlatformServer Server, ShellApiClient Api, GameInstall Install, GameLauncher Launcher, MapComposer Composer, HousekeepingService Housekeeping)
 {
-    /// <summary>Installs the stand-in game (stubs/Game) in a game folder under the executable name GameInstall expects.</summary>
-    public static void Into(string gameFolder)
+    public static async Task<GameRig> StartAsync(string root, string map, string token, ILogSink log)
     {
-        Directory.CreateDirectory(gameFolder);
-        string exe = Path.Combine(gameFolder, Localization.Messages.j());
+        var server = await StandInPlatformServer.StartAsync(Path.Combine(root, "server"));
+        string game = Path.Combine(root, "game");
+        Directory.CreateDirectory(Path.Combine(game, "Maps"));
+        string exe = Path.Combine(game, Localization.Messages.j());
         File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
         File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.WriteAllText(Path.Combine(game, "Maps", "arena.map"), map);
+
+        var tokens = new SessionTokenProvider();
+        tokens.SetToken(token);
+        var api = new ShellApiClient(new HttpClient { BaseAddress = new Uri(server.Url), Timeout = TimeSpan.FromSeconds(10) }, tokens, log, false);
+        var install = new GameInstall(game);
+        HousekeepingService? housekeeping = null;
+        var launcher = new GameLauncher(install, log, () => housekeeping?.OnGameExited());
+        var composer = new MapComposer(install, new RulesetManifest(), log, RulesetCatalog.Open(Path.Combine(root, "rulesets"), log));
+        housekeeping = new HousekeepingService(install, log, false, null);
+        return new GameRig(server, api, install, launcher, composer, housekeeping);
     }
 }
 
