@@ -185,7 +185,8 @@ public sealed class ConfigurationTests : TempFolderTest
         Assert.StartsWith("~", File.ReadAllText(queued));
 
         server.Accept("/api/v1/diagnostics");
-        Assert.Equal(1, await uploader.SendOnceAsync());
+        // The shell's own sending, at start and when the page signs in.
+        Assert.Equal(1, await uploader.SendWithRetryAsync());
 
         Assert.Equal(0, uploader.PendingCount);
         var sent = JsonSerializer.Deserialize<DiagnosticReport>(Assert.Single(server.Posted("/api/v1/diagnostics")))!;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using App.Clocks;
 using App.Configuration;
 using App.Logging;
 using App.Matches;
@@ -28,6 +29,7 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
     private readonly ListLog _log = new();
     private readonly List<SessionStatus> _states = [];
     private StandInPlatformServer _server = null!;
+    private SessionTokenProvider _tokens = null!;
     private PendingResultQueue _results = null!;
     private SpawnSynchronizer _match16 = null!;
 
@@ -38,7 +40,7 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
     public async Task InitializeAsync()
     {
         var rig = await GameRig.StartAsync(Root, Map, Tokens.Make(Guid.NewGuid(), Guid.NewGuid()), _log);
-        (_server, var api, var paths) = (rig.Server, rig.Api, rig.Install);
+        (_server, _tokens, var api, var paths) = (rig.Server, rig.Tokens, rig.Api, rig.Install);
         _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitSessionAsync, _log, null);
         _match16 = new SpawnSynchronizer(api, paths, rig.Composer, new TunnelShim(), rig.Launcher,
             new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", rig.Housekeeping, false,
@@ -120,6 +122,8 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         var entry = Assert.Single(_results.GetAllEntries());
         Assert.Equal(ReportedOutcome.Loss, entry.Report!.Outcome);
         Assert.Equal(run.Session.EndedAt() + RetryPolicy.RetryWindow, entry.Deadline);
+        // The page's list: the signed-in user's queued results, filed under the token's session.
+        Assert.Equal(_match, Assert.Single(_results.GetByAccount(_tokens.TokenId, _tokens.SessionId)).MatchId);
         Assert.Equal(ClientState.ResultQueued, _states.Last().State);
         Assert.Contains(Uploads(), upload => (string?)upload!["kind"] == "replay");
     }

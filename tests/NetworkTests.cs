@@ -1,10 +1,12 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using App.Clocks;
 using App.Configuration;
 using App.Services;
 using Stubs;
+using TorveNo.Shell.Core.Contracts;
 using TorveNo.Shell.Core.Net;
 using Xunit;
 
@@ -45,6 +47,10 @@ public sealed class NetworkTests : TempFolderTest
         Assert.Equal(TunnelListOrigin.Api, fromApi.GetRelays().GetOrigin());
         Assert.Equal("local=50000/50001", fromApi.GetTunnelSummary());
         Assert.Contains("/ping?tunnelver=2", tunnel.Requests);
+        // What the page receives, serialized as MainWindow serializes a call's result.
+        var page = JsonSerializer.SerializeToNode(fromApi, fromApi.GetType(), PlatformJson.Options)!;
+        Assert.Equal(("127.0.0.1", fromApi.GetExternalPort(), "endpoint_independent", "api", tunnel.Port),
+            ((string?)page["external_address"], (int)page["external_port"]!, (string?)page["nat_behaviour"], (string?)page["relays"]!["origin"], (int)page["relays"]!["tunnels"]![0]!["port"]!));
 
         await server.DisposeAsync();
         var fromCache = await planner.ProbeAsync(stuns);

@@ -42,10 +42,10 @@ internal static class Tokens
 
 /// <summary>
 /// What a match needs, joined as App.cs joins it: the stand-in platform server, the stand-in game in
-/// root/game with the map, the API client signed in with the token, the launcher, the map composer
+/// root/game with the map, the token, the API client signed in with it, the launcher, the map composer
 /// and housekeeping.
 /// </summary>
-internal sealed record GameRig(StandInPlatformServer Server, ShellApiClient Api, GameInstall Install, GameLauncher Launcher, MapComposer Composer, HousekeepingService Housekeeping)
+internal sealed record GameRig(StandInPlatformServer Server, SessionTokenProvider Tokens, ShellApiClient Api, GameInstall Install, GameLauncher Launcher, MapComposer Composer, HousekeepingService Housekeeping)
 {
     public static async Task<GameRig> StartAsync(string root, string map, string token, ILogSink log)
     {
@@ -65,7 +65,7 @@ internal sealed record GameRig(StandInPlatformServer Server, ShellApiClient Api,
         var launcher = new GameLauncher(install, log, () => housekeeping?.OnGameExited());
         var composer = new MapComposer(install, new RulesetManifest(), log, RulesetCatalog.Open(Path.Combine(root, "rulesets"), log));
         housekeeping = new HousekeepingService(install, log, false, null);
-        return new GameRig(server, api, install, launcher, composer, housekeeping);
+        return new GameRig(server, tokens, api, install, launcher, composer, housekeeping);
     }
 }
 

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Input;
 using App.Configuration;
 using App.Services;
+using App.Telemetry;
 using Microsoft.Web.WebView2.Core;
 using TorveNo.Shell.Bridge;
 using TorveNo.Shell.Core.Contracts;
@@ -23,10 +24,13 @@ public partial class MainWindow : Window, IShellWindow
 {
     private readonly ShellContext _context;
     private string _pageBase = string.Empty;
+    private readonly PendingPlan? _failedUpdate;
 
     public MainWindow(ShellContext context)
     {
         _context = context;
+        // The report 003 leaves when it gives up on an update is read once, logged, and kept for the page.
+        _failedUpdate = context.Telemetry.TakePendingPlan();
         InitializeComponent();
 
         var window = context.Settings.Window;
@@ -159,7 +163,12 @@ public partial class MainWindow : Window, IShellWindow
             case "getState": return JsonNode.Parse(GetState());
             case "forceUpdate": await ForceUpdateAsync(); return null;
             case "checkForUpdates": await CheckForUpdatesNowAsync(); return null;
-            case "setToken": _context.Gateway.SetToken(args["token"]!.GetValue<string>()); return null;
+            case "setToken":
+                _context.Gateway.SetToken(args["token"]!.GetValue<string>());
+                _ = _context.Shell.SendWithRetryAsync();
+                return null;
+            case "failedUpdate": return _failedUpdate;
+            case "checkVersion": return await _context.Navigation.RegisterSessionAsync(_context.Host.BuildReport(_context.Window, _context.Auth, _context.Settings.ClientVersion));
             case "playMatch": return await _context.Replays.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
             case "spectate": return await _context.Logs.SpawnAsync(IdOf(args, "matchId"));
             case "watchReplay": return await _context.Recordings.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));
@@ -173,7 +182,7 @@ public partial class MainWindow : Window, IShellWindow
                     Description = args["description"]?.GetValue<string>(),
                     ClientVersion = _context.Settings.ClientVersion,
                 });
-            case "pendingResults": return _context.Notifications.GetByAccount(_context.Gateway.TokenId);
+            case "pendingResults": return _context.Notifications.GetByAccount(_context.Gateway.TokenId, _context.Gateway.SessionId);
             case "flushResults": _context.Notifications.RequestFlush(); return null;
             default: throw new NotSupportedException("No such shell call: " + call);
         }

@@ -75,9 +75,13 @@ public sealed class RelayRegistry(Func<CancellationToken, Task<IReadOnlyList<Tun
 /// </summary>
 public sealed class RelaySnapshot(IReadOnlyList<Tunnel> tunnels, TunnelListOrigin origin)
 {
-    public IReadOnlyList<Tunnel> GetTunnels() => tunnels;
+    public IReadOnlyList<Tunnel> Tunnels { get; } = tunnels;
 
-    public bool HasTunnels() => tunnels.Count > 0;
+    public TunnelListOrigin Origin { get; } = origin;
 
-    public TunnelListOrigin GetOrigin() => origin;
+    public IReadOnlyList<Tunnel> GetTunnels() => Tunnels;
+
+    public bool HasTunnels() => Tunnels.Count > 0;
+
+    public TunnelListOrigin GetOrigin() => Origin;
 }
