@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using App.Clocks;
 using App.Configuration;
@@ -57,10 +58,10 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
     /// Places the spawn payload: the local player "Ace" against "Alpha", recorded. With two players
     /// the stand-in game makes slot (seed mod 2) the winner, and Ace is slot 0.
     /// </summary>
-    private void Serve(int seed, string settings = "") => _server.Put($"/api/v1/matches/{_match}/spawn.json", $$"""
+    private void Serve(int seed, string settings = "", string tunnel = """{ "Ip": "0.0.0.0", "Port": 0 }""") => _server.Put($"/api/v1/matches/{_match}/spawn.json", $$"""
         {
           "match_id": "{{_match}}",
-          "tunnel": { "Ip": "0.0.0.0", "Port": 0 },
+          "tunnel": {{tunnel}},
           "others": [ { "multi_index": 1, "Name": "Alpha", "participant_id": "{{_alpha}}" } ],
           "settings": { "Name": "Ace", "participant_id": "{{_self}}", "Side": 2, "GameID": 77, "Seed": {{seed}},
                         "MapSHA1": "{{SpawnTests.Sha1(Map)}}", "Record": true {{settings}} }
@@ -86,12 +87,29 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         }
     }
 
+    private string SpawnIni => File.ReadAllText(Path.Combine(Game, "spawn.ini"));
+
+    private string Sha1Of(string file) => SpawnTests.Sha1(File.ReadAllText(Path.Combine(Game, file)));
+
     [Fact]
     public async Task A_match_is_played_and_its_result_replay_and_log_reach_the_server()
     {
-        Serve(seed: 4);
+        using var tunnel = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        int tunnelPort = ((IPEndPoint)tunnel.Client.LocalEndPoint!).Port;
+        Serve(seed: 4, tunnel: $$"""{ "Ip": "127.0.0.1", "Port": {{tunnelPort}}, "shim": true, "Conduct": 1 }""");
 
         var run = await PlayAsync();
+
+        // The game reached the tunnel through the relay its launch plan names.
+        Assert.Matches(@"\[Tunnel\]\s+Ip=127\.0\.0\.1\s+Port=\d+", SpawnIni);
+        Assert.DoesNotContain("Port=" + tunnelPort, SpawnIni);
+        var hello = await tunnel.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
+        Assert.Equal("Ace", System.Text.Encoding.UTF8.GetString(hello.Buffer));
+        // The launch, reported with the fingerprint of the install's files.
+        var launched = JsonNode.Parse(Assert.Single(_server.Posted($"/api/v1/matches/{_match}/launched")))!;
+        Assert.Equal((Sha1Of("gamemd-spawn.exe"), Sha1Of("spawner.xdp"), Sha1Of("language.mix")),
+            ((string?)launched["exe_hash"], (string?)launched["stock_exe_hash"], (string?)launched["ddraw"]));
+        Assert.Equal(run.Session.StartedAt(), (DateTimeOffset)launched["launched_at"]!);
 
         var result = PostedResult();
         Assert.Equal("win", (string?)result["outcome"]);
@@ -139,6 +157,8 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         Assert.Null(run.Posted);
         Assert.False(run.Queued);
         Assert.Empty(_results.GetAllEntries());
+        // Without a shim the game is given the tunnel's own address, with its fallback port.
+        Assert.Matches(@"\[Tunnel\]\s+Ip=0\.0\.0\.0\s+Port=50000", SpawnIni);
         Assert.Equal((ClientState.ResultPosted, "No result posted"), (_states.Last().State, _states.Last().Message));
     }
 
@@ -169,5 +189,23 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         Assert.Empty(_server.Posted(ResultPath));
         Assert.Equal(ClientState.Aborted, _states.Last().State);
         Assert.Contains(Uploads(), upload => (string?)upload!["kind"] == "report");
+    }
+    [Fact]
+    public async Task An_install_missing_a_core_file_is_resynced_from_the_payload_or_the_match_aborts_before_the_launch()
+    {
+        Serve(seed: 4);
+        File.Delete(Path.Combine(Game, "ddraw.ini"));
+        File.Delete(Path.Combine(Game, "language.mix"));
+        Directory.CreateDirectory(Path.Combine(Game, "TorveNo"));
+        File.WriteAllText(Path.Combine(Game, "TorveNo", "language.mix"), "from the payload");
+
+        var abort = await Assert.ThrowsAsync<SessionAbortException>(PlayAsync);
+
+        Assert.Equal(AbortReason.IntegrityFailed, abort.Reason);
+        Assert.Equal("Some game files are missing. (ddraw.ini)", abort.Message);
+        Assert.Equal("from the payload", File.ReadAllText(Path.Combine(Game, "language.mix")));
+        Assert.Equal("integrity_failed", (string?)JsonNode.Parse(Assert.Single(_server.Posted($"/api/v1/matches/{_match}/abort")))!["reason"]);
+        Assert.False(File.Exists(Path.Combine(Game, "debug.log")));
+        Assert.DoesNotContain(_log.Lines, line => line.Contains("Game started"));
     }
 }

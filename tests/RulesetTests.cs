@@ -11,7 +11,9 @@ namespace TorveNo.Tests;
 /// <summary>The rulesets: the manifest, the document hash the composed map must match, the wipe.</summary>
 public sealed class RulesetTests : TempFolderTest
 {
-    private string Rulesets => Path.Combine(Root, "rulesets");
+    private GameInstall Install => new(Path.Combine(Root, "game"));
+
+    private string Rulesets => Install.CachePath();
 
     private void Write(string relative, string text)
     {
@@ -20,24 +22,46 @@ public sealed class RulesetTests : TempFolderTest
         File.WriteAllText(path, text);
     }
 
+    /// <summary>One run of the shell, as App.cs runs the cleaner: the start's clean and count, then the exit's wipe.</summary>
+    private void RunShell(bool wipeRulesetsOnExit, Action<string> log)
+    {
+        bool cleanRulesetsOnStartup = Install.HasPriorInstall();
+        if (cleanRulesetsOnStartup && wipeRulesetsOnExit)
+        {
+            RulesetCleaner.Wipe(Rulesets, true, log, WipeReason.Startup);
+        }
+
+        bool wipeOnExit = wipeRulesetsOnExit && !cleanRulesetsOnStartup;
+        bool opened = RulesetCleaner.Wipe(Rulesets, log, wipeOnExit) > 0;
+        if (wipeOnExit)
+        {
+            RulesetCleaner.Wipe(Rulesets, opened, log, WipeReason.Exit);
+        }
+    }
+
     [Fact]
-    public void The_rulesets_are_wiped_at_start_or_counted_and_wiped_at_exit_and_the_seed_stays()
+    public void The_rulesets_stay_across_restarts_by_default_and_are_wiped_once_a_run_where_the_settings_ask()
     {
         Write("rulesets.json", "{}");
         Write("Rulesets/Fragments/tech.ini", "[General]");
         Write("INI/Rulesets/Modes/duel.ini", "[Basic]");
         var log = new List<string>();
+        int Left() => Directory.GetFiles(Rulesets, "*.ini", SearchOption.AllDirectories).Length;
 
-        Assert.Equal(2, RulesetCleaner.Wipe(Rulesets, log.Add, wipeOnExit: true));
-        Assert.Equal(0, RulesetCleaner.Wipe(Rulesets, false, log.Add, WipeReason.Exit));
-        Assert.True(File.Exists(Path.Combine(Rulesets, "Rulesets/Fragments/tech.ini")));
-        Assert.Equal(2, RulesetCleaner.Wipe(Rulesets, true, log.Add, WipeReason.Exit));
-        Assert.Empty(Directory.GetFiles(Rulesets, "*.ini", SearchOption.AllDirectories));
+        RunShell(wipeRulesetsOnExit: false, log.Add);
+        RunShell(wipeRulesetsOnExit: false, log.Add);
+        Assert.Equal(2, Left());
 
-        Write("Rulesets/Fragments/tech.ini", "[General]");
-        Assert.Equal(1, RulesetCleaner.Wipe(Rulesets, log.Add, wipeOnExit: false));
-        Assert.Empty(Directory.GetFiles(Rulesets, "*.ini", SearchOption.AllDirectories));
+        RunShell(wipeRulesetsOnExit: true, log.Add);
+        Assert.Equal(0, Left());
         Assert.True(File.Exists(Path.Combine(Rulesets, "rulesets.json")));
+        RunShell(wipeRulesetsOnExit: true, log.Add);
+
+        // Where a prior install is found, the shell cleans them at start instead.
+        Write("Rulesets/Fragments/tech.ini", "[General]");
+        Directory.CreateDirectory(Path.Combine(Install.InstallPath(), "TorveNo", ".installed"));
+        RunShell(wipeRulesetsOnExit: true, log.Add);
+        Assert.Equal(0, Left());
         Assert.Equal(["Rulesets wiped at Exit: 2 file(s) in " + Rulesets, "Rulesets wiped at Startup: 1 file(s) in " + Rulesets], log);
     }
 

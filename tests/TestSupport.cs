@@ -42,8 +42,8 @@ internal static class Tokens
 
 /// <summary>
 /// What a match needs, joined as App.cs joins it: the stand-in platform server, the stand-in game in
-/// root/game with the map, the token, the API client signed in with it, the launcher, the map composer
-/// and housekeeping.
+/// root/game with the map and the files the install check looks for, the token, the API client
+/// signed in with it, the launcher, the map composer and housekeeping.
 /// </summary>
 internal sealed record GameRig(StandInPlatformServer Server, SessionTokenProvider Tokens, ShellApiClient Api, GameInstall Install, GameLauncher Launcher, MapComposer Composer, HousekeepingService Housekeeping)
 {
@@ -56,6 +56,10 @@ internal sealed record GameRig(StandInPlatformServer Server, SessionTokenProvide
         File.WriteAllText(exe, $"#!/bin/sh\nexec dotnet \"{Path.Combine(AppContext.BaseDirectory, "StandInGame.dll")}\" \"$@\"\n");
         File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(Path.Combine(game, "Maps", "arena.map"), map);
+        foreach (string file in new[] { "spawner.xdp", "langmd.mix", "RA2MD.ini", "ddraw.ini", "language.mix" })
+        {
+            File.WriteAllText(Path.Combine(game, file), file + " content");
+        }
 
         var tokens = new SessionTokenProvider();
         tokens.SetToken(token);

@@ -178,6 +178,7 @@ public partial class App:Application
 
 		if (cleanRulesetsOnStartup && options.WipeRulesetsOnExit)
 		{
+			RulesetCleaner.Wipe(paths.CachePath(), true, m => _log.WriteInfo(m), WipeReason.Startup);
 			_log.WriteWarning(Strings.StringTable.CachedText82());
 		}
 

@@ -1,7 +1,8 @@
 // STAND-IN for the game (gamemd with its spawner), which is not rebuilt here. The shell's GameLauncher
 // starts it in the game folder, installed under the game executable's name (gamemd.exe: a script that
 // runs `dotnet StandInGame.dll "$@"`). It reads the launch plan the shell wrote there (spawn.ini) and,
-// from it, writes what the game leaves behind for the shell:
+// from it, says hello to the match's tunnel ([Tunnel] Ip and Port: one UDP datagram holding [Settings]
+// Name) and writes what the game leaves behind for the shell:
 // - debug.log, the game log LogParser reads: frame syncs, a defeat line for each loser, one block per
 //   player ("Name: Winner" or "Name: Loser" with Kills, Lost, Built and Score), the average FPS;
 // - Replays/game_<GameID>.results and Replays/spawn.results, the results file GameResultFile reads
@@ -15,6 +16,8 @@
 // count, and the frames and stats follow from the seed.
 using System.Buffers.Binary;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 string planPath = Path.Combine(Environment.CurrentDirectory, "spawn.ini");
@@ -46,6 +49,11 @@ string name = Get("Settings", "Name");
 int gameId = int.Parse(Get("Settings", "GameID", "0"));
 int seed = int.Parse(Get("Settings", "Seed", "0"));
 bool spectator = bool.Parse(Get("Settings", "IsSpectator", "False"));
+if (IPAddress.TryParse(Get("Tunnel", "Ip"), out IPAddress? tunnelIp) && int.TryParse(Get("Tunnel", "Port"), out int tunnelPort))
+{
+    using var udp = new UdpClient(tunnelIp.AddressFamily);
+    udp.Send(Encoding.UTF8.GetBytes(name), new IPEndPoint(tunnelIp, tunnelPort));
+}
 List<string> players = plan.TryGetValue("Players", out var slots) && slots.Count > 0
     ? slots.OrderBy(slot => int.Parse(slot.Key["Player".Length..])).Select(slot => slot.Value).ToList()
     : [name, .. plan.Keys.Where(key => key.StartsWith("Other", StringComparison.OrdinalIgnoreCase)).Order().Select(key => Get(key, "Name"))];

@@ -31,6 +31,9 @@ public sealed class FileSystemAccess
 
     public string PayloadRoot() => payloadRoot;
 
+    /// <summary>What the latest sync left failed; null before the first one.</summary>
+    public ReplayRecord? LastSync { get; private set; }
+
     /// <summary>
     /// Copies each payload file named by its relative path over the installed one. A path the
     /// payload does not hold is skipped; a path outside the install, or a file that cannot be
@@ -93,6 +96,6 @@ public sealed class FileSystemAccess
             }
         }
 
-        return new ReplayRecord(failures);
+        return LastSync = new ReplayRecord(failures);
     }
 }

@@ -4,17 +4,17 @@ namespace App.Matches;
 
 /// <summary>
 /// Wipes the ruleset files: everything in the rulesets folder's subfolders. Files at the folder's
-/// top, the seed manifest among them, stay. The rulesets are wiped once a session, at start or,
-/// when the settings ask for it, at exit.
+/// top, the seed manifest among them, stay. They are wiped only when the settings ask for it, once
+/// a session: at start where the shell cleans them then, else at exit.
 /// </summary>
 public static class RulesetCleaner
 {
     /// <summary>
-    /// At start: wipes the ruleset files now, unless they are to be wiped at exit; then it only
-    /// counts them, the files this session opens. Returns the number of files wiped or counted.
+    /// At start: wipes nothing. When the rulesets are to be wiped at exit, counts the files this
+    /// session opens for that wipe; otherwise none are: 0.
     /// </summary>
     public static int Wipe(string directory, Action<string> log, bool wipeOnExit) =>
-        wipeOnExit ? RulesetFiles(directory).Count() : Wipe(directory, true, log, WipeReason.Startup);
+        wipeOnExit ? RulesetFiles(directory).Count() : 0;
 
     /// <summary>
     /// Deletes the ruleset files when any were opened; a file that cannot be deleted is logged and

@@ -74,10 +74,11 @@ public sealed class SpawnSynchronizer
     }
 
     /// <summary>
-    ///     Plays the match: fetches its spawn payload, gets and composes the map, writes the launch
-    ///     plan and runs the game while elapsed-time reports and the live replay stream go out,
-    ///     then reports the result. A map, ruleset or launch that fails, or a game that exits with
-    ///     an error, aborts the match on the server and is rethrown.
+    ///     Plays the match: fetches its spawn payload, checks the install, gets and composes the
+    ///     map, writes the launch plan with the match's tunnel and runs the game, reporting its
+    ///     launch with the client's fingerprint, while elapsed-time reports and the live replay
+    ///     stream go out, then reports the result. An install, map, ruleset or launch that fails,
+    ///     or a game that exits with an error, aborts the match on the server and is rethrown.
     /// </summary>
     public async System.Threading.Tasks.Task<SpawnRunResult> RunSpawnAsync(
         System.Guid spawnId,
@@ -97,24 +98,47 @@ public sealed class SpawnSynchronizer
         RemoteSession session;
         try
         {
+            await CheckInstallAsync(token).ConfigureAwait(false);
             string mapPath = await DownloadMapAsync(payload, ReportSpawnStatus, token).ConfigureAwait(false);
             layout = mapComposer.Compose(mapPath, payload, strict: true);
             ReportSpawnStatus(ClientState.MapDownloadFinished, mapPath);
 
-            tunnelShim.WritePlan(tunnelShim.BuildPlan(payload, null), install.LauncherPath());
+            // A tunnel that asks for a shim gets a relay, as GameSpawner creates it, for as long as
+            // the game runs; otherwise the game is given the tunnel's own address.
+            TunnelSpec tunnel = payload.Tunnel;
+            using TunnelRelay? relay = tunnel.Shim
+                ? TunnelRelay.Create(tunnel.Ip, tunnel.Port, tunnel.Kcp, message => log.WriteInfo(Messages.TunnelErrorPrefix() + message), tunnel.Conduct)
+                : null;
+            if (tunnel.Shim && relay == null)
+            {
+                log.WriteWarning(Messages.TunnelShimUnavailable());
+            }
+
+            LaunchPlan plan = tunnelShim.BuildPlan(payload, relay);
+            if (relay == null)
+            {
+                plan.Section(Messages.TunnelSectionName())
+                    .Set(Messages.TunnelHostKey(), tunnel.Ip is { Length: > 0 } ip ? ip : Messages.DefaultTunnelHost())
+                    .Set(Messages.TunnelPortKey(), tunnel.Port > 0 ? tunnel.Port : 50000);
+            }
+
+            tunnelShim.WritePlan(plan, install.LauncherPath());
             ReportSpawnStatus(ClientState.GameSpawned, install.LauncherPath());
+            Task launched = Task.CompletedTask;
             using (System.Threading.CancellationTokenSource live = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
             {
                 System.Threading.Tasks.Task elapsed = RunLivePushAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
                 System.Threading.Tasks.Task replay = StreamReplayFileAsync(spawnId, payload.Settings.GameID, GetLivePushInterval(payload), live.Token);
                 try
                 {
-                    session = await launcher.LaunchAsync(payload.Launch, token).ConfigureAwait(false);
+                    session = await launcher.LaunchAsync(payload.Launch, token, startedAt => launched = RunLoggedAsync(
+                        () => api.ReportLaunchAsync(spawnId, startedAt, hashCache.BuildReport(install, versionSource, clientTag), token),
+                        "Launch report")).ConfigureAwait(false);
                 }
                 finally
                 {
                     live.Cancel();
-                    await System.Threading.Tasks.Task.WhenAll(elapsed, replay).ConfigureAwait(false);
+                    await System.Threading.Tasks.Task.WhenAll(elapsed, replay, launched).ConfigureAwait(false);
                 }
             }
 
@@ -254,6 +278,26 @@ public sealed class SpawnSynchronizer
             ClientState.ResultPosted,
             posted == null ? Messages.PY() : Messages.Px() + posted.Reconciliation);
         return new SpawnRunResult(spawnId, report, parse, session, options, posted, false);
+    }
+
+    /// <summary>
+    ///     Checks the install before a launch against the last sync of the launcher's payload,
+    ///     re-syncing missing files from the payload, then restores the game's spawn copy from its
+    ///     archive. An install that still fails aborts the match.
+    /// </summary>
+    private async Task CheckInstallAsync(CancellationToken token)
+    {
+        IntegrityReport report = await new IntegrityChecker(
+                install,
+                () => gameRootSync?.LastSync,
+                gameRootSync == null ? null : ct => gameRootSync.ApplyAsync(install.GetMissingFiles(), ct))
+            .CheckAsync(token).ConfigureAwait(false);
+        if (!install.TryValidateFiles(out IReadOnlyList<string> missing) || report.HasIssues())
+        {
+            throw new SessionAbortException(
+                $"{report.Summary ?? Messages.Jl()} ({string.Join(", ", missing.Union(report.FileErrors().Select(file => file.GetRelativePath())))})",
+                AbortReason.IntegrityFailed);
+        }
     }
 
     private PendingResultEntry TryEnqueuePendingResult(

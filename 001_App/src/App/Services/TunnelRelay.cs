@@ -6,15 +6,16 @@ namespace App.Services;
 /// <summary>
 /// Relays the game's UDP traffic through the match's tunnel: the game sends to a local loopback
 /// port, and the relay passes each datagram on to the tunnel and, when it conducts, the tunnel's
-/// datagrams back to the game. It runs for as long as the shell does.
+/// datagrams back to the game. It runs until it is disposed.
 /// </summary>
-public sealed class TunnelRelay
+public sealed class TunnelRelay : IDisposable
 {
     private readonly UdpClient _game;
     private readonly UdpClient _tunnel;
     private readonly IPEndPoint _tunnelEndPoint;
     private readonly Action<string> _onError;
     private IPEndPoint? _gameEndPoint;
+    private volatile bool _closed;
 
     private TunnelRelay(IPEndPoint tunnelEndPoint, Action<string> onError)
     {
@@ -69,6 +70,14 @@ public sealed class TunnelRelay
         }
     }
 
+    /// <summary>Closes both sockets; the relay stops.</summary>
+    public void Dispose()
+    {
+        _closed = true;
+        _game.Dispose();
+        _tunnel.Dispose();
+    }
+
     private async Task PumpAsync(UdpClient from, Func<UdpReceiveResult, ValueTask<int>> forward)
     {
         while (true)
@@ -76,6 +85,10 @@ public sealed class TunnelRelay
             try
             {
                 await forward(await from.ReceiveAsync().ConfigureAwait(false)).ConfigureAwait(false);
+            }
+            catch (Exception) when (_closed)
+            {
+                return;
             }
             catch (SocketException ex)
             {

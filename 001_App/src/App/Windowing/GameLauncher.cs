@@ -31,9 +31,10 @@ public sealed class GameLauncher
     /// <summary>
     /// Runs the game to its end; a game that cannot be started aborts the session with
     /// <see cref="AbortReason.LaunchFailed"/>. Cancelling kills the game, and the callback given at
-    /// construction runs whenever the game has exited.
+    /// construction runs whenever the game has exited; <paramref name="started"/> is told the start
+    /// time as soon as the game runs.
     /// </summary>
-    public async Task<RemoteSession> LaunchAsync(LaunchSpec spec, CancellationToken ct = default)
+    public async Task<RemoteSession> LaunchAsync(LaunchSpec spec, CancellationToken ct = default, Action<DateTimeOffset>? started = null)
     {
         var start = OperatingSystem.IsWindows()
             ? new ProcessStartInfo(
@@ -57,6 +58,7 @@ public sealed class GameLauncher
         using (process)
         {
             _log.WriteInfo($"Game started: {start.FileName} {start.Arguments} (process {process.Id})");
+            started?.Invoke(startedAt);
             try
             {
                 await process.WaitForExitAsync(ct).ConfigureAwait(false);
