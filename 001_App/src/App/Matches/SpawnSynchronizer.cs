@@ -105,21 +105,11 @@ public sealed class SpawnSynchronizer
 
             // A tunnel that asks for a shim gets a relay, as GameSpawner creates it, for as long as
             // the game runs; otherwise the game is given the tunnel's own address.
-            TunnelSpec tunnel = payload.Tunnel;
-            using TunnelRelay? relay = tunnel.Shim
-                ? TunnelRelay.Create(tunnel.Ip, tunnel.Port, tunnel.Kcp, message => log.WriteInfo(Messages.TunnelErrorPrefix() + message), tunnel.Conduct)
-                : null;
-            if (tunnel.Shim && relay == null)
-            {
-                log.WriteWarning(Messages.TunnelShimUnavailable());
-            }
-
+            using TunnelRelay? relay = tunnelShim.CreateRelay(payload.Tunnel, log);
             LaunchPlan plan = tunnelShim.BuildPlan(payload, relay);
             if (relay == null)
             {
-                plan.Section(Messages.TunnelSectionName())
-                    .Set(Messages.TunnelHostKey(), tunnel.Ip is { Length: > 0 } ip ? ip : Messages.DefaultTunnelHost())
-                    .Set(Messages.TunnelPortKey(), tunnel.Port > 0 ? tunnel.Port : 50000);
+                tunnelShim.SetTunnelAddress(plan, payload.Tunnel);
             }
 
             tunnelShim.WritePlan(plan, install.LauncherPath());

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using App.Configuration;
 using App.Services;
 using Localization;
 using TorveNo.Shell.Core.Contracts;
@@ -51,6 +52,39 @@ public sealed class TunnelShim
     }
 
     public void WritePlan(LaunchPlan plan, string path) => File.WriteAllText(path, plan.ToString());
+
+    /// <summary>
+    /// A relay to the tunnel when it asks for a shim, its errors logged; null when it does not, or,
+    /// with a warning, when the relay cannot be created.
+    /// </summary>
+    public TunnelRelay? CreateRelay(TunnelSpec? tunnel, ILogSink log)
+    {
+        if (tunnel is not { Shim: true })
+        {
+            return null;
+        }
+
+        var relay = TunnelRelay.Create(tunnel.Ip, tunnel.Port, tunnel.Kcp, message => log.WriteInfo(Messages.TunnelErrorPrefix() + message), tunnel.Conduct);
+        if (relay == null)
+        {
+            log.WriteWarning(Messages.TunnelShimUnavailable());
+        }
+        return relay;
+    }
+
+    /// <summary>
+    /// Puts the tunnel's own address under [Tunnel] and returns it. An empty or missing tunnel IP
+    /// falls back to the default host; a port of 0 or less, or no tunnel at all, to 50000.
+    /// </summary>
+    public (string Host, int Port) SetTunnelAddress(LaunchPlan plan, TunnelSpec? tunnel)
+    {
+        string host = tunnel?.Ip is { Length: > 0 } ip ? ip : Messages.DefaultTunnelHost();
+        int port = tunnel is { Port: > 0 } ? tunnel.Port : 50000;
+        plan.Section(Messages.TunnelSectionName())
+            .Set(Messages.TunnelHostKey(), host)
+            .Set(Messages.TunnelPortKey(), port);
+        return (host, port);
+    }
 
     /// <summary>Sets each JSON member of the value that is not null, under its JSON name.</summary>
     private static void Fill(IniSection section, object value)

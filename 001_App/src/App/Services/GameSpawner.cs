@@ -778,17 +778,9 @@ public sealed class GameSpawner
     public LaunchPlan ConfigureLaunchPlan(SpawnPayload payload, bool spectate = false, bool auxPresent = false, bool shimOnly = false)
     {
         ArgumentNullException.ThrowIfNull(payload, Messages.PayloadParameterName());
-        TunnelRelay? relay = null;
-        // A relay is created only when the payload asks for a shim. If Create returns null, the
+        // A relay is created only when the payload asks for a shim. If none can be created, the
         // plan is built with no relay and a warning is logged.
-        if (shimOnly && payload.Tunnel is { Shim: true })
-        {
-            relay = TunnelRelay.Create(payload.Tunnel.Ip, payload.Tunnel.Port, payload.Tunnel.Kcp, ForwardTunnelError, payload.Tunnel.Conduct);
-            if (relay == null)
-            {
-                _log.WriteWarning(Messages.TunnelShimUnavailable());
-            }
-        }
+        TunnelRelay? relay = shimOnly ? _tunnelShim.CreateRelay(payload.Tunnel, _log) : null;
 
         var plan = _tunnelShim.BuildPlan(payload, relay);
         var settings = plan.Section(Messages.SettingsSectionName());
@@ -802,11 +794,7 @@ public sealed class GameSpawner
         {
             // An empty or missing tunnel IP falls back to the default host. A port of 0 or less,
             // or no tunnel at all, falls back to 50000.
-            string host = payload.Tunnel?.Ip is { Length: > 0 } ip ? ip : Messages.DefaultTunnelHost();
-            int port = payload.Tunnel is { Port: > 0 } tunnel ? tunnel.Port : 50000;
-            plan.Section(Messages.TunnelSectionName())
-                .Set(Messages.TunnelHostKey(), host)
-                .Set(Messages.TunnelPortKey(), port);
+            var (host, port) = _tunnelShim.SetTunnelAddress(plan, payload.Tunnel);
             _log.WriteInfo($"{Messages.TunnelConfiguredPrefix()}{host}{Messages.TunnelPortInfix()}{port}{Messages.FieldSeparator()}{Messages.SourceLabel()}{(host == Messages.DefaultTunnelHost() ? Messages.DefaultHostLabel() : Messages.PayloadHostLabel())}{Messages.ClosingSuffix()}");
         }
 
@@ -875,10 +863,5 @@ public sealed class GameSpawner
     {
         report(FlagDelta.Sixth, message, 0u);
         return new SpawnOutcome(false, message, 0L, null, null);
-    }
-
-    private void ForwardTunnelError(string message)
-    {
-        _log.WriteInfo(Messages.TunnelErrorPrefix() + message);
     }
 }
