@@ -220,9 +220,6 @@ public partial class App:Application
 		var sync = new PendingReportUploader(
 			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
 			 () => tokens.TokenId, _log, null, null);
-		// Support reports queued by an earlier session go out now, under the uploader's rate limit
-		// and retry; a page that signs in starts the sending again.
-		_ = sync.SendWithRetryAsync();
 		var tunnelSynchronizer = new FileSystemAccess(paths, _log,
 			api,
 			options.ClientVersion, null, null, null,
