@@ -70,7 +70,7 @@ public sealed class ArchiveTests : TempFolderTest
     {
         File.WriteAllBytes(Path.Combine(Root, "ra2.mix"), Keyed(("rules.ini", Bytes("ra2 rules")), ("art.ini", Bytes("art"))));
         File.WriteAllBytes(Path.Combine(Root, "cache.mix"), Plain(("rules.ini", Bytes("cache rules")), ("cache.ini", Bytes("cached"))));
-        File.WriteAllBytes(Path.Combine(Root, "language.dat"), Plain(("langmd01.dat", Plain(("tips.csf", Bytes("tips"))))));
+        File.WriteAllBytes(Path.Combine(Root, "language.dat"), Plain(("langmd01.dat", Plain(("tips.csf", Bytes("tips")))), ("langmd03.dat", Plain(("intro.csf", Bytes("intro"))))));
 
         var bundle = new ResourceBundle(Root);
 
@@ -80,6 +80,7 @@ public sealed class ArchiveTests : TempFolderTest
         Assert.Equal("art", Encoding.ASCII.GetString(bundle.GetBytes("art.ini")!));
         Assert.Equal("cached", Encoding.ASCII.GetString(bundle.GetBytes("cache.ini")!));
         Assert.Equal("language.dat/langmd01.dat", bundle.FindEntry("tips.csf").SourceFileName);
+        Assert.Equal("language.dat/langmd03.dat", bundle.FindEntry("intro.csf").SourceFileName);
         Assert.Null(bundle.GetBytes("absent.ini"));
         Assert.Contains("thememd.mix", bundle.GetMissingNames());
         Assert.Contains("language.dat/langmd02.dat", bundle.GetMissingNames());

@@ -13,7 +13,7 @@ public sealed class ConfigurationBundleTests : TempFolderTest
 {
     private static readonly Guid User = Guid.NewGuid();
 
-    private async Task<(StandInPlatformServer Server, HttpClient Http, SupportBundleCollector Collector, GameInstall Game)> StartAsync()
+    private async Task<(StandInPlatformServer Server, HttpClient Http, SupportBundleCollector Collector, GameInstall Game)> StartAsync(bool deleteLocalAfterSuccess = false)
     {
         var server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
         var http = new HttpClient { BaseAddress = new Uri(server.Url.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(10) };
@@ -22,7 +22,7 @@ public sealed class ConfigurationBundleTests : TempFolderTest
         var log = new ListLog();
         var game = new GameInstall(Path.Combine(Root, "game"));
         Directory.CreateDirectory(game.ShortcutPath());
-        return (server, http, new SupportBundleCollector(new ShellApiClient(http, tokens, log, false), game, log), game);
+        return (server, http, new SupportBundleCollector(new ShellApiClient(http, tokens, log, false), game, log, deleteLocalAfterSuccess, () => false), game);
     }
 
     private static async Task<List<JsonElement>> ListAsync(HttpClient http, Guid bundle)
@@ -80,5 +80,22 @@ public sealed class ConfigurationBundleTests : TempFolderTest
         Assert.Equal(4194304, sent.GetProperty("size_bytes").GetInt32());
         Assert.Equal(Convert.ToHexString(SHA1.HashData(log.AsSpan(log.Length - 4194304))).ToLowerInvariant(), sent.GetProperty("sha1").GetString());
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public async Task SupportBundle_WithCleanupOn_AFailedUploadKeepsTheLocalLogs()
+    {
+        var (server, _, collector, game) = await StartAsync(deleteLocalAfterSuccess: true);
+        await using var _ = server;
+        string except = Path.Combine(game.InstallPath(), "except.txt"), plan = Path.Combine(game.InstallPath(), "spawn.ini");
+        File.WriteAllText(except, "crash");
+        File.WriteAllText(plan, "[Settings]");
+        var bundle = Guid.NewGuid();
+        server.Refuse($"/api/v1/matches/{bundle}/files", 500, "unavailable");
+
+        await collector.CollectAsync(bundle, DateTimeOffset.UtcNow.AddHours(-1));
+
+        Assert.True(File.Exists(except));
+        Assert.True(File.Exists(plan));
     }
 }

@@ -3,6 +3,7 @@ using System.Text.Json;
 using App.Clocks;
 using App.Configuration;
 using App.Logging;
+using App.Services;
 using Stubs;
 using Xunit;
 
@@ -96,6 +97,9 @@ public sealed class ConfigurationTests : TempFolderTest
         Assert.NotNull(uploaded);
         Assert.NotNull(found);
         Assert.All(server.Requests(), line => Assert.EndsWith(Tokens.Make(User), line));
+
+        server.Put("/api/v1/tunnels/options", """{"items":[]}""");
+        Assert.Equal(DefaultEndpoints.Get(), await api.GetRegionsAsync());
 
         server.Refuse($"/api/v1/matches/{match}/accept", 409, "already_closed");
         var error = await Assert.ThrowsAsync<ApiException>(() => api.AcceptSessionAsync(match));

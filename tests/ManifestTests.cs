@@ -36,6 +36,7 @@ public sealed class ManifestTests : TempFolderTest
     {
         var doc = new JsonObject { ["schema_version"] = 1, ["revision"] = 7, ["generated_at"] = "2026-01-02T03:04:05Z", ["key_id"] = "test", ["files"] = new JsonArray(files) };
         string canonical = Manifest.Parse(doc.ToJsonString(), out _)!.ToCanonicalText();
+        Assert.StartsWith(Manifest.FormatTag + "\n", canonical);
         doc["signature"] = Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes(canonical), HashAlgorithmName.SHA256));
         return doc.ToJsonString();
     }
@@ -96,6 +97,26 @@ public sealed class ManifestTests : TempFolderTest
         Assert.Equal(connector, File.ReadAllBytes(Path.Combine(Game, "RA2MP.dll")));
         Assert.Equal("theme MUSIC", File.ReadAllText(Path.Combine(Game, "theme.mix.before-ironcurtain")));
         Assert.Equal("ok", (await updater.FetchVerifiedManifest(OwnershipState.Owned)).Status);
+    }
+
+    [Fact]
+    public async Task UnownedCheck_HashesAssetAndEngineFiles_AndCountsRowsByStatus()
+    {
+        byte[] ra2 = Bytes("ra2 base"), art = Bytes("art base"), engine = Bytes("engine v1");
+        Write(Game, "ra2.mix", ra2);
+        Write(Game, "art.mix", Bytes("art BASE"));                    // same size, other bytes
+        Write(Game, "gamemd.exe", Bytes("engine v2"));
+        JsonObject artEntry = Entry("art.mix", "westwood_required", art), engineEntry = Entry("gamemd.exe", "westwood_required", engine);
+        artEntry["sim_role"] = "art";
+        engineEntry["sim_role"] = "engine";
+        (StandInPlatformServer server, ManifestUpdater updater, _) = await StartAsync(Sign(_key,
+            Entry("ra2.mix", "westwood_required", ra2), artEntry, engineEntry));
+        await using var serverScope = server;
+
+        CatalogInventory check = await updater.FetchVerifiedManifest(OwnershipState.Unowned);
+
+        Assert.Equal(["art.mix", "gamemd.exe"], check.Modified.Order());
+        Assert.Equal((1, 2, ra2.LongLength), (check.OkCount, check.NotOkCount, check.TotalInstalledBytes));
     }
 
     [Fact]

@@ -28,16 +28,17 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
     private GameInstall _install = null!;
     private GameSpawner _spawner = null!;
     private SpawnService _service = null!;
+    private HousekeepingService _housekeeping = null!;
 
     private string Game => Path.Combine(Root, "game");
 
     public async Task InitializeAsync()
     {
         var rig = await GameRig.StartAsync(Root, Map, Tokens.Make(Guid.NewGuid()), _log);
-        (_server, var api, _install, var housekeeping) = (rig.Server, rig.Api, rig.Install, rig.Housekeeping);
-        housekeeping.Load();
-        housekeeping.Sweep();
-        _spawner = new GameSpawner(api, new TunnelShim(), rig.Launcher, _install, _log, rig.Composer, new MapDownloader(_install, new FileHashCache()), null, housekeeping, () => false);
+        (_server, var api, _install, _housekeeping) = (rig.Server, rig.Api, rig.Install, rig.Housekeeping);
+        _housekeeping.Load();
+        _housekeeping.Sweep();
+        _spawner = new GameSpawner(api, new TunnelShim(), rig.Launcher, _install, _log, rig.Composer, new MapDownloader(_install, new FileHashCache()), null, _housekeeping, () => false);
         _service = new SpawnService(api, _spawner, _install, _log);
     }
 
@@ -127,6 +128,29 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
         Assert.True(outcome.Succeeded, outcome.Error);
         Assert.Contains(_log.Lines, line => line.Contains(" unpacked entries/players: 3: 3, size 35"));
         Assert.False(File.Exists(Path.Combine(Game, "Replays", HousekeepingService.ReplayFileName)));
+    }
+
+    [Fact]
+    public async Task A_replay_whose_game_cannot_start_still_releases_its_housekeeping_lease()
+    {
+        File.Delete(_install.ExecutablePath());
+        var (plain, sealedMatch, artifact) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        Serve(plain, Payload(plain));
+        Serve(sealedMatch, Payload(sealedMatch, rest: $$""", "viewer": { "replay_kind": "sealed", "replay_artifact_id": "{{artifact}}" }"""));
+        _server.Put($"/api/v1/files/{artifact}", Replay("Alpha", "Bravo"));
+        string leftovers = Path.Combine(Game, "Sessions", "leftovers.txt"), leftover = Path.Combine(Game, "held.tmp");
+        Directory.CreateDirectory(Path.GetDirectoryName(leftovers)!);
+
+        foreach (Guid match in new[] { plain, sealedMatch })
+        {
+            File.WriteAllText(leftover, "held by an earlier game");
+            File.WriteAllText(leftovers, leftover);
+            _housekeeping.Load();
+
+            await Assert.ThrowsAsync<SessionAbortException>(() => _spawner.SpawnReplayAsync(match, artifact));
+
+            Assert.False(File.Exists(leftover));
+        }
     }
 
     [Fact]

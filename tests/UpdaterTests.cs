@@ -27,7 +27,7 @@ public sealed class UpdaterTests : IDisposable
         return (process.ExitCode, output);
     }
 
-    /// <summary>An install with the three Data/bin executables and a stage holding new copies of two files.</summary>
+    /// <summary>An install with the three Data/bin executables and a stage holding new copies of two files and one new file.</summary>
     private (string Install, string Stage, string Plan) Lay(bool stageComplete)
     {
         var install = Path.Combine(_root, "install");
@@ -44,6 +44,7 @@ public sealed class UpdaterTests : IDisposable
         var stage = Path.Combine(_root, "stage", "files");
         Directory.CreateDirectory(Path.Combine(stage, "Data", "bin"));
         File.WriteAllText(Path.Combine(stage, "Data", "bin", Strings.Text39()), "new exe");
+        File.WriteAllText(Path.Combine(stage, "added.txt"), "added");
         if (stageComplete)
         {
             File.WriteAllText(Path.Combine(stage, "readme.txt"), "new readme");
@@ -55,7 +56,7 @@ public sealed class UpdaterTests : IDisposable
             ["version"] = "2.0.0",
             ["install_root"] = install,
             ["staged_files_root"] = stage,
-            ["files"] = new[] { "Data/bin/" + Strings.Text39(), "readme.txt" },
+            ["files"] = new[] { "Data/bin/" + Strings.Text39(), "added.txt", "readme.txt" },
             ["delete"] = new[] { "obsolete.dat" },
         }));
         return (install, stage, plan);
@@ -71,6 +72,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(0, code);
         Assert.Equal("new exe", File.ReadAllText(Path.Combine(install, "Data", "bin", Strings.Text39())));
         Assert.Equal("new readme", File.ReadAllText(Path.Combine(install, "readme.txt")));
+        Assert.Equal("added", File.ReadAllText(Path.Combine(install, "added.txt")));
         Assert.False(File.Exists(Path.Combine(install, "obsolete.dat")));
         Assert.Empty(Directory.GetFiles(install, "*.old", SearchOption.AllDirectories));
         Assert.False(Directory.Exists(stage));
@@ -86,6 +88,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("old " + Strings.Text39(), File.ReadAllText(Path.Combine(install, "Data", "bin", Strings.Text39())));
         Assert.Equal("old readme", File.ReadAllText(Path.Combine(install, "readme.txt")));
         Assert.True(File.Exists(Path.Combine(install, "obsolete.dat")));
+        Assert.False(File.Exists(Path.Combine(install, "added.txt")));
         Assert.Equal("1", File.ReadAllText(attempts));
 
         RunUpdater("--plan", plan);

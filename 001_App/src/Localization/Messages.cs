@@ -18,6 +18,7 @@ public static class Messages
     public static string ArtifactInfix() => ", artifact ";
     public static string ArtifactMissing() => "The replay has no artifact to download.";
     public static string AssetKindArt() => "art"; // equals AssetKinds.ArtKind
+    public static string AssetKindEngine() => "engine"; // equals AssetKinds.EngineKind
     public static string AssetKindNone() => "none"; // equals AssetKinds.NoneKind
     public static string AssetKindRules() => "rules"; // equals AssetKinds.RulesKind
     public static string AssetKindTerrain() => "terrain"; // equals AssetKinds.TerrainKind
@@ -32,6 +33,7 @@ public static class Messages
     public static string AuxCacheSuffix() => ".aux";
     public static string AuxDownloadedBytes() => " bytes, ";
     public static string AuxDownloadedInfix() => " aux file downloaded (";
+    public static string AuxFailedInfix() => " aux file failed (";
     public static string AuxFileName() => "replay.aux";
     public static string AuxFileStatePrefix() => "Aux file: ";
     public static string AuxKind() => "aux";

@@ -148,13 +148,13 @@ public sealed partial class PendingReportUploader
         {
             int total = 0;
             // The bound is inclusive, so there can be up to MaxThrottleRetries + 1 passes, with a
-            // delay between each of them. After the last pass the loop ends, even if that pass
-            // still asked for a wait.
+            // delay between each of them. After the last pass the loop ends at once, even if that
+            // pass still asked for a wait.
             for (int attempt = 0; attempt <= MaxThrottleRetries; attempt++)
             {
                 (int sent, TimeSpan? retryAfter) = await ProcessFilesAsync(token).ConfigureAwait(false);
                 total += sent;
-                if (!retryAfter.HasValue)
+                if (!retryAfter.HasValue || attempt == MaxThrottleRetries)
                 {
                     break;
                 }

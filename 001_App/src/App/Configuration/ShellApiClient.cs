@@ -116,12 +116,11 @@ public sealed partial class ShellApiClient
         CancellationToken ct = default)
     {
         var payload = await FetchAsync<TunnelRegionList>("/api/v1/tunnels/options", false, ct).ConfigureAwait(false);
-        // A missing items list falls back to the built-in endpoints, but an empty list yields an
-        // empty array, not the defaults.
+        // A missing or empty items list falls back to the built-in endpoints.
         IReadOnlyList<HostEndpoint>? endpoints = payload?.Items?
             .Select(e => new HostEndpoint(e.Host, e.Port))
             .ToArray();
-        return endpoints ?? DefaultEndpoints.Get();
+        return endpoints is { Count: > 0 } ? endpoints : DefaultEndpoints.Get();
     }
 
     // ------------------------------------------------------------------
@@ -310,8 +309,9 @@ public sealed partial class ShellApiClient
     public async Task<bool> DownloadFileAsync(Guid fileId, string path, CancellationToken ct = default)
     {
         // ok stays false on every early return and exception, so the finally block deletes
-        // whatever was written to path.
+        // whatever this call wrote to path; a copy it never opened is kept.
         bool ok = false;
+        bool written = false;
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, $"{Messages.FileDownloadPath()}{fileId}");
@@ -325,6 +325,7 @@ public sealed partial class ShellApiClient
                 return false;
             }
 
+            written = true;
             await using FileStream file = File.Create(path);
             await resp.Content.CopyToAsync(file, ct).ConfigureAwait(false);
             await file.FlushAsync(ct).ConfigureAwait(false);
@@ -340,7 +341,7 @@ public sealed partial class ShellApiClient
         {
             // Deletion errors are swallowed so that cleanup cannot replace the false result with
             // an exception.
-            if (!ok)
+            if (!ok && written)
             {
                 try
                 {

@@ -39,6 +39,9 @@ public sealed class SupportBundleCollector
 
     public async Task CollectAsync(Guid bundleId, DateTimeOffset? cutoff, CancellationToken cancellationToken = default)
     {
+        // Set only once everything, the uninstaller log last, has been sent; the finally block
+        // cleans up local files only then.
+        bool collected = false;
         try
         {
             // The report is uploaded first, so a case has its system summary even if a later file
@@ -130,9 +133,10 @@ public sealed class SupportBundleCollector
                 TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
             }
 
+            collected = true;
             if (File.Exists(_installLayout.UninstallerPath()))
             {
-                await UploadFileAsync(bundleId, Messages.Tt(), _installLayout.UninstallerPath(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                collected = await UploadFileAsync(bundleId, Messages.Tt(), _installLayout.UninstallerPath(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
         catch (Exception ex)
@@ -141,7 +145,7 @@ public sealed class SupportBundleCollector
         }
         finally
         {
-            if (_deleteLocalAfterSuccess)
+            if (_deleteLocalAfterSuccess && collected)
             {
                 // Cleanup is skipped while the game may be running, because its files could still
                 // be open or in use.

@@ -17,6 +17,13 @@ public sealed class SessionException
     private readonly Guid requestId;
     private readonly IReadOnlyList<string> errors;
 
+    public SessionException(Guid requestId, IReadOnlyList<string> errors)
+        : base(string.Join(Environment.NewLine, errors))
+    {
+        this.requestId = requestId;
+        this.errors = errors;
+    }
+
     /// <summary>
     /// The id of the request that failed.
     /// </summary>

@@ -282,56 +282,62 @@ public sealed class GameSpawner
             }
 
             // The lease is held while the game runs and released after results are read and
-            // housekeeping is flushed. Every early return before this line leaves no lease to
-            // release.
+            // housekeeping is flushed, or when the launch or housekeeping throws. Every early
+            // return before this line leaves no lease to release.
             var lease = _housekeeping?.AcquireLease();
-            RemoteSession session;
             try
             {
+                RemoteSession session;
                 try
-                {
-                    session = await LaunchGameAsync(payload.Launch, ct).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    cancelled = true;
-                    throw;
-                }
-            }
-            finally
-            {
-                // The overlay is hidden whether the launch returns, throws or is cancelled, but
-                // only if this run showed it.
-                if (_isSpectateRun)
                 {
                     try
                     {
-                        _overlay.Hide();
+                        session = await LaunchGameAsync(payload.Launch, ct).ConfigureAwait(false);
                     }
-                    catch (Exception ex)
+                    catch (OperationCanceledException)
                     {
-                        _log.WriteWarning(string.Concat(Messages.OverlayHideFailedPrefix(), ex.GetType().Name));
+                        cancelled = true;
+                        throw;
                     }
                 }
-            }
+                finally
+                {
+                    // The overlay is hidden whether the launch returns, throws or is cancelled, but
+                    // only if this run showed it.
+                    if (_isSpectateRun)
+                    {
+                        try
+                        {
+                            _overlay.Hide();
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.WriteWarning(string.Concat(Messages.OverlayHideFailedPrefix(), ex.GetType().Name));
+                        }
+                    }
+                }
 
-            Report(FlagDelta.Fifth, summary);
-            var outcome = ApplyResults(new SpawnOutcome(true, null, replayBytes, session.ExitCode(), null));
-            if (!outcome.Succeeded)
-            {
-                Report(FlagDelta.Sixth, outcome.Error ?? Messages.UnknownFailure());
-            }
+                Report(FlagDelta.Fifth, summary);
+                var outcome = ApplyResults(new SpawnOutcome(true, null, replayBytes, session.ExitCode(), null));
+                if (!outcome.Succeeded)
+                {
+                    Report(FlagDelta.Sixth, outcome.Error ?? Messages.UnknownFailure());
+                }
 
-            // The replay is deleted here and again in the finally. The second call does nothing
-            // when the file is already gone, because TryDeleteFile checks that it exists first.
-            TryDeleteFile(replayPath, sessionId);
-            await RunHousekeeping(ct).ConfigureAwait(false);
-            _housekeeping?.Flush();
-            if (lease != null)
-            {
-                _housekeeping!.ReleaseLease(lease);
+                // The replay is deleted here and again in the finally. The second call does nothing
+                // when the file is already gone, because TryDeleteFile checks that it exists first.
+                TryDeleteFile(replayPath, sessionId);
+                await RunHousekeeping(ct).ConfigureAwait(false);
+                _housekeeping?.Flush();
+                return outcome;
             }
-            return outcome;
+            finally
+            {
+                if (lease != null)
+                {
+                    _housekeeping!.ReleaseLease(lease);
+                }
+            }
         }
         finally
         {
@@ -570,54 +576,64 @@ public sealed class GameSpawner
         var targetPath = Path.Combine(cacheDir, Messages.AuxFileName());
         var cachedPath = Path.Combine(cacheDir, Messages.CachePrefix() + payload.Settings.GameID.ToString(CultureInfo.InvariantCulture) + Messages.AuxCacheSuffix());
         var perspective = payload.PerspectivePlayerId;
-        bool cacheValid = !perspective.HasValue
-            || await _client.VerifyCachedFileAsync(sessionId, Messages.AuxKind(), perspective.Value, cachedPath, ct).ConfigureAwait(false);
-
-        if (File.Exists(cachedPath) & cacheValid)
+        // A locked cached copy or a failed lookup or download leaves the aux file out; the
+        // launch goes on without it.
+        try
         {
-            File.Copy(cachedPath, targetPath, true);
-            _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxCacheHitInfix()}{new FileInfo(cachedPath).Length}{Messages.AuxCacheHitSuffix()}");
-            return true;
-        }
+            bool cacheValid = !perspective.HasValue
+                || await _client.VerifyCachedFileAsync(sessionId, Messages.AuxKind(), perspective.Value, cachedPath, ct).ConfigureAwait(false);
 
-        if (File.Exists(cachedPath))
-        {
-            _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxCacheStaleInfix()}{Messages.AuxCacheStaleSuffix()}");
-        }
-
-        Guid? fileId = perspective.HasValue
-            ? await _client.FindFileIdByKindAsync(sessionId, Messages.AuxKind(), perspective.Value, ct).ConfigureAwait(false)
-            : null;
-        // Falls back to the latest aux file, with no perspective, when the perspective lookup
-        // finds nothing.
-        if (!fileId.HasValue)
-        {
-            fileId = await _client.FindFileIdAsync(sessionId, Messages.AuxKind(), ct).ConfigureAwait(false);
-        }
-
-        bool downloaded = fileId.HasValue
-            && await _client.DownloadFileAsync(fileId.Value, targetPath, ct).ConfigureAwait(false);
-        if (downloaded)
-        {
-            _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxDownloadedInfix()}{new FileInfo(targetPath).Length}{Messages.AuxDownloadedBytes()}{Messages.AuxSourceLabel()}{(!perspective.HasValue ? Messages.LatestSourceLabel() : Messages.PerspectiveSourceLabel())}{Messages.ClosingSuffix()}");
-            return true;
-        }
-
-        // A failed download may leave a partial file behind. It is removed, because
-        // LaunchSpawnAsync treats the file's mere presence as "aux available".
-        if (File.Exists(targetPath))
-        {
-            try
+            if (File.Exists(cachedPath) & cacheValid)
             {
-                File.Delete(targetPath);
-                _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxPartialRemoved()}");
+                File.Copy(cachedPath, targetPath, true);
+                _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxCacheHitInfix()}{new FileInfo(cachedPath).Length}{Messages.AuxCacheHitSuffix()}");
+                return true;
             }
-            catch (IOException ex)
+
+            if (File.Exists(cachedPath))
             {
-                _log.WriteWarning($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxRemoveFailedInfix()}{targetPath}{Messages.ValueSeparator()}{ex.Message}");
+                _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxCacheStaleInfix()}{Messages.AuxCacheStaleSuffix()}");
             }
+
+            Guid? fileId = perspective.HasValue
+                ? await _client.FindFileIdByKindAsync(sessionId, Messages.AuxKind(), perspective.Value, ct).ConfigureAwait(false)
+                : null;
+            // Falls back to the latest aux file, with no perspective, when the perspective lookup
+            // finds nothing.
+            if (!fileId.HasValue)
+            {
+                fileId = await _client.FindFileIdAsync(sessionId, Messages.AuxKind(), ct).ConfigureAwait(false);
+            }
+
+            bool downloaded = fileId.HasValue
+                && await _client.DownloadFileAsync(fileId.Value, targetPath, ct).ConfigureAwait(false);
+            if (downloaded)
+            {
+                _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxDownloadedInfix()}{new FileInfo(targetPath).Length}{Messages.AuxDownloadedBytes()}{Messages.AuxSourceLabel()}{(!perspective.HasValue ? Messages.LatestSourceLabel() : Messages.PerspectiveSourceLabel())}{Messages.ClosingSuffix()}");
+                return true;
+            }
+
+            // A failed download may leave a partial file behind. It is removed, because
+            // LaunchSpawnAsync treats the file's mere presence as "aux available".
+            if (File.Exists(targetPath))
+            {
+                try
+                {
+                    File.Delete(targetPath);
+                    _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxPartialRemoved()}");
+                }
+                catch (IOException ex)
+                {
+                    _log.WriteWarning($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxRemoveFailedInfix()}{targetPath}{Messages.ValueSeparator()}{ex.Message}");
+                }
+            }
+            return false;
         }
-        return false;
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _log.WriteWarning($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.AuxFailedInfix()}{ex.GetType().Name}{Messages.ExtraFailedSuffix()}");
+            return false;
+        }
     }
 
     public async Task<SpawnOutcome> LaunchSpawnAsync(
@@ -690,60 +706,67 @@ public sealed class GameSpawner
         }
 
         var lease = _housekeeping?.AcquireLease();
-        RemoteSession session;
         try
         {
-            session = await LaunchGameAsync(payload.Launch, ct).ConfigureAwait(false);
+            RemoteSession session;
+            try
+            {
+                session = await LaunchGameAsync(payload.Launch, ct).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (_isSpectateRun)
+                {
+                    try
+                    {
+                        _overlay.Hide();
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.WriteWarning(string.Concat(Messages.OverlayHideFailedPrefix(), ex.GetType().Name));
+                    }
+                }
+            }
+
+            // The replay size is measured after the game exits because the game writes the replay. If
+            // parsing fails or the file is missing, the size stays 0 instead of failing the outcome.
+            var outcome = ApplyResults(new SpawnOutcome(true, null, 0L, session.ExitCode(), null));
+            var replayPath = Path.Combine(_install.InstallPath(), Messages.ReplayDirectoryName(), Messages.ReplayFileName());
+            long replayBytes = 0L;
+            long fileBytes = 0L;
+            try
+            {
+                replayBytes = ReplayParser.Parse(replayPath).DataLength();
+            }
+            catch (Exception)
+            {
+            }
+            try
+            {
+                fileBytes = new FileInfo(replayPath).Length;
+            }
+            catch (Exception)
+            {
+            }
+
+            Report(FlagDelta.Fifth, $"{Messages.CompletedSummaryPrefix()}{replayBytes}{Messages.FileSizeInfix()}{fileBytes}{Messages.SummaryCloseSuffix()}");
+            var result = outcome with { ReplayBytes = replayBytes };
+            if (!result.Succeeded)
+            {
+                Report(FlagDelta.Sixth, result.Error ?? Messages.UnknownFailure());
+            }
+
+            _housekeeping?.Flush();
+            return result;
         }
         finally
         {
-            if (_isSpectateRun)
+            // Released whether the launch returns, throws or is cancelled.
+            if (lease != null)
             {
-                try
-                {
-                    _overlay.Hide();
-                }
-                catch (Exception ex)
-                {
-                    _log.WriteWarning(string.Concat(Messages.OverlayHideFailedPrefix(), ex.GetType().Name));
-                }
+                _housekeeping!.ReleaseLease(lease);
             }
         }
-
-        // The replay size is measured after the game exits because the game writes the replay. If
-        // parsing fails or the file is missing, the size stays 0 instead of failing the outcome.
-        var outcome = ApplyResults(new SpawnOutcome(true, null, 0L, session.ExitCode(), null));
-        var replayPath = Path.Combine(_install.InstallPath(), Messages.ReplayDirectoryName(), Messages.ReplayFileName());
-        long replayBytes = 0L;
-        long fileBytes = 0L;
-        try
-        {
-            replayBytes = ReplayParser.Parse(replayPath).DataLength();
-        }
-        catch (Exception)
-        {
-        }
-        try
-        {
-            fileBytes = new FileInfo(replayPath).Length;
-        }
-        catch (Exception)
-        {
-        }
-
-        Report(FlagDelta.Fifth, $"{Messages.CompletedSummaryPrefix()}{replayBytes}{Messages.FileSizeInfix()}{fileBytes}{Messages.SummaryCloseSuffix()}");
-        var result = outcome with { ReplayBytes = replayBytes };
-        if (!result.Succeeded)
-        {
-            Report(FlagDelta.Sixth, result.Error ?? Messages.UnknownFailure());
-        }
-
-        _housekeeping?.Flush();
-        if (lease != null)
-        {
-            _housekeeping!.ReleaseLease(lease);
-        }
-        return result;
     }
 
     private async Task<bool> ComposeMapsAsync(SpawnPayload payload, Action<FlagDelta, string, uint> report, CancellationToken ct)

@@ -20,5 +20,5 @@ public static class AssetKinds
     /// <summary>判定给定的 game 值是否属于需要单独处理的资源分区。</summary>
     public static bool IsAssetKind(string game) =>
         game == Messages.AssetKindRules() || game == Messages.AssetKindTerrain()
-        || game == Messages.AssetKindArt() || game == Messages.AssetKindNone();
+        || game == Messages.AssetKindArt() || game == Messages.AssetKindEngine() || game == Messages.AssetKindNone();
 }

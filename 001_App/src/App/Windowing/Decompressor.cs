@@ -537,11 +537,12 @@ internal static class Decompressor
 
     /// <summary>
     /// Copies byte by byte so an overlapping source repeats freshly written bytes. The source start
-    /// must not be negative, and the write must fit in the destination.
+    /// must not be negative and must lie in the bytes already written, and the write must fit in
+    /// the destination.
     /// </summary>
     private static bool WmvCopyMatch(Span<byte> destination, ref int destinationOffset, int match, int length)
     {
-        if (match < 0 || destinationOffset + length > destination.Length)
+        if (match < 0 || match >= destinationOffset || destinationOffset + length > destination.Length)
         {
             return false;
         }

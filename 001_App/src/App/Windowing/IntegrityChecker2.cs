@@ -86,10 +86,9 @@ namespace App.Windowing
                 CatalogItem row = await VerifyEntryAsync(item, manifest, mode, cancellationToken)
                     .ConfigureAwait(false);
                 rows.Add(row);
-                // A row with a checksum adds its size to totalInstalledBytes. A file with no
-                // reference hash is also hashed, so it lands here even though its status is
-                // unknown.
-                if (row.Checksum is not null)
+                // An ok row counts as ok and adds its size to totalInstalledBytes, whether it was
+                // hashed or passed on size alone. Every other row but a missing one is not ok.
+                if (row.GetPath() == Messages.Ok())
                 {
                     okN++;
                     totalInstalledBytes += row.GetSize();

@@ -210,9 +210,9 @@ public sealed class Manifest
     {
         System.Text.StringBuilder sb = new(4096);
 
-        // Output starts with a bare "schema_version" header line, then key=value lines; any change
-        // to order, spelling or line endings changes the signed text.
-        sb.Append("schema_version").Append('\n');
+        // Output starts with the FormatTag header line, then key=value lines; any change to order,
+        // spelling or line endings changes the signed text.
+        sb.Append(FormatTag).Append('\n');
         sb.Append("schema_version=").Append(this.SchemaVersion).Append('\n');
         sb.Append("revision=").Append(this.Revision).Append('\n');
         // Converted to UTC and written in round-trip "O" form, so the same instant gives the same

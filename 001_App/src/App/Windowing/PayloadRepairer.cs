@@ -581,8 +581,8 @@ namespace App.Windowing
             }
 
             // Results are keyed by their title, which for matched files is the catalog item's
-            // name.
-            var reported = new HashSet<string>(results.Select(r => r.Title), StringComparer.OrdinalIgnoreCase);
+            // name, with forward slashes as in the requests.
+            var reported = new HashSet<string?>(results.Select(r => r.Title?.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase);
             var known = new HashSet<string>(manifest.Files.Select(e => e.Path.Replace('\\', '/')), StringComparer.OrdinalIgnoreCase);
             foreach (string requested in only)
             {

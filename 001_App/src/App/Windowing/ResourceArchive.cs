@@ -282,7 +282,7 @@ internal sealed class ResourceBundle
 
     private static readonly string[] LanguageArchiveNames = new string[24]
     {
-        "langmd01.dat", "langmd01.dat", "langmd02.dat", "langmd02.dat", "langmd02.dat", "langmd04.dat", "langmd05.dat", "langmd05.dat", "langmd06.dat", "langmd06.dat",
+        "langmd01.dat", "langmd01.dat", "langmd02.dat", "langmd02.dat", "langmd03.dat", "langmd04.dat", "langmd05.dat", "langmd05.dat", "langmd06.dat", "langmd06.dat",
         "langmd07.dat", "langmd07.dat", "langmd08.dat", "langmd08.dat", "langmd09.dat", "langmd09.dat", "langmd10.dat", "langmd10.dat", "langmd11.dat", "langmd11.dat",
         "langmd12.dat", "langmd12.dat", "langmd13.dat", "langmd13.dat"
     };

@@ -109,6 +109,11 @@ internal static class Program
                         File.Move(target, parked);
                         displaced.Add((target, parked));
                     }
+                    else
+                    {
+                        // Nothing is parked for a file new to the install, so a rollback removes it.
+                        displaced.Add((target, target + ".old"));
+                    }
 
                     File.Copy(source, target, overwrite: true);
                     Log($"  replaced {relative}");
@@ -264,6 +269,10 @@ internal static class Program
                     // The overwrite replaces the new copy if one was already written at the
                     // original path.
                     File.Move(parked, original, overwrite: true);
+                }
+                else
+                {
+                    FileOps.DeleteEvenIfReadOnly(original);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
