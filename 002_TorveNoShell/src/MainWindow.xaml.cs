@@ -30,7 +30,7 @@ public partial class MainWindow : Window, IShellWindow
     {
         _context = context;
         // The report 003 leaves when it gives up on an update is read once, logged, and kept for the page.
-        _failedUpdate = context.Telemetry.TakePendingPlan();
+        _failedUpdate = context.Updates.TakePendingPlan();
         InitializeComponent();
 
         var window = context.Settings.Window;
@@ -53,13 +53,13 @@ public partial class MainWindow : Window, IShellWindow
     {
         try
         {
-            _pageBase = await ShellWeb.ConfigureAsync(View, _context.Settings, _context.Window);
+            _pageBase = await ShellWeb.ConfigureAsync(View, _context.Settings, _context.Install);
             View.CoreWebView2.WebMessageReceived += OnWebMessage;
             View.CoreWebView2.Navigate(_pageBase + "/");
         }
         catch (Exception ex)
         {
-            _context.Tray.WriteError("The web interface could not be opened: " + ex.Message, ex);
+            _context.Log.WriteError("The web interface could not be opened: " + ex.Message, ex);
         }
     }
 
@@ -91,22 +91,22 @@ public partial class MainWindow : Window, IShellWindow
     /// <summary>Installs the update that is staged, or the one a check stages now.</summary>
     public async Task ForceUpdateAsync()
     {
-        var staged = _context.Telemetry.FindValidStagedDirectory()
-            ?? (await _context.Telemetry.CheckForUpdateAsync()).StagingPath;
+        var staged = _context.Updates.FindValidStagedDirectory()
+            ?? (await _context.Updates.CheckForUpdateAsync()).StagingPath;
         HandOverToUpdater(staged);
     }
 
     /// <summary>Checks the release channel now; a staged update is handed over to the updater.</summary>
     public async Task CheckForUpdatesNowAsync()
     {
-        var result = await _context.Telemetry.CheckForUpdateAsync();
+        var result = await _context.Updates.CheckForUpdateAsync();
         HandOverToUpdater(result.StagingPath);
     }
 
     /// <summary>The updater replaces the shell's files once the shell has exited.</summary>
     private void HandOverToUpdater(string? staged)
     {
-        if (staged is not null && _context.Telemetry.LaunchStagedInstaller(staged))
+        if (staged is not null && _context.Updates.LaunchStagedInstaller(staged))
         {
             Application.Current.Shutdown();
         }
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, IShellWindow
     {
         if (!ShellWeb.IsAllowedOrigin(e.Source, _pageBase, _context.Settings))
         {
-            _context.Tray.WriteWarning("A page call from " + e.Source + " was refused.");
+            _context.Log.WriteWarning("A page call from " + e.Source + " was refused.");
             return;
         }
 
@@ -164,26 +164,26 @@ public partial class MainWindow : Window, IShellWindow
             case "forceUpdate": await ForceUpdateAsync(); return null;
             case "checkForUpdates": await CheckForUpdatesNowAsync(); return null;
             case "setToken":
-                _context.Gateway.SetToken(args["token"]!.GetValue<string>());
-                _ = _context.Shell.SendWithRetryAsync();
+                _context.Tokens.SetToken(args["token"]!.GetValue<string>());
+                _ = _context.ReportUploader.SendWithRetryAsync();
                 return null;
             case "failedUpdate": return _failedUpdate;
-            case "checkVersion": return await _context.Navigation.RegisterSessionAsync(_context.Host.BuildReport(_context.Window, _context.Auth, _context.Settings.ClientVersion));
-            case "playMatch": return await _context.Replays.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
-            case "spectate": return await _context.Logs.SpawnAsync(IdOf(args, "matchId"));
-            case "watchReplay": return await _context.Recordings.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));
-            case "verifyGame": return await _context.Plugins.VerifyAsync();
-            case "repairGame": return await _context.Plugins.RepairAsync(args["only"]?.AsArray().Select(path => path!.GetValue<string>()).ToList());
+            case "checkVersion": return await _context.Api.RegisterSessionAsync(_context.HashCache.BuildReport(_context.Install, _context.MachineId, _context.Settings.ClientVersion));
+            case "playMatch": return await _context.Matches.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
+            case "spectate": return await _context.SpawnService.SpawnAsync(IdOf(args, "matchId"));
+            case "watchReplay": return await _context.GameSpawner.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));
+            case "verifyGame": return await _context.IntegrityChecker.VerifyAsync();
+            case "repairGame": return await _context.IntegrityChecker.RepairAsync(args["only"]?.AsArray().Select(path => path!.GetValue<string>()).ToList());
             case "checkNetwork":
-                return await _context.Updates.ProbeAsync(_context.Settings.StunServers.Select(HostEndpoint.Parse).ToList() is { Count: > 0 } stuns ? stuns : null);
+                return await _context.ConnectionPlanner.ProbeAsync(_context.Settings.StunServers.Select(HostEndpoint.Parse).ToList() is { Count: > 0 } stuns ? stuns : null);
             case "sendSupportReport":
-                return await _context.Shell.SubmitAsync(new DiagnosticReport
+                return await _context.ReportUploader.SubmitAsync(new DiagnosticReport
                 {
                     Description = args["description"]?.GetValue<string>(),
                     ClientVersion = _context.Settings.ClientVersion,
                 });
-            case "pendingResults": return _context.Notifications.GetByAccount(_context.Gateway.TokenId, _context.Gateway.SessionId);
-            case "flushResults": _context.Notifications.RequestFlush(); return null;
+            case "pendingResults": return _context.PendingResults.GetByAccount(_context.Tokens.TokenId, _context.Tokens.SessionId);
+            case "flushResults": _context.PendingResults.RequestFlush(); return null;
             default: throw new NotSupportedException("No such shell call: " + call);
         }
     }

@@ -15,48 +15,48 @@ public sealed class ShellContext
 {
     public required ShellSettings Settings { get; init; }
 
-    public required GameInstall Window { get; init; }
+    public required GameInstall Install { get; init; }
 
-    public required ShellApiClient Navigation { get; init; }
+    public required ShellApiClient Api { get; init; }
 
-    public required SessionTokenProvider Gateway { get; init; }
+    public required SessionTokenProvider Tokens { get; init; }
 
-    public required FileHashCache Host { get; init; }
-    public required IVersionSource Auth { get; init; }
+    public required FileHashCache HashCache { get; init; }
+    public required IVersionSource MachineId { get; init; }
 
-    public required HostDiscoveryService Catalog { get; init; }
+    public required HostDiscoveryService HostDiscovery { get; init; }
 
-    public required TunnelDiscoveryService Profiles { get; init; }
+    public required TunnelDiscoveryService TunnelDiscovery { get; init; }
 
-    public required RelayRegistry Downloads { get; init; }
+    public required RelayRegistry Relays { get; init; }
 
-    public required ConnectionPlanner Updates { get; init; }
+    public required ConnectionPlanner ConnectionPlanner { get; init; }
 
-    public required ClockSync Launcher { get; init; }
+    public required ClockSync ClockSync { get; init; }
 
-    public required RulesetManifest Rulesets { get; init; }
+    public required RulesetManifest RulesetManifest { get; init; }
 
-    public required RulesetCatalog Matches { get; init; }
+    public required RulesetCatalog RulesetCatalog { get; init; }
 
-    public required TunnelShim Lobby { get; init; }
+    public required TunnelShim TunnelShim { get; init; }
 
-    public required SpawnSynchronizer Replays { get; init; }
+    public required SpawnSynchronizer Matches { get; init; }
 
-    public required GameSpawner Recordings { get; init; }
+    public required GameSpawner GameSpawner { get; init; }
 
-    public required SpawnService Logs { get; init; }
+    public required SpawnService SpawnService { get; init; }
 
-    public required UpdateService Telemetry { get; init; }
+    public required UpdateService Updates { get; init; }
 
-    public required PackageSource Players { get; init; }
+    public required PackageSource PackageSource { get; init; }
 
-    public required GameIntegrityChecker Plugins { get; init; }
+    public required GameIntegrityChecker IntegrityChecker { get; init; }
 
-    public required FileSystemAccess Sessions { get; init; }
+    public required FileSystemAccess FileSystemAccess { get; init; }
 
-    public required PendingReportUploader Shell { get; init; }
+    public required PendingReportUploader ReportUploader { get; init; }
 
-    public required PendingResultQueue Notifications { get; init; }
+    public required PendingResultQueue PendingResults { get; init; }
 
-    public required ILogSink Tray { get; init; }
+    public required ILogSink Log { get; init; }
 }
