@@ -154,25 +154,24 @@ public partial class App:Application
 			return;
 		}
 
-		var overlayPipe = new FileHashCache();
-		var changeLog = new MachineIdProvider(paths.CacheMetaPath());
-		var sessionState = new TunnelShim();
-		var launchGate = new GameLauncher(paths,
+		var hashCache = new FileHashCache();
+		var machineId = new MachineIdProvider(paths.CacheMetaPath());
+		var tunnelShim = new TunnelShim();
+		var gameLauncher = new GameLauncher(paths,
 			_log,
 			() => _housekeeping?.OnGameExited());
-		var bestOverlay =
-			new HostDiscoveryService(_log);
-		var egosOverlay = new TunnelDiscoveryService(_log);
-		var tunnelSelector = new RelayRegistry(
+		var hostDiscovery = new HostDiscoveryService(_log);
+		var tunnelDiscovery = new TunnelDiscoveryService(_log);
+		var relays = new RelayRegistry(
 			 ct => api.GetTunnelsAsync(null, ct),
 			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText81()), _log, null);
-		var updater = new ConnectionPlanner(
-			bestOverlay,
-			egosOverlay,
-			tunnelSelector,
+		var connectionPlanner = new ConnectionPlanner(
+			hostDiscovery,
+			tunnelDiscovery,
+			relays,
 			_log);
 
-		var startupChecks = new ClockSync(_log, null);
+		var clockSync = new ClockSync(_log, null);
 		_rulesetsDirectory = paths.CachePath();
 		var cleanRulesetsOnStartup = paths.HasPriorInstall();
 
@@ -191,10 +190,10 @@ public partial class App:Application
 			RulesetCleaner.Wipe(
 				 paths.CachePath(), m => _log.WriteInfo(m), _wipeRulesetsOnExit) > 0;
 		var loadedManifest = LoadManifest(paths, _log);
-		var rulesUpdater = RulesetCatalog.Open(
+		var rulesetCatalog = RulesetCatalog.Open(
 			 Path.Combine(paths.CachePath(), Strings.StringTable.CachedText83()), _log);
-		var rules = new MapComposer(paths, loadedManifest, _log,
-			 rulesUpdater);
+		var mapComposer = new MapComposer(paths, loadedManifest, _log,
+			 rulesetCatalog);
 		var housekeeping = new HousekeepingService(paths, _log,
 			 options.DeleteLocalRecordings, null);
 		_housekeeping = housekeeping;
@@ -217,44 +216,43 @@ public partial class App:Application
 			_log.WriteWarning(Strings.StringTable.CachedText85() + indexEx.Message);
 		}
 
-		var sync = new PendingReportUploader(
+		var reportUploader = new PendingReportUploader(
 			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
 			 () => tokens.TokenId, _log, null, null);
-		var tunnelSynchronizer = new FileSystemAccess(paths, _log,
+		var fileSystemAccess = new FileSystemAccess(paths, _log,
 			api,
 			options.ClientVersion, null, null, null,
-			sync);
+			reportUploader);
 		new InstalledVersionStamp(paths.VersionPath(), _log).Record(paths.CacheMetaPath(), null);
-		var matchController = new SpawnSynchronizer(api, paths, rules, sessionState, launchGate,
-			 overlayPipe, changeLog, _log, options.ClientVersion, housekeeping, options.WipeMatchFiles,
-			 tunnelSynchronizer, results);
-		var overlayViewModel = new MapDownloader(paths, overlayPipe);
+		var matchController = new SpawnSynchronizer(api, paths, mapComposer, tunnelShim, gameLauncher,
+			 hashCache, machineId, _log, options.ClientVersion, housekeeping, options.WipeMatchFiles,
+			 fileSystemAccess, results);
+		var mapDownloader = new MapDownloader(paths, hashCache);
 		var overlayHost = new WebOverlayHost(options, paths, _log);
-		var launcher = new GameSpawner(api, sessionState, launchGate, paths,
+		var gameSpawner = new GameSpawner(api, tunnelShim, gameLauncher, paths,
 			 _log,
-			 rules, overlayViewModel,
+			 mapComposer, mapDownloader,
 			 overlayHost,
 			 housekeeping,
 			 () => false
 		);
-		var appLauncher = new 
-			SpawnService(api, launcher, paths, _log);
-		var serverStatusMonitor = new PackageSource(_log, null);
-		var upnpPortForwarder = new UpdateService(api, _http,
-			 serverStatusMonitor, paths, options, _log);
-	var bestUpdater = new ManifestUpdater(api,
-		 new PackageVerifier(serverStatusMonitor, _log),
-		 paths,
-		 tunnelSynchronizer,
-		 new InstallLocation(new RegistryReader(),
-			  _log),
-		 _log, null);
-		var tunnelStats = new GameIntegrityChecker(paths, UpdateService.GetBaseDirectoryPath, options.ClientVersion,
+		var spawnService = new SpawnService(api, gameSpawner, paths, _log);
+		var packageSource = new PackageSource(_log, null);
+		var updateService = new UpdateService(api, _http,
+			 packageSource, paths, options, _log);
+		var manifestUpdater = new ManifestUpdater(api,
+			 new PackageVerifier(packageSource, _log),
+			 paths,
+			 fileSystemAccess,
+			 new InstallLocation(new RegistryReader(),
+				  _log),
+			 _log, null);
+		var integrityChecker = new GameIntegrityChecker(paths, UpdateService.GetBaseDirectoryPath, options.ClientVersion,
 			 new ManifestFetcher(api, _http, options, _log),
-			upnpPortForwarder,
-			serverStatusMonitor, _log, null,
+			updateService,
+			packageSource, _log, null,
 			options.DisableUpdateCheck,
-			bestUpdater);
+			manifestUpdater);
 
 		_reporter = new ErrorReporter(_http, options.ApiBaseUrl, options.ClientVersion);
 		// From here on, logged errors are also forwarded to the reporter; the null-conditional
@@ -294,24 +292,24 @@ public partial class App:Application
 			Install = paths,
 			Api = api,
 			Tokens = tokens,
-			HashCache = overlayPipe,
-			MachineId = changeLog,
-			HostDiscovery = bestOverlay,
-			TunnelDiscovery = egosOverlay,
-			Relays = tunnelSelector,
-			ConnectionPlanner = updater,
-			ClockSync = startupChecks,
+			HashCache = hashCache,
+			MachineId = machineId,
+			HostDiscovery = hostDiscovery,
+			TunnelDiscovery = tunnelDiscovery,
+			Relays = relays,
+			ConnectionPlanner = connectionPlanner,
+			ClockSync = clockSync,
 			RulesetManifest = loadedManifest,
-			RulesetCatalog = rulesUpdater,
-			TunnelShim = sessionState,
+			RulesetCatalog = rulesetCatalog,
+			TunnelShim = tunnelShim,
 			Matches = matchController,
-			GameSpawner = launcher,
-			SpawnService = appLauncher,
-			Updates = upnpPortForwarder,
-			PackageSource = serverStatusMonitor,
-			IntegrityChecker = tunnelStats,
-			FileSystemAccess = tunnelSynchronizer,
-			ReportUploader = sync,
+			GameSpawner = gameSpawner,
+			SpawnService = spawnService,
+			Updates = updateService,
+			PackageSource = packageSource,
+			IntegrityChecker = integrityChecker,
+			FileSystemAccess = fileSystemAccess,
+			ReportUploader = reportUploader,
 			PendingResults = results,
 			Log = _log,
 		};
@@ -322,8 +320,8 @@ public partial class App:Application
 		MainWindow = main;
 		main.Show();
 
-		// Checks run after the window is shown, with no cancellation.
-		startupChecks.SyncAsync(api, CancellationToken.None);
+		// The clock sync runs after the window is shown, with no cancellation.
+		clockSync.SyncAsync(api, CancellationToken.None);
 	}
 
 	static GameInstall ResolveGamePaths(ShellSettings options, string baseDirectory)
