@@ -75,13 +75,13 @@ public sealed class GameSpawner
         IProgress<SpawnProgress>? progress = null,
         CancellationToken ct = default)
     {
-        void Report(FlagDelta step, string message, uint value = 0u)
+        void Report(SpawnStep step, string message, uint value = 0u)
         {
             _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.ProgressStepInfix()}{step}{Messages.ValueSeparator()}{message}");
             progress?.Report(new SpawnProgress(step, message, value));
         }
 
-        Report(FlagDelta.Initial, Messages.FetchingPayload());
+        Report(SpawnStep.Preparing, Messages.FetchingPayload());
         var payload = await _client.GetSpawnPayloadAsync(sessionId, ct).ConfigureAwait(false);
         if (payload is null)
         {
@@ -95,7 +95,7 @@ public sealed class GameSpawner
             return await LaunchReplayAsync(sessionId, payload, progress, ct).ConfigureAwait(false);
         }
 
-        Report(FlagDelta.Secondary, Messages.PreparingReplayDirectory());
+        Report(SpawnStep.PreparingReplay, Messages.PreparingReplayDirectory());
         var cacheDir = Path.Combine(_install.InstallPath(), Messages.ReplayDirectoryName());
         Directory.CreateDirectory(cacheDir);
         var replayPath = Path.Combine(cacheDir, Messages.ReplayFileName());
@@ -177,7 +177,7 @@ public sealed class GameSpawner
         IProgress<SpawnProgress>? progress,
         CancellationToken ct)
     {
-        void Report(FlagDelta step, string message, uint value = 0u)
+        void Report(SpawnStep step, string message, uint value = 0u)
         {
             _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.ProgressStepInfix()}{step}{Messages.ValueSeparator()}{message}");
             progress?.Report(new SpawnProgress(step, message, value));
@@ -188,7 +188,7 @@ public sealed class GameSpawner
             return Fail(Report, Messages.ArtifactMissing());
         }
 
-        Report(FlagDelta.Secondary, Messages.PreparingReplayDirectory());
+        Report(SpawnStep.PreparingReplay, Messages.PreparingReplayDirectory());
         var replayDir = Path.Combine(_install.InstallPath(), Messages.ReplayDirectoryName());
         Directory.CreateDirectory(replayDir);
         // Clears every file a previous run could have left in the shared replay directory, so
@@ -267,8 +267,8 @@ public sealed class GameSpawner
             _isSpectateRun = _spectatePlugin();
             _tunnelShim.WritePlan(BuildLaunchPlan(payload), _install.LauncherPath());
             _log.WriteInfo(Messages.LaunchPlanWritten());
-            Report(FlagDelta.Third, Messages.LaunchingGame());
-            Report(FlagDelta.Fourth, Messages.GameRunning());
+            Report(SpawnStep.Launching, Messages.LaunchingGame());
+            Report(SpawnStep.Running, Messages.GameRunning());
             if (_isSpectateRun)
             {
                 try
@@ -317,11 +317,11 @@ public sealed class GameSpawner
                     }
                 }
 
-                Report(FlagDelta.Fifth, summary);
+                Report(SpawnStep.Completed, summary);
                 var outcome = ApplyResults(new SpawnOutcome(true, null, replayBytes, session.ExitCode(), null));
                 if (!outcome.Succeeded)
                 {
-                    Report(FlagDelta.Sixth, outcome.Error ?? Messages.UnknownFailure());
+                    Report(SpawnStep.Failed, outcome.Error ?? Messages.UnknownFailure());
                 }
 
                 // The replay is deleted here and again in the finally. The second call does nothing
@@ -644,7 +644,7 @@ public sealed class GameSpawner
         CancellationToken ct = default,
         bool forceRefresh = false)
     {
-        void Report(FlagDelta step, string message, uint value = 0u)
+        void Report(SpawnStep step, string message, uint value = 0u)
         {
             _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.ProgressStepInfix()}{step}{Messages.ValueSeparator()}{message}");
             progress?.Report(new SpawnProgress(step, message, value));
@@ -691,8 +691,8 @@ public sealed class GameSpawner
         _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_isSpectateRun ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
         _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LauncherPath());
         _log.WriteInfo(string.Concat(Messages.AuxFileStatePrefix(), auxPresent ? Messages.PresentLabel() : Messages.AbsentLabel()));
-        Report(FlagDelta.Third, Messages.LaunchingGame());
-        Report(FlagDelta.Fourth, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());
+        Report(SpawnStep.Launching, Messages.LaunchingGame());
+        Report(SpawnStep.Running, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());
         if (_isSpectateRun)
         {
             try
@@ -749,11 +749,11 @@ public sealed class GameSpawner
             {
             }
 
-            Report(FlagDelta.Fifth, $"{Messages.CompletedSummaryPrefix()}{replayBytes}{Messages.FileSizeInfix()}{fileBytes}{Messages.SummaryCloseSuffix()}");
+            Report(SpawnStep.Completed, $"{Messages.CompletedSummaryPrefix()}{replayBytes}{Messages.FileSizeInfix()}{fileBytes}{Messages.SummaryCloseSuffix()}");
             var result = outcome with { ReplayBytes = replayBytes };
             if (!result.Succeeded)
             {
-                Report(FlagDelta.Sixth, result.Error ?? Messages.UnknownFailure());
+                Report(SpawnStep.Failed, result.Error ?? Messages.UnknownFailure());
             }
 
             _housekeeping?.Flush();
@@ -769,7 +769,7 @@ public sealed class GameSpawner
         }
     }
 
-    private async Task<bool> ComposeMapsAsync(SpawnPayload payload, Action<FlagDelta, string, uint> report, CancellationToken ct)
+    private async Task<bool> ComposeMapsAsync(SpawnPayload payload, Action<SpawnStep, string, uint> report, CancellationToken ct)
     {
         // Without map services, map preparation is skipped and counted as success, so the launch
         // goes ahead without composed maps.
@@ -781,8 +781,8 @@ public sealed class GameSpawner
 
         try
         {
-            report(FlagDelta.Initial, Messages.DownloadingMap(), 0u);
-            var mapPath = await _maps.DownloadMapAsync(payload, message => report(FlagDelta.Initial, message, 0u), ct).ConfigureAwait(false);
+            report(SpawnStep.Preparing, Messages.DownloadingMap(), 0u);
+            var mapPath = await _maps.DownloadMapAsync(payload, message => report(SpawnStep.Preparing, message, 0u), ct).ConfigureAwait(false);
             var layout = _composer.Compose(mapPath, payload, false);
             _log.WriteInfo($"{Messages.MapComposedPrefix()}{layout.Entries().Count}{Messages.EntriesSuffix()}");
             return true;
@@ -882,9 +882,9 @@ public sealed class GameSpawner
     /// Reports the failure as the final step and returns an outcome with no exit code and zero
     /// bytes.
     /// </summary>
-    private static SpawnOutcome Fail(Action<FlagDelta, string, uint> report, string message)
+    private static SpawnOutcome Fail(Action<SpawnStep, string, uint> report, string message)
     {
-        report(FlagDelta.Sixth, message, 0u);
+        report(SpawnStep.Failed, message, 0u);
         return new SpawnOutcome(false, message, 0L, null, null);
     }
 }

@@ -36,13 +36,13 @@ public sealed class SpawnService
     {
         // Each stage is logged and reported with a fixed zero value in the third SpawnProgress
         // field.
-        void Report(FlagDelta stage, string message)
+        void Report(SpawnStep stage, string message)
         {
             _logger.WriteInfo($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.StageSeparator()}{stage}{Messages.MessageSeparator()}{message}");
             progress?.Report(new SpawnProgress(stage, message, 0u));
         }
 
-        Report(FlagDelta.Initial, Messages.FetchingSpawnPayload());
+        Report(SpawnStep.Preparing, Messages.FetchingSpawnPayload());
         var spawn = await _gateway.GetSpawnPayloadAsync(spawnId, cancellationToken).ConfigureAwait(false);
         if (spawn is null)
         {
@@ -78,7 +78,7 @@ public sealed class SpawnService
         IProgress<SpawnProgress>? progress,
         CancellationToken cancellationToken)
     {
-        void Report(FlagDelta stage, string message)
+        void Report(SpawnStep stage, string message)
         {
             _logger.WriteInfo($"{Messages.SpawnLogPrefix()}{spawnId}{Messages.StageSeparator()}{stage}{Messages.MessageSeparator()}{message}");
             progress?.Report(new SpawnProgress(stage, message, 0u));
@@ -94,7 +94,7 @@ public sealed class SpawnService
         DeleteIfExists(Path.Combine(sessionsDir, Messages.StaleFile4()));
         DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.PrimaryStaleFile));
         DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.SecondaryStaleFile));
-        Report(FlagDelta.Initial, Messages.PreparingSpawn());
+        Report(SpawnStep.Preparing, Messages.PreparingSpawn());
 
         try
         {

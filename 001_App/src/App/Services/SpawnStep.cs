@@ -3,12 +3,12 @@ namespace App.Services;
 /// <summary>
 /// Members carry implicit values 0 to 5, so inserting or reordering shifts stored numbers.
 /// </summary>
-public enum FlagDelta
+public enum SpawnStep
 {
-    Initial,
-    Secondary,
-    Third,
-    Fourth,
-    Fifth,
-    Sixth
+    Preparing,
+    PreparingReplay,
+    Launching,
+    Running,
+    Completed,
+    Failed
 }
