@@ -173,7 +173,7 @@ public sealed class PendingResultTests : TempFolderTest
         Assert.Equal(TimeSpan.FromMinutes(2), RetryPolicy.ComputeDelay(2, TimeSpan.FromMinutes(2)));
 
         var hinted = new ApiException(HttpStatusCode.TooManyRequests, new ApiError { Error = "rate_limited", RetryAfterSeconds = 900 }, "429");
-        Assert.Equal(FlagAlpha.Transient, RetryPolicy.ClassifyFailure(hinted));
+        Assert.Equal(FailureKind.Transient, RetryPolicy.ClassifyFailure(hinted));
         Assert.Equal(TimeSpan.FromMinutes(5), RetryPolicy.ComputeDelay(1, RetryPolicy.GetRetryAfter(hinted)));
     }
 }

@@ -201,15 +201,15 @@ public sealed class SpawnSynchronizer
         }
         catch (Exception ex)
         {
-            FlagAlpha kind = RetryPolicy.ClassifyFailure(ex);
+            FailureKind kind = RetryPolicy.ClassifyFailure(ex);
             PendingResultEntry entry;
             // This kind of failure is only logged. It is neither queued nor rethrown, so posted
             // stays null and the run ends as ResultPosted with the no-result detail.
-            if (kind == FlagAlpha.Alpha)
+            if (kind == FailureKind.AlreadyClosed)
             {
                 log.WriteInfo(Messages.CU() + spawnId + Messages.Pr());
             }
-            else if (kind == FlagAlpha.Transient && !observer && pendingResults != null
+            else if (kind == FailureKind.Transient && !observer && pendingResults != null
                 && (entry = TryEnqueuePendingResult(spawnId, user, report, session.EndedAt(), ex)) != null)
             {
                 queued = true;

@@ -151,12 +151,12 @@ public sealed class PendingResultQueue : IDisposable
                     {
                         // This classification is reported as delivered and removes the entry like
                         // a success.
-                        case FlagAlpha.Alpha:
+                        case FailureKind.AlreadyClosed:
                             Complete(entry, delivered: true, Messages.Qc());
                             continue;
                         // This classification abandons the entry at once, even if its deadline has
                         // not passed.
-                        case FlagAlpha.Gamma:
+                        case FailureKind.Permanent:
                             log.WriteWarning($"{Messages.EY()}{entry.MatchId}{Messages.QD()}{entry.Attempts}{Messages.q()}{Describe(failure)}{Messages.Qd()}");
                             Complete(entry, delivered: false, Messages.QE());
                             continue;

@@ -58,32 +58,32 @@ public static class RetryPolicy
         return TimeSpan.FromSeconds(seconds);
     }
 
-    public static FlagAlpha ClassifyFailure(Exception exception)
+    public static FailureKind ClassifyFailure(Exception exception)
     {
         if (exception is TokenMismatchException)
-            return FlagAlpha.Transient;
+            return FailureKind.Transient;
         if (exception is ApiException apiException)
         {
             var status = (int)apiException.StatusCode;
             // A 409 means success-equivalent only when the error code is exactly
-            // MatchAlreadyClosed (ordinal, case-sensitive); every other conflict is Gamma.
+            // MatchAlreadyClosed (ordinal, case-sensitive); every other conflict is Permanent.
             if (status == 409)
                 return string.Equals(apiException.Error?.Error, ApiErrorCodes.MatchAlreadyClosed, StringComparison.Ordinal)
-                    ? FlagAlpha.Alpha
-                    : FlagAlpha.Gamma;
+                    ? FailureKind.AlreadyClosed
+                    : FailureKind.Permanent;
             // Auth expiry, timeouts, too-early, upgrade, rate limiting and all 5xx are retried;
-            // remaining 4xx codes are Gamma.
+            // remaining 4xx codes are Permanent.
             if (status is 401 or 408 or 425 or 426 or 429 || status >= 500)
-                return FlagAlpha.Transient;
-            return FlagAlpha.Gamma;
+                return FailureKind.Transient;
+            return FailureKind.Permanent;
         }
         // Cancellation, network, I/O, timeout and malformed-JSON failures are treated as
         // retryable.
         if (exception is OperationCanceledException or HttpRequestException or System.IO.IOException
             or TimeoutException or System.Text.Json.JsonException)
         {
-            return FlagAlpha.Transient;
+            return FailureKind.Transient;
         }
-        return FlagAlpha.Gamma;
+        return FailureKind.Permanent;
     }
 }

@@ -3,9 +3,9 @@ namespace App.Services;
 /// <summary>
 /// Members carry implicit values 0 to 2, so reordering changes any stored number.
 /// </summary>
-public enum FlagAlpha
+public enum FailureKind
 {
-    Alpha,
+    AlreadyClosed,
     Transient,
-    Gamma
+    Permanent
 }
