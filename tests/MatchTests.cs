@@ -141,7 +141,7 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         Assert.Equal(ReportedOutcome.Loss, entry.Report!.Outcome);
         Assert.Equal(run.Session.EndedAt() + RetryPolicy.RetryWindow, entry.Deadline);
         // The page's list: the signed-in user's queued results, filed under the token's session.
-        Assert.Equal(_match, Assert.Single(_results.GetByAccount(_tokens.TokenId, _tokens.SessionId)).MatchId);
+        Assert.Equal(_match, Assert.Single(_results.GetByAccount(_tokens.UserId, _tokens.SessionId)).MatchId);
         Assert.Equal(ClientState.ResultQueued, _states.Last().State);
         Assert.Contains(Uploads(), upload => (string?)upload!["kind"] == "replay");
     }

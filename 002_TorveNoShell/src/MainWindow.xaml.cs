@@ -182,7 +182,7 @@ public partial class MainWindow : Window, IShellWindow
                     Description = args["description"]?.GetValue<string>(),
                     ClientVersion = _context.Settings.ClientVersion,
                 });
-            case "pendingResults": return _context.Notifications.GetByAccount(_context.Gateway.TokenId, _context.Gateway.SessionId);
+            case "pendingResults": return _context.Notifications.GetByAccount(_context.Gateway.UserId, _context.Gateway.SessionId);
             case "flushResults": _context.Notifications.RequestFlush(); return null;
             default: throw new NotSupportedException("No such shell call: " + call);
         }

@@ -10,7 +10,7 @@ public sealed class SessionTokenProvider : IStringProvider
     {
         this.token = value;
     }
-    public Guid? TokenId => JwtReader.GetUserId(this.token);
+    public Guid? UserId => JwtReader.GetUserId(this.token);
     /// <summary>The token's session ("sid"), the player a match's queued result is filed under; null without one.</summary>
     public Guid? SessionId => JwtReader.GetSessionId(this.token);
     public ValueTask<string?> ReadTextAsync(CancellationToken cancellation = default)
