@@ -14,9 +14,9 @@ internal sealed class BlowfishCipher
 
         _key = new uint[18];
         _sBox = new uint[4, 256];
-        for (int i = 0; i < 18; i++) _key[i] = Constants.KeyInit[i];
+        for (int i = 0; i < 18; i++) _key[i] = BlowfishConstants.KeyInit[i];
         for (int s = 0; s < 4; s++)
-            for (int x = 0; x < 256; x++) _sBox[s, x] = Constants.SBoxInit[s * 256 + x];
+            for (int x = 0; x < 256; x++) _sBox[s, x] = BlowfishConstants.SBoxInit[s * 256 + x];
 
         int j = 0;
         for (int i = 0; i < 18; i++)
@@ -37,7 +37,7 @@ internal sealed class BlowfishCipher
         uint a = 0, b = 0;
         for (int i = 0; i < 18; i += 2)
         {
-            Encrypt_(ref a, ref b);
+            EncryptBlock(ref a, ref b);
             _key[i] = a;
             _key[i + 1] = b;
         }
@@ -46,14 +46,14 @@ internal sealed class BlowfishCipher
         {
             for (int i = 0; i < 256; i += 2)
             {
-                Encrypt_(ref a, ref b);
+                EncryptBlock(ref a, ref b);
                 _sBox[s, i] = a;
                 _sBox[s, i + 1] = b;
             }
         }
     }
 
-    private uint Func_(uint x)
+    private uint F(uint x)
     {
         // The high byte indexes box 0 and the low byte box 3.
         uint a = _sBox[0, x >> 24];
@@ -63,14 +63,14 @@ internal sealed class BlowfishCipher
         return ((a + b) ^ c) + d;
     }
 
-    private void Encrypt_(ref uint x, ref uint y)
+    private void EncryptBlock(ref uint x, ref uint y)
     {
         uint a = x;
         uint b = y;
         for (int i = 0; i < 16; i++)
         {
             a ^= _key[i];
-            b ^= Func_(a);
+            b ^= F(a);
             (a, b) = (b, a);
         }
         (a, b) = (b, a);
@@ -78,7 +78,7 @@ internal sealed class BlowfishCipher
         y = b ^ _key[16];
     }
 
-    private void Decrypt_(ref uint x, ref uint y)
+    private void DecryptBlock(ref uint x, ref uint y)
     {
         uint a = x;
         uint b = y;
@@ -86,7 +86,7 @@ internal sealed class BlowfishCipher
         for (int i = 17; i > 1; i--)
         {
             a ^= _key[i];
-            b ^= Func_(a);
+            b ^= F(a);
             (a, b) = (b, a);
         }
         (a, b) = (b, a);
@@ -102,7 +102,7 @@ internal sealed class BlowfishCipher
         {
             uint a = GetU32(cipher, i);
             uint b = GetU32(cipher, i + 4);
-            Decrypt_(ref a, ref b);
+            DecryptBlock(ref a, ref b);
             SetU32(plain, i, a);
             SetU32(plain, i + 4, b);
         }

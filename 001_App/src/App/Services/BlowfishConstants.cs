@@ -4,7 +4,7 @@ namespace App.Services;
 /// Blowfish's standard initial tables: the fractional hexadecimal digits of pi, taken eight at a
 /// time, first the 18 subkeys and then the four 256-entry boxes, box after box.
 /// </summary>
-internal static class Constants
+internal static class BlowfishConstants
 {
     public static readonly uint[] KeyInit =
     [
