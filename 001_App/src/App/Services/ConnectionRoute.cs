@@ -13,17 +13,17 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
     /// here must be added to each of them.
     /// </summary>
     private ConnectionPath path;
-    private string address;
+    private string reason;
 
     /// <summary>
     /// 初始化 <see cref="ConnectionRoute"/> 类型的新实例.
     /// </summary>
     /// <param name="path">连接路径</param>
-    /// <param name="address">说明</param>
-    public ConnectionRoute(ConnectionPath path, string address)
+    /// <param name="reason">说明</param>
+    public ConnectionRoute(ConnectionPath path, string reason)
     {
         this.path = path;
-        this.address = address;
+        this.reason = reason;
     }
 
     /// <summary>
@@ -49,15 +49,15 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
     /// <summary>
     /// 获取说明.
     /// </summary>
-    public string GetAddress() => address;
+    public string GetReason() => reason;
 
     /// <summary>
     /// 设置说明.
     /// </summary>
     /// <param name="value">说明</param>
-    public void SetAddress(string value)
+    public void SetReason(string value)
     {
-        address = value;
+        reason = value;
     }
 
     /// <summary>
@@ -88,12 +88,10 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
         builder.Append(" = ");
         builder.Append(GetPath().ToString());
         builder.Append(", ");
-        // The second value is labelled "Reason" rather than by the field name, because it holds
-        // the explanation for the chosen path.
         builder.Append("Reason");
         builder.Append(" = ");
         // The cast to object lets a null reason append nothing instead of failing.
-        builder.Append((object?)GetAddress());
+        builder.Append((object?)GetReason());
         return true;
     }
 
@@ -110,7 +108,7 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
     /// 返回当前实例的哈希值.
     /// </summary>
     /// <returns>处理后的结果对象</returns>
-    public override int GetHashCode() => (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<ConnectionPath>.Default.GetHashCode(path)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(address);
+    public override int GetHashCode() => (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<ConnectionPath>.Default.GetHashCode(path)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(reason);
     /// <summary>
     /// 执行 equals.
     /// </summary>
@@ -120,7 +118,7 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
     /// 执行 equals.
     /// </summary>
     /// <param name="other">other</param>
-    public bool Equals(ConnectionRoute? other) => ReferenceEquals(this, other) || (other is not null && EqualityContract == other.EqualityContract && EqualityComparer<ConnectionPath>.Default.Equals(path, other.path) && EqualityComparer<string>.Default.Equals(address, other.address));
+    public bool Equals(ConnectionRoute? other) => ReferenceEquals(this, other) || (other is not null && EqualityContract == other.EqualityContract && EqualityComparer<ConnectionPath>.Default.Equals(path, other.path) && EqualityComparer<string>.Default.Equals(reason, other.reason));
     /// <summary>
     /// 克隆当前对象.
     /// </summary>
@@ -135,16 +133,16 @@ public sealed class ConnectionRoute : IEquatable<ConnectionRoute>
         // Copies both fields and shares the reason string, which is fine because strings are
         // immutable.
         path = original.path;
-        address = original.address;
+        reason = original.reason;
     }
     /// <summary>
     /// 解构当前对象.
     /// </summary>
     /// <param name="path">连接路径</param>
-    /// <param name="address">说明</param>
-    public void Deconstruct(out ConnectionPath path, out string address)
+    /// <param name="reason">说明</param>
+    public void Deconstruct(out ConnectionPath path, out string reason)
     {
         path = GetPath();
-        address = GetAddress();
+        reason = GetReason();
     }
 }
