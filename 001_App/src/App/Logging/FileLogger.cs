@@ -26,7 +26,7 @@ public sealed class FileLogger : ILogSink, IDisposable
         // Runs before rotation so a plain-text file is removed before an encrypted logger appends
         // to it.
         if (isEncrypted)
-            RestoreStoredLogIfPlainText();
+            DeletePlainTextLogs();
         Directory.CreateDirectory(Path.GetDirectoryName(logPath));
         RotateIfOversized();
         // Append mode keeps earlier entries, and ReadWrite sharing lets other readers and writers
@@ -79,13 +79,13 @@ public sealed class FileLogger : ILogSink, IDisposable
         }
     }
 
-    private void RestoreStoredLogIfPlainText()
+    private void DeletePlainTextLogs()
     {
         try
         {
-            var encryptedTextPath = _logPath + Messages.tH();
-            if (File.Exists(encryptedTextPath))
-                File.Delete(encryptedTextPath);
+            var backupPath = _logPath + Messages.tH();
+            if (File.Exists(backupPath))
+                File.Delete(backupPath);
 
             if (!File.Exists(_logPath))
                 return;
