@@ -43,8 +43,7 @@ public sealed class ManifestFetcher : IAsyncFetcher
                 // When the release's current package is this name, its URL is used as is.
                 // Otherwise the folder segment is rewritten. A null rebase falls through to the
                 // default URL.
-                var resolved = string.Equals(release.Current, packageName, StringComparison.Ordinal) ? release.ManifestUrl : RebaseManifestUrl(release.ManifestUrl, packageName);
-                manifestUrl = resolved;
+                manifestUrl = string.Equals(release.Current, packageName, StringComparison.Ordinal) ? release.ManifestUrl : RebaseManifestUrl(release.ManifestUrl, packageName);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ApiException)
