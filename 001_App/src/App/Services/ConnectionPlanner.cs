@@ -47,13 +47,13 @@ public sealed class ConnectionPlanner(HostDiscoveryService hostDiscovery, Tunnel
     /// <summary>
     /// 根据本机与各对端的探测结果选择连接路径.
     /// </summary>
-    /// <param name="target">本机探测结果</param>
+    /// <param name="local">本机探测结果</param>
     /// <param name="peers">对端探测结果</param>
     /// <param name="relayRequired">是否要求中继</param>
     /// <param name="directOverride">是否忽略中继要求</param>
-    public static ConnectionRoute ChoosePath(NetworkDetectionResult target, IReadOnlyList<PeerNetworkInfo> peers, bool relayRequired, bool directOverride = false)
+    public static ConnectionRoute ChoosePath(NetworkDetectionResult local, IReadOnlyList<PeerNetworkInfo> peers, bool relayRequired, bool directOverride = false)
     {
-        ArgumentNullException.ThrowIfNull(target);
+        ArgumentNullException.ThrowIfNull(local);
         ArgumentNullException.ThrowIfNull(peers);
         // An explicit relay requirement wins over every probe result unless the direct override is
         // set.
@@ -64,14 +64,14 @@ public sealed class ConnectionPlanner(HostDiscoveryService hostDiscovery, Tunnel
 
         // Every peer sharing our public address is treated as the same network. At least one peer
         // is required, because All over an empty list would be true.
-        if (target.HasExternalEndpoint() && peers.Count > 0 && peers.All(peer => string.Equals(peer.GetExternalAddress(), target.GetExternalAddress(), StringComparison.Ordinal)))
+        if (local.HasExternalEndpoint() && peers.Count > 0 && peers.All(peer => string.Equals(peer.GetExternalAddress(), local.GetExternalAddress(), StringComparison.Ordinal)))
         {
             return new ConnectionRoute(ConnectionPath.Lan, Messages.SameExternalAddressReason());
         }
 
         // Without our own public endpoint, peers cannot reach us directly, so relay is the only
         // option.
-        if (!target.HasExternalEndpoint())
+        if (!local.HasExternalEndpoint())
         {
             return new ConnectionRoute(ConnectionPath.Relay, Messages.NoExternalEndpointReason());
         }
@@ -83,14 +83,14 @@ public sealed class ConnectionPlanner(HostDiscoveryService hostDiscovery, Tunnel
             return new ConnectionRoute(ConnectionPath.Relay, Messages.SymmetricPeerReason());
         }
 
-        if (target.GetNatBehaviour() == NatBehaviour.Symmetric)
+        if (local.GetNatBehaviour() == NatBehaviour.Symmetric)
         {
             return new ConnectionRoute(ConnectionPath.Relay, Messages.SymmetricLocalReason());
         }
 
         // An undetermined NAT on any side also falls back to relay; direct P2P is chosen only when
         // every NAT type is known and none is symmetric.
-        if (peers.Any(peer => peer.GetNatBehaviour() == NatBehaviour.Unknown) || target.GetNatBehaviour() == NatBehaviour.Unknown)
+        if (peers.Any(peer => peer.GetNatBehaviour() == NatBehaviour.Unknown) || local.GetNatBehaviour() == NatBehaviour.Unknown)
         {
             return new ConnectionRoute(ConnectionPath.Relay, Messages.UnknownNatReason());
         }
