@@ -182,7 +182,7 @@ public partial class MainWindow : Window, IShellWindow
                     Description = args["description"]?.GetValue<string>(),
                     ClientVersion = _context.Settings.ClientVersion,
                 });
-            case "pendingResults": return _context.PendingResults.GetByAccount(_context.Tokens.TokenId, _context.Tokens.SessionId);
+            case "pendingResults": return _context.PendingResults.GetByAccount(_context.Tokens.UserId, _context.Tokens.SessionId);
             case "flushResults": _context.PendingResults.RequestFlush(); return null;
             default: throw new NotSupportedException("No such shell call: " + call);
         }
