@@ -9,5 +9,5 @@ namespace App.Configuration;
 public static class FileQuarantine
 {
     public static bool IsProtectedFile(string fileName) =>
-        PayloadRepairer.RequiredFolders.Contains(fileName, StringComparer.OrdinalIgnoreCase);
+        PayloadRepairer.RequiredFiles.Contains(fileName, StringComparer.OrdinalIgnoreCase);
 }

@@ -389,7 +389,7 @@ namespace App.Windowing
 
         private string? FindMissingRequiredFile(Manifest manifest, CatalogInventory inventory)
         {
-            foreach (string required in RequiredFolders)
+            foreach (string required in RequiredFiles)
             {
                 FileEntry? entry = manifest.Files.FirstOrDefault(e => NormalizeRel(e.Path).Equals(required, StringComparison.OrdinalIgnoreCase));
                 if (entry == null || entry.Accept.Count == 0)
@@ -725,7 +725,7 @@ namespace App.Windowing
         /// Required files are compared against normalised manifest paths, ignoring case, in this
         /// order. The first problem found is the one reported.
         /// </summary>
-        public static readonly IReadOnlyList<string> RequiredFolders = [Messages.Ib(), Messages.IA()];
+        public static readonly IReadOnlyList<string> RequiredFiles = [Messages.Ib(), Messages.IA()];
 
         internal static bool IsPrimaryEntry(FileEntry entry)
         {
