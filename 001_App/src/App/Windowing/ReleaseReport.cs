@@ -3,12 +3,12 @@ namespace App.Windowing;
 using System.Collections.Generic;
 
 /// <summary>
-/// Reason defaults to null and IsComplete to false, so a report built without them reads as
-/// incomplete with no reason given.
+/// Reason defaults to null and ChangedFiles to false, so a report built without them reads as
+/// having changed no file, with no reason given.
 /// </summary>
 public sealed record ReleaseReport(bool Succeeded,
                                    IReadOnlyList<ReleaseInfo> Items,
-                                   IReadOnlyList<SourceLocation> Warnings,
+                                   IReadOnlyList<SourceLocation> Sources,
                                    string Message,
                                    string? Reason = null,
-                                   bool IsComplete = false);
+                                   bool ChangedFiles = false);
