@@ -91,7 +91,7 @@ public sealed class ManifestTests : TempFolderTest
         ReleaseReport report = await updater.SyncGameFiles();
 
         Assert.True(report.Succeeded, report.Message);
-        Assert.Equal(3, report.Items.Count(i => i.IsActive));
+        Assert.Equal(3, report.Items.Count(i => i.Repaired));
         Assert.Equal(theme, File.ReadAllBytes(Path.Combine(Game, "theme.mix")));
         Assert.Equal(expand, File.ReadAllBytes(Path.Combine(Game, "expand.mix")));
         Assert.Equal(connector, File.ReadAllBytes(Path.Combine(Game, "RA2MP.dll")));
@@ -162,7 +162,7 @@ public sealed class ManifestTests : TempFolderTest
         ReleaseReport report = await updater.SyncGameFiles();
 
         Assert.False(report.Succeeded);
-        Assert.Equal("no_legitimate_source", Assert.Single(report.Items).Owner);
+        Assert.Equal("no_legitimate_source", Assert.Single(report.Items).Status);
         Assert.False(File.Exists(Path.Combine(Game, "expand.mix")));
     }
 

@@ -460,7 +460,7 @@ public sealed class GameIntegrityChecker
         {
             return (message: "", failures: 0);
         }
-        int fixedCount = report.Items.Count((ReleaseInfo f) => f.IsActive);
+        int fixedCount = report.Items.Count((ReleaseInfo f) => f.Repaired);
         _log.WriteInfo(Messages.Sy() + fixedCount + Messages.Sw() + (report.Items.Count - fixedCount) + Messages.SZ());
         return CollectRetailFailures(report.Items, repaired, blocked);
     }
@@ -470,17 +470,17 @@ public sealed class GameIntegrityChecker
         List<ReleaseInfo> list2 = new List<ReleaseInfo>();
         foreach (ReleaseInfo item in files)
         {
-            if (item.IsActive)
+            if (item.Repaired)
             {
                 repaired.Add("game/" + item.Title);
                 continue;
             }
-            string text2 = item.Owner;
+            string text2 = item.Status;
             // These four reasons are shown to the player as blocked files. Any other failure is
             // collected as a release failure.
             if (text2 == Messages.kG() || text2 == Messages.kg() || text2 == Messages.kH() || text2 == Messages.kh())
             {
-                blocked.Add(new BlockedFile("game/" + item.Title, item.Owner));
+                blocked.Add(new BlockedFile("game/" + item.Title, item.Status));
             }
             else
             {
@@ -489,7 +489,7 @@ public sealed class GameIntegrityChecker
         }
         // Counts every failed item, including the blocked ones. Example: three failed, two with a
         // blocking reason, gives num2 = 3 but failures = 1.
-        int num2 = files.Count((ReleaseInfo f) => !f.IsActive);
+        int num2 = files.Count((ReleaseInfo f) => !f.Repaired);
         if (num2 == 0 && list2.Count == 0)
         {
             return (message: "", failures: 0);
@@ -497,7 +497,7 @@ public sealed class GameIntegrityChecker
         List<string> list3 = new List<string>(2);
         if (num2 > 0)
         {
-            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.IsActive).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
+            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.Repaired).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
         }
         if (list2.Count > 0)
         {

@@ -602,9 +602,9 @@ namespace App.Windowing
         {
             // Repaired counts active results. Skipped-category and known-but-unreported entries
             // are left out of the failure count.
-            int repaired = results.Count(r => r.IsActive);
-            List<ReleaseInfo> unsourced = results.Where(r => r.Owner == Messages.lE()).ToList();
-            int failed = results.Count(r => !r.IsActive && r.Owner != Messages.LY() && r.Owner != Messages.Kj());
+            int repaired = results.Count(r => r.Repaired);
+            List<ReleaseInfo> unsourced = results.Where(r => r.Status == Messages.lE()).ToList();
+            int failed = results.Count(r => !r.Repaired && r.Status != Messages.LY() && r.Status != Messages.Kj());
 
             // The summary prefers naming up to five unsourced files over a plain failure count,
             // since those need the player to supply a source.

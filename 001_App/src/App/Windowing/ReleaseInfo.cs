@@ -6,8 +6,8 @@ namespace App.Windowing;
 /// and every text agree.
 /// </summary>
 public sealed record ReleaseInfo(string Title,
-                                 bool IsActive,
-                                 string Owner,
+                                 bool Repaired,
+                                 string Status,
                                  string Source,
                                  string Edition,
                                  string Note);
