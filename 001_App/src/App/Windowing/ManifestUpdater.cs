@@ -17,13 +17,13 @@ public sealed class ManifestUpdater
     private readonly ILogSink log;
     private readonly Func<bool> gameIsRunning;
 
-    public ManifestUpdater(ShellApiClient verifier, PackageVerifier packages, GameInstall plans, FileSystemAccess backups, InstallLocation executor, ILogSink logger, Func<bool>? gameIsRunning = null)
+    public ManifestUpdater(ShellApiClient apiClient, PackageVerifier packageVerifier, GameInstall gameInstall, FileSystemAccess fileSystem, InstallLocation installLocation, ILogSink logger, Func<bool>? gameIsRunning = null)
     {
-        apiClient = verifier ?? throw new ArgumentNullException(nameof(verifier));
-        packageVerifier = packages ?? throw new ArgumentNullException(nameof(packages));
-        gameInstall = plans ?? throw new ArgumentNullException(nameof(plans));
-        fileSystem = backups ?? throw new ArgumentNullException(nameof(backups));
-        installLocation = executor ?? throw new ArgumentNullException(nameof(executor));
+        this.apiClient = apiClient ?? throw new ArgumentNullException(nameof(apiClient));
+        this.packageVerifier = packageVerifier ?? throw new ArgumentNullException(nameof(packageVerifier));
+        this.gameInstall = gameInstall ?? throw new ArgumentNullException(nameof(gameInstall));
+        this.fileSystem = fileSystem ?? throw new ArgumentNullException(nameof(fileSystem));
+        this.installLocation = installLocation ?? throw new ArgumentNullException(nameof(installLocation));
         log = logger ?? throw new ArgumentNullException(nameof(logger));
         // The only optional dependency, so null is allowed here.
         this.gameIsRunning = gameIsRunning;
