@@ -83,7 +83,7 @@ public sealed class ManifestTests : TempFolderTest
         await using var serverScope = server;
         server.Put("/api/v1/texts/" + Sha1(expand), expand);          // no local copy: downloaded
 
-        CatalogInventory before = await updater.FetchVerifiedManifest(OwnershipState.Owned);
+        CatalogInventory before = await updater.CheckGameFiles(OwnershipState.Owned);
         Assert.Equal("problems", before.Status);
         Assert.Equal(["expand.mix"], before.Missing);
         Assert.Equal(["RA2MP.dll", "theme.mix"], before.Modified.Order());
@@ -96,7 +96,7 @@ public sealed class ManifestTests : TempFolderTest
         Assert.Equal(expand, File.ReadAllBytes(Path.Combine(Game, "expand.mix")));
         Assert.Equal(connector, File.ReadAllBytes(Path.Combine(Game, "RA2MP.dll")));
         Assert.Equal("theme MUSIC", File.ReadAllText(Path.Combine(Game, "theme.mix.before-ironcurtain")));
-        Assert.Equal("ok", (await updater.FetchVerifiedManifest(OwnershipState.Owned)).Status);
+        Assert.Equal("ok", (await updater.CheckGameFiles(OwnershipState.Owned)).Status);
     }
 
     [Fact]
@@ -113,7 +113,7 @@ public sealed class ManifestTests : TempFolderTest
             Entry("ra2.mix", "westwood_required", ra2), artEntry, engineEntry));
         await using var serverScope = server;
 
-        CatalogInventory check = await updater.FetchVerifiedManifest(OwnershipState.Unowned);
+        CatalogInventory check = await updater.CheckGameFiles(OwnershipState.Unowned);
 
         Assert.Equal(["art.mix", "gamemd.exe"], check.Modified.Order());
         Assert.Equal((1, 2, ra2.LongLength), (check.OkCount, check.NotOkCount, check.TotalInstalledBytes));

@@ -190,7 +190,7 @@ public sealed class GameIntegrityChecker
         {
             // A failure here only logs a warning and leaves the report without release files.
             // Cancellation still propagates.
-            result = await _gameFiles.FetchVerifiedManifest(OwnershipState.Unowned, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            result = await _gameFiles.CheckGameFiles(OwnershipState.Unowned, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {

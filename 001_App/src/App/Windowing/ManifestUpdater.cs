@@ -72,30 +72,29 @@ public sealed class ManifestUpdater
         }
 
         // When this returns null, failure holds the reason to log.
-        Manifest? inventory = packageVerifier.Verify(payload, out string failure);
-        if (inventory == null)
+        Manifest? manifest = packageVerifier.Verify(payload, out string failure);
+        if (manifest == null)
         {
             log.WriteWarning("The trusted release manifest could not be parsed: " + failure);
         }
 
-        return inventory;
+        return manifest;
     }
 
     /// <summary>
     /// Returns null despite the non-nullable type when no manifest is available, so callers must
     /// check for it.
     /// </summary>
-    public async Task<CatalogInventory> FetchVerifiedManifest(OwnershipState options = OwnershipState.Unowned, CancellationToken ct = default)
+    public async Task<CatalogInventory> CheckGameFiles(OwnershipState mode = OwnershipState.Unowned, CancellationToken ct = default)
     {
-        Manifest? inventory = await FetchManifest(ct).ConfigureAwait(false);
-        if (inventory == null)
+        Manifest? manifest = await FetchManifest(ct).ConfigureAwait(false);
+        if (manifest == null)
         {
             return null!;
         }
 
-        IntegrityChecker2 planner = new(gameInstall, log, null);
-        CatalogInventory plan = await planner.VerifyAsync(inventory, options, ct).ConfigureAwait(false);
-        return plan;
+        IntegrityChecker2 checker = new(gameInstall, log, null);
+        return await checker.VerifyAsync(manifest, mode, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -104,17 +103,16 @@ public sealed class ManifestUpdater
     /// </summary>
     public async Task<ReleaseReport> SyncGameFiles(IReadOnlyList<string>? only = null, CancellationToken ct = default)
     {
-        Manifest? inventory = await FetchManifest(ct).ConfigureAwait(false);
-        if (inventory == null)
+        Manifest? manifest = await FetchManifest(ct).ConfigureAwait(false);
+        if (manifest == null)
         {
             return null!;
         }
 
-        IntegrityChecker2 planner = new(gameInstall, log, null);
-        CatalogInventory plan = await planner.VerifyAsync(inventory, OwnershipState.Owned, ct).ConfigureAwait(false);
-        PayloadRepairer engine = new(gameInstall, fileSystem, installLocation, log, gameIsRunning, SendTextAsync);
-        ReleaseReport result = await engine.RepairAsync(inventory, plan, only, null, ct).ConfigureAwait(false);
-        return result;
+        IntegrityChecker2 checker = new(gameInstall, log, null);
+        CatalogInventory inventory = await checker.VerifyAsync(manifest, OwnershipState.Owned, ct).ConfigureAwait(false);
+        PayloadRepairer repairer = new(gameInstall, fileSystem, installLocation, log, gameIsRunning, SendTextAsync);
+        return await repairer.RepairAsync(manifest, inventory, only, null, ct).ConfigureAwait(false);
     }
 
     private Task<bool> SendTextAsync(string sha1, string tempPath, CancellationToken ct)
