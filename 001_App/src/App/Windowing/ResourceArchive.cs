@@ -214,8 +214,7 @@ internal sealed class ResourceBundle
             return;
         }
         ResourceArchive container = new ResourceArchive(File.ReadAllBytes(path));
-        string[] array = nestedNames;
-        foreach (string nestedName in array)
+        foreach (string nestedName in nestedNames)
         {
             ResourceArchive? nested = container.OpenNested(nestedName);
             if (nested != null)
