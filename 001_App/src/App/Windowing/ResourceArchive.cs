@@ -111,17 +111,17 @@ internal sealed class ResourceArchive
     /// </summary>
     public byte[]? ReadEntry(uint hash)
     {
-        if (!entries.TryGetValue(hash, out (int, int) value))
+        if (!entries.TryGetValue(hash, out (int Offset, int Size) value))
         {
             return null;
         }
-        int start = baseOffset + bodyOffset + value.Item1;
-        if (start < 0 || start + value.Item2 > data.Length)
+        int start = baseOffset + bodyOffset + value.Offset;
+        if (start < 0 || start + value.Size > data.Length)
         {
             return null;
         }
-        byte[] result = new byte[value.Item2];
-        Array.Copy(data, start, result, 0, value.Item2);
+        byte[] result = new byte[value.Size];
+        Array.Copy(data, start, result, 0, value.Size);
         return result;
     }
 
@@ -147,16 +147,16 @@ internal sealed class ResourceArchive
     public ResourceArchive? OpenNested(string name)
     {
         uint hash = CryptoHelpers.ComputeNameHash(name);
-        if (!entries.TryGetValue(hash, out (int, int) value))
+        if (!entries.TryGetValue(hash, out (int Offset, int Size) value))
         {
             return null;
         }
-        int start = baseOffset + bodyOffset + value.Item1;
-        if (start < 0 || start + value.Item2 > data.Length)
+        int start = baseOffset + bodyOffset + value.Offset;
+        if (start < 0 || start + value.Size > data.Length)
         {
             return null;
         }
-        return new ResourceArchive(data, start, value.Item2);
+        return new ResourceArchive(data, start, value.Size);
     }
 }
 
