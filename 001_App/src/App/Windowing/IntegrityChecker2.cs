@@ -118,7 +118,7 @@ namespace App.Windowing
             OwnershipState mode,
             System.Threading.CancellationToken cancellationToken)
         {
-            string foreignCommon =
+            string enforcement =
                 EnforcementResolver.Resolve(item.Enforce, catalog.EnforcementCeiling);
             string absoluteFilePath = System.IO.Path.Combine(
                 gameInstall.InstallPath(),
@@ -130,7 +130,7 @@ namespace App.Windowing
                 return item.MayBeAbsent
                     ? BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Ok(),
                         0,
                         null,
@@ -139,7 +139,7 @@ namespace App.Windowing
                         Messages.DetailOptionalAbsent())
                     : BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Missing(),
                         0,
                         null,
@@ -159,7 +159,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     0,
                     null,
@@ -175,7 +175,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     0,
                     null,
@@ -190,7 +190,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Ok(),
                     actual,
                     null,
@@ -213,7 +213,7 @@ namespace App.Windowing
                     .ConfigureAwait(false);
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Unknown(),
                     actual,
                     sha,
@@ -235,7 +235,7 @@ namespace App.Windowing
                 return exactSizeReq
                     ? BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Ok(),
                         actual,
                         null,
@@ -245,7 +245,7 @@ namespace App.Windowing
                     : BuildMismatchRow(
                         item,
                         catalog,
-                        foreignCommon,
+                        enforcement,
                         actual,
                         null,
                         Messages.DetailSizeMismatch());
@@ -263,7 +263,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     actual,
                     null,
@@ -278,7 +278,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Ok(),
                     actual,
                     actualSha,
@@ -290,7 +290,7 @@ namespace App.Windowing
             return BuildMismatchRow(
                 item,
                 catalog,
-                foreignCommon,
+                enforcement,
                 actual,
                 actualSha,
                 exactSizeReq
@@ -301,7 +301,7 @@ namespace App.Windowing
         private static CatalogItem BuildMismatchRow(
             FileEntry item,
             Manifest catalog,
-            string foreignCommon,
+            string enforcement,
             long length,
             string sha1,
             string detail)
@@ -314,7 +314,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Unknown(),
                     length,
                     sha1,
@@ -327,7 +327,7 @@ namespace App.Windowing
 
             return BuildRow(
                 item,
-                foreignCommon,
+                enforcement,
                 Messages.Modified(),
                 length,
                 sha1,
@@ -599,7 +599,7 @@ namespace App.Windowing
 
         private static CatalogItem BuildRow(
             FileEntry item,
-            string foreignCommon,
+            string enforcement,
             string status,
             long length,
             string sha1,
@@ -620,7 +620,7 @@ namespace App.Windowing
                 item.Category,
                 item.Policy,
                 item.SimRole,
-                foreignCommon,
+                enforcement,
                 sha1 is not null,
                 length,
                 item.Accept.Count > 0
@@ -630,7 +630,7 @@ namespace App.Windowing
                 edition,
                 foreign,
                 isNA
-                    && foreignCommon == Messages.EnforcementStrict(),
+                    && enforcement == Messages.EnforcementStrict(),
                 isNA
                     && item.IsSkippable,
                 item.Why,
