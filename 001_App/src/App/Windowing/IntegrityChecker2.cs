@@ -225,14 +225,14 @@ namespace App.Windowing
             // This is computed before hashing so a hash mismatch can say whether the size matched.
             // A file of 1,024 bytes whose size is accepted but whose hash is not gets the
             // same-size detail.
-            bool exactSizeReq =
+            bool sizeAccepted =
                 item.Accept.Any(s => s.Size == actual);
             // In Unowned mode only asset kinds get hashed, and any other file passes when its
             // length equals any accepted size. In Owned mode every file is hashed.
             if (mode == OwnershipState.Unowned
                 && !AssetKinds.IsAssetKind(item.SimRole))
             {
-                return exactSizeReq
+                return sizeAccepted
                     ? BuildRow(
                         item,
                         enforcement,
@@ -293,7 +293,7 @@ namespace App.Windowing
                 enforcement,
                 actual,
                 actualSha,
-                exactSizeReq
+                sizeAccepted
                     ? Messages.DetailSameSizeHashMismatch()
                     : Messages.DetailHashMismatch());
         }
@@ -610,7 +610,7 @@ namespace App.Windowing
             // Only missing, modified and corrupt rows are flagged. A row is marked for strict
             // enforcement only when its resolved enforcement is strict, and as skippable only when
             // the entry allows it.
-            bool isNA =
+            bool flagged =
                 status == Messages.Missing()
                 || status == Messages.Modified()
                 || status == Messages.Corrupt();
@@ -629,9 +629,9 @@ namespace App.Windowing
                 sha1,
                 edition,
                 foreign,
-                isNA
+                flagged
                     && enforcement == Messages.EnforcementStrict(),
-                isNA
+                flagged
                     && item.IsSkippable,
                 item.Why,
                 detail,
