@@ -32,22 +32,22 @@ public static class ReportBuilder
         }
         // The detailed form is tried first. The compact form drops the per-check list and sets
         // truncated to true, so a reader can tell details were cut.
-        var hand = BuildJson(full: true);
-        if (hand.Length <= maxChars)
+        var json = BuildJson(full: true);
+        if (json.Length <= maxChars)
         {
-            return hand;
+            return json;
         }
         // Snapshot lists are capped at 40 in both forms. So null here means even the compact body
         // exceeds maxChars.
-        hand = BuildJson(full: false);
-        return hand.Length <= maxChars ? hand : null;
+        json = BuildJson(full: false);
+        return json.Length <= maxChars ? json : null;
 
         // Both forms share one layout through this local function. Only checks and truncated
         // depend on full.
         string BuildJson(bool full)
         {
-            var df = new Dictionary<string, object?>();
-            df[Messages.ReportKey()] = new
+            var root = new Dictionary<string, object?>();
+            root[Messages.ReportKey()] = new
             {
                 kind = Messages.ReportKind(),
                 asOf,
@@ -78,7 +78,7 @@ public static class ReportBuilder
                     note = snapshot.Note,
                 },
             };
-            return JsonSerializer.Serialize(df, TorveNo.Shell.Core.Contracts.PlatformJson.Options);
+            return JsonSerializer.Serialize(root, TorveNo.Shell.Core.Contracts.PlatformJson.Options);
         }
     }
 
@@ -164,19 +164,19 @@ public static class ReportBuilder
         ArgumentNullException.ThrowIfNull(snapshot, Messages.SnapshotParamName());
         // At most 12 missing files are named, each as its file name plus the reason. With 15
         // missing, 12 are named and a tail counts the other 3.
-        var cap = snapshot.Missing.Count is 0
+        var missingList = snapshot.Missing.Count is 0
             ? Messages.NoMissingFiles()
             : string.Join(Messages.ListSeparator(), snapshot.Missing.Take(12).Select(static m => FileName(m.Path) + Messages.OpenParen() + m.Reason + Messages.CloseParen()))
               + (snapshot.Missing.Count > 12 ? Messages.MoreItemsPrefix() + (snapshot.Missing.Count - 12) + Messages.MoreItemsSuffix() : string.Empty);
-        return Messages.SummaryFilesPrefix() + snapshot.Files.Count + Messages.SummaryMissingPrefix() + snapshot.Missing.Count + Messages.SummaryMissingListPrefix() + cap + Messages.SummarySuffix();
+        return Messages.SummaryFilesPrefix() + snapshot.Files.Count + Messages.SummaryMissingPrefix() + snapshot.Missing.Count + Messages.SummaryMissingListPrefix() + missingList + Messages.SummarySuffix();
     }
 
     /// <summary>
     /// Keeps the text after the last '/'. Backslash-separated paths are returned whole.
     /// </summary>
-    private static string FileName(string u)
+    private static string FileName(string path)
     {
-        var dl = u.LastIndexOf('/');
-        return dl < 0 ? u : u[(dl + 1)..];
+        var slash = path.LastIndexOf('/');
+        return slash < 0 ? path : path[(slash + 1)..];
     }
 }
