@@ -114,12 +114,12 @@ namespace App.Windowing
 
         private async Task<CatalogItem> VerifyEntryAsync(
             FileEntry item,
-            Manifest catalog,
+            Manifest manifest,
             OwnershipState mode,
             System.Threading.CancellationToken cancellationToken)
         {
             string enforcement =
-                EnforcementResolver.Resolve(item.Enforce, catalog.EnforcementCeiling);
+                EnforcementResolver.Resolve(item.Enforce, manifest.EnforcementCeiling);
             string absoluteFilePath = System.IO.Path.Combine(
                 gameInstall.InstallPath(),
                 item.Path.Replace('/', System.IO.Path.DirectorySeparatorChar));
@@ -244,7 +244,7 @@ namespace App.Windowing
                         Messages.DetailSizeMatches())
                     : BuildMismatchRow(
                         item,
-                        catalog,
+                        manifest,
                         enforcement,
                         actual,
                         null,
@@ -289,7 +289,7 @@ namespace App.Windowing
 
             return BuildMismatchRow(
                 item,
-                catalog,
+                manifest,
                 enforcement,
                 actual,
                 actualSha,
@@ -300,7 +300,7 @@ namespace App.Windowing
 
         private static CatalogItem BuildMismatchRow(
             FileEntry item,
-            Manifest catalog,
+            Manifest manifest,
             string enforcement,
             long length,
             string sha1,
@@ -384,13 +384,13 @@ namespace App.Windowing
         }
 
         private System.Collections.Generic.List<CatalogItem> CollectExtras(
-            Manifest catalog,
+            Manifest manifest,
             System.Collections.Generic.HashSet<string> knownFileNames,
             System.Threading.CancellationToken cancellationToken)
         {
             var result = new System.Collections.Generic.List<CatalogItem>();
             // With no families there can be no extras, so the directory is never listed.
-            if (catalog.Families.Count == 0)
+            if (manifest.Families.Count == 0)
             {
                 return result;
             }
@@ -424,7 +424,7 @@ namespace App.Windowing
                     continue;
                 }
 
-                FileFamily match = catalog.Families.FirstOrDefault(
+                FileFamily match = manifest.Families.FirstOrDefault(
                     g => MatchesGlob(g.Glob, fileName));
                 if (match is null)
                 {
@@ -448,7 +448,7 @@ namespace App.Windowing
                         match.Category,
                         match.Policy,
                         match.SimRole,
-                        EnforcementResolver.Resolve(match.Enforce, catalog.EnforcementCeiling),
+                        EnforcementResolver.Resolve(match.Enforce, manifest.EnforcementCeiling),
                         false,
                         sz,
                         0,
@@ -479,7 +479,7 @@ namespace App.Windowing
         }
 
         private CatalogInventory BuildReport(
-            Manifest catalog,
+            Manifest manifest,
             OwnershipState mode,
             System.Collections.Generic.IReadOnlyList<CatalogItem> combined,
             int okN,
@@ -508,7 +508,7 @@ namespace App.Windowing
             int problems = missing.Count + modified.Count + corrupt.Count;
             // An empty manifest reports could-not-check even when extras were found. Unknown rows
             // never count as problems.
-            string status = catalog.Files.Count == 0
+            string status = manifest.Files.Count == 0
                 ? Messages.CouldNotCheck()
                 : allGood
                     ? Messages.Ok()
@@ -553,7 +553,7 @@ namespace App.Windowing
             return new CatalogInventory(
                 allGood && status == Messages.Ok(),
                 status,
-                catalog.Revision,
+                manifest.Revision,
                 mode == OwnershipState.Owned
                     ? Messages.ModeOwned()
                     : Messages.ModeUnowned(),
