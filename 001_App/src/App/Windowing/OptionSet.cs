@@ -163,17 +163,17 @@ internal sealed class OptionSet : IEquatable<OptionSet>
         System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         builder.Append(Messages.Ht());
         // A null field appends nothing, so its label is followed directly by the next label.
-        builder.Append((object?)GetKey());
+        builder.Append(GetKey());
         builder.Append(Messages.HU());
-        builder.Append((object?)GetValue());
+        builder.Append(GetValue());
         builder.Append(Messages.Hu());
-        builder.Append((object?)GetLabel());
+        builder.Append(GetLabel());
         builder.Append(Messages.HV());
-        builder.Append((object?)GetPrefix());
+        builder.Append(GetPrefix());
         builder.Append(Messages.Hv());
-        builder.Append((object?)GetSuffix());
+        builder.Append(GetSuffix());
         builder.Append(Messages.HW());
-        builder.Append((object?)GetNote());
+        builder.Append(GetNote());
         builder.Append(Messages.Hw());
         builder.Append(GetSeparator().ToString());
         builder.Append(Messages.HX());
