@@ -114,12 +114,12 @@ namespace App.Windowing
 
         private async Task<CatalogItem> VerifyEntryAsync(
             FileEntry item,
-            Manifest catalog,
+            Manifest manifest,
             OwnershipState mode,
             System.Threading.CancellationToken cancellationToken)
         {
-            string foreignCommon =
-                EnforcementResolver.Resolve(item.Enforce, catalog.EnforcementCeiling);
+            string enforcement =
+                EnforcementResolver.Resolve(item.Enforce, manifest.EnforcementCeiling);
             string absoluteFilePath = System.IO.Path.Combine(
                 gameInstall.InstallPath(),
                 item.Path.Replace('/', System.IO.Path.DirectorySeparatorChar));
@@ -130,7 +130,7 @@ namespace App.Windowing
                 return item.MayBeAbsent
                     ? BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Ok(),
                         0,
                         null,
@@ -139,7 +139,7 @@ namespace App.Windowing
                         Messages.DetailOptionalAbsent())
                     : BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Missing(),
                         0,
                         null,
@@ -159,7 +159,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     0,
                     null,
@@ -175,7 +175,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     0,
                     null,
@@ -190,7 +190,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Ok(),
                     actual,
                     null,
@@ -213,7 +213,7 @@ namespace App.Windowing
                     .ConfigureAwait(false);
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Unknown(),
                     actual,
                     sha,
@@ -225,17 +225,17 @@ namespace App.Windowing
             // This is computed before hashing so a hash mismatch can say whether the size matched.
             // A file of 1,024 bytes whose size is accepted but whose hash is not gets the
             // same-size detail.
-            bool exactSizeReq =
+            bool sizeAccepted =
                 item.Accept.Any(s => s.Size == actual);
             // In Unowned mode only asset kinds get hashed, and any other file passes when its
             // length equals any accepted size. In Owned mode every file is hashed.
             if (mode == OwnershipState.Unowned
                 && !AssetKinds.IsAssetKind(item.SimRole))
             {
-                return exactSizeReq
+                return sizeAccepted
                     ? BuildRow(
                         item,
-                        foreignCommon,
+                        enforcement,
                         Messages.Ok(),
                         actual,
                         null,
@@ -244,8 +244,8 @@ namespace App.Windowing
                         Messages.DetailSizeMatches())
                     : BuildMismatchRow(
                         item,
-                        catalog,
-                        foreignCommon,
+                        manifest,
+                        enforcement,
                         actual,
                         null,
                         Messages.DetailSizeMismatch());
@@ -263,7 +263,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Corrupt(),
                     actual,
                     null,
@@ -278,7 +278,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Ok(),
                     actual,
                     actualSha,
@@ -289,19 +289,19 @@ namespace App.Windowing
 
             return BuildMismatchRow(
                 item,
-                catalog,
-                foreignCommon,
+                manifest,
+                enforcement,
                 actual,
                 actualSha,
-                exactSizeReq
+                sizeAccepted
                     ? Messages.DetailSameSizeHashMismatch()
                     : Messages.DetailHashMismatch());
         }
 
         private static CatalogItem BuildMismatchRow(
             FileEntry item,
-            Manifest catalog,
-            string foreignCommon,
+            Manifest manifest,
+            string enforcement,
             long length,
             string sha1,
             string detail)
@@ -314,7 +314,7 @@ namespace App.Windowing
             {
                 return BuildRow(
                     item,
-                    foreignCommon,
+                    enforcement,
                     Messages.Unknown(),
                     length,
                     sha1,
@@ -327,7 +327,7 @@ namespace App.Windowing
 
             return BuildRow(
                 item,
-                foreignCommon,
+                enforcement,
                 Messages.Modified(),
                 length,
                 sha1,
@@ -384,13 +384,13 @@ namespace App.Windowing
         }
 
         private System.Collections.Generic.List<CatalogItem> CollectExtras(
-            Manifest catalog,
+            Manifest manifest,
             System.Collections.Generic.HashSet<string> knownFileNames,
             System.Threading.CancellationToken cancellationToken)
         {
             var result = new System.Collections.Generic.List<CatalogItem>();
             // With no families there can be no extras, so the directory is never listed.
-            if (catalog.Families.Count == 0)
+            if (manifest.Families.Count == 0)
             {
                 return result;
             }
@@ -424,7 +424,7 @@ namespace App.Windowing
                     continue;
                 }
 
-                FileFamily match = catalog.Families.FirstOrDefault(
+                FileFamily match = manifest.Families.FirstOrDefault(
                     g => MatchesGlob(g.Glob, fileName));
                 if (match is null)
                 {
@@ -448,7 +448,7 @@ namespace App.Windowing
                         match.Category,
                         match.Policy,
                         match.SimRole,
-                        EnforcementResolver.Resolve(match.Enforce, catalog.EnforcementCeiling),
+                        EnforcementResolver.Resolve(match.Enforce, manifest.EnforcementCeiling),
                         false,
                         sz,
                         0,
@@ -479,7 +479,7 @@ namespace App.Windowing
         }
 
         private CatalogInventory BuildReport(
-            Manifest catalog,
+            Manifest manifest,
             OwnershipState mode,
             System.Collections.Generic.IReadOnlyList<CatalogItem> combined,
             int okN,
@@ -508,7 +508,7 @@ namespace App.Windowing
             int problems = missing.Count + modified.Count + corrupt.Count;
             // An empty manifest reports could-not-check even when extras were found. Unknown rows
             // never count as problems.
-            string status = catalog.Files.Count == 0
+            string status = manifest.Files.Count == 0
                 ? Messages.CouldNotCheck()
                 : allGood
                     ? Messages.Ok()
@@ -553,7 +553,7 @@ namespace App.Windowing
             return new CatalogInventory(
                 allGood && status == Messages.Ok(),
                 status,
-                catalog.Revision,
+                manifest.Revision,
                 mode == OwnershipState.Owned
                     ? Messages.ModeOwned()
                     : Messages.ModeUnowned(),
@@ -599,7 +599,7 @@ namespace App.Windowing
 
         private static CatalogItem BuildRow(
             FileEntry item,
-            string foreignCommon,
+            string enforcement,
             string status,
             long length,
             string sha1,
@@ -610,7 +610,7 @@ namespace App.Windowing
             // Only missing, modified and corrupt rows are flagged. A row is marked for strict
             // enforcement only when its resolved enforcement is strict, and as skippable only when
             // the entry allows it.
-            bool isNA =
+            bool flagged =
                 status == Messages.Missing()
                 || status == Messages.Modified()
                 || status == Messages.Corrupt();
@@ -620,7 +620,7 @@ namespace App.Windowing
                 item.Category,
                 item.Policy,
                 item.SimRole,
-                foreignCommon,
+                enforcement,
                 sha1 is not null,
                 length,
                 item.Accept.Count > 0
@@ -629,9 +629,9 @@ namespace App.Windowing
                 sha1,
                 edition,
                 foreign,
-                isNA
-                    && foreignCommon == Messages.EnforcementStrict(),
-                isNA
+                flagged
+                    && enforcement == Messages.EnforcementStrict(),
+                flagged
                     && item.IsSkippable,
                 item.Why,
                 detail,

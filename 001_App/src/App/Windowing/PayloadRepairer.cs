@@ -389,7 +389,7 @@ namespace App.Windowing
 
         private string? FindMissingRequiredFile(Manifest manifest, CatalogInventory inventory)
         {
-            foreach (string required in RequiredFolders)
+            foreach (string required in RequiredFiles)
             {
                 FileEntry? entry = manifest.Files.FirstOrDefault(e => NormalizeRel(e.Path).Equals(required, StringComparison.OrdinalIgnoreCase));
                 if (entry == null || entry.Accept.Count == 0)
@@ -602,9 +602,9 @@ namespace App.Windowing
         {
             // Repaired counts active results. Skipped-category and known-but-unreported entries
             // are left out of the failure count.
-            int repaired = results.Count(r => r.IsActive);
-            List<ReleaseInfo> unsourced = results.Where(r => r.Owner == Messages.lE()).ToList();
-            int failed = results.Count(r => !r.IsActive && r.Owner != Messages.LY() && r.Owner != Messages.Kj());
+            int repaired = results.Count(r => r.Repaired);
+            List<ReleaseInfo> unsourced = results.Where(r => r.Status == Messages.lE()).ToList();
+            int failed = results.Count(r => !r.Repaired && r.Status != Messages.LY() && r.Status != Messages.Kj());
 
             // The summary prefers naming up to five unsourced files over a plain failure count,
             // since those need the player to supply a source.
@@ -725,7 +725,7 @@ namespace App.Windowing
         /// Required files are compared against normalised manifest paths, ignoring case, in this
         /// order. The first problem found is the one reported.
         /// </summary>
-        public static readonly IReadOnlyList<string> RequiredFolders = [Messages.Ib(), Messages.IA()];
+        public static readonly IReadOnlyList<string> RequiredFiles = [Messages.Ib(), Messages.IA()];
 
         internal static bool IsPrimaryEntry(FileEntry entry)
         {
