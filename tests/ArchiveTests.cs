@@ -113,7 +113,7 @@ public sealed class ArchiveTests : TempFolderTest
         Assert.Empty(Decompressor.DecodeBase64Pairs(new Fragments([new("1", "a")]), "1"));
     }
 
-    private sealed class Fragments(IReadOnlyList<KeyValuePair<string, string>> all) : ISota5DownloadReporter
+    private sealed class Fragments(IReadOnlyList<KeyValuePair<string, string>> all) : IFragmentReader
     {
         public IReadOnlyList<KeyValuePair<string, string>> ReadFragments(string firstFragment) => all;
     }

@@ -11,7 +11,7 @@ internal static class Decompressor
     private const int MatchDone = 3;
     private const int MatchNext = 4;
 
-    public static byte[] DecodeBase64Pairs(ISota5DownloadReporter reporter, string firstFragment)
+    public static byte[] DecodeBase64Pairs(IFragmentReader reporter, string firstFragment)
     {
         var fragments = reporter.ReadFragments(firstFragment);
         if (fragments.Count == 0)

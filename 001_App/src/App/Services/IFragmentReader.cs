@@ -4,7 +4,7 @@ namespace App.Services;
 /// Reads the base64 fragments of one download, starting at the named first fragment: each a key
 /// (its number, when numbered) and its text.
 /// </summary>
-public interface ISota5DownloadReporter
+public interface IFragmentReader
 {
     IReadOnlyList<KeyValuePair<string, string>> ReadFragments(string firstFragment);
 }
