@@ -173,12 +173,12 @@ public sealed class UpdateServiceTests : TempFolderTest
         }));
 
         Assert.Equal(1, UpdaterTests.RunUpdater("--plan", planPath).Code);
-        var report = service.TakePendingPlan();
+        var report = service.TakeFailedUpdateReport();
 
         Assert.NotNull(report);
         Assert.Equal(NewVersion, report.Version);
         Assert.Equal(3, report.Attempts);
         Assert.Contains("incomplete", report.Reason);
-        Assert.Null(service.TakePendingPlan());
+        Assert.Null(service.TakeFailedUpdateReport());
     }
 }

@@ -24,13 +24,13 @@ public partial class MainWindow : Window, IShellWindow
 {
     private readonly ShellContext _context;
     private string _pageBase = string.Empty;
-    private readonly PendingPlan? _failedUpdate;
+    private readonly FailedUpdateReport? _failedUpdate;
 
     public MainWindow(ShellContext context)
     {
         _context = context;
         // The report 003 leaves when it gives up on an update is read once, logged, and kept for the page.
-        _failedUpdate = context.Telemetry.TakePendingPlan();
+        _failedUpdate = context.Telemetry.TakeFailedUpdateReport();
         InitializeComponent();
 
         var window = context.Settings.Window;

@@ -31,7 +31,7 @@ public sealed record VerifyResult(SyncRole Status,
                                   string? Error);
 
 /// <summary>The report the updater writes to Updater/update-failed.json once an update has failed for good.</summary>
-public sealed class PendingPlan
+public sealed class FailedUpdateReport
 {
     [JsonPropertyName("version")]
     public string Version { get; init; } = string.Empty;

@@ -170,7 +170,7 @@ public sealed partial class UpdateService : IMerger
     /// <summary>
     /// 读取并删除一次性的待处理结果文件。
     /// </summary>
-    public PendingPlan? TakePendingPlan()
+    public FailedUpdateReport? TakeFailedUpdateReport()
     {
         var filePath = Path.Combine(GetBaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.PendingPlanFileName);
         try
@@ -182,7 +182,7 @@ public sealed partial class UpdateService : IMerger
 
             // The file is deleted whether or not it parses, so a result is reported at most once.
             // A read failure deletes it too, so a bad file does not warn on every start.
-            var plan = JsonSerializer.Deserialize<PendingPlan>(File.ReadAllText(filePath));
+            var report = JsonSerializer.Deserialize<FailedUpdateReport>(File.ReadAllText(filePath));
             try
             {
                 File.Delete(filePath);
@@ -192,12 +192,12 @@ public sealed partial class UpdateService : IMerger
                 // 删除失败不影响读取结果。
             }
 
-            if (plan != null)
+            if (report != null)
             {
-                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{plan.Version}{Messages.PendingPlanCodeLabel}{plan.Attempts}{Messages.DetailSeparator()}{plan.Reason}");
+                _logger.WriteWarning($"{Messages.PendingPlanPrefix}{report.Version}{Messages.PendingPlanCodeLabel}{report.Attempts}{Messages.DetailSeparator()}{report.Reason}");
             }
 
-            return plan;
+            return report;
         }
         catch (Exception exception)
         {
