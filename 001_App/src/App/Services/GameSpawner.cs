@@ -155,8 +155,8 @@ public sealed class GameSpawner
         // Both helpers report failure through their return value, and it is ignored here. A
         // missing aux or extra file does not stop the launch, and LaunchSpawnAsync only records
         // whether the aux file is present.
-        await StoreReplayAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
-        await RestoreReplayAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
+        await PlaceAuxFileAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
+        await PlaceExtraFileAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
         // Always launches as a non-spectator with no forced refresh. The sealed-replay path
         // returned earlier.
         var outcome = await LaunchSpawnAsync(sessionId, payload, false, progress, ct, false).ConfigureAwait(false);
@@ -485,7 +485,7 @@ public sealed class GameSpawner
     /// Puts the extra file into place from the local cache or from the server. Returns false on any
     /// failure except cancellation, which is rethrown.
     /// </summary>
-    private async Task<bool> RestoreReplayAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
+    private async Task<bool> PlaceExtraFileAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
     {
         var targetPath = Path.Combine(cacheDir, Messages.ExtraFileName());
         try
@@ -571,7 +571,7 @@ public sealed class GameSpawner
     /// Places the aux file from cache or server. The caller learns of success only through the file
     /// existing on disk.
     /// </summary>
-    private async Task<bool> StoreReplayAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
+    private async Task<bool> PlaceAuxFileAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
     {
         var targetPath = Path.Combine(cacheDir, Messages.AuxFileName());
         var cachedPath = Path.Combine(cacheDir, Messages.CachePrefix() + payload.Settings.GameID.ToString(CultureInfo.InvariantCulture) + Messages.AuxCacheSuffix());
