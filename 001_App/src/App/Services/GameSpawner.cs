@@ -162,7 +162,7 @@ public sealed class GameSpawner
         var outcome = await LaunchSpawnAsync(sessionId, payload, false, progress, ct, false).ConfigureAwait(false);
         // The pending upload runs after the game exits, because the game is what writes the
         // pending file.
-        await UploadCachedReplayAsync(sessionId, payload, ct).ConfigureAwait(false);
+        await UploadPendingReplayAsync(sessionId, payload, ct).ConfigureAwait(false);
         await RunHousekeeping(ct).ConfigureAwait(false);
         if (_housekeeping is not null)
         {
@@ -416,7 +416,7 @@ public sealed class GameSpawner
         return _tunnelShim.BuildPlan(payload, null);
     }
 
-    private async Task UploadCachedReplayAsync(Guid sessionId, SpawnPayload payload, CancellationToken ct)
+    private async Task UploadPendingReplayAsync(Guid sessionId, SpawnPayload payload, CancellationToken ct)
     {
         try
         {
