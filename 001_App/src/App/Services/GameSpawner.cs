@@ -433,7 +433,7 @@ public sealed class GameSpawner
             // A pending file is uploaded only if it has at least 16 bytes and its first five bytes
             // match a fixed signature. The 16-byte minimum also keeps the record-count read at
             // offset 12 within the array.
-            if (bytes.Length < 16 || bytes[0] != 73 || bytes[1] != 67 || bytes[2] != 86 || bytes[3] != 70 || bytes[4] != 89)
+            if (bytes.Length < ReplayParser.HeaderLength || !bytes.AsSpan(0, ReplayParser.Magic.Length).SequenceEqual(ReplayParser.Magic))
             {
                 _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.PendingInvalidInfix()}{bytes.Length}{Messages.PendingInvalidSuffix()}");
                 return;
