@@ -89,7 +89,7 @@ public sealed class PendingResultStore
                 // disagree with the file name are all deleted rather than retried. The name is
                 // lowercased because the "N" format is lowercase but the file name may not be.
                 if (entry == null
-                    || entry.Version != 3
+                    || entry.Version != PendingResultEntry.CurrentVersion
                     || entry.Report == null
                     || entry.Account == Guid.Empty
                     || entry.MatchId.ToString("N", CultureInfo.InvariantCulture) != embeddedName.ToLowerInvariant())
