@@ -19,9 +19,9 @@ public sealed class HousekeepingService
     public const string ResultsFileName = "spawn.results";
 
     /// <summary>The session folder's lock and state files of a running spawn.</summary>
-    public const string PrimaryStaleFile = "spawn.lock";
+    public const string SessionLockFileName = "spawn.lock";
 
-    public const string SecondaryStaleFile = "spawn.json";
+    public const string SessionStateFileName = "spawn.json";
 
     /// <summary>The direct-connection log the game's client writes beside cncnet.log.</summary>
     public const string DirectLogFileName = "cncnet_direct.log";
@@ -181,8 +181,8 @@ public sealed class HousekeepingService
     public void OnGameExited()
     {
         string sessions = Path.Combine(_install.InstallPath(), Messages.SessionsFolderName());
-        TryDelete(Path.Combine(sessions, PrimaryStaleFile));
-        TryDelete(Path.Combine(sessions, SecondaryStaleFile));
+        TryDelete(Path.Combine(sessions, SessionLockFileName));
+        TryDelete(Path.Combine(sessions, SessionStateFileName));
     }
 
     /// <summary>Tries each leftover file again, unless a game is running.</summary>

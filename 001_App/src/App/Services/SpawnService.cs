@@ -92,8 +92,8 @@ public sealed class SpawnService
         DeleteIfExists(Path.Combine(sessionsDir, Messages.StaleFile2()));
         DeleteIfExists(Path.Combine(sessionsDir, Messages.StaleFile3()));
         DeleteIfExists(Path.Combine(sessionsDir, Messages.StaleFile4()));
-        DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.PrimaryStaleFile));
-        DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.SecondaryStaleFile));
+        DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.SessionLockFileName));
+        DeleteIfExists(Path.Combine(sessionsDir, HousekeepingService.SessionStateFileName));
         Report(FlagDelta.Initial, Messages.PreparingSpawn());
 
         try
