@@ -21,7 +21,7 @@ public sealed class GameSpawner
     private readonly MapDownloader? _maps;
     private readonly IOverlayHost _overlay;
     private readonly Func<bool> _spectatePlugin;
-    private bool _isSpectateRun;
+    private bool _spectatePluginEnabled;
     private readonly HousekeepingService? _housekeeping;
 
     internal Func<LaunchSpec, CancellationToken, Task<RemoteSession>>? LaunchOverride { get; init; }
@@ -264,12 +264,12 @@ public sealed class GameSpawner
 
             // The plugin flag is read again on each launch and stored in a field, because
             // ConfigureLaunchPlan and the overlay handling both read it later.
-            _isSpectateRun = _spectatePlugin();
+            _spectatePluginEnabled = _spectatePlugin();
             _tunnelShim.WritePlan(BuildLaunchPlan(payload), _install.LauncherPath());
             _log.WriteInfo(Messages.LaunchPlanWritten());
             Report(FlagDelta.Third, Messages.LaunchingGame());
             Report(FlagDelta.Fourth, Messages.GameRunning());
-            if (_isSpectateRun)
+            if (_spectatePluginEnabled)
             {
                 try
                 {
@@ -304,7 +304,7 @@ public sealed class GameSpawner
                 {
                     // The overlay is hidden whether the launch returns, throws or is cancelled, but
                     // only if this run showed it.
-                    if (_isSpectateRun)
+                    if (_spectatePluginEnabled)
                     {
                         try
                         {
@@ -687,13 +687,13 @@ public sealed class GameSpawner
             _log.WriteWarning($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.ReplayDeleteFailedInfix()}{ex.Message}");
         }
 
-        _isSpectateRun = _spectatePlugin();
-        _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_isSpectateRun ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
+        _spectatePluginEnabled = _spectatePlugin();
+        _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_spectatePluginEnabled ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
         _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LauncherPath());
         _log.WriteInfo(string.Concat(Messages.AuxFileStatePrefix(), auxPresent ? Messages.PresentLabel() : Messages.AbsentLabel()));
         Report(FlagDelta.Third, Messages.LaunchingGame());
         Report(FlagDelta.Fourth, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());
-        if (_isSpectateRun)
+        if (_spectatePluginEnabled)
         {
             try
             {
@@ -715,7 +715,7 @@ public sealed class GameSpawner
             }
             finally
             {
-                if (_isSpectateRun)
+                if (_spectatePluginEnabled)
                 {
                     try
                     {
@@ -836,7 +836,7 @@ public sealed class GameSpawner
         }
         // This reads the flag set by the latest launch call. It must be set before this method
         // runs, as the callers do.
-        if (_isSpectateRun)
+        if (_spectatePluginEnabled)
         {
             settings.Set(Messages.SpectatePluginKey(), 1);
         }
