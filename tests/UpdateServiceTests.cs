@@ -103,7 +103,7 @@ public sealed class UpdateServiceTests : TempFolderTest
         // The plan names this program's folder as the install root; the updater is pointed at a
         // made-up install instead, and starts nothing afterwards.
         var plan = JsonNode.Parse(File.ReadAllText(Path.Combine(result.StagingPath!, UpdateService.UpdatePlanFileName)))!;
-        Assert.Equal(UpdateService.GetBaseDirectoryPath, (string?)plan["install_root"]);
+        Assert.Equal(UpdateService.BaseDirectoryPath, (string?)plan["install_root"]);
         var install = Path.Combine(Root, "launcher");
         foreach (var exe in new[] { Strings.Text39(), Strings.Text49(), Strings.Text50() })
         {
@@ -167,7 +167,7 @@ public sealed class UpdateServiceTests : TempFolderTest
         File.WriteAllText(planPath, JsonSerializer.Serialize(new UpdateManifest
         {
             Version = NewVersion,
-            InstallRoot = UpdateService.GetBaseDirectoryPath,
+            InstallRoot = UpdateService.BaseDirectoryPath,
             StagedFilesRoot = Path.Combine(stage, "files"),
             Files = ["never-staged.dat"],
         }));

@@ -249,7 +249,7 @@ public partial class App:Application
 		 new InstallLocation(new RegistryReader(),
 			  _log),
 		 _log, null);
-		var tunnelStats = new GameIntegrityChecker(paths, UpdateService.GetBaseDirectoryPath, options.ClientVersion,
+		var tunnelStats = new GameIntegrityChecker(paths, UpdateService.BaseDirectoryPath, options.ClientVersion,
 			 new ManifestFetcher(api, _http, options, _log),
 			upnpPortForwarder,
 			serverStatusMonitor, _log, null,

@@ -51,10 +51,10 @@ public sealed partial class UpdateService : IMerger
     public Action<UpdateProgress>? Progress { get; set; }
 
     /// <summary>更新暂存根目录。</summary>
-    public string GetWorkRoot => Path.Combine(_install.CacheMetaPath(), Messages.UpdateDirectoryName);
+    public string WorkRoot => Path.Combine(_install.CacheMetaPath(), Messages.UpdateDirectoryName);
 
     /// <summary>应用更新的目标根目录。</summary>
-    public static string GetBaseDirectoryPath => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, Messages.BaseDirectoryRelativePath));
+    public static string BaseDirectoryPath => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, Messages.BaseDirectoryRelativePath));
 
     /// <summary>
     /// 查找带有效更新计划与非空暂存载荷的暂存目录；损坏的暂存目录直接丢弃。
@@ -63,12 +63,12 @@ public sealed partial class UpdateService : IMerger
     {
         try
         {
-            if (!Directory.Exists(GetWorkRoot))
+            if (!Directory.Exists(WorkRoot))
             {
                 return null;
             }
 
-            foreach (var candidate in Directory.EnumerateDirectories(GetWorkRoot))
+            foreach (var candidate in Directory.EnumerateDirectories(WorkRoot))
             {
                 if (!File.Exists(Path.Combine(candidate, Messages.PlanFileName)))
                 {
@@ -138,12 +138,12 @@ public sealed partial class UpdateService : IMerger
     {
         try
         {
-            if (!Directory.Exists(GetWorkRoot))
+            if (!Directory.Exists(WorkRoot))
             {
                 return;
             }
 
-            foreach (var candidate in Directory.EnumerateDirectories(GetWorkRoot))
+            foreach (var candidate in Directory.EnumerateDirectories(WorkRoot))
             {
                 // Paths are compared case-insensitively, so keepPath must be spelled the same way
                 // as the enumerated entry apart from case. A relative or differently normalized
@@ -172,7 +172,7 @@ public sealed partial class UpdateService : IMerger
     /// </summary>
     public FailedUpdateReport? TakeFailedUpdateReport()
     {
-        var filePath = Path.Combine(GetBaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.PendingPlanFileName);
+        var filePath = Path.Combine(BaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.PendingPlanFileName);
         try
         {
             if (!File.Exists(filePath))
@@ -595,7 +595,7 @@ public sealed partial class UpdateService : IMerger
         var manifest = new UpdateManifest
         {
             Version = package.Version,
-            InstallRoot = GetBaseDirectoryPath,
+            InstallRoot = BaseDirectoryPath,
             StagedFilesRoot = Path.Combine(directory, Messages.StagingDirectoryName),
             Files = package.Files.Select(file => file.RelativePath).ToArray(),
             DeletePaths = package.Deletions,
@@ -609,7 +609,7 @@ public sealed partial class UpdateService : IMerger
     /// <summary>启动更新程序应用暂存目录中的更新计划，并传入当前进程 ID。</summary>
     public bool LaunchStagedInstaller(string stagingDirectory)
     {
-        var updaterPath = Path.Combine(GetBaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.UpdaterExecutableName);
+        var updaterPath = Path.Combine(BaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.UpdaterExecutableName);
         if (!File.Exists(updaterPath))
         {
             _logger.WriteError(Messages.UpdaterMissingPrefix + updaterPath + Messages.UpdaterMissingSuffix, null);
@@ -647,7 +647,7 @@ public sealed partial class UpdateService : IMerger
 
     private string GetVersionDirectory(string version)
     {
-        return Path.Combine(GetWorkRoot, version);
+        return Path.Combine(WorkRoot, version);
     }
 
     /// <summary>按点分整数逐段比较版本号，缺失段视为 0。</summary>
