@@ -106,7 +106,7 @@ public partial class MainWindow : Window, IShellWindow
     /// <summary>The updater replaces the shell's files once the shell has exited.</summary>
     private void HandOverToUpdater(string? staged)
     {
-        if (staged is not null && _context.Telemetry.LaunchStagedInstaller(staged))
+        if (staged is not null && _context.Telemetry.LaunchUpdater(staged))
         {
             Application.Current.Shutdown();
         }

@@ -607,7 +607,7 @@ public sealed partial class UpdateService : IMerger
     }
 
     /// <summary>启动更新程序应用暂存目录中的更新计划，并传入当前进程 ID。</summary>
-    public bool LaunchStagedInstaller(string stagingDirectory)
+    public bool LaunchUpdater(string stagingDirectory)
     {
         var updaterPath = Path.Combine(BaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.UpdaterExecutableName);
         if (!File.Exists(updaterPath))
