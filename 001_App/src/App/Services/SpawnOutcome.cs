@@ -110,7 +110,7 @@ namespace App.Services
 
         public override bool Equals(object obj)
         {
-            return obj is SpawnOutcome && Equals((SpawnOutcome)obj);
+            return obj is SpawnOutcome other && Equals(other);
         }
 
         public bool Equals(SpawnOutcome other)
