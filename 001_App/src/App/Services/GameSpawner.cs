@@ -92,7 +92,7 @@ public sealed class GameSpawner
         // use the replay cache.
         if (payload.Viewer is { IsSealedReplay: true })
         {
-            return await LaunchReplayAsync(sessionId, payload, progress, ct).ConfigureAwait(false);
+            return await LaunchSealedReplayAsync(sessionId, payload, progress, ct).ConfigureAwait(false);
         }
 
         Report(FlagDelta.Secondary, Messages.PreparingReplayDirectory());
@@ -171,7 +171,7 @@ public sealed class GameSpawner
         return outcome;
     }
 
-    private async Task<SpawnOutcome> LaunchReplayAsync(
+    private async Task<SpawnOutcome> LaunchSealedReplayAsync(
         Guid sessionId,
         SpawnPayload payload,
         IProgress<SpawnProgress>? progress,
