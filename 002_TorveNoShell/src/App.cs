@@ -247,7 +247,7 @@ public partial class App:Application
 			 new InstallLocation(new RegistryReader(),
 				  _log),
 			 _log, null);
-		var integrityChecker = new GameIntegrityChecker(paths, UpdateService.GetBaseDirectoryPath, options.ClientVersion,
+		var integrityChecker = new GameIntegrityChecker(paths, UpdateService.BaseDirectoryPath, options.ClientVersion,
 			 new ManifestFetcher(api, _http, options, _log),
 			updateService,
 			packageSource, _log, null,

@@ -24,13 +24,13 @@ public partial class MainWindow : Window, IShellWindow
 {
     private readonly ShellContext _context;
     private string _pageBase = string.Empty;
-    private readonly PendingPlan? _failedUpdate;
+    private readonly FailedUpdateReport? _failedUpdate;
 
     public MainWindow(ShellContext context)
     {
         _context = context;
         // The report 003 leaves when it gives up on an update is read once, logged, and kept for the page.
-        _failedUpdate = context.Updates.TakePendingPlan();
+        _failedUpdate = context.Updates.TakeFailedUpdateReport();
         InitializeComponent();
 
         var window = context.Settings.Window;
@@ -106,7 +106,7 @@ public partial class MainWindow : Window, IShellWindow
     /// <summary>The updater replaces the shell's files once the shell has exited.</summary>
     private void HandOverToUpdater(string? staged)
     {
-        if (staged is not null && _context.Updates.LaunchStagedInstaller(staged))
+        if (staged is not null && _context.Updates.LaunchUpdater(staged))
         {
             Application.Current.Shutdown();
         }

@@ -21,7 +21,7 @@ public sealed class GameSpawner
     private readonly MapDownloader? _maps;
     private readonly IOverlayHost _overlay;
     private readonly Func<bool> _spectatePlugin;
-    private bool _isSpectateRun;
+    private bool _spectatePluginEnabled;
     private readonly HousekeepingService? _housekeeping;
 
     internal Func<LaunchSpec, CancellationToken, Task<RemoteSession>>? LaunchOverride { get; init; }
@@ -92,7 +92,7 @@ public sealed class GameSpawner
         // use the replay cache.
         if (payload.Viewer is { IsSealedReplay: true })
         {
-            return await LaunchReplayAsync(sessionId, payload, progress, ct).ConfigureAwait(false);
+            return await LaunchSealedReplayAsync(sessionId, payload, progress, ct).ConfigureAwait(false);
         }
 
         Report(SpawnStep.PreparingReplay, Messages.PreparingReplayDirectory());
@@ -155,14 +155,14 @@ public sealed class GameSpawner
         // Both helpers report failure through their return value, and it is ignored here. A
         // missing aux or extra file does not stop the launch, and LaunchSpawnAsync only records
         // whether the aux file is present.
-        await StoreReplayAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
-        await RestoreReplayAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
+        await PlaceAuxFileAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
+        await PlaceExtraFileAsync(sessionId, payload, cacheDir, ct).ConfigureAwait(false);
         // Always launches as a non-spectator with no forced refresh. The sealed-replay path
         // returned earlier.
         var outcome = await LaunchSpawnAsync(sessionId, payload, false, progress, ct, false).ConfigureAwait(false);
         // The pending upload runs after the game exits, because the game is what writes the
         // pending file.
-        await UploadCachedReplayAsync(sessionId, payload, ct).ConfigureAwait(false);
+        await UploadPendingReplayAsync(sessionId, payload, ct).ConfigureAwait(false);
         await RunHousekeeping(ct).ConfigureAwait(false);
         if (_housekeeping is not null)
         {
@@ -171,7 +171,7 @@ public sealed class GameSpawner
         return outcome;
     }
 
-    private async Task<SpawnOutcome> LaunchReplayAsync(
+    private async Task<SpawnOutcome> LaunchSealedReplayAsync(
         Guid sessionId,
         SpawnPayload payload,
         IProgress<SpawnProgress>? progress,
@@ -264,12 +264,12 @@ public sealed class GameSpawner
 
             // The plugin flag is read again on each launch and stored in a field, because
             // ConfigureLaunchPlan and the overlay handling both read it later.
-            _isSpectateRun = _spectatePlugin();
+            _spectatePluginEnabled = _spectatePlugin();
             _tunnelShim.WritePlan(BuildLaunchPlan(payload), _install.LauncherPath());
             _log.WriteInfo(Messages.LaunchPlanWritten());
             Report(SpawnStep.Launching, Messages.LaunchingGame());
             Report(SpawnStep.Running, Messages.GameRunning());
-            if (_isSpectateRun)
+            if (_spectatePluginEnabled)
             {
                 try
                 {
@@ -304,7 +304,7 @@ public sealed class GameSpawner
                 {
                     // The overlay is hidden whether the launch returns, throws or is cancelled, but
                     // only if this run showed it.
-                    if (_isSpectateRun)
+                    if (_spectatePluginEnabled)
                     {
                         try
                         {
@@ -416,7 +416,7 @@ public sealed class GameSpawner
         return _tunnelShim.BuildPlan(payload, null);
     }
 
-    private async Task UploadCachedReplayAsync(Guid sessionId, SpawnPayload payload, CancellationToken ct)
+    private async Task UploadPendingReplayAsync(Guid sessionId, SpawnPayload payload, CancellationToken ct)
     {
         try
         {
@@ -433,7 +433,7 @@ public sealed class GameSpawner
             // A pending file is uploaded only if it has at least 16 bytes and its first five bytes
             // match a fixed signature. The 16-byte minimum also keeps the record-count read at
             // offset 12 within the array.
-            if (bytes.Length < 16 || bytes[0] != 73 || bytes[1] != 67 || bytes[2] != 86 || bytes[3] != 70 || bytes[4] != 89)
+            if (bytes.Length < ReplayParser.HeaderLength || !bytes.AsSpan(0, ReplayParser.Magic.Length).SequenceEqual(ReplayParser.Magic))
             {
                 _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.PendingInvalidInfix()}{bytes.Length}{Messages.PendingInvalidSuffix()}");
                 return;
@@ -485,7 +485,7 @@ public sealed class GameSpawner
     /// Puts the extra file into place from the local cache or from the server. Returns false on any
     /// failure except cancellation, which is rethrown.
     /// </summary>
-    private async Task<bool> RestoreReplayAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
+    private async Task<bool> PlaceExtraFileAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
     {
         var targetPath = Path.Combine(cacheDir, Messages.ExtraFileName());
         try
@@ -571,7 +571,7 @@ public sealed class GameSpawner
     /// Places the aux file from cache or server. The caller learns of success only through the file
     /// existing on disk.
     /// </summary>
-    private async Task<bool> StoreReplayAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
+    private async Task<bool> PlaceAuxFileAsync(Guid sessionId, SpawnPayload payload, string cacheDir, CancellationToken ct)
     {
         var targetPath = Path.Combine(cacheDir, Messages.AuxFileName());
         var cachedPath = Path.Combine(cacheDir, Messages.CachePrefix() + payload.Settings.GameID.ToString(CultureInfo.InvariantCulture) + Messages.AuxCacheSuffix());
@@ -687,13 +687,13 @@ public sealed class GameSpawner
             _log.WriteWarning($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.ReplayDeleteFailedInfix()}{ex.Message}");
         }
 
-        _isSpectateRun = _spectatePlugin();
-        _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_isSpectateRun ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
+        _spectatePluginEnabled = _spectatePlugin();
+        _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_spectatePluginEnabled ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
         _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LauncherPath());
         _log.WriteInfo(string.Concat(Messages.AuxFileStatePrefix(), auxPresent ? Messages.PresentLabel() : Messages.AbsentLabel()));
         Report(SpawnStep.Launching, Messages.LaunchingGame());
         Report(SpawnStep.Running, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());
-        if (_isSpectateRun)
+        if (_spectatePluginEnabled)
         {
             try
             {
@@ -715,7 +715,7 @@ public sealed class GameSpawner
             }
             finally
             {
-                if (_isSpectateRun)
+                if (_spectatePluginEnabled)
                 {
                     try
                     {
@@ -836,7 +836,7 @@ public sealed class GameSpawner
         }
         // This reads the flag set by the latest launch call. It must be set before this method
         // runs, as the callers do.
-        if (_isSpectateRun)
+        if (_spectatePluginEnabled)
         {
             settings.Set(Messages.SpectatePluginKey(), 1);
         }
