@@ -81,7 +81,7 @@ public sealed class InstallTests : TempFolderTest
         var machine = new MachineIdProvider(Path.Combine(Root, "state"));
 
         FingerprintReport report = new FileHashCache().BuildReport(install, machine, "1.2.3");
-        VersionCheck check = await api.RegisterSessionAsync(report);
+        VersionCheck check = await api.CheckVersionAsync(report);
 
         Assert.True(check.Ok && check.AllowedRated);
         using JsonDocument sent = JsonDocument.Parse(Assert.Single(server.Posted("/api/v1/agents/me/version-check")));

@@ -168,7 +168,7 @@ public partial class MainWindow : Window, IShellWindow
                 _ = _context.Shell.SendWithRetryAsync();
                 return null;
             case "failedUpdate": return _failedUpdate;
-            case "checkVersion": return await _context.Navigation.RegisterSessionAsync(_context.Host.BuildReport(_context.Window, _context.Auth, _context.Settings.ClientVersion));
+            case "checkVersion": return await _context.Navigation.CheckVersionAsync(_context.Host.BuildReport(_context.Window, _context.Auth, _context.Settings.ClientVersion));
             case "playMatch": return await _context.Replays.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
             case "spectate": return await _context.Logs.SpawnAsync(IdOf(args, "matchId"));
             case "watchReplay": return await _context.Recordings.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));

@@ -35,7 +35,7 @@ public sealed class ClockSync
         ServerStatus? resp;
         try
         {
-            resp = await session.GetProfileAsync(cancellation).ConfigureAwait(false);
+            resp = await session.GetStatusAsync(cancellation).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ApiException)
         {

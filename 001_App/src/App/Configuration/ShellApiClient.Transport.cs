@@ -26,7 +26,7 @@ public sealed partial class ShellApiClient
         }
     }
 
-    private async Task EnsureAgentSucceededAsync(HttpResponseMessage response, CancellationToken ct)
+    private async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken ct)
     {
         if (response.IsSuccessStatusCode)
         {
@@ -70,7 +70,7 @@ public sealed partial class ShellApiClient
     private async Task PostAsync<TRequest>(string path, TRequest body, CancellationToken ct)
     {
         using HttpResponseMessage resp = await SendPostAsync(path, body, ct).ConfigureAwait(false);
-        await EnsureAgentSucceededAsync(resp, ct).ConfigureAwait(false);
+        await EnsureSuccessAsync(resp, ct).ConfigureAwait(false);
     }
 
     private async Task<TResponse> PostAsync<TRequest, TResponse>(string path, TRequest body, CancellationToken ct)
@@ -92,7 +92,7 @@ public sealed partial class ShellApiClient
     /// <summary>A non-2xx response ends in ApiException; a 2xx body is read with the platform's JSON options.</summary>
     private async Task<T> ReadResponseAsync<T>(HttpResponseMessage response, CancellationToken ct)
     {
-        await EnsureAgentSucceededAsync(response, ct).ConfigureAwait(false);
+        await EnsureSuccessAsync(response, ct).ConfigureAwait(false);
         return (await response.Content.ReadFromJsonAsync<T>(PlatformJson.Options, ct).ConfigureAwait(false))!;
     }
 }

@@ -62,12 +62,12 @@ public sealed partial class ShellApiClient
         return FetchAsync<UpdateInfo>(Messages.ReleasePath() + Uri.EscapeDataString(channel), false, ct);
     }
 
-    public Task<ServerStatus> GetProfileAsync(CancellationToken ct = default)
+    public Task<ServerStatus> GetStatusAsync(CancellationToken ct = default)
     {
         return FetchAsync<ServerStatus>(Messages.StatusPath(), false, ct);
     }
 
-    public Task<VersionCheck> RegisterSessionAsync(FingerprintReport report, CancellationToken ct = default)
+    public Task<VersionCheck> CheckVersionAsync(FingerprintReport report, CancellationToken ct = default)
     {
         return PostAsync<object, VersionCheck>(Messages.VersionCheckPath(), new
         {
@@ -354,7 +354,7 @@ public sealed partial class ShellApiClient
         }
     }
 
-    public async Task<bool> SendTextAsync(string name, string path, CancellationToken ct = default)
+    public async Task<bool> DownloadTextAsync(string name, string path, CancellationToken ct = default)
     {
         try
         {
@@ -402,7 +402,7 @@ public sealed partial class ShellApiClient
         return PostAsync<MatchReport, ReconcileStatus>($"/api/v1/matches/{matchId}{Messages.ResultSuffix()}", report, ct);
     }
 
-    public async ValueTask<UserSession?> GetAccountIdAsync(CancellationToken ct = default)
+    public async ValueTask<UserSession?> GetIdentityAsync(CancellationToken ct = default)
     {
         string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
         return JwtReader.GetIdentity(token);
@@ -496,7 +496,7 @@ public sealed partial class ShellApiClient
         }
 
         using HttpResponseMessage resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
-        await EnsureAgentSucceededAsync(resp, ct).ConfigureAwait(false);
+        await EnsureSuccessAsync(resp, ct).ConfigureAwait(false);
     }
 
     // ------------------------------------------------------------------
@@ -507,7 +507,7 @@ public sealed partial class ShellApiClient
     /// Uploads one chunk at <paramref name="offset"/>. Returns the length the server
     /// reports, or null on any failure.
     /// </summary>
-    public async Task<long?> UploadBytesAsync(Guid sessionId, long offset, ReadOnlyMemory<byte> content, CancellationToken ct = default, string kind = "icx")
+    public async Task<long?> UploadChunkAsync(Guid sessionId, long offset, ReadOnlyMemory<byte> content, CancellationToken ct = default, string kind = "icx")
     {
         try
         {
@@ -541,7 +541,7 @@ public sealed partial class ShellApiClient
     /// Downloads the chunk at <paramref name="offset"/>; transfer state is read from
     /// the response headers, with defaults when a header is absent or malformed.
     /// </summary>
-    public async Task<ChunkRef> DownloadTunnelAsync(Guid sessionId, long offset, CancellationToken ct = default, string kind = "icx", int attempt = 0)
+    public async Task<ChunkRef> DownloadChunkAsync(Guid sessionId, long offset, CancellationToken ct = default, string kind = "icx", int attempt = 0)
     {
         string retry = attempt > 0
             ? Messages.AttemptQuery() + attempt.ToString(CultureInfo.InvariantCulture)
@@ -580,7 +580,7 @@ public sealed partial class ShellApiClient
         }
     }
 
-    public Task<ReleaseChannel> GetCachedAsync(CancellationToken ct = default)
+    public Task<ReleaseChannel> GetCacheReleaseAsync(CancellationToken ct = default)
     {
         return FetchAsync<ReleaseChannel>(Messages.CachedPath(), false, ct);
     }

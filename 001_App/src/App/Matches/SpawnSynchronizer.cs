@@ -186,7 +186,7 @@ public sealed class SpawnSynchronizer
         bool queued = false;
         // An explicit ticket wins over a server lookup. The lookup sits outside the try, so if it
         // fails the whole run fails before any upload starts.
-        UserSession? user = ticket ?? await api.GetAccountIdAsync(token).ConfigureAwait(false);
+        UserSession? user = ticket ?? await api.GetIdentityAsync(token).ConfigureAwait(false);
         try
         {
             if (user.HasValue)
@@ -406,7 +406,7 @@ public sealed class SpawnSynchronizer
                                 // The offset moves only to the position the server confirms. If
                                 // the reply is null, the same bytes are sent again on the next
                                 // tick.
-                                long? next = await api.UploadBytesAsync(spawnId, offset, buffer.AsMemory(0, read), token, suffix).ConfigureAwait(false);
+                                long? next = await api.UploadChunkAsync(spawnId, offset, buffer.AsMemory(0, read), token, suffix).ConfigureAwait(false);
                                 if (next.HasValue)
                                 {
                                     offset = next.Value;

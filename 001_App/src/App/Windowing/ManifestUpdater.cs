@@ -45,7 +45,7 @@ public sealed class ManifestUpdater
         ReleaseChannel release;
         try
         {
-            release = await apiClient.GetCachedAsync(ct).ConfigureAwait(false);
+            release = await apiClient.GetCacheReleaseAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -118,7 +118,7 @@ public sealed class ManifestUpdater
     }
 
     private Task<bool> SendTextAsync(string sha1, string tempPath, CancellationToken ct)
-        => apiClient.SendTextAsync(sha1, tempPath, ct);
+        => apiClient.DownloadTextAsync(sha1, tempPath, ct);
 }
 
 public sealed class Manifest
