@@ -164,7 +164,7 @@ public sealed class ConfigurationTests : TempFolderTest
         finally
         {
             FileLogger.ErrorHandler = null!;
-            reporter.Dispose2();
+            reporter.Dispose();
         }
     }
 

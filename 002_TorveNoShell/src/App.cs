@@ -394,7 +394,7 @@ public partial class App:Application
 		_housekeeping?.Sweep();
 		_housekeeping?.Flush();
 		_results?.Dispose();
-		_reporter?.Dispose2();
+		_reporter?.Dispose();
 		_http?.Dispose();
 		// The log is disposed last so the earlier cleanup steps can still write to it.
 		_log?.Dispose();

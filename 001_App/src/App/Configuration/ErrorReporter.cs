@@ -56,22 +56,22 @@ public sealed class ErrorReporter
 			// Cap check comes before any sanitizing so that once 60 reports are accepted, further
 			// calls cost almost nothing; the limit counts accepted reports only, never dropped
 			// ones.
-			if (Volatile.Read(in reportedCount) >= 60)
+			if (Volatile.Read(in reportedCount) >= MaxReports)
 			{
 				return;
 			}
 			string text = Sanitize(message);
-			string text2 = ((exception == null) ? null : Sanitize(exception.ToString()));
-			string text3 = BuildKey(text, source);
+			string details = ((exception == null) ? null : Sanitize(exception.ToString()));
+			string key = BuildKey(text, source);
 			// The count rises even for calls later dropped by the queue check, so a key's fourth
 			// sighting is always rejected, e.g. counts 1,2,3 pass and 4 returns.
-			if (duplicateCounts.AddOrUpdate(text3, 1, (string _, int c) => c + 1) > 3)
+			if (duplicateCounts.AddOrUpdate(key, 1, (string _, int c) => c + 1) > MaxDuplicates)
 			{
 				return;
 			}
 			// Count and enqueue are not atomic; concurrent callers can push the queue slightly
 			// past 100.
-			if (queue.Count >= 100)
+			if (queue.Count >= MaxQueueLength)
 			{
 				return;
 			}
@@ -83,7 +83,7 @@ public sealed class ErrorReporter
 				Id = Messages.JG(),
 				Message = ((text.Length > 2000) ? text.Substring(0, 2000) : text),
 				Source = source,
-				Details = ((text2 != null && text2.Length > 8000) ? text2.Substring(0, 8000) : text2),
+				Details = ((details != null && details.Length > 8000) ? details.Substring(0, 8000) : details),
 				Application = application
 			});
 		}
@@ -103,10 +103,10 @@ public sealed class ErrorReporter
 		{
 			if (!queue.IsEmpty)
 			{
-				List<ErrorEntry> list = new List<ErrorEntry>(10);
+				List<ErrorEntry> list = new List<ErrorEntry>(BatchSize);
 				// Takes at most 10 entries per tick; with a 5 second interval a full queue of 100
 				// drains in about 50 seconds.
-				while (list.Count < 10 && queue.TryDequeue(out var result))
+				while (list.Count < BatchSize && queue.TryDequeue(out var result))
 				{
 					list.Add(result);
 				}
@@ -158,7 +158,7 @@ public sealed class ErrorReporter
 		return (source ?? string.Empty) + Messages.Ni() + str;
 	}
 
-	public void Dispose2()
+	public void Dispose()
 	{
 		try
 		{
