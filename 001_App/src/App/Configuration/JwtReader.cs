@@ -83,44 +83,44 @@ public readonly record struct UserSession(Guid UserId, Guid? SessionId)
 
 public sealed class SessionTokenException : Exception
 {
-    public SessionTokenException(Guid userId, Guid? sessionId) : base(sessionId is null
+    public SessionTokenException(Guid expectedUserId, Guid? actualUserId) : base(actualUserId is null
         ? Localization.Messages.nm()
         : Localization.Messages.nM())
     {
-        UserId = userId;
-        SessionId = sessionId;
+        ExpectedUserId = expectedUserId;
+        ActualUserId = actualUserId;
     }
 
-    public Guid UserId { get; }
+    public Guid ExpectedUserId { get; }
 
-    public Guid? SessionId { get; }
+    public Guid? ActualUserId { get; }
 }
 
 public sealed class TokenMismatchException : Exception
 {
-    public TokenMismatchException(Guid userId, Guid? sessionId, Guid? expectedSessionId, Guid? actualSessionId)
+    public TokenMismatchException(Guid expectedUserId, Guid? actualUserId, Guid? expectedSessionId, Guid? actualSessionId)
     {
-        UserId = userId;
-        SessionId = sessionId;
+        ExpectedUserId = expectedUserId;
+        ActualUserId = actualUserId;
         ExpectedSessionId = expectedSessionId;
         ActualSessionId = actualSessionId;
     }
 
-    public Guid UserId { get; }
+    public Guid ExpectedUserId { get; }
 
-    public Guid? SessionId { get; }
+    public Guid? ActualUserId { get; }
 
     public Guid? ExpectedSessionId { get; }
 
     public Guid? ActualSessionId { get; }
 
     /// <summary>
-    /// Checks are ordered: a null SessionId wins, then a SessionId equal to UserId, then everything
+    /// Checks are ordered: a null ActualUserId wins, then an ActualUserId equal to ExpectedUserId, then everything
     /// else.
     /// </summary>
-    public string Describe => SessionId is null
+    public string Describe => ActualUserId is null
         ? Localization.Messages.ns()
-        : SessionId == UserId
+        : ActualUserId == ExpectedUserId
             ? Localization.Messages.nS()
             : Localization.Messages.nr();
 }
