@@ -13,7 +13,7 @@ public sealed partial class ShellApiClient
 {
     private async Task AttachAuthAsync(HttpRequestMessage request, CancellationToken ct)
     {
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         // An empty or missing token still lets the request go out, just without an Authorization
         // header; the server decides how to answer.
         if (string.IsNullOrEmpty(token) == false)

@@ -20,10 +20,10 @@ namespace App.Configuration;
 public sealed partial class ShellApiClient
 {
     private readonly HttpClient _http;
-    private readonly IStringProvider _cfg;
+    private readonly IStringProvider _tokens;
     private readonly ILogSink _log;
 
-    public ShellApiClient(HttpClient http, IStringProvider cfg, ILogSink log, bool skipBaseUrlSafeCheck = false)
+    public ShellApiClient(HttpClient http, IStringProvider tokens, ILogSink log, bool skipBaseUrlSafeCheck = false)
     {
         ArgumentNullException.ThrowIfNull(http);
         // The host check runs before any field is set, so a client aimed at an unlisted
@@ -36,7 +36,7 @@ public sealed partial class ShellApiClient
                 $"Refuse to send Authorization to non-{TrustedHosts.Domain}/localhost destinations.");
         }
         _http = http;
-        _cfg = cfg;
+        _tokens = tokens;
         _log = log;
     }
 
@@ -404,7 +404,7 @@ public sealed partial class ShellApiClient
 
     public async ValueTask<UserSession?> GetIdentityAsync(CancellationToken ct = default)
     {
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         return JwtReader.GetIdentity(token);
     }
 
@@ -416,7 +416,7 @@ public sealed partial class ShellApiClient
     {
         // The token is read once and the same string is both checked and sent, so a rotation
         // between the check and the send cannot put a different identity on the report.
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         Guid? userId = JwtReader.GetUserId(token);
         Guid? sessionId = JwtReader.GetSessionId(token);
         // A token with no session id yields null, which matches only when expectedSessionId is
@@ -474,7 +474,7 @@ public sealed partial class ShellApiClient
 
     public async Task SubmitRecordAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
     {
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         // The identity check runs only when an expected user is given; with null, the report goes
         // out under whatever token is present, or without auth if the token is empty.
         if (expectedUserId is Guid expected)
