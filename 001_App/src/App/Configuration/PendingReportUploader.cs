@@ -206,7 +206,7 @@ public sealed partial class PendingReportUploader
                     log.WriteInfo(Messages.Ns() + name + Messages.th());
                     continue;
                 }
-                if (read == ReportReadResult.HeldByOtherSession)
+                if (read == ReportReadResult.NotEncrypted)
                 {
                     // Encryption is required but the file is plain text, so the file is deleted,
                     // not sent.
@@ -397,7 +397,7 @@ public sealed partial class PendingReportUploader
     /// Copy of a report for sending without an account: no machine profile, game or syringe
     /// log, and only the marked lines of the shell log.
     /// </summary>
-    public static DiagnosticReport CloneReport(DiagnosticReport report)
+    public static DiagnosticReport ToAnonymousReport(DiagnosticReport report)
     {
         return new DiagnosticReport
         {
@@ -441,13 +441,13 @@ public sealed partial class PendingReportUploader
             SyringeLog = pending.SyringeLog,
             ExtraJson = pending.ExtraJson
         };
-        // Reports with no account go through CloneReport. That strips the machine profile, the
+        // Reports with no account go through ToAnonymousReport. That strips the machine profile, the
         // game and syringe logs, and the unmarked shell lines.
         if (pending.Account.HasValue)
         {
             return report;
         }
-        return CloneReport(report);
+        return ToAnonymousReport(report);
     }
 
     private static string FormatStamp(DateTimeOffset stamp)
@@ -558,10 +558,10 @@ public sealed partial class PendingReportUploader
             return ReportReadResult.ReadFailed;
         }
         // A leading '~' marks an encrypted file. Anything else is read as plain JSON.
-        bool encrypted = text.Length > 0 && text[0] == '~';
+        bool encrypted = text.Length > 0 && text[0] == LogCipher.Prefix;
         if (requireEncrypted && !encrypted)
         {
-            return ReportReadResult.HeldByOtherSession;
+            return ReportReadResult.NotEncrypted;
         }
         string json = encrypted ? LogCipher.Decrypt(text) : text;
         // A decrypt that yields null or empty, like an empty file, counts as corrupt.
@@ -615,7 +615,7 @@ public sealed partial class PendingReportUploader
         Success,
         FileNotFound,
         ReadFailed,
-        HeldByOtherSession,
+        NotEncrypted,
         Corrupt
     }
 }
