@@ -24,13 +24,13 @@ public sealed class SupportBundleCollector
     public SupportBundleCollector(
         ShellApiClient remoteClient,
         GameInstall installLayout,
-        ILogSink console,
+        ILogSink log,
         bool deleteLocalAfterSuccess = false,
         Func<bool>? gameRootMayBeInUse = null)
     {
         _remoteClient = remoteClient;
         _installLayout = installLayout;
-        _log = console;
+        _log = log;
         _deleteLocalAfterSuccess = deleteLocalAfterSuccess;
         // By default, the check for the game being in use asks ProcessDetector. Tests or callers
         // can supply their own check.
@@ -125,9 +125,9 @@ public sealed class SupportBundleCollector
                 }
 
                 TryDeleteFile(Path.Combine(_installLayout.InstallPath(), Messages.fA()));
-                foreach (string item2 in ListFiles(_installLayout.InstallPath(), Messages.TT()))
+                foreach (string file in ListFiles(_installLayout.InstallPath(), Messages.TT()))
                 {
-                    TryDeleteFile(item2);
+                    TryDeleteFile(file);
                 }
 
                 TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
@@ -226,14 +226,14 @@ public sealed class SupportBundleCollector
                 }
             }
 
-            foreach (string current2 in ListFiles(_installLayout.InstallPath(), pattern + Messages.Iy()))
+            foreach (string current in ListFiles(_installLayout.InstallPath(), pattern + Messages.Iy()))
             {
-                string fileName = Path.GetFileName(current2);
+                string fileName = Path.GetFileName(current);
                 // Strips the extra suffix so the listed name matches the base file name.
                 fileName = fileName[..^Messages.Iy().Length];
                 try
                 {
-                    sb.AppendLine($"{fileName}{Messages.im()}{FileHashCache.ComputeFileHash(current2)}{Messages.bn()}{new FileInfo(current2).Length}{Messages.tD()}");
+                    sb.AppendLine($"{fileName}{Messages.im()}{FileHashCache.ComputeFileHash(current)}{Messages.bn()}{new FileInfo(current).Length}{Messages.tD()}");
                 }
                 catch
                 {
@@ -304,9 +304,9 @@ public sealed class SupportBundleCollector
             _log.WriteInfo($"{Messages.Tv()}{kind}{Messages.aO()}{Path.GetFileName(sourcePath)}{Messages.q()}{array.Length}{Messages.pi()}");
             return true;
         }
-        catch (Exception ex3)
+        catch (Exception ex)
         {
-            _log.WriteWarning(Messages.TW() + Path.GetFileName(sourcePath) + Messages.aO() + ex3.Message);
+            _log.WriteWarning(Messages.TW() + Path.GetFileName(sourcePath) + Messages.aO() + ex.Message);
             return false;
         }
     }
@@ -320,13 +320,12 @@ public sealed class SupportBundleCollector
             return false;
         }
 
-        DateTimeOffset valueOrDefault = since.GetValueOrDefault();
         try
         {
             // The two-second tolerance keeps files written just before the cutoff, such as one
             // with a write time of 11:59:59 against a cutoff of 12:00:00. Coarse file-system
             // timestamps could otherwise drop them.
-            return File.GetLastWriteTimeUtc(path) >= valueOrDefault.UtcDateTime - WriteTimeTolerance;
+            return File.GetLastWriteTimeUtc(path) >= since.Value.UtcDateTime - WriteTimeTolerance;
         }
         catch
         {
@@ -373,9 +372,9 @@ public sealed class SupportBundleCollector
         }
 
         return list
-            .OrderByDescending<(string Path, DateTime ModifiedUtc), DateTime>((x) => x.ModifiedUtc)
-            .Take(12)
-            .Select<(string Path, DateTime ModifiedUtc), string>((x) => x.Path)
+            .OrderByDescending(x => x.ModifiedUtc)
+            .Take(MaxListedFiles)
+            .Select(x => x.Path)
             .ToList();
     }
 
@@ -385,7 +384,7 @@ public sealed class SupportBundleCollector
         {
             // Lists at most 12 top-level matches. An enumeration error gives an empty list instead
             // of throwing.
-            return Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly).Take(12).ToList();
+            return Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly).Take(MaxListedFiles).ToList();
         }
         catch
         {
