@@ -27,15 +27,15 @@ public sealed class ClockSync
     /// Returns false and leaves the previous offset unchanged when the request fails or returns no
     /// server time.
     /// </summary>
-    public async Task<bool> SyncAsync(ShellApiClient session, CancellationToken cancellation = default)
+    public async Task<bool> SyncAsync(ShellApiClient api, CancellationToken cancellation = default)
     {
-        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(api);
         // Take the timestamp before the request so the round trip can be bracketed.
         var t0 = this.local.GetUtcNow();
         ServerStatus? resp;
         try
         {
-            resp = await session.GetStatusAsync(cancellation).ConfigureAwait(false);
+            resp = await api.GetStatusAsync(cancellation).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ApiException)
         {
