@@ -42,7 +42,7 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
     {
         var rig = await GameRig.StartAsync(Root, Map, Tokens.Make(Guid.NewGuid(), Guid.NewGuid()), _log);
         (_server, _tokens, var api, var paths) = (rig.Server, rig.Tokens, rig.Api, rig.Install);
-        _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitSessionAsync, _log, null);
+        _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitResultAsync, _log, null);
         _match16 = new SpawnSynchronizer(api, paths, rig.Composer, new TunnelShim(), rig.Launcher,
             new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", rig.Housekeeping, false,
             new FileSystemAccess(paths, _log, api, "1.0.0"), _results);

@@ -26,14 +26,14 @@ public sealed class PendingResultTests : TempFolderTest
 
     private static MatchReport Report() => new() { Outcome = ReportedOutcome.Win, DurationSeconds = 321 };
 
-    /// <summary>The queue as App.cs joins it: a store in the data folder, the API client's SubmitSessionAsync, the log.</summary>
+    /// <summary>The queue as App.cs joins it: a store in the data folder, the API client's SubmitResultAsync, the log.</summary>
     private async Task<PendingResultQueue> JoinAsync(bool encrypt = false, bool realClock = false)
     {
         _server = await StandInPlatformServer.StartAsync(Path.Combine(Root, "server"));
         _tokens = new SessionTokenProvider();
         _tokens.SetToken(Tokens.Make(_user, _session));
         var api = new ShellApiClient(new HttpClient { BaseAddress = new Uri(_server.Url) }, _tokens, _log);
-        var queue = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), encrypt, _log), api.SubmitSessionAsync, _log,
+        var queue = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), encrypt, _log), api.SubmitResultAsync, _log,
             realClock ? null : () => _now);
         queue.ResultCallback = status => { lock (_outcomes) { _outcomes.Add(status); } };
         return queue;

@@ -205,7 +205,7 @@ public partial class App:Application
 			 new PendingResultStore(
 				  Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText84()),
 				  options.EncryptShellLog, _log),
-			 api.SubmitSessionAsync, _log, null);
+			 api.SubmitResultAsync, _log, null);
 		_results = results;
 		// A failed index load on the results store is logged as a warning and startup continues.
 		try

@@ -397,7 +397,7 @@ public sealed partial class ShellApiClient
     // Results
     // ------------------------------------------------------------------
 
-    public Task<ReconcileStatus> SubmitSessionAsync(Guid matchId, MatchReport report, CancellationToken ct = default)
+    public Task<ReconcileStatus> SubmitResultAsync(Guid matchId, MatchReport report, CancellationToken ct = default)
     {
         return PostAsync<MatchReport, ReconcileStatus>($"/api/v1/matches/{matchId}{Messages.ResultSuffix()}", report, ct);
     }
@@ -412,7 +412,7 @@ public sealed partial class ShellApiClient
     /// Submits a match report with the current token, refusing to send it when the
     /// token's user or session differs from the expected ones.
     /// </summary>
-    public async Task<ReconcileStatus> SubmitSessionAsync(Guid matchId, MatchReport report, Guid expectedUserId, Guid? expectedSessionId, CancellationToken ct = default)
+    public async Task<ReconcileStatus> SubmitResultAsync(Guid matchId, MatchReport report, Guid expectedUserId, Guid? expectedSessionId, CancellationToken ct = default)
     {
         // The token is read once and the same string is both checked and sent, so a rotation
         // between the check and the send cannot put a different identity on the report.

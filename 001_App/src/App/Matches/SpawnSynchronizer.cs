@@ -192,11 +192,11 @@ public sealed class SpawnSynchronizer
             if (user.HasValue)
             {
                 UserSession account = user.GetValueOrDefault();
-                posted = await api.SubmitSessionAsync(spawnId, report, account.UserId, account.SessionId, token).ConfigureAwait(false);
+                posted = await api.SubmitResultAsync(spawnId, report, account.UserId, account.SessionId, token).ConfigureAwait(false);
             }
             else
             {
-                posted = await api.SubmitSessionAsync(spawnId, report, token).ConfigureAwait(false);
+                posted = await api.SubmitResultAsync(spawnId, report, token).ConfigureAwait(false);
             }
         }
         catch (Exception ex)
