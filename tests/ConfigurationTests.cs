@@ -181,7 +181,7 @@ public sealed class ConfigurationTests : TempFolderTest
         var (server, _, tokens, api, log) = await ConnectAsync();
         await using var _ = server;
         string folder = Path.Combine(Root, "reports");
-        var uploader = new PendingReportUploader(folder, true, api.SubmitRecordAsync, () => tokens.TokenId, log, null, null);
+        var uploader = new PendingReportUploader(folder, true, api.SubmitDiagnosticsAsync, () => tokens.TokenId, log, null, null);
         server.Refuse("/api/v1/diagnostics", 503, "maintenance");
 
         Assert.Equal(ProbeStatus.Stale, await uploader.SubmitAsync(Report("game froze")));
@@ -206,7 +206,7 @@ public sealed class ConfigurationTests : TempFolderTest
         await using var _ = server;
         tokens.SetToken(null!);
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        var uploader = new PendingReportUploader(Path.Combine(Root, "reports"), false, api.SubmitRecordAsync, () => tokens.TokenId, log,
+        var uploader = new PendingReportUploader(Path.Combine(Root, "reports"), false, api.SubmitDiagnosticsAsync, () => tokens.TokenId, log,
             () => now, (wait, _) => { now += wait; return Task.CompletedTask; });
 
         Assert.Equal(ProbeStatus.Stale, await uploader.SubmitAsync(Report("signed out")));
@@ -235,8 +235,8 @@ public sealed class ConfigurationTests : TempFolderTest
         DateTimeOffset now = DateTimeOffset.UtcNow - TimeSpan.FromDays(15);
         Func<DateTimeOffset> clock = () => now;
         server.Refuse("/api/v1/diagnostics", 503, "maintenance");
-        var plain = new PendingReportUploader(folder, false, api.SubmitRecordAsync, () => tokens.TokenId, log, clock, null);
-        var encrypted = new PendingReportUploader(folder, true, api.SubmitRecordAsync, () => tokens.TokenId, log, clock, null);
+        var plain = new PendingReportUploader(folder, false, api.SubmitDiagnosticsAsync, () => tokens.TokenId, log, clock, null);
+        var encrypted = new PendingReportUploader(folder, true, api.SubmitDiagnosticsAsync, () => tokens.TokenId, log, clock, null);
         await encrypted.SubmitAsync(Report("expired"));
         now = DateTimeOffset.UtcNow;
         await plain.SubmitAsync(Report("plain"));

@@ -218,7 +218,7 @@ public partial class App:Application
 		}
 
 		var sync = new PendingReportUploader(
-			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
+			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitDiagnosticsAsync,
 			 () => tokens.TokenId, _log, null, null);
 		var tunnelSynchronizer = new FileSystemAccess(paths, _log,
 			api,

@@ -467,12 +467,12 @@ public sealed partial class ShellApiClient
     // Diagnostics
     // ------------------------------------------------------------------
 
-    public Task SubmitRecordAsync(DiagnosticReport report, CancellationToken ct = default)
+    public Task SubmitDiagnosticsAsync(DiagnosticReport report, CancellationToken ct = default)
     {
         return PostAsync<DiagnosticReport>(Messages.DiagnosticsPath(), report, ct);
     }
 
-    public async Task SubmitRecordAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
+    public async Task SubmitDiagnosticsAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
     {
         string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         // The identity check runs only when an expected user is given; with null, the report goes
