@@ -46,9 +46,9 @@ public static class LogCipher
         try
         {
             var b64 = value[1..].Trim();
-            var masked = Convert.FromBase64String(b64);
+            var full = Convert.FromBase64String(b64);
             // At least 32 bytes are needed: a 16-byte IV plus one padded AES block.
-            if (masked.Length < 32)
+            if (full.Length < 32)
                 return null;
 
             using var aes = Aes.Create();
@@ -56,10 +56,10 @@ public static class LogCipher
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
             var iv = new byte[16];
-            Buffer.BlockCopy(masked, 0, iv, 0, 16);
+            Buffer.BlockCopy(full, 0, iv, 0, 16);
             aes.IV = iv;
             using var decryptor = aes.CreateDecryptor();
-            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(masked, 16, masked.Length - 16));
+            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(full, 16, full.Length - 16));
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException)
         {
