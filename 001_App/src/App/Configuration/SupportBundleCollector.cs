@@ -11,7 +11,7 @@ namespace App.Configuration;
 /// </summary>
 public sealed class SupportBundleCollector
 {
-    private static readonly string[] BoundedRootFiles = [Messages.JB(), Messages.V(), Messages.Jb(), Messages.JC(), Messages.ij(), Messages.J(), Messages.K(), Messages.j(), Messages.Ja(), Messages.Jc(), Messages.IA(), Messages.Ib(), Messages.Ia(), Messages.iC(), Messages.ic(), Messages.hc(), Messages.hD(), Messages.NL()];
+    private static readonly string[] ReportedRootFiles = [Messages.JB(), Messages.V(), Messages.Jb(), Messages.JC(), Messages.ij(), Messages.J(), Messages.K(), Messages.j(), Messages.Ja(), Messages.Jc(), Messages.IA(), Messages.Ib(), Messages.Ia(), Messages.iC(), Messages.ic(), Messages.hc(), Messages.hD(), Messages.NL()];
     internal const int MaxListedFiles = 12;
     internal static readonly TimeSpan WriteTimeTolerance = TimeSpan.FromSeconds(2);
 
@@ -181,7 +181,7 @@ public sealed class SupportBundleCollector
         sb.AppendLine($"{Messages.Tz()}{Environment.Is64BitOperatingSystem}");
         sb.AppendLine();
         sb.AppendLine(Messages.tA());
-        foreach (string text in BoundedRootFiles)
+        foreach (string text in ReportedRootFiles)
         {
             string path = Path.Combine(_installLayout.InstallPath(), text);
             if (!File.Exists(path))
