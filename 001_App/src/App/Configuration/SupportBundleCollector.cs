@@ -265,7 +265,7 @@ public sealed class SupportBundleCollector
     {
         try
         {
-            byte[] array;
+            byte[] content;
             // FileShare.ReadWrite lets the file be read while another process still has it open
             // for writing, so a live log can be captured rather than failing on a sharing
             // violation.
@@ -273,35 +273,35 @@ public sealed class SupportBundleCollector
             {
                 // Caps each upload at 4 MB (4194304 bytes). A 10 MB file seeks 4 MB back from the
                 // end, so only the newest tail is sent; a 1 KB file is read whole from offset 0.
-                long num = Math.Min(stream.Length, 4194304L);
+                long length = Math.Min(stream.Length, 4194304L);
                 if (stream.Length > 4194304)
                 {
-                    stream.Seek(-num, SeekOrigin.End);
+                    stream.Seek(-length, SeekOrigin.End);
                 }
 
-                array = new byte[num];
+                content = new byte[length];
                 // ReadExactlyAsync fills the whole buffer or throws. If the file shrinks between
                 // reading Length and the read, the catch below reports a failure instead of
                 // sending a partial buffer.
-                await stream.ReadExactlyAsync(array, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await stream.ReadExactlyAsync(content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
             // An empty file counts as not uploaded, so callers that delete or rename on success
             // leave it in place.
-            if (array.Length == 0)
+            if (content.Length == 0)
             {
                 return false;
             }
 
             // A null result from the client is treated as a failed upload. The file is then kept
             // locally and not renamed or deleted.
-            if (await _remoteClient.UploadFileAsync(bundleId, kind, Path.GetFileName(sourcePath), array, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) == null)
+            if (await _remoteClient.UploadFileAsync(bundleId, kind, Path.GetFileName(sourcePath), content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) == null)
             {
                 _log.WriteWarning(Messages.Tm() + kind + Messages.TV() + Path.GetFileName(sourcePath));
                 return false;
             }
 
-            _log.WriteInfo($"{Messages.Tv()}{kind}{Messages.aO()}{Path.GetFileName(sourcePath)}{Messages.q()}{array.Length}{Messages.pi()}");
+            _log.WriteInfo($"{Messages.Tv()}{kind}{Messages.aO()}{Path.GetFileName(sourcePath)}{Messages.q()}{content.Length}{Messages.pi()}");
             return true;
         }
         catch (Exception ex)
