@@ -204,7 +204,7 @@ public partial class App:Application
 			 new PendingResultStore(
 				  Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText84()),
 				  options.EncryptShellLog, _log),
-			 api.SubmitSessionAsync, _log, null);
+			 api.SubmitResultAsync, _log, null);
 		_results = results;
 		// A failed index load on the results store is logged as a warning and startup continues.
 		try
@@ -217,7 +217,7 @@ public partial class App:Application
 		}
 
 		var reportUploader = new PendingReportUploader(
-			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
+			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitDiagnosticsAsync,
 			 () => tokens.UserId, _log, null, null);
 		var fileSystemAccess = new FileSystemAccess(paths, _log,
 			api,
@@ -392,7 +392,7 @@ public partial class App:Application
 		_housekeeping?.Sweep();
 		_housekeeping?.Flush();
 		_results?.Dispose();
-		_reporter?.Dispose2();
+		_reporter?.Dispose();
 		_http?.Dispose();
 		// The log is disposed last so the earlier cleanup steps can still write to it.
 		_log?.Dispose();

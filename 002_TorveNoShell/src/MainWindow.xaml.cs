@@ -168,7 +168,7 @@ public partial class MainWindow : Window, IShellWindow
                 _ = _context.ReportUploader.SendWithRetryAsync();
                 return null;
             case "failedUpdate": return _failedUpdate;
-            case "checkVersion": return await _context.Api.RegisterSessionAsync(_context.HashCache.BuildReport(_context.Install, _context.MachineId, _context.Settings.ClientVersion));
+            case "checkVersion": return await _context.Api.CheckVersionAsync(_context.HashCache.BuildReport(_context.Install, _context.MachineId, _context.Settings.ClientVersion));
             case "playMatch": return await _context.Matches.RunSpawnAsync(IdOf(args, "matchId"), args["observer"]?.GetValue<bool>() ?? false);
             case "spectate": return await _context.SpawnService.SpawnAsync(IdOf(args, "matchId"));
             case "watchReplay": return await _context.GameSpawner.SpawnReplayAsync(IdOf(args, "sessionId"), IdOf(args, "artifactId"));

@@ -20,10 +20,10 @@ namespace App.Configuration;
 public sealed partial class ShellApiClient
 {
     private readonly HttpClient _http;
-    private readonly IStringProvider _cfg;
+    private readonly IStringProvider _tokens;
     private readonly ILogSink _log;
 
-    public ShellApiClient(HttpClient http, IStringProvider cfg, ILogSink log, bool skipBaseUrlSafeCheck = false)
+    public ShellApiClient(HttpClient http, IStringProvider tokens, ILogSink log, bool skipBaseUrlSafeCheck = false)
     {
         ArgumentNullException.ThrowIfNull(http);
         // The host check runs before any field is set, so a client aimed at an unlisted
@@ -36,7 +36,7 @@ public sealed partial class ShellApiClient
                 $"Refuse to send Authorization to non-{TrustedHosts.Domain}/localhost destinations.");
         }
         _http = http;
-        _cfg = cfg;
+        _tokens = tokens;
         _log = log;
     }
 
@@ -62,12 +62,12 @@ public sealed partial class ShellApiClient
         return FetchAsync<UpdateInfo>(Messages.ReleasePath() + Uri.EscapeDataString(channel), false, ct);
     }
 
-    public Task<ServerStatus> GetProfileAsync(CancellationToken ct = default)
+    public Task<ServerStatus> GetStatusAsync(CancellationToken ct = default)
     {
         return FetchAsync<ServerStatus>(Messages.StatusPath(), false, ct);
     }
 
-    public Task<VersionCheck> RegisterSessionAsync(FingerprintReport report, CancellationToken ct = default)
+    public Task<VersionCheck> CheckVersionAsync(FingerprintReport report, CancellationToken ct = default)
     {
         return PostAsync<object, VersionCheck>(Messages.VersionCheckPath(), new
         {
@@ -354,7 +354,7 @@ public sealed partial class ShellApiClient
         }
     }
 
-    public async Task<bool> SendTextAsync(string name, string path, CancellationToken ct = default)
+    public async Task<bool> DownloadTextAsync(string name, string path, CancellationToken ct = default)
     {
         try
         {
@@ -397,14 +397,14 @@ public sealed partial class ShellApiClient
     // Results
     // ------------------------------------------------------------------
 
-    public Task<ReconcileStatus> SubmitSessionAsync(Guid matchId, MatchReport report, CancellationToken ct = default)
+    public Task<ReconcileStatus> SubmitResultAsync(Guid matchId, MatchReport report, CancellationToken ct = default)
     {
         return PostAsync<MatchReport, ReconcileStatus>($"/api/v1/matches/{matchId}{Messages.ResultSuffix()}", report, ct);
     }
 
-    public async ValueTask<UserSession?> GetAccountIdAsync(CancellationToken ct = default)
+    public async ValueTask<UserSession?> GetIdentityAsync(CancellationToken ct = default)
     {
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         return JwtReader.GetIdentity(token);
     }
 
@@ -412,11 +412,11 @@ public sealed partial class ShellApiClient
     /// Submits a match report with the current token, refusing to send it when the
     /// token's user or session differs from the expected ones.
     /// </summary>
-    public async Task<ReconcileStatus> SubmitSessionAsync(Guid matchId, MatchReport report, Guid expectedUserId, Guid? expectedSessionId, CancellationToken ct = default)
+    public async Task<ReconcileStatus> SubmitResultAsync(Guid matchId, MatchReport report, Guid expectedUserId, Guid? expectedSessionId, CancellationToken ct = default)
     {
         // The token is read once and the same string is both checked and sent, so a rotation
         // between the check and the send cannot put a different identity on the report.
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         Guid? userId = JwtReader.GetUserId(token);
         Guid? sessionId = JwtReader.GetSessionId(token);
         // A token with no session id yields null, which matches only when expectedSessionId is
@@ -467,14 +467,14 @@ public sealed partial class ShellApiClient
     // Diagnostics
     // ------------------------------------------------------------------
 
-    public Task SubmitRecordAsync(DiagnosticReport report, CancellationToken ct = default)
+    public Task SubmitDiagnosticsAsync(DiagnosticReport report, CancellationToken ct = default)
     {
         return PostAsync<DiagnosticReport>(Messages.DiagnosticsPath(), report, ct);
     }
 
-    public async Task SubmitRecordAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
+    public async Task SubmitDiagnosticsAsync(DiagnosticReport report, Guid? expectedUserId, CancellationToken ct = default)
     {
-        string? token = await _cfg.ReadTextAsync(ct).ConfigureAwait(false);
+        string? token = await _tokens.ReadTextAsync(ct).ConfigureAwait(false);
         // The identity check runs only when an expected user is given; with null, the report goes
         // out under whatever token is present, or without auth if the token is empty.
         if (expectedUserId is Guid expected)
@@ -496,7 +496,7 @@ public sealed partial class ShellApiClient
         }
 
         using HttpResponseMessage resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
-        await EnsureAgentSucceededAsync(resp, ct).ConfigureAwait(false);
+        await EnsureSuccessAsync(resp, ct).ConfigureAwait(false);
     }
 
     // ------------------------------------------------------------------
@@ -507,7 +507,7 @@ public sealed partial class ShellApiClient
     /// Uploads one chunk at <paramref name="offset"/>. Returns the length the server
     /// reports, or null on any failure.
     /// </summary>
-    public async Task<long?> UploadBytesAsync(Guid sessionId, long offset, ReadOnlyMemory<byte> content, CancellationToken ct = default, string kind = "icx")
+    public async Task<long?> UploadChunkAsync(Guid sessionId, long offset, ReadOnlyMemory<byte> content, CancellationToken ct = default, string kind = "icx")
     {
         try
         {
@@ -541,7 +541,7 @@ public sealed partial class ShellApiClient
     /// Downloads the chunk at <paramref name="offset"/>; transfer state is read from
     /// the response headers, with defaults when a header is absent or malformed.
     /// </summary>
-    public async Task<ChunkRef> DownloadTunnelAsync(Guid sessionId, long offset, CancellationToken ct = default, string kind = "icx", int attempt = 0)
+    public async Task<ChunkRef> DownloadChunkAsync(Guid sessionId, long offset, CancellationToken ct = default, string kind = "icx", int attempt = 0)
     {
         string retry = attempt > 0
             ? Messages.AttemptQuery() + attempt.ToString(CultureInfo.InvariantCulture)
@@ -580,7 +580,7 @@ public sealed partial class ShellApiClient
         }
     }
 
-    public Task<ReleaseChannel> GetCachedAsync(CancellationToken ct = default)
+    public Task<ReleaseChannel> GetCacheReleaseAsync(CancellationToken ct = default)
     {
         return FetchAsync<ReleaseChannel>(Messages.CachedPath(), false, ct);
     }

@@ -11,7 +11,7 @@ namespace App.Configuration;
 /// </summary>
 public sealed class SupportBundleCollector
 {
-    private static readonly string[] BoundedRootFiles = [Messages.JB(), Messages.V(), Messages.Jb(), Messages.JC(), Messages.ij(), Messages.J(), Messages.K(), Messages.j(), Messages.Ja(), Messages.Jc(), Messages.IA(), Messages.Ib(), Messages.Ia(), Messages.iC(), Messages.ic(), Messages.hc(), Messages.hD(), Messages.NL()];
+    private static readonly string[] ReportedRootFiles = [Messages.JB(), Messages.V(), Messages.Jb(), Messages.JC(), Messages.ij(), Messages.J(), Messages.K(), Messages.j(), Messages.Ja(), Messages.Jc(), Messages.IA(), Messages.Ib(), Messages.Ia(), Messages.iC(), Messages.ic(), Messages.hc(), Messages.hD(), Messages.NL()];
     internal const int MaxListedFiles = 12;
     internal static readonly TimeSpan WriteTimeTolerance = TimeSpan.FromSeconds(2);
 
@@ -24,13 +24,13 @@ public sealed class SupportBundleCollector
     public SupportBundleCollector(
         ShellApiClient remoteClient,
         GameInstall installLayout,
-        ILogSink console,
+        ILogSink log,
         bool deleteLocalAfterSuccess = false,
         Func<bool>? gameRootMayBeInUse = null)
     {
         _remoteClient = remoteClient;
         _installLayout = installLayout;
-        _log = console;
+        _log = log;
         _deleteLocalAfterSuccess = deleteLocalAfterSuccess;
         // By default, the check for the game being in use asks ProcessDetector. Tests or callers
         // can supply their own check.
@@ -125,9 +125,9 @@ public sealed class SupportBundleCollector
                 }
 
                 TryDeleteFile(Path.Combine(_installLayout.InstallPath(), Messages.fA()));
-                foreach (string item2 in ListFiles(_installLayout.InstallPath(), Messages.TT()))
+                foreach (string file in ListFiles(_installLayout.InstallPath(), Messages.TT()))
                 {
-                    TryDeleteFile(item2);
+                    TryDeleteFile(file);
                 }
 
                 TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
@@ -181,7 +181,7 @@ public sealed class SupportBundleCollector
         sb.AppendLine($"{Messages.Tz()}{Environment.Is64BitOperatingSystem}");
         sb.AppendLine();
         sb.AppendLine(Messages.tA());
-        foreach (string text in BoundedRootFiles)
+        foreach (string text in ReportedRootFiles)
         {
             string path = Path.Combine(_installLayout.InstallPath(), text);
             if (!File.Exists(path))
@@ -226,14 +226,14 @@ public sealed class SupportBundleCollector
                 }
             }
 
-            foreach (string current2 in ListFiles(_installLayout.InstallPath(), pattern + Messages.Iy()))
+            foreach (string current in ListFiles(_installLayout.InstallPath(), pattern + Messages.Iy()))
             {
-                string fileName = Path.GetFileName(current2);
+                string fileName = Path.GetFileName(current);
                 // Strips the extra suffix so the listed name matches the base file name.
                 fileName = fileName[..^Messages.Iy().Length];
                 try
                 {
-                    sb.AppendLine($"{fileName}{Messages.im()}{FileHashCache.ComputeFileHash(current2)}{Messages.bn()}{new FileInfo(current2).Length}{Messages.tD()}");
+                    sb.AppendLine($"{fileName}{Messages.im()}{FileHashCache.ComputeFileHash(current)}{Messages.bn()}{new FileInfo(current).Length}{Messages.tD()}");
                 }
                 catch
                 {
@@ -265,7 +265,7 @@ public sealed class SupportBundleCollector
     {
         try
         {
-            byte[] array;
+            byte[] content;
             // FileShare.ReadWrite lets the file be read while another process still has it open
             // for writing, so a live log can be captured rather than failing on a sharing
             // violation.
@@ -273,40 +273,40 @@ public sealed class SupportBundleCollector
             {
                 // Caps each upload at 4 MB (4194304 bytes). A 10 MB file seeks 4 MB back from the
                 // end, so only the newest tail is sent; a 1 KB file is read whole from offset 0.
-                long num = Math.Min(stream.Length, 4194304L);
+                long length = Math.Min(stream.Length, 4194304L);
                 if (stream.Length > 4194304)
                 {
-                    stream.Seek(-num, SeekOrigin.End);
+                    stream.Seek(-length, SeekOrigin.End);
                 }
 
-                array = new byte[num];
+                content = new byte[length];
                 // ReadExactlyAsync fills the whole buffer or throws. If the file shrinks between
                 // reading Length and the read, the catch below reports a failure instead of
                 // sending a partial buffer.
-                await stream.ReadExactlyAsync(array, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await stream.ReadExactlyAsync(content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
             // An empty file counts as not uploaded, so callers that delete or rename on success
             // leave it in place.
-            if (array.Length == 0)
+            if (content.Length == 0)
             {
                 return false;
             }
 
             // A null result from the client is treated as a failed upload. The file is then kept
             // locally and not renamed or deleted.
-            if (await _remoteClient.UploadFileAsync(bundleId, kind, Path.GetFileName(sourcePath), array, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) == null)
+            if (await _remoteClient.UploadFileAsync(bundleId, kind, Path.GetFileName(sourcePath), content, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) == null)
             {
                 _log.WriteWarning(Messages.Tm() + kind + Messages.TV() + Path.GetFileName(sourcePath));
                 return false;
             }
 
-            _log.WriteInfo($"{Messages.Tv()}{kind}{Messages.aO()}{Path.GetFileName(sourcePath)}{Messages.q()}{array.Length}{Messages.pi()}");
+            _log.WriteInfo($"{Messages.Tv()}{kind}{Messages.aO()}{Path.GetFileName(sourcePath)}{Messages.q()}{content.Length}{Messages.pi()}");
             return true;
         }
-        catch (Exception ex3)
+        catch (Exception ex)
         {
-            _log.WriteWarning(Messages.TW() + Path.GetFileName(sourcePath) + Messages.aO() + ex3.Message);
+            _log.WriteWarning(Messages.TW() + Path.GetFileName(sourcePath) + Messages.aO() + ex.Message);
             return false;
         }
     }
@@ -320,13 +320,12 @@ public sealed class SupportBundleCollector
             return false;
         }
 
-        DateTimeOffset valueOrDefault = since.GetValueOrDefault();
         try
         {
             // The two-second tolerance keeps files written just before the cutoff, such as one
             // with a write time of 11:59:59 against a cutoff of 12:00:00. Coarse file-system
             // timestamps could otherwise drop them.
-            return File.GetLastWriteTimeUtc(path) >= valueOrDefault.UtcDateTime - WriteTimeTolerance;
+            return File.GetLastWriteTimeUtc(path) >= since.Value.UtcDateTime - WriteTimeTolerance;
         }
         catch
         {
@@ -373,9 +372,9 @@ public sealed class SupportBundleCollector
         }
 
         return list
-            .OrderByDescending<(string Path, DateTime ModifiedUtc), DateTime>((x) => x.ModifiedUtc)
-            .Take(12)
-            .Select<(string Path, DateTime ModifiedUtc), string>((x) => x.Path)
+            .OrderByDescending(x => x.ModifiedUtc)
+            .Take(MaxListedFiles)
+            .Select(x => x.Path)
             .ToList();
     }
 
@@ -385,7 +384,7 @@ public sealed class SupportBundleCollector
         {
             // Lists at most 12 top-level matches. An enumeration error gives an empty list instead
             // of throwing.
-            return Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly).Take(12).ToList();
+            return Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly).Take(MaxListedFiles).ToList();
         }
         catch
         {
