@@ -39,7 +39,7 @@ public sealed class MapComposer
     /// </summary>
     public MapLayout Compose(string mapPath, SpawnPayload payload, bool strict)
     {
-        var parts = new List<(S Part, string Base, string Merge, string Text)>();
+        var parts = new List<(RulesetPart Part, string Base, string Merge, string Text)>();
         if (!string.IsNullOrEmpty(payload.GameModeFragment))
         {
             var mode = _manifest.FindMode(payload.GameModeFragment);
@@ -80,12 +80,12 @@ public sealed class MapComposer
         return layout;
     }
 
-    private (S Part, string Base, string Merge, string Text) Resolve(
+    private (RulesetPart Part, string Base, string Merge, string Text) Resolve(
         string id, string? file, IReadOnlyList<string> roots, bool isMode, string mergeBase, string mergeMode)
     {
         string path = (file is null ? null : _catalog.Find(roots, file))
             ?? throw new SessionAbortException($"Ruleset part {id} is not among the rulesets.", AbortReason.MapMissing);
         byte[] content = File.ReadAllBytes(path);
-        return (new S(id, TextNormalizer.ComputeSha1Hex(content), isMode), mergeBase, mergeMode, TextNormalizer.Normalize(content));
+        return (new RulesetPart(id, TextNormalizer.ComputeSha1Hex(content), isMode), mergeBase, mergeMode, TextNormalizer.Normalize(content));
     }
 }

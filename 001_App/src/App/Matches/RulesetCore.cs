@@ -81,16 +81,16 @@ namespace App.Matches
     }
 
     /// <summary>
-    /// One resolved part of a ruleset: a fragment, or the game mode when D() is true, with its id
-    /// (a()) and the SHA-1 of its normalized text (C()).
+    /// One resolved part of a ruleset: a fragment, or the game mode when IsMode() is true, with its id
+    /// (Id()) and the SHA-1 of its normalized text (Sha1()).
     /// </summary>
-    public sealed class S(string id, string sha1, bool isMode)
+    public sealed class RulesetPart(string id, string sha1, bool isMode)
     {
-        public string a() => id;
+        public string Id() => id;
 
-        public string C() => sha1;
+        public string Sha1() => sha1;
 
-        public bool D() => isMode;
+        public bool IsMode() => isMode;
     }
 
     public static class RulesetDocument
@@ -131,14 +131,14 @@ namespace App.Matches
 
         public static string NormalizeText(string text) => App.Windowing.FileHashCache.ComputeBytesHash(Encoding.UTF8.GetBytes(text));
 
-        public static string BuildDocument(string rulesetId, IReadOnlyList<S> parts, IReadOnlyDictionary<string, string> spawnOverrides)
+        public static string BuildDocument(string rulesetId, IReadOnlyList<RulesetPart> parts, IReadOnlyDictionary<string, string> spawnOverrides)
         {
             ArgumentNullException.ThrowIfNull(parts, Localization.Messages.DM());
-            // The first part for which D() is true is taken as the mode; if none matches, the mode
+            // The first part for which IsMode() is true is taken as the mode; if none matches, the mode
             // id and hash are written as empty.
-            var mode = parts.FirstOrDefault(static part => part.D());
-            var fragments = parts.Where(static part => !part.D()).Select(static part => (part.a(), part.C()));
-            return ComputeDocumentHash(rulesetId, mode?.a(), mode?.C(), fragments, spawnOverrides);
+            var mode = parts.FirstOrDefault(static part => part.IsMode());
+            var fragments = parts.Where(static part => !part.IsMode()).Select(static part => (part.Id(), part.Sha1()));
+            return ComputeDocumentHash(rulesetId, mode?.Id(), mode?.Sha1(), fragments, spawnOverrides);
         }
     }
 }
