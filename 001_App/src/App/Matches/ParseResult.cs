@@ -33,9 +33,9 @@ public sealed class ParseResult
 	/// <summary>
 	/// True once at least one player block was parsed.
 	/// </summary>
-	public bool DefeatNameRegexes => Players.Count > 0;
+	public bool HasPlayers => Players.Count > 0;
 
-	public IEnumerable<PlayerResult> FrameSyncRegexes => Enumerable.Where(Players, (PlayerResult r) => r.IsWinner);
+	public IEnumerable<PlayerResult> Winners => Enumerable.Where(Players, (PlayerResult r) => r.IsWinner);
 
 	public PlayerResult? FindPlayer(string name)
 	{
@@ -47,7 +47,7 @@ public sealed class ParseResult
 	/// Names are sorted case-insensitively, so the output does not depend on log order. A name
 	/// containing the separator makes the output ambiguous.
 	/// </summary>
-	public string FpsRegexes()
+	public string Summary()
 	{
 		string text = string.Join('|', Players
 			.OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase)

@@ -39,11 +39,11 @@ public sealed class ResultContext
             : parse.HasDisconnect ? (ReportedOutcome.IDisconnected, "connection lost")
             : (ReportedOutcome.Crash, "no result for the local player");
 
-        string summary = parse.FpsRegexes();
+        string summary = parse.Summary();
         return new MatchReport
         {
             Outcome = outcome,
-            WinnerParticipantIds = parse.FrameSyncRegexes
+            WinnerParticipantIds = parse.Winners
                 .Where(winner => Participants.ContainsKey(winner.Name))
                 .Select(winner => Participants[winner.Name])
                 .ToList(),
