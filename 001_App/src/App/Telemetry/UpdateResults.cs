@@ -22,10 +22,10 @@ public sealed record UpdateProgress(string Version,
                                     long BytesTotal);
 
 /// <summary>
-/// One local file against its manifest entry: Primary is verified, Secondary missing or unreadable,
-/// Tertiary the wrong size, Quaternary the wrong hash. Error carries the read failure, if any.
+/// One local file against its manifest entry: Verified, Missing (missing or unreadable),
+/// WrongSize or WrongHash. Error carries the read failure, if any.
 /// </summary>
-public sealed record VerifyResult(SyncRole Status,
+public sealed record VerifyResult(VerifyStatus Status,
                                   long ExpectedSize,
                                   long ActualSize,
                                   string? Error);

@@ -524,7 +524,7 @@ public sealed partial class UpdateService : IMerger
     private static async Task<bool> IsVerifiedAsync(string path, PackageEntry entry, CancellationToken cancellationToken)
     {
         var result = await VerifyFileAsync(path, entry, cancellationToken).ConfigureAwait(false);
-        return result.Status == SyncRole.Primary;
+        return result.Status == VerifyStatus.Verified;
     }
 
     /// <summary>
@@ -534,11 +534,11 @@ public sealed partial class UpdateService : IMerger
     {
         ArgumentNullException.ThrowIfNull(entry);
         var info = new FileInfo(path);
-        // A missing file and a file that cannot be read both return Secondary. A size difference
-        // returns Tertiary. A hash difference returns Quaternary. Only Primary means verified.
+        // A missing file and a file that cannot be read both return Missing. A size difference
+        // returns WrongSize. A hash difference returns WrongHash. Only Verified means a match.
         if (!info.Exists)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, 0L, null);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, null);
         }
 
         long actualSize;
@@ -548,14 +548,14 @@ public sealed partial class UpdateService : IMerger
         }
         catch (IOException exception)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, 0L, exception.Message);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, exception.Message);
         }
 
         // The size check comes first so a wrong-length file is rejected without reading it. Only a
         // file of equal size is hashed.
         if (actualSize != entry.SizeBytes)
         {
-            return new VerifyResult(SyncRole.Tertiary, entry.SizeBytes, actualSize, null);
+            return new VerifyResult(VerifyStatus.WrongSize, entry.SizeBytes, actualSize, null);
         }
 
         try
@@ -565,12 +565,12 @@ public sealed partial class UpdateService : IMerger
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 128 * 1024, useAsync: true);
             var hash = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
             return string.Equals(Convert.ToHexString(hash).ToLowerInvariant(), entry.Sha256, StringComparison.OrdinalIgnoreCase)
-                ? new VerifyResult(SyncRole.Primary, entry.SizeBytes, actualSize, null)
-                : new VerifyResult(SyncRole.Quaternary, entry.SizeBytes, actualSize, null);
+                ? new VerifyResult(VerifyStatus.Verified, entry.SizeBytes, actualSize, null)
+                : new VerifyResult(VerifyStatus.WrongHash, entry.SizeBytes, actualSize, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, actualSize, exception.Message);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, actualSize, exception.Message);
         }
     }
 

@@ -138,7 +138,7 @@ public sealed class GameIntegrityChecker
                     break;
                 }
                 VerifyResult result = await UpdateService.VerifyFileAsync(ToFullPath(item.RelativePath), item, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue(item.RelativePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, Messages.SG(), result.Error, Messages.kS(), (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue(item.RelativePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, Messages.SG(), result.Error, Messages.kS(), (result.Status == VerifyStatus.Verified) ? "" : Messages.Sg(), null));
             }
         }
         // Resets progress to what was kept. After an unsafe path this is 0, so the core-file
@@ -167,7 +167,7 @@ public sealed class GameIntegrityChecker
             if (entry != null)
             {
                 VerifyResult result = await UpdateService.VerifyFileAsync(gameFilePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == VerifyStatus.Verified) ? "" : Messages.Sg(), null));
                 continue;
             }
             FileInfo fileInfo = new FileInfo(gameFilePath);
@@ -359,7 +359,7 @@ public sealed class GameIntegrityChecker
             progress?.Report(new IntegrityProgress("Repairing…", done++, files.Count, current.RelativePath));
             VerifyResult check = await UpdateService.VerifyFileAsync(ToFullPath(current.RelativePath), current, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // Files that already verify are skipped and are not reported as repaired.
-            if (check.Status == SyncRole.Primary)
+            if (check.Status == VerifyStatus.Verified)
             {
                 continue;
             }
@@ -574,7 +574,7 @@ public sealed class GameIntegrityChecker
                 return new BlockedFile(file.RelativePath, Messages.sA());
             }
             VerifyResult m = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (m.Status != SyncRole.Primary)
+            if (m.Status != VerifyStatus.Verified)
             {
                 _log.WriteError(Messages.Ky() + file.RelativePath + Messages.sa(), null);
                 return new BlockedFile(file.RelativePath, Messages.kg());
@@ -631,13 +631,13 @@ public sealed class GameIntegrityChecker
             string sourcePath = ToFullPath(coreFile.ManifestPath);
             string targetPath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
             VerifyResult current = await UpdateService.VerifyFileAsync(targetPath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (current.Status == SyncRole.Primary)
+            if (current.Status == VerifyStatus.Verified)
             {
                 continue;
             }
             VerifyResult source = await UpdateService.VerifyFileAsync(sourcePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // The source copy must match the manifest itself, or copying would spread a bad file.
-            if (source.Status != SyncRole.Primary)
+            if (source.Status != VerifyStatus.Verified)
             {
                 blocked.Add(new BlockedFile("game/" + coreFile.BasePath, Messages.SQ()));
                 continue;
@@ -717,13 +717,13 @@ public sealed class GameIntegrityChecker
         return manifest.Files.FirstOrDefault((PackageEntry f) => f.RelativePath.Equals(path, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string StatusFor(SyncRole status)
+    private static string StatusFor(VerifyStatus status)
     {
         return status switch
         {
-            SyncRole.Primary => "ok", 
-            SyncRole.Tertiary => Messages.kl(), 
-            SyncRole.Quaternary => Messages.kM(), 
+            VerifyStatus.Verified => "ok", 
+            VerifyStatus.WrongSize => Messages.kl(), 
+            VerifyStatus.WrongHash => Messages.kM(), 
             _ => Messages.KJ(), 
         };
     }

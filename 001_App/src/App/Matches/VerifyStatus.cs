@@ -3,10 +3,10 @@ namespace App.Matches;
 /// <summary>
 /// Members carry implicit values 0 to 3, so inserting or reordering them shifts any stored number.
 /// </summary>
-public enum SyncRole
+public enum VerifyStatus
 {
-    Primary,
-    Secondary,
-    Tertiary,
-    Quaternary
+    Verified,
+    Missing,
+    WrongSize,
+    WrongHash
 }
