@@ -16,10 +16,10 @@ public sealed class SpawnPayload
     [JsonPropertyName("viewer")] public ViewerSpec? Viewer { get; init; }
 
     /// <summary>
-    /// Defaults to the shared Verified instance, so a payload without "launch" starts the same
+    /// Defaults to the shared Default instance, so a payload without "launch" starts the same
     /// executable, injects and args as a default LaunchSpec.
     /// </summary>
-    [JsonPropertyName("launch")] public LaunchSpec Launch { get; init; } = LaunchSpec.Verified;
+    [JsonPropertyName("launch")] public LaunchSpec Launch { get; init; } = LaunchSpec.Default;
     /// <summary>
     /// Settable unlike the other members, so the tunnel can be replaced after deserialization
     /// without rebuilding the payload.
@@ -99,7 +99,7 @@ public sealed class LaunchSpec
     /// One shared instance reused as the default for every SpawnPayload; init-only members keep it
     /// from changing after construction.
     /// </summary>
-    public static LaunchSpec Verified { get; } = new();
+    public static LaunchSpec Default { get; } = new();
 }
 
 /// <summary>
