@@ -127,9 +127,9 @@ namespace App.Matches
         public static string ComputeDocumentHash(string rulesetId, string modeId, string modeSha1,
             IEnumerable<(string Id, string Sha1)> fragments,
             IReadOnlyDictionary<string, string> spawnOverrides) =>
-            NormalizeText(BuildDocument(rulesetId, modeId, modeSha1, fragments, spawnOverrides));
+            HashText(BuildDocument(rulesetId, modeId, modeSha1, fragments, spawnOverrides));
 
-        public static string NormalizeText(string text) => App.Windowing.FileHashCache.ComputeBytesHash(Encoding.UTF8.GetBytes(text));
+        public static string HashText(string text) => App.Windowing.FileHashCache.ComputeBytesHash(Encoding.UTF8.GetBytes(text));
 
         public static string BuildDocument(string rulesetId, IReadOnlyList<RulesetPart> parts, IReadOnlyDictionary<string, string> spawnOverrides)
         {
