@@ -35,8 +35,8 @@ public sealed class MapDownloader
     {
         // This is the expected SHA1 of the map and is reused for lookup, verification and every
         // abort message.
-        string error = payload.Settings.MapSHA1;
-        string file = this.FindLocalMap(error);
+        string expectedSha1 = payload.Settings.MapSHA1;
+        string file = this.FindLocalMap(expectedSha1);
         string result;
         if (file != null)
         {
@@ -47,7 +47,7 @@ public sealed class MapDownloader
             if (payload.MapDownload == null)
             {
                 throw new SessionAbortException(new StringBuilder().Append(Messages.PH())
-                    .Append(error)
+                    .Append(expectedSha1)
                     .Append(Messages.Ph())
                     .ToString(), AbortReason.MapMissing);
             }
@@ -57,49 +57,47 @@ public sealed class MapDownloader
                 .Append(payload.MapDownload.FileName)
                 .ToString());
             string folder = Path.Combine(this.install.ProfilePath(), Messages.JF());
-            string text = Path.Combine(folder, payload.MapDownload.FileName);
+            string mapPath = Path.Combine(folder, payload.MapDownload.FileName);
             // The trailing separator stops a sibling folder sharing the prefix, such as a folder
             // whose name only starts with the download folder's name, from passing the containment
             // check.
             string fullFolder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
             // A file name carrying ".." or a rooted path resolves outside the download folder and
             // aborts the session before anything is written.
-            if (!Path.GetFullPath(text).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFullPath(mapPath).StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase))
             {
                 throw new SessionAbortException(new StringBuilder().Append(Messages.PH())
-                    .Append(error)
+                    .Append(expectedSha1)
                     .Append(Messages.Ph())
                     .ToString(), AbortReason.MapMissing);
             }
 
             // The file name may hold subfolders, so the file's own parent is created rather than
             // only the download folder.
-            Directory.CreateDirectory(Path.GetDirectoryName(text)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(mapPath)!);
 
             using (System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient())
             {
-                var configuredTaskAwaitable = httpClient.GetByteArrayAsync(payload.MapDownload.Url, cancellation).ConfigureAwait(false);
-
-                byte[] response = await configuredTaskAwaitable;
+                byte[] response = await httpClient.GetByteArrayAsync(payload.MapDownload.Url, cancellation).ConfigureAwait(false);
 
                 // The whole map is held in memory and written in one call, so a cancelled or
                 // failed request leaves no partial file from this step.
-                await File.WriteAllBytesAsync(text, response, cancellation).ConfigureAwait(false);
+                await File.WriteAllBytesAsync(mapPath, response, cancellation).ConfigureAwait(false);
             }
 
             // The hash is computed fresh from the file just written rather than read from the
             // cache, whose entry for that path could be older than this download.
-            string text2 = FileHashCache.ComputeFileHash(text);
-            if (!string.Equals(text2, error, StringComparison.OrdinalIgnoreCase))
+            string actualSha1 = FileHashCache.ComputeFileHash(mapPath);
+            if (!string.Equals(actualSha1, expectedSha1, StringComparison.OrdinalIgnoreCase))
             {
                 // The mismatching file is removed so a later lookup cannot find it and a retry
                 // starts clean.
-                File.Delete(text);
+                File.Delete(mapPath);
                 throw new SessionAbortException(new StringBuilder()
                     .Append(Messages.Pi())
-                    .Append(text2)
+                    .Append(actualSha1)
                     .Append(Messages.PJ())
-                    .Append(error)
+                    .Append(expectedSha1)
                     .Append(Messages.at())
                     .ToString(), AbortReason.MapHashMismatch);
             }
@@ -108,7 +106,7 @@ public sealed class MapDownloader
                 .Append(Messages.Pj())
                 .Append(payload.MapDownload.FileName)
                 .ToString());
-            result = text;
+            result = mapPath;
         }
 
         return result;
@@ -120,11 +118,10 @@ public sealed class MapDownloader
     /// </summary>
     public string FindLocalMap(string sha1)
     {
-        string mapDownloadTarget = sha1;
         string result;
         // A null or empty hash never matches anything, so the search is skipped, as it is when the
         // profile folder does not exist.
-        if (string.IsNullOrEmpty(mapDownloadTarget) || !Directory.Exists(this.install.ProfilePath()))
+        if (string.IsNullOrEmpty(sha1) || !Directory.Exists(this.install.ProfilePath()))
         {
             result = null!;
         }
@@ -142,7 +139,7 @@ public sealed class MapDownloader
                 if ((extension.Equals(Messages.Ck(), System.StringComparison.OrdinalIgnoreCase)
                      || extension.Equals(Messages.CL(), System.StringComparison.OrdinalIgnoreCase)
                      || extension.Equals(Messages.Cl(), System.StringComparison.OrdinalIgnoreCase))
-                    && string.Equals(this.hashCache.GetCachedFileHash(text), mapDownloadTarget, System.StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(this.hashCache.GetCachedFileHash(text), sha1, System.StringComparison.OrdinalIgnoreCase))
                 {
                     result = text;
                     // The first match in enumeration order wins, so if several files share the
