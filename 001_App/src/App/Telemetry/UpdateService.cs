@@ -18,7 +18,7 @@ namespace App.Telemetry;
 /// 游戏更新：查询发布信息 → 版本比较 → 下载清单与文件 → SHA-256 校验 →
 /// 写入更新计划 → 启动更新程序。下载失败不影响当前安装。
 /// </summary>
-public sealed partial class UpdateService : IMerger
+public sealed partial class UpdateService : IFileDownloader
 {
     /// <summary>更新计划文件名。</summary>
     public const string UpdatePlanFileName = "update-plan.json";
@@ -358,7 +358,7 @@ public sealed partial class UpdateService : IMerger
                     return null;
                 }
 
-                if (!await TryMergeAsync(file, Path.Combine(directory, Messages.StagingDirectoryName, file.RelativePath), cancellationToken).ConfigureAwait(false))
+                if (!await TryDownloadAsync(file, Path.Combine(directory, Messages.StagingDirectoryName, file.RelativePath), cancellationToken).ConfigureAwait(false))
                 {
                     _logger.WriteWarning($"{Messages.DownloadFailedPrefix}{package.Version}{Messages.DownloadFailedProgressLabel}{completed}{Messages.ProgressSeparator}{total}{Messages.DownloadFailedProgressSuffix}" + Messages.DownloadAbortedSuffix);
                     return null;
@@ -398,7 +398,7 @@ public sealed partial class UpdateService : IMerger
     /// 下载单个文件，最多 <see cref="MaxDownloadAttempts"/> 次尝试：HTTP/网络或校验不匹配重试，
     /// 退避等待 2s、4s；全部用尽返回 false。
     /// </summary>
-    public async Task<bool> TryMergeAsync(PackageEntry entry, string path, CancellationToken cancellationToken)
+    public async Task<bool> TryDownloadAsync(PackageEntry entry, string path, CancellationToken cancellationToken)
     {
         // The parent folder is created once before any attempt, because the target path may sit in
         // subdirectories that do not exist yet.

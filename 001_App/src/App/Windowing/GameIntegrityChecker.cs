@@ -68,7 +68,7 @@ public sealed class GameIntegrityChecker
 
     private readonly IAsyncFetcher _fetcher;
 
-    private readonly IMerger _merger;
+    private readonly IFileDownloader _merger;
 
     private readonly PackageSource _packageSource;
 
@@ -94,7 +94,7 @@ public sealed class GameIntegrityChecker
         new MergeConflict(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
-    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IMerger retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
+    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IFileDownloader retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
     {
         _gameFiles = gameFiles;
         _useGitHubGameFiles = useGitHubGameFilesForPlayerOnlyRepair;
@@ -569,7 +569,7 @@ public sealed class GameIntegrityChecker
         string path = destination + ".repairing";
         try
         {
-            if (!await _merger.TryMergeAsync(file, path, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
+            if (!await _merger.TryDownloadAsync(file, path, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
             {
                 return new BlockedFile(file.RelativePath, Messages.sA());
             }
