@@ -73,7 +73,7 @@ public sealed class PendingResultTests : TempFolderTest
         await WaitForAsync(() => _outcomes.Count == 1);
 
         Assert.Equal(ClientState.ResultSubmitted, _outcomes[0].State);
-        Assert.Equal(new UserSession(_user, _session), _outcomes[0].Outcome);
+        Assert.Equal(new UserSession(_user, _session), _outcomes[0].Owner);
         Assert.Contains("\"duration_seconds\":321", _server.Posted(ResultPath).Single());
         Assert.Empty(queue.GetAllEntries());
     }

@@ -348,7 +348,7 @@ public sealed class PendingResultQueue : IDisposable
     /// <summary>Whether a status belongs to the given session; statuses without an owner match every session.</summary>
     public static bool Matches(SessionStatus status, UserSession? session)
     {
-        if (status.Outcome is not { } owner)
+        if (status.Owner is not { } owner)
         {
             return true;
         }
