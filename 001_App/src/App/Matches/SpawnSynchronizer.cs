@@ -117,7 +117,7 @@ public sealed class SpawnSynchronizer
             Task launched = Task.CompletedTask;
             using (System.Threading.CancellationTokenSource live = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
             {
-                System.Threading.Tasks.Task elapsed = RunLivePushAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
+                System.Threading.Tasks.Task elapsed = RunHeartbeatAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
                 System.Threading.Tasks.Task replay = StreamReplayFileAsync(spawnId, payload.Settings.GameID, GetLivePushInterval(payload), live.Token);
                 try
                 {
@@ -151,7 +151,7 @@ public sealed class SpawnSynchronizer
         System.Guid spawnId,
         SpawnPayload payload,
         RemoteSession session,
-        MapLayout options,
+        MapLayout layout,
         bool isObserver,
         System.IProgress<SessionStatus> progress,
         System.Threading.CancellationToken token,
@@ -261,13 +261,13 @@ public sealed class SpawnSynchronizer
         // ResultPosted report because the result is not on the server yet.
         if (queued)
         {
-            return new SpawnRunResult(spawnId, report, parse, session, options, null, true);
+            return new SpawnRunResult(spawnId, report, parse, session, layout, null, true);
         }
 
         ReportSpawnStatus(
             ClientState.ResultPosted,
             posted == null ? Messages.PY() : Messages.Px() + posted.Reconciliation);
-        return new SpawnRunResult(spawnId, report, parse, session, options, posted, false);
+        return new SpawnRunResult(spawnId, report, parse, session, layout, posted, false);
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ public sealed class SpawnSynchronizer
             .DownloadMapAsync(payload, detail => onStatus(ClientState.MapDownloadStarted, detail), token);
     }
 
-    private async System.Threading.Tasks.Task RunLivePushAsync(
+    private async System.Threading.Tasks.Task RunHeartbeatAsync(
         System.Guid spawnId,
         DateTimeOffset startedAt,
         System.Threading.CancellationToken token)
