@@ -220,7 +220,7 @@ public partial class App:Application
 		var sync = new PendingReportUploader(
 			 Path.Combine(paths.CacheMetaPath(), Strings.StringTable.CachedText86()), options.EncryptShellLog, api.SubmitRecordAsync,
 			 () => tokens.TokenId, _log, null, null);
-		var tunnelSynchronizer = new FileSystemAccess(paths, _log,
+		var tunnelSynchronizer = new PayloadSync(paths, _log,
 			api,
 			options.ClientVersion, null, null, null,
 			sync);

@@ -52,7 +52,7 @@ public sealed class ShellContext
 
     public required GameIntegrityChecker Plugins { get; init; }
 
-    public required FileSystemAccess Sessions { get; init; }
+    public required PayloadSync Sessions { get; init; }
 
     public required PendingReportUploader Shell { get; init; }
 

@@ -12,12 +12,12 @@ public sealed class ManifestUpdater
     private readonly ShellApiClient apiClient;
     private readonly PackageVerifier packageVerifier;
     private readonly GameInstall gameInstall;
-    private readonly FileSystemAccess fileSystem;
+    private readonly PayloadSync fileSystem;
     private readonly InstallLocation installLocation;
     private readonly ILogSink log;
     private readonly Func<bool> gameIsRunning;
 
-    public ManifestUpdater(ShellApiClient verifier, PackageVerifier packages, GameInstall plans, FileSystemAccess backups, InstallLocation executor, ILogSink logger, Func<bool>? gameIsRunning = null)
+    public ManifestUpdater(ShellApiClient verifier, PackageVerifier packages, GameInstall plans, PayloadSync backups, InstallLocation executor, ILogSink logger, Func<bool>? gameIsRunning = null)
     {
         apiClient = verifier ?? throw new ArgumentNullException(nameof(verifier));
         packageVerifier = packages ?? throw new ArgumentNullException(nameof(packages));
