@@ -101,7 +101,7 @@ public static partial class LogParser
             Match fpsMatch = AverageFpsRegex().Match(line);
             if (fpsMatch.Success)
             {
-                averageFps = new int?(int.Parse(fpsMatch.Groups[1].ValueSpan, CultureInfo.InvariantCulture));
+                averageFps = int.Parse(fpsMatch.Groups[1].ValueSpan, CultureInfo.InvariantCulture);
                 continue;
             }
 

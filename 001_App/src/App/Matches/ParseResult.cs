@@ -35,12 +35,12 @@ public sealed class ParseResult
 	/// </summary>
 	public bool HasPlayers => Players.Count > 0;
 
-	public IEnumerable<PlayerResult> Winners => Enumerable.Where(Players, (PlayerResult r) => r.IsWinner);
+	public IEnumerable<PlayerResult> Winners => Players.Where(r => r.IsWinner);
 
 	public PlayerResult? FindPlayer(string name)
 	{
 		// Case-insensitive; with duplicate names the first parsed entry wins.
-		return Enumerable.FirstOrDefault(Players, (PlayerResult r) => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+		return Players.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 	}
 
 	/// <summary>
