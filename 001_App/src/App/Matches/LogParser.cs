@@ -27,9 +27,9 @@ public static partial class LogParser
         return ParseReader(reader);
     }
 
-    public static ParseResult ParseText(string timelineTxt)
+    public static ParseResult ParseText(string logText)
     {
-        using StringReader reader = new StringReader(timelineTxt);
+        using StringReader reader = new StringReader(logText);
         return ParseReader(reader);
     }
 
