@@ -27,9 +27,9 @@ public static partial class LogParser
         return ParseReader(reader);
     }
 
-    public static ParseResult ParseText(string timelineTxt)
+    public static ParseResult ParseText(string logText)
     {
-        using StringReader reader = new StringReader(timelineTxt);
+        using StringReader reader = new StringReader(logText);
         return ParseReader(reader);
     }
 
@@ -101,7 +101,7 @@ public static partial class LogParser
             Match fpsMatch = AverageFpsRegex().Match(line);
             if (fpsMatch.Success)
             {
-                averageFps = new int?(int.Parse(fpsMatch.Groups[1].ValueSpan, CultureInfo.InvariantCulture));
+                averageFps = int.Parse(fpsMatch.Groups[1].ValueSpan, CultureInfo.InvariantCulture);
                 continue;
             }
 

@@ -40,7 +40,7 @@ public sealed class SpawnSynchronizer
     private readonly string clientTag;
     private readonly HousekeepingService housekeeping;
     private readonly bool collectDiagnostics;
-    private readonly FileSystemAccess gameRootSync;
+    private readonly PayloadSync gameRootSync;
     private readonly PendingResultQueue pendingResults;
 
     public SpawnSynchronizer(
@@ -55,7 +55,7 @@ public sealed class SpawnSynchronizer
         string clientTag,
         HousekeepingService housekeeping = null,
         bool collectDiagnostics = false,
-        FileSystemAccess gameRootSync = null,
+        PayloadSync gameRootSync = null,
         PendingResultQueue results = null)
     {
         this.api = api;
@@ -117,7 +117,7 @@ public sealed class SpawnSynchronizer
             Task launched = Task.CompletedTask;
             using (System.Threading.CancellationTokenSource live = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
             {
-                System.Threading.Tasks.Task elapsed = RunLivePushAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
+                System.Threading.Tasks.Task elapsed = RunHeartbeatAsync(spawnId, DateTimeOffset.UtcNow, live.Token);
                 System.Threading.Tasks.Task replay = StreamReplayFileAsync(spawnId, payload.Settings.GameID, GetLivePushInterval(payload), live.Token);
                 try
                 {
@@ -151,7 +151,7 @@ public sealed class SpawnSynchronizer
         System.Guid spawnId,
         SpawnPayload payload,
         RemoteSession session,
-        MapLayout options,
+        MapLayout layout,
         bool isObserver,
         System.IProgress<SessionStatus> progress,
         System.Threading.CancellationToken token,
@@ -261,13 +261,13 @@ public sealed class SpawnSynchronizer
         // ResultPosted report because the result is not on the server yet.
         if (queued)
         {
-            return new SpawnRunResult(spawnId, report, parse, session, options, null, true);
+            return new SpawnRunResult(spawnId, report, parse, session, layout, null, true);
         }
 
         ReportSpawnStatus(
             ClientState.ResultPosted,
             posted == null ? Messages.PY() : Messages.Px() + posted.Reconciliation);
-        return new SpawnRunResult(spawnId, report, parse, session, options, posted, false);
+        return new SpawnRunResult(spawnId, report, parse, session, layout, posted, false);
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ public sealed class SpawnSynchronizer
             .DownloadMapAsync(payload, detail => onStatus(ClientState.MapDownloadStarted, detail), token);
     }
 
-    private async System.Threading.Tasks.Task RunLivePushAsync(
+    private async System.Threading.Tasks.Task RunHeartbeatAsync(
         System.Guid spawnId,
         DateTimeOffset startedAt,
         System.Threading.CancellationToken token)
@@ -544,7 +544,7 @@ public sealed class SpawnSynchronizer
 
         byte[] bytes = await File.ReadAllBytesAsync(path, token).ConfigureAwait(false);
         // The five-byte ICPKT tag is checked, and at least 24 bytes are required.
-        if (bytes.Length < 24 || bytes[0] != (byte)'I' || bytes[1] != (byte)'C' || bytes[2] != (byte)'P' || bytes[3] != (byte)'K' || bytes[4] != (byte)'T')
+        if (bytes.Length < ReplayArchive.PackedHeaderLength || bytes[0] != (byte)'I' || bytes[1] != (byte)'C' || bytes[2] != (byte)'P' || bytes[3] != (byte)'K' || bytes[4] != (byte)'T')
         {
             log.WriteWarning(Messages.CU() + spawnId + Messages.pL() + path + Messages.pl());
             return false;

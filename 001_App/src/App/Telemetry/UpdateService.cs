@@ -18,7 +18,7 @@ namespace App.Telemetry;
 /// 游戏更新：查询发布信息 → 版本比较 → 下载清单与文件 → SHA-256 校验 →
 /// 写入更新计划 → 启动更新程序。下载失败不影响当前安装。
 /// </summary>
-public sealed partial class UpdateService : IMerger
+public sealed partial class UpdateService : IFileDownloader
 {
     /// <summary>更新计划文件名。</summary>
     public const string UpdatePlanFileName = "update-plan.json";
@@ -358,7 +358,7 @@ public sealed partial class UpdateService : IMerger
                     return null;
                 }
 
-                if (!await TryMergeAsync(file, Path.Combine(directory, Messages.StagingDirectoryName, file.RelativePath), cancellationToken).ConfigureAwait(false))
+                if (!await TryDownloadAsync(file, Path.Combine(directory, Messages.StagingDirectoryName, file.RelativePath), cancellationToken).ConfigureAwait(false))
                 {
                     _logger.WriteWarning($"{Messages.DownloadFailedPrefix}{package.Version}{Messages.DownloadFailedProgressLabel}{completed}{Messages.ProgressSeparator}{total}{Messages.DownloadFailedProgressSuffix}" + Messages.DownloadAbortedSuffix);
                     return null;
@@ -398,7 +398,7 @@ public sealed partial class UpdateService : IMerger
     /// 下载单个文件，最多 <see cref="MaxDownloadAttempts"/> 次尝试：HTTP/网络或校验不匹配重试，
     /// 退避等待 2s、4s；全部用尽返回 false。
     /// </summary>
-    public async Task<bool> TryMergeAsync(PackageEntry entry, string path, CancellationToken cancellationToken)
+    public async Task<bool> TryDownloadAsync(PackageEntry entry, string path, CancellationToken cancellationToken)
     {
         // The parent folder is created once before any attempt, because the target path may sit in
         // subdirectories that do not exist yet.
@@ -524,7 +524,7 @@ public sealed partial class UpdateService : IMerger
     private static async Task<bool> IsVerifiedAsync(string path, PackageEntry entry, CancellationToken cancellationToken)
     {
         var result = await VerifyFileAsync(path, entry, cancellationToken).ConfigureAwait(false);
-        return result.Status == SyncRole.Primary;
+        return result.Status == VerifyStatus.Verified;
     }
 
     /// <summary>
@@ -534,11 +534,11 @@ public sealed partial class UpdateService : IMerger
     {
         ArgumentNullException.ThrowIfNull(entry);
         var info = new FileInfo(path);
-        // A missing file and a file that cannot be read both return Secondary. A size difference
-        // returns Tertiary. A hash difference returns Quaternary. Only Primary means verified.
+        // A missing file and a file that cannot be read both return Missing. A size difference
+        // returns WrongSize. A hash difference returns WrongHash. Only Verified means a match.
         if (!info.Exists)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, 0L, null);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, null);
         }
 
         long actualSize;
@@ -548,14 +548,14 @@ public sealed partial class UpdateService : IMerger
         }
         catch (IOException exception)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, 0L, exception.Message);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, exception.Message);
         }
 
         // The size check comes first so a wrong-length file is rejected without reading it. Only a
         // file of equal size is hashed.
         if (actualSize != entry.SizeBytes)
         {
-            return new VerifyResult(SyncRole.Tertiary, entry.SizeBytes, actualSize, null);
+            return new VerifyResult(VerifyStatus.WrongSize, entry.SizeBytes, actualSize, null);
         }
 
         try
@@ -565,12 +565,12 @@ public sealed partial class UpdateService : IMerger
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 128 * 1024, useAsync: true);
             var hash = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
             return string.Equals(Convert.ToHexString(hash).ToLowerInvariant(), entry.Sha256, StringComparison.OrdinalIgnoreCase)
-                ? new VerifyResult(SyncRole.Primary, entry.SizeBytes, actualSize, null)
-                : new VerifyResult(SyncRole.Quaternary, entry.SizeBytes, actualSize, null);
+                ? new VerifyResult(VerifyStatus.Verified, entry.SizeBytes, actualSize, null)
+                : new VerifyResult(VerifyStatus.WrongHash, entry.SizeBytes, actualSize, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return new VerifyResult(SyncRole.Secondary, entry.SizeBytes, actualSize, exception.Message);
+            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, actualSize, exception.Message);
         }
     }
 
