@@ -46,7 +46,7 @@ public sealed class GameIntegrityTests : TempFolderTest
         var (api, http, settings, log, source) = (releases.Api(), new HttpClient(), releases.Settings(), releases.Log, releases.Source());
         var install = new GameInstall(Game);
         var gameFiles = new ManifestUpdater(api, new PackageVerifier(source, log), install,
-            new PayloadSync(install, log, api, settings.ClientVersion, null, null, null, null),
+            new FileSystemAccess(install, log, api, settings.ClientVersion, null, null, null, null),
             new InstallLocation(new RegistryReader(), log), log, null);
         return new GameIntegrityChecker(install, Launcher, Version, new ManifestFetcher(api, http, settings, log),
             new UpdateService(api, http, source, install, settings, log), source, log, gameIsRunning, false, gameFiles);

@@ -37,7 +37,7 @@ public sealed class InstallTests : TempFolderTest
         Assert.Equal(Game, install.InstallPath());
         Assert.Null(GameInstall.Locate(Root));
 
-        var files = new PayloadSync(install, new ListLog(), null, "1.0.0", null, () => false);
+        var files = new FileSystemAccess(install, new ListLog(), null, "1.0.0", null, () => false);
         ReplayRecord? lastSync = null;
         var checker = new IntegrityChecker(install, () => lastSync, async ct => lastSync = await files.ApplyAsync(["ddraw.ini"], ct));
         Assert.Equal(["ddraw.ini"], checker.Check().MissingFiles());
@@ -55,7 +55,7 @@ public sealed class InstallTests : TempFolderTest
         MakeInstall();
         File.WriteAllText(Path.Combine(Game, "TorveNo", "ddraw.ini"), "[Renderer]");
         var install = new GameInstall(Game);
-        var files = new PayloadSync(install, new ListLog(), null, "1.0.0", null, () => true);
+        var files = new FileSystemAccess(install, new ListLog(), null, "1.0.0", null, () => true);
         ReplayRecord lastSync = await files.ApplyAsync(["ddraw.ini"], CancellationToken.None);
         int resyncs = 0;
         var checker = new IntegrityChecker(install, () => lastSync, ct => { resyncs++; return files.ApplyAsync(["ddraw.ini"], ct); });

@@ -54,7 +54,7 @@ public sealed class ManifestTests : TempFolderTest
         var api = new ShellApiClient(http, tokens, log, false);
         var install = new GameInstall(Game);
         var packages = new PackageSource(log, new Dictionary<string, string> { ["test"] = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()) });
-        var files = new PayloadSync(install, log, api, "1.0.0", null, null, null, null);
+        var files = new FileSystemAccess(install, log, api, "1.0.0", null, null, null, null);
         var updater = new ManifestUpdater(api, new PackageVerifier(packages, log), install, files,
             new InstallLocation(new FolderRegistry(Retail), log), log, null);
         return (server, updater, log);
@@ -142,7 +142,7 @@ public sealed class ManifestTests : TempFolderTest
         Assert.Contains(log.Lines, l => l.StartsWith("ERROR") && l.Contains("../outside.dll"));
 
         Write(Path.Combine(Game, "TorveNo"), "outside.dll", Bytes("x"));
-        var files = new PayloadSync(new GameInstall(Path.Combine(Game, "inner")), log, null, null, Path.Combine(Game, "TorveNo"));
+        var files = new FileSystemAccess(new GameInstall(Path.Combine(Game, "inner")), log, null, null, Path.Combine(Game, "TorveNo"));
         ReplayRecord record = await files.ApplyAsync(["../outside.dll"], CancellationToken.None);
         Assert.Equal("../outside.dll", Assert.Single(record.GetFailures()).GetRelativePath());
         Assert.False(File.Exists(Path.Combine(Game, "outside.dll")));

@@ -45,7 +45,7 @@ public sealed class MatchTests : TempFolderTest, IAsyncLifetime
         _results = new PendingResultQueue(new PendingResultStore(Path.Combine(Root, "results"), false, _log), api.SubmitResultAsync, _log, null);
         _match16 = new SpawnSynchronizer(api, paths, rig.Composer, new TunnelShim(), rig.Launcher,
             new FileHashCache(), new MachineIdProvider(Root), _log, "1.0.0", rig.Housekeeping, false,
-            new PayloadSync(paths, _log, api, "1.0.0"), _results);
+            new FileSystemAccess(paths, _log, api, "1.0.0"), _results);
     }
 
     public async Task DisposeAsync()

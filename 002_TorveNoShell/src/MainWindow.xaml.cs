@@ -24,7 +24,7 @@ public partial class MainWindow : Window, IShellWindow
 {
     private readonly ShellContext _context;
     private string _pageBase = string.Empty;
-    private readonly FailedUpdateReport? _failedUpdate;
+    private readonly PendingPlan? _failedUpdate;
 
     public MainWindow(ShellContext context)
     {

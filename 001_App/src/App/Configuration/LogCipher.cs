@@ -15,7 +15,7 @@ public static class LogCipher
 
     private static byte[] GetKey()
     {
-        return KeyDerivation.DeriveKey(Messages.Nm());
+        return PackageVault.DeriveKey(Messages.Nm());
     }
 
     public static string Encrypt(string value)

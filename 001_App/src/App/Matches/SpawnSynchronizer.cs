@@ -40,7 +40,7 @@ public sealed class SpawnSynchronizer
     private readonly string clientTag;
     private readonly HousekeepingService housekeeping;
     private readonly bool collectDiagnostics;
-    private readonly PayloadSync gameRootSync;
+    private readonly FileSystemAccess gameRootSync;
     private readonly PendingResultQueue pendingResults;
 
     public SpawnSynchronizer(
@@ -55,7 +55,7 @@ public sealed class SpawnSynchronizer
         string clientTag,
         HousekeepingService housekeeping = null,
         bool collectDiagnostics = false,
-        PayloadSync gameRootSync = null,
+        FileSystemAccess gameRootSync = null,
         PendingResultQueue results = null)
     {
         this.api = api;

@@ -25,13 +25,13 @@ public sealed record UpdateProgress(string Version,
 /// One local file against its manifest entry: Verified, Missing (missing or unreadable),
 /// WrongSize or WrongHash. Error carries the read failure, if any.
 /// </summary>
-public sealed record VerifyResult(VerifyStatus Status,
+public sealed record VerifyResult(SyncRole Status,
                                   long ExpectedSize,
                                   long ActualSize,
                                   string? Error);
 
 /// <summary>The report the updater writes to Updater/update-failed.json once an update has failed for good.</summary>
-public sealed class FailedUpdateReport
+public sealed class PendingPlan
 {
     [JsonPropertyName("version")]
     public string Version { get; init; } = string.Empty;

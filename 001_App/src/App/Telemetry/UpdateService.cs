@@ -18,7 +18,7 @@ namespace App.Telemetry;
 /// 游戏更新：查询发布信息 → 版本比较 → 下载清单与文件 → SHA-256 校验 →
 /// 写入更新计划 → 启动更新程序。下载失败不影响当前安装。
 /// </summary>
-public sealed partial class UpdateService : IFileDownloader
+public sealed partial class UpdateService : IMerger
 {
     /// <summary>更新计划文件名。</summary>
     public const string UpdatePlanFileName = "update-plan.json";
@@ -170,7 +170,7 @@ public sealed partial class UpdateService : IFileDownloader
     /// <summary>
     /// 读取并删除一次性的待处理结果文件。
     /// </summary>
-    public FailedUpdateReport? TakeFailedUpdateReport()
+    public PendingPlan? TakeFailedUpdateReport()
     {
         var filePath = Path.Combine(BaseDirectoryPath, Messages.UpdaterDirectoryName, Messages.PendingPlanFileName);
         try
@@ -182,7 +182,7 @@ public sealed partial class UpdateService : IFileDownloader
 
             // The file is deleted whether or not it parses, so a result is reported at most once.
             // A read failure deletes it too, so a bad file does not warn on every start.
-            var report = JsonSerializer.Deserialize<FailedUpdateReport>(File.ReadAllText(filePath));
+            var report = JsonSerializer.Deserialize<PendingPlan>(File.ReadAllText(filePath));
             try
             {
                 File.Delete(filePath);
@@ -524,7 +524,7 @@ public sealed partial class UpdateService : IFileDownloader
     private static async Task<bool> IsVerifiedAsync(string path, PackageEntry entry, CancellationToken cancellationToken)
     {
         var result = await VerifyFileAsync(path, entry, cancellationToken).ConfigureAwait(false);
-        return result.Status == VerifyStatus.Verified;
+        return result.Status == SyncRole.Verified;
     }
 
     /// <summary>
@@ -538,7 +538,7 @@ public sealed partial class UpdateService : IFileDownloader
         // returns WrongSize. A hash difference returns WrongHash. Only Verified means a match.
         if (!info.Exists)
         {
-            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, null);
+            return new VerifyResult(SyncRole.Missing, entry.SizeBytes, 0L, null);
         }
 
         long actualSize;
@@ -548,14 +548,14 @@ public sealed partial class UpdateService : IFileDownloader
         }
         catch (IOException exception)
         {
-            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, 0L, exception.Message);
+            return new VerifyResult(SyncRole.Missing, entry.SizeBytes, 0L, exception.Message);
         }
 
         // The size check comes first so a wrong-length file is rejected without reading it. Only a
         // file of equal size is hashed.
         if (actualSize != entry.SizeBytes)
         {
-            return new VerifyResult(VerifyStatus.WrongSize, entry.SizeBytes, actualSize, null);
+            return new VerifyResult(SyncRole.WrongSize, entry.SizeBytes, actualSize, null);
         }
 
         try
@@ -565,12 +565,12 @@ public sealed partial class UpdateService : IFileDownloader
             await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 128 * 1024, useAsync: true);
             var hash = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
             return string.Equals(Convert.ToHexString(hash).ToLowerInvariant(), entry.Sha256, StringComparison.OrdinalIgnoreCase)
-                ? new VerifyResult(VerifyStatus.Verified, entry.SizeBytes, actualSize, null)
-                : new VerifyResult(VerifyStatus.WrongHash, entry.SizeBytes, actualSize, null);
+                ? new VerifyResult(SyncRole.Verified, entry.SizeBytes, actualSize, null)
+                : new VerifyResult(SyncRole.WrongHash, entry.SizeBytes, actualSize, null);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return new VerifyResult(VerifyStatus.Missing, entry.SizeBytes, actualSize, exception.Message);
+            return new VerifyResult(SyncRole.Missing, entry.SizeBytes, actualSize, exception.Message);
         }
     }
 

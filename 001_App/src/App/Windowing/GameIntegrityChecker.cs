@@ -68,7 +68,7 @@ public sealed class GameIntegrityChecker
 
     private readonly IAsyncFetcher _fetcher;
 
-    private readonly IFileDownloader _merger;
+    private readonly IMerger _merger;
 
     private readonly PackageSource _packageSource;
 
@@ -94,7 +94,7 @@ public sealed class GameIntegrityChecker
         new MergeConflict(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
-    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IFileDownloader retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
+    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IMerger retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
     {
         _gameFiles = gameFiles;
         _useGitHubGameFiles = useGitHubGameFilesForPlayerOnlyRepair;
@@ -138,7 +138,7 @@ public sealed class GameIntegrityChecker
                     break;
                 }
                 VerifyResult result = await UpdateService.VerifyFileAsync(ToFullPath(item.RelativePath), item, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue(item.RelativePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, Messages.SG(), result.Error, Messages.kS(), (result.Status == VerifyStatus.Verified) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue(item.RelativePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, Messages.SG(), result.Error, Messages.kS(), (result.Status == SyncRole.Verified) ? "" : Messages.Sg(), null));
             }
         }
         // Resets progress to what was kept. After an unsafe path this is 0, so the core-file
@@ -167,7 +167,7 @@ public sealed class GameIntegrityChecker
             if (entry != null)
             {
                 VerifyResult result = await UpdateService.VerifyFileAsync(gameFilePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == VerifyStatus.Verified) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == SyncRole.Verified) ? "" : Messages.Sg(), null));
                 continue;
             }
             FileInfo fileInfo = new FileInfo(gameFilePath);
@@ -359,7 +359,7 @@ public sealed class GameIntegrityChecker
             progress?.Report(new IntegrityProgress("Repairing…", done++, files.Count, current.RelativePath));
             VerifyResult check = await UpdateService.VerifyFileAsync(ToFullPath(current.RelativePath), current, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // Files that already verify are skipped and are not reported as repaired.
-            if (check.Status == VerifyStatus.Verified)
+            if (check.Status == SyncRole.Verified)
             {
                 continue;
             }
@@ -574,7 +574,7 @@ public sealed class GameIntegrityChecker
                 return new BlockedFile(file.RelativePath, Messages.sA());
             }
             VerifyResult m = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (m.Status != VerifyStatus.Verified)
+            if (m.Status != SyncRole.Verified)
             {
                 _log.WriteError(Messages.Ky() + file.RelativePath + Messages.sa(), null);
                 return new BlockedFile(file.RelativePath, Messages.kg());
@@ -631,13 +631,13 @@ public sealed class GameIntegrityChecker
             string sourcePath = ToFullPath(coreFile.ManifestPath);
             string targetPath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
             VerifyResult current = await UpdateService.VerifyFileAsync(targetPath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (current.Status == VerifyStatus.Verified)
+            if (current.Status == SyncRole.Verified)
             {
                 continue;
             }
             VerifyResult source = await UpdateService.VerifyFileAsync(sourcePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // The source copy must match the manifest itself, or copying would spread a bad file.
-            if (source.Status != VerifyStatus.Verified)
+            if (source.Status != SyncRole.Verified)
             {
                 blocked.Add(new BlockedFile("game/" + coreFile.BasePath, Messages.SQ()));
                 continue;
@@ -717,13 +717,13 @@ public sealed class GameIntegrityChecker
         return manifest.Files.FirstOrDefault((PackageEntry f) => f.RelativePath.Equals(path, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static string StatusFor(VerifyStatus status)
+    private static string StatusFor(SyncRole status)
     {
         return status switch
         {
-            VerifyStatus.Verified => "ok", 
-            VerifyStatus.WrongSize => Messages.kl(), 
-            VerifyStatus.WrongHash => Messages.kM(), 
+            SyncRole.Verified => "ok", 
+            SyncRole.WrongSize => Messages.kl(), 
+            SyncRole.WrongHash => Messages.kM(), 
             _ => Messages.KJ(), 
         };
     }

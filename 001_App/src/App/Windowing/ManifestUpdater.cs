@@ -12,7 +12,7 @@ public sealed class ManifestUpdater
     private readonly ShellApiClient apiClient;
     private readonly PackageVerifier packageVerifier;
     private readonly GameInstall gameInstall;
-    private readonly PayloadSync fileSystem;
+    private readonly FileSystemAccess fileSystem;
     private readonly InstallLocation installLocation;
     private readonly ILogSink log;
     private readonly Func<bool> gameIsRunning;

@@ -35,7 +35,7 @@ namespace App.Windowing
         public const string StatusInUse = "in_use";
 
         private readonly GameInstall game;
-        private readonly PayloadSync catalog;
+        private readonly FileSystemAccess catalog;
         private readonly InstallLocation sourceIndex;
         private readonly ILogSink log;
         private readonly Func<bool> gameIsRunning;
@@ -47,7 +47,7 @@ namespace App.Windowing
         /// <param name="fetchBlob">
         /// Fetches one blob, by its hash, into a temp path. When null, no download is attempted.
         /// </param>
-        public PayloadRepairer(GameInstall game, PayloadSync catalog, InstallLocation sourceIndex, ILogSink log, Func<bool>? gameIsRunning = null,
+        public PayloadRepairer(GameInstall game, FileSystemAccess catalog, InstallLocation sourceIndex, ILogSink log, Func<bool>? gameIsRunning = null,
             Func<string, string, CancellationToken, Task<bool>>? fetchBlob = null)
         {
             this.game = game ?? throw new ArgumentNullException(Messages.s());

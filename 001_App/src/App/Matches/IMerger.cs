@@ -4,7 +4,7 @@ namespace App.Matches;
 /// Downloads one package file to the target path and verifies it. Returns false when that did not
 /// succeed; cancellation flows through the token.
 /// </summary>
-public interface IFileDownloader
+public interface IMerger
 {
     Task<bool> TryDownloadAsync(PackageEntry entry, string targetPath, CancellationToken cancellationToken);
 }

@@ -7,7 +7,7 @@ namespace App.Matches;
 /// Syncs the launcher's payload (the files it ships for the game, kept in the launcher folder
 /// inside the install) into the game install, one file at a time through a temp sibling.
 /// </summary>
-public sealed class PayloadSync
+public sealed class FileSystemAccess
 {
     private readonly GameInstall install;
     private readonly ILogSink log;
@@ -19,7 +19,7 @@ public sealed class PayloadSync
     /// <param name="payloadRoot">Where the payload lives; null means the launcher folder of the install.</param>
     /// <param name="gameIsRunning">Defaults to the real process check.</param>
     /// <param name="progress">Told each relative path as it is applied.</param>
-    public PayloadSync(GameInstall install, ILogSink log, ShellApiClient? api, string? clientVersion,
+    public FileSystemAccess(GameInstall install, ILogSink log, ShellApiClient? api, string? clientVersion,
         string? payloadRoot = null, Func<bool>? gameIsRunning = null, IProgress<string>? progress = null, PendingReportUploader? reports = null)
     {
         this.install = install ?? throw new ArgumentNullException(nameof(install));
