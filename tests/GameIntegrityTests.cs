@@ -39,7 +39,7 @@ public sealed class GameIntegrityTests : TempFolderTest
 
         foreach (var core in GameIntegrityChecker.KnownFiles)
         {
-            Write(Path.Combine(Game, core.BasePath), core.BasePath == "inidata.big" ? Package["wchange110"] : "game file");
+            Write(Path.Combine(Game, core.Name), core.Name == "inidata.big" ? Package["wchange110"] : "game file");
         }
 
         releases.Announce(Version);

@@ -1,9 +1,9 @@
 namespace App.Windowing;
 
 /// <summary>
-/// Strategy is "ours" unless the caller passes another.
+/// Category is "ours" unless the caller passes another.
 /// </summary>
-public sealed record MergeConflict(string BasePath, string OursPath, string ManifestPath, string TheirsPath, string Strategy = "ours");
+public sealed record CoreFile(string Name, string Source, string ManifestPath, string Description, string Category = "ours");
 
 /// <summary>
 /// Two issues with all fields equal compare equal, as records.

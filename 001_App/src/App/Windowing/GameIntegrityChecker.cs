@@ -80,18 +80,18 @@ public sealed class GameIntegrityChecker
 
     private readonly ManifestUpdater? _gameFiles;
 
-    public static readonly IReadOnlyList<MergeConflict> KnownFiles = Array.AsReadOnly(new MergeConflict[]
+    public static readonly IReadOnlyList<CoreFile> KnownFiles = Array.AsReadOnly(new CoreFile[]
     {
-        new MergeConflict("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
-        new MergeConflict("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new MergeConflict("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
-        new MergeConflict("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new MergeConflict("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
-        new MergeConflict("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
-        new MergeConflict("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
-        new MergeConflict("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
-        new MergeConflict("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
-        new MergeConflict(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
+        new CoreFile("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
+        new CoreFile("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new CoreFile("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
+        new CoreFile("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new CoreFile("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
+        new CoreFile("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
+        new CoreFile("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
+        new CoreFile("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
+        new CoreFile("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
+        new CoreFile(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
     public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IMerger retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
@@ -155,26 +155,26 @@ public sealed class GameIntegrityChecker
     private async Task<List<ValidationIssue>> CheckCoreFilesAsync(UpdatePackage? manifest, CancellationToken cancellationToken, IProgress<IntegrityProgress>? progress = null, int startIndex = 0, int expected = 0)
     {
         List<ValidationIssue> files = new List<ValidationIssue>(KnownFiles.Count);
-        foreach (MergeConflict coreFile in KnownFiles)
+        foreach (CoreFile coreFile in KnownFiles)
         {
-            progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), "game/" + coreFile.BasePath));
+            progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), GamePathPrefix + coreFile.Name));
             // Core files live under the install path, not the game directory used for manifest
             // files.
-            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
+            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.Name);
             // Core files without a manifest path, or with no manifest, are only checked for
             // existence. Such files report a size of 0 expected.
             PackageEntry? entry = (coreFile.ManifestPath == null) ? null : FindEntry(manifest, coreFile.ManifestPath);
             if (entry != null)
             {
                 VerifyResult result = await UpdateService.VerifyFileAsync(gameFilePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue(GamePathPrefix + coreFile.Name, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.Description, result.Error, coreFile.Category, (result.Status == SyncRole.Primary) ? "" : Messages.Sg(), null));
                 continue;
             }
             FileInfo fileInfo = new FileInfo(gameFilePath);
             bool exists = fileInfo.Exists;
-            // A missing core file whose strategy is Messages.Kj() gets no "could_not_restore"
+            // A missing core file whose category is Messages.Kj() gets no "could_not_restore"
             // reason, because reinstalling from the installer is the only remedy.
-            files.Add(new ValidationIssue("game/" + coreFile.BasePath, exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.OursPath, false, coreFile.TheirsPath, exists ? null : ((!(coreFile.Strategy == Messages.Kj())) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.Strategy, exists ? "" : ((!(coreFile.Strategy == Messages.Kj())) ? "could_not_restore" : ""), (string?)null));
+            files.Add(new ValidationIssue(GamePathPrefix + coreFile.Name, exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.Source, false, coreFile.Description, exists ? null : ((coreFile.Category != Messages.Kj()) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.Category, exists ? "" : ((coreFile.Category != Messages.Kj()) ? "could_not_restore" : ""), null));
         }
         return files;
     }
@@ -538,14 +538,14 @@ public sealed class GameIntegrityChecker
             if (text.StartsWith("game/", StringComparison.OrdinalIgnoreCase))
             {
                 string relative = text.Substring("game/".Length, text.Length - "game/".Length);
-                MergeConflict? obj = KnownFiles.FirstOrDefault((MergeConflict c) => c.BasePath.Equals(relative, StringComparison.OrdinalIgnoreCase));
+                CoreFile? coreFile = KnownFiles.FirstOrDefault((CoreFile c) => c.Name.Equals(relative, StringComparison.OrdinalIgnoreCase));
                 // A "game/" name with no manifest path can't be restored from the manifest.
-                if (obj?.ManifestPath == null)
+                if (coreFile?.ManifestPath == null)
                 {
                     blocked.Add(new BlockedFile(text, Messages.kj()));
                     continue;
                 }
-                text = obj.ManifestPath;
+                text = coreFile.ManifestPath;
             }
             // Names the manifest doesn't list are blocked rather than dropped silently. The log
             // shows the name as given.
@@ -615,7 +615,7 @@ public sealed class GameIntegrityChecker
 
     private async Task RepairCoreFilesAsync(UpdatePackage manifest, IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
     {
-        foreach (MergeConflict coreFile in KnownFiles)
+        foreach (CoreFile coreFile in KnownFiles)
         {
             // Skips files with no manifest source and, when a selection is given, files not named
             // in it.
@@ -629,7 +629,7 @@ public sealed class GameIntegrityChecker
                 continue;
             }
             string sourcePath = ToFullPath(coreFile.ManifestPath);
-            string targetPath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
+            string targetPath = Path.Combine(_install.InstallPath(), coreFile.Name);
             VerifyResult current = await UpdateService.VerifyFileAsync(targetPath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             if (current.Status == SyncRole.Primary)
             {
@@ -639,23 +639,23 @@ public sealed class GameIntegrityChecker
             // The source copy must match the manifest itself, or copying would spread a bad file.
             if (source.Status != SyncRole.Primary)
             {
-                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, Messages.SQ()));
+                blocked.Add(new BlockedFile(GamePathPrefix + coreFile.Name, Messages.SQ()));
                 continue;
             }
             try
             {
                 File.Copy(sourcePath, targetPath, overwrite: true);
-                repaired.Add("game/" + coreFile.BasePath);
-                _log.WriteInfo(Messages.Sq() + coreFile.BasePath + Messages.SR());
+                repaired.Add(GamePathPrefix + coreFile.Name);
+                _log.WriteInfo(Messages.Sq() + coreFile.Name + Messages.SR());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
+                blocked.Add(new BlockedFile(GamePathPrefix + coreFile.Name, (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
             }
         }
     }
 
-    private static bool IsRequested(IReadOnlyList<string> only, MergeConflict coreFile)
+    private static bool IsRequested(IReadOnlyList<string> only, CoreFile coreFile)
     {
         foreach (string item in only)
         {
@@ -665,7 +665,7 @@ public sealed class GameIntegrityChecker
             {
                 return true;
             }
-            if (text.Equals("game/" + coreFile.BasePath, StringComparison.OrdinalIgnoreCase))
+            if (text.Equals(GamePathPrefix + coreFile.Name, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
