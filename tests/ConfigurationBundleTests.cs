@@ -21,7 +21,7 @@ public sealed class ConfigurationBundleTests : TempFolderTest
         tokens.SetToken(Tokens.Make(User));
         var log = new ListLog();
         var game = new GameInstall(Path.Combine(Root, "game"));
-        Directory.CreateDirectory(game.ShortcutPath());
+        Directory.CreateDirectory(game.ClientPath());
         return (server, http, new SupportBundleCollector(new ShellApiClient(http, tokens, log, false), game, log, deleteLocalAfterSuccess, () => false), game);
     }
 
@@ -43,7 +43,7 @@ public sealed class ConfigurationBundleTests : TempFolderTest
         File.WriteAllText(Path.Combine(root, "except.txt"), "crash");
         File.WriteAllBytes(Path.Combine(root, "ra2.mix"), new byte[10]);
         File.WriteAllBytes(Path.Combine(root, "expandmd01.mix"), [1, 2, 3]);
-        File.WriteAllText(Path.Combine(game.ShortcutPath(), "cncnet.log"), "client");
+        File.WriteAllText(Path.Combine(game.ClientPath(), "cncnet.log"), "client");
         var bundle = Guid.NewGuid();
 
         await collector.CollectAsync(bundle, DateTimeOffset.UtcNow.AddHours(-1));

@@ -71,7 +71,7 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
         Assert.Equal(0, outcome.ExitCode);
         Assert.Equal("watched", outcome.Detail);
         Assert.True(outcome.ReplayBytes > 0);
-        var plan = IniDocument.Parse(File.ReadAllText(_install.LauncherPath())).Section("Settings");
+        var plan = IniDocument.Parse(File.ReadAllText(_install.LaunchPlanPath())).Section("Settings");
         Assert.Equal(("True", "90", "True", "False"), (plan.Get("IsSpectator"), plan.Get("CushionFrames"), plan.Get("Record"), plan.Get("Skirmish")));
         Assert.Single(_server.Posted($"/api/v1/matches/{match}/release"));
     }
@@ -182,7 +182,7 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
 
         Assert.False(outcome.Succeeded);
         Assert.Equal(Localization.Messages.ViewerNotLiveMessage(), outcome.Error);
-        Assert.False(File.Exists(_install.LauncherPath()));
+        Assert.False(File.Exists(_install.LaunchPlanPath()));
         Assert.Empty(_server.Posted($"/api/v1/matches/{match}/release"));
     }
 
@@ -199,7 +199,7 @@ public sealed class SpawnTests : TempFolderTest, IAsyncLifetime
         Assert.Equal(Localization.Messages.MapPreparationFailed(), outcome.Error);
         Assert.Contains(_log.Lines, line => line.Contains("Downloaded map hash"));
         Assert.False(File.Exists(Path.Combine(Game, "Maps", "TorveNo", "forged.map")));
-        Assert.False(File.Exists(_install.LauncherPath()));
+        Assert.False(File.Exists(_install.LaunchPlanPath()));
     }
 
     [Fact]

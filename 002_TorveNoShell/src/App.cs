@@ -99,7 +99,7 @@ public partial class App:Application
 		// is skipped so startup is not blocked.
 		foreach (var transient in new[]
 		{
-			Path.Combine(paths.ShortcutPath(), Strings.StringTable.CachedText75()),
+			Path.Combine(paths.ClientPath(), Strings.StringTable.CachedText75()),
 			Path.Combine(paths.InstallPath(), Strings.StringTable.CachedText76())
 		})
 		{

@@ -29,7 +29,7 @@ internal static class ShellWeb
 
         var webRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, settings.LocalWebRoot));
         core.SetVirtualHostNameToFolderMapping(settings.VirtualHost, webRoot, CoreWebView2HostResourceAccessKind.Allow);
-        core.SetVirtualHostNameToFolderMapping(settings.MapsVirtualHost, install.ProfilePath(), CoreWebView2HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping(settings.MapsVirtualHost, install.MapsPath(), CoreWebView2HostResourceAccessKind.Allow);
         return "https://" + settings.VirtualHost;
     }
 

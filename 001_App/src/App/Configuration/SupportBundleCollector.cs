@@ -96,7 +96,7 @@ public sealed class SupportBundleCollector
                 cncnetLogUploaded = await UploadFileAsync(bundleId, Messages.Tq(), cncnetLog, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
 
-            string cncnetDirectLog = Path.Combine(_installLayout.ShortcutPath(), HousekeepingService.DirectLogFileName);
+            string cncnetDirectLog = Path.Combine(_installLayout.ClientPath(), HousekeepingService.DirectLogFileName);
             if (File.Exists(cncnetDirectLog))
             {
                 if (IsModifiedSince(cncnetDirectLog, cutoff))
@@ -130,7 +130,7 @@ public sealed class SupportBundleCollector
                     TryDeleteFile(item2);
                 }
 
-                TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
+                TryDeleteFile(Path.Combine(_installLayout.ClientPath(), Messages.Fg()));
             }
 
             collected = true;
@@ -158,7 +158,7 @@ public sealed class SupportBundleCollector
                     TryDeleteFile(_installLayout.UninstallerPath());
                     TryDeleteFile(_installLayout.UninstallerPath() + Messages.av());
                     TryDeleteFile(Path.Combine(_installLayout.InstallPath(), Messages.x()));
-                    TryDeleteFile(Path.Combine(_installLayout.ShortcutPath(), Messages.Fg()));
+                    TryDeleteFile(Path.Combine(_installLayout.ClientPath(), Messages.Fg()));
                     foreach (string leftover in HousekeepingService.LeftoverFiles(_installLayout))
                     {
                         TryDeleteFile(leftover);

@@ -2,6 +2,6 @@ namespace App.Matches;
 
 /// <summary>
 /// What the game is started with: the sections of the INI file the shell writes at
-/// <see cref="App.Windowing.GameInstall.LauncherPath"/> for the game to read.
+/// <see cref="App.Windowing.GameInstall.LaunchPlanPath"/> for the game to read.
 /// </summary>
 public sealed class LaunchPlan : IniDocument;

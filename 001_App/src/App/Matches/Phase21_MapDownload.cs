@@ -83,7 +83,7 @@ public sealed class MapDownloader
                 .Append(Messages.PI())
                 .Append(payload.MapDownload.FileName)
                 .ToString());
-            string folder = Path.Combine(this.install.ProfilePath(), Messages.JF());
+            string folder = Path.Combine(this.install.MapsPath(), Messages.JF());
             string text = Path.Combine(folder, payload.MapDownload.FileName);
             // The trailing separator stops a sibling folder sharing the prefix, such as a folder
             // whose name only starts with the download folder's name, from passing the containment
@@ -151,7 +151,7 @@ public sealed class MapDownloader
         string result;
         // A null or empty hash never matches anything, so the search is skipped, as it is when the
         // profile folder does not exist.
-        if (string.IsNullOrEmpty(mapDownloadTarget) || !Directory.Exists(this.install.ProfilePath()))
+        if (string.IsNullOrEmpty(mapDownloadTarget) || !Directory.Exists(this.install.MapsPath()))
         {
             result = null!;
         }
@@ -159,7 +159,7 @@ public sealed class MapDownloader
         {
             // The list is taken in full first, and the search covers all subfolders, so maps in
             // the download folder are found on later calls.
-            string[] files = Directory.EnumerateFiles(this.install.ProfilePath(), Messages.CK(), SearchOption.AllDirectories).ToArray();
+            string[] files = Directory.EnumerateFiles(this.install.MapsPath(), Messages.CK(), SearchOption.AllDirectories).ToArray();
 
             foreach (string text in files)
             {

@@ -112,8 +112,8 @@ public sealed class SpawnSynchronizer
                 tunnelShim.SetTunnelAddress(plan, payload.Tunnel);
             }
 
-            tunnelShim.WritePlan(plan, install.LauncherPath());
-            ReportSpawnStatus(ClientState.GameSpawned, install.LauncherPath());
+            tunnelShim.WritePlan(plan, install.LaunchPlanPath());
+            ReportSpawnStatus(ClientState.GameSpawned, install.LaunchPlanPath());
             Task launched = Task.CompletedTask;
             using (System.Threading.CancellationTokenSource live = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
             {

@@ -265,7 +265,7 @@ public sealed class GameSpawner
             // The plugin flag is read again on each launch and stored in a field, because
             // ConfigureLaunchPlan and the overlay handling both read it later.
             _isSpectateRun = _spectatePlugin();
-            _tunnelShim.WritePlan(BuildLaunchPlan(payload), _install.LauncherPath());
+            _tunnelShim.WritePlan(BuildLaunchPlan(payload), _install.LaunchPlanPath());
             _log.WriteInfo(Messages.LaunchPlanWritten());
             Report(FlagDelta.Third, Messages.LaunchingGame());
             Report(FlagDelta.Fourth, Messages.GameRunning());
@@ -689,7 +689,7 @@ public sealed class GameSpawner
 
         _isSpectateRun = _spectatePlugin();
         _log.WriteInfo($"{Messages.SpawnLogPrefix()}{sessionId}{Messages.SpectatePluginInfix()}{(_isSpectateRun ? Messages.EnabledLabel() : Messages.DisabledLabel())}");
-        _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LauncherPath());
+        _tunnelShim.WritePlan(ConfigureLaunchPlan(payload, spectateMode, auxPresent), _install.LaunchPlanPath());
         _log.WriteInfo(string.Concat(Messages.AuxFileStatePrefix(), auxPresent ? Messages.PresentLabel() : Messages.AbsentLabel()));
         Report(FlagDelta.Third, Messages.LaunchingGame());
         Report(FlagDelta.Fourth, spectateMode ? Messages.SpectatorRunning() : Messages.GameRunning());

@@ -194,7 +194,7 @@ public sealed class FileHashCache
         // property gets a non-null value.
         string sourceHash = GetCachedFileHash(install.LocalCopyPath()) ?? string.Empty;
         string archiveHash = GetCachedFileHash(install.ArchivePath()) ?? string.Empty;
-        string contentHash = GetCachedFileHash(install.LogPath()) ?? string.Empty;
+        string contentHash = GetCachedFileHash(install.LanguagePath()) ?? string.Empty;
         string executableHash = GetExecutableHash();
         string manifestHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
         string settingsHash = GetCachedFileHash(install.SettingsPath()) ?? string.Empty;

@@ -60,7 +60,7 @@ public sealed class GameInstall
     /// <summary>File name of <see cref="ExecutablePath"/>.</summary>
     public string ExecutableName() => Path.GetFileName(ExecutablePath());
 
-    public string LogPath() => Path.Combine(InstallPath(), Localization.Messages.Jc());
+    public string LanguagePath() => Path.Combine(InstallPath(), Localization.Messages.Jc());
 
     public string VersionPath() => Path.Combine(InstallPath(), Localization.Messages.v());
 
@@ -70,11 +70,11 @@ public sealed class GameInstall
 
     public string NestedManifestPath() => Path.Combine(InstallPath(), Localization.Messages.JD(), Localization.Messages.X());
 
-    public string LauncherPath() => Path.Combine(InstallPath(), Localization.Messages.x());
+    public string LaunchPlanPath() => Path.Combine(InstallPath(), Localization.Messages.x());
 
     public string UninstallerPath() => Path.Combine(InstallPath(), Localization.Messages.Y());
 
-    public string ShortcutPath() => Path.Combine(InstallPath(), Localization.Messages.Jd());
+    public string ClientPath() => Path.Combine(InstallPath(), Localization.Messages.Jd());
 
     public string ContentIndexPath() => Path.Combine(InstallPath(), Localization.Messages.JD(), Localization.Messages.JE());
 
@@ -87,7 +87,7 @@ public sealed class GameInstall
         Localization.Messages.JG(),
         Localization.Messages.Jg());
 
-    public string ProfilePath() => Path.Combine(InstallPath(), Localization.Messages.JH());
+    public string MapsPath() => Path.Combine(InstallPath(), Localization.Messages.JH());
 
     public string CacheMetaPath() => Path.Combine(
         InstallPath(),
@@ -206,7 +206,7 @@ public sealed class GameInstall
         // candidate name is reported here.
         string[] coreFiles =
         {
-            DataPath(), SettingsPath(), ExecutablePath(), ConfigPath(), LogPath(),
+            DataPath(), SettingsPath(), ExecutablePath(), ConfigPath(), LanguagePath(),
         };
         foreach (string file in coreFiles)
         {
