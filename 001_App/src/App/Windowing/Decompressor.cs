@@ -449,7 +449,7 @@ internal static class Decompressor
                 // 0x25 with next byte 0x10 copies 5 bytes from 0x510 back.
                 var matchLength = ((token & 0x70) >> 4) + 3;
                 var distance = ((token & 0x0f) << 8) | source[sourceOffset++];
-                if (!WmvCopyMatch(destination, ref destinationOffset, destinationOffset - distance, matchLength))
+                if (!CopyMatch(destination, ref destinationOffset, destinationOffset - distance, matchLength))
                 {
                     return false;
                 }
@@ -508,7 +508,7 @@ internal static class Decompressor
                 // output, not distances.
                 var matchPosition = source[sourceOffset + 2] | (source[sourceOffset + 3] << 8);
                 sourceOffset += 4;
-                if (!WmvCopyMatch(destination, ref destinationOffset, matchPosition, matchLength))
+                if (!CopyMatch(destination, ref destinationOffset, matchPosition, matchLength))
                 {
                     return false;
                 }
@@ -524,7 +524,7 @@ internal static class Decompressor
             var longMatchLength = (token & 0x3f) + 3;
             var longMatchPosition = source[sourceOffset] | (source[sourceOffset + 1] << 8);
             sourceOffset += 2;
-            if (!WmvCopyMatch(destination, ref destinationOffset, longMatchPosition, longMatchLength))
+            if (!CopyMatch(destination, ref destinationOffset, longMatchPosition, longMatchLength))
             {
                 return false;
             }
@@ -540,7 +540,7 @@ internal static class Decompressor
     /// must not be negative and must lie in the bytes already written, and the write must fit in
     /// the destination.
     /// </summary>
-    private static bool WmvCopyMatch(Span<byte> destination, ref int destinationOffset, int match, int length)
+    private static bool CopyMatch(Span<byte> destination, ref int destinationOffset, int match, int length)
     {
         if (match < 0 || match >= destinationOffset || destinationOffset + length > destination.Length)
         {
