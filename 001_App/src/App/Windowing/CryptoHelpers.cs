@@ -20,7 +20,7 @@ internal static class CryptoHelpers
 	static CryptoHelpers()
 	{
 		CrcTable = BuildCrcTable();
-		byte[] keyBytes = Convert.FromBase64String("AihRvNoIbTn85FZRYNZRcT+i6KpU+maCsEqr3Q5q+LDB5tH7Tz2qQ38V");
+		byte[] keyBytes = Convert.FromBase64String(KeyData);
 		if (keyBytes[0] != 2)
 		{
 			throw new InvalidDataException("Invalid xdelta config");
