@@ -94,19 +94,19 @@ public sealed class GameIntegrityChecker
         new CoreFile(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
-    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IMerger retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
+    public GameIntegrityChecker(GameInstall install, string gameDir, string localVersion, IAsyncFetcher fetcher, IMerger merger, PackageSource packageSource, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
     {
         _gameFiles = gameFiles;
         _useGitHubGameFiles = useGitHubGameFilesForPlayerOnlyRepair;
-        _install = updateSource ?? throw new ArgumentNullException("updateSource");
+        _install = install ?? throw new ArgumentNullException("install");
         // Normalised once so every joined path shares the same absolute root. A null argument
         // throws.
         _gameDir = Path.GetFullPath(gameDir ?? throw new ArgumentNullException("gameDir"));
         // A null version becomes empty, and the manifest version must then also be empty.
         _localVersion = localVersion ?? string.Empty;
-        _fetcher = archive ?? throw new ArgumentNullException("archive");
-        _merger = retailRepair ?? throw new ArgumentNullException("retailRepair");
-        _packageSource = installerExtractor ?? throw new ArgumentNullException("installerExtractor");
+        _fetcher = fetcher ?? throw new ArgumentNullException("fetcher");
+        _merger = merger ?? throw new ArgumentNullException("merger");
+        _packageSource = packageSource ?? throw new ArgumentNullException("packageSource");
         _log = log ?? throw new ArgumentNullException("log");
         // The process check is used unless a replacement is supplied.
         _isGameRunning = gameIsRunning ?? new Func<bool>(IsGameRunning);
