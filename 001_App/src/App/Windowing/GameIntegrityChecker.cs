@@ -329,10 +329,8 @@ public sealed class GameIntegrityChecker
         if (_useGitHubGameFiles)
         {
             _log.WriteWarning("repair: game isn't installed; fetching game files from the project's GitHub release.");
-            (string filesVersion, int filesFailures) tuple = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            string item = tuple.filesVersion;
-            int item2 = tuple.filesFailures;
-            return new RepairResult(blocked.Count == 0 && repaired.Count > 0 && item2 == 0, repaired, blocked, Messages.SS() + ((item.Length > 0) ? item : Messages.Ss()), Messages.ST(), repaired.Count > 0);
+            (string version, int failures) = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            return new RepairResult(blocked.Count == 0 && repaired.Count > 0 && failures == 0, repaired, blocked, Messages.SS() + ((version.Length > 0) ? version : Messages.Ss()), Messages.ST(), repaired.Count > 0);
         }
         // Checked before anything is downloaded or written, because the game holds its own files
         // open.
@@ -341,14 +339,12 @@ public sealed class GameIntegrityChecker
             _log.WriteWarning("repair: the game is running, so it can't be fixed yet.");
             return new RepairResult(false, repaired, blocked, "Close the game first — the game's own files are in use right now, so they can't be fixed. Once the game is closed, run the fix again.", "retry_when_closed", false);
         }
-        (UpdatePackage?, string?) tuple2 = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        UpdatePackage? item3 = tuple2.Item1;
-        string? item4 = tuple2.Item2;
-        if (item3 == null)
+        (UpdatePackage? manifest, string? manifestError) = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (manifest == null)
         {
-            return new RepairResult(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + item4 + ").Check your internet connection and try the fix again.", "could_not_check", false);
+            return new RepairResult(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + manifestError + ").Check your internet connection and try the fix again.", "could_not_check", false);
         }
-        IReadOnlyList<PackageEntry> files = SelectFilesToRepair(item3, only, blocked);
+        IReadOnlyList<PackageEntry> files = SelectFilesToRepair(manifest, only, blocked);
         int done = 0;
         foreach (PackageEntry current in files)
         {
@@ -375,13 +371,11 @@ public sealed class GameIntegrityChecker
         }
         // Must run after the manifest loop. Core files are copied from their manifest copy under
         // the game directory, and that copy only verifies once the loop above has restored it.
-        await RepairCoreFilesAsync(item3, only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        (string filesVersion, int filesFailures) tuple3 = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        string item5 = tuple3.filesVersion;
-        int item6 = tuple3.filesFailures;
+        await RepairCoreFilesAsync(manifest, only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        (string filesVersion, int filesFailures) = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         progress?.Report(new IntegrityProgress("Repairing…", files.Count, files.Count, null));
-        _log.WriteInfo(string.Format("{0}{1}{2}{3}{4}{5}{6}", "repair finished: ", repaired.Count, " fixed, ", blocked.Count, " need attention, ", item6, " optional game files couldn't start."));
-        return BuildRepairResult(repaired, blocked, item5, item6);
+        _log.WriteInfo("repair finished: " + repaired.Count + " fixed, " + blocked.Count + " need attention, " + filesFailures + " optional game files couldn't start.");
+        return BuildRepairResult(repaired, blocked, filesVersion, filesFailures);
     }
 
     internal static RepairResult BuildRepairResult(List<string> repaired, List<BlockedFile> blocked, string filesVersion, int filesFailures)
