@@ -381,26 +381,25 @@ public sealed class GameIntegrityChecker
     internal static RepairResult BuildRepairResult(List<string> repaired, List<BlockedFile> blocked, string filesVersion, int filesFailures)
     {
         // Any blocked file whose reason equals Messages.kh() adds the note below to the summary.
-        bool flag = blocked.Any((BlockedFile f) => f.Reason == Messages.kh());
-        string str;
+        bool anyInUse = blocked.Any((BlockedFile f) => f.Reason == Messages.kh());
+        string text;
         if (blocked.Count != 0)
         {
             if (repaired.Count != 0)
             {
                 // At most five blocked names are listed, here and below.
-                str = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path))) + Messages.Ks();
+                text = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path))) + Messages.Ks();
             }
             else
             {
-                str = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path) + Messages.q() + f.Reason + Messages.R())) + Messages.at();
+                text = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path) + Messages.q() + f.Reason + Messages.R())) + Messages.at();
             }
         }
         else
         {
-            str = ((repaired.Count == 0) ? ((filesFailures > 0) ? "Fixing couldn't finish: the optional game files from GitHub didn't come through. Check your internet connection and try again." : "Your game files are already up to date — nothing to fix.") : (Messages.kB() + CountFiles(repaired.Count) + Messages.kc()));
+            text = ((repaired.Count == 0) ? ((filesFailures > 0) ? "Fixing couldn't finish: the optional game files from GitHub didn't come through. Check your internet connection and try again." : "Your game files are already up to date — nothing to fix.") : (Messages.kB() + CountFiles(repaired.Count) + Messages.kc()));
         }
-        string text = str;
-        if (flag)
+        if (anyInUse)
         {
             text += " These files are now yours — future game patches won't change them, and the launcher won't repair them again.";
         }
@@ -408,10 +407,10 @@ public sealed class GameIntegrityChecker
         {
             text = text + Messages.bK() + filesVersion;
         }
-        bool flag2 = filesFailures > 0;
+        bool hasFailures = filesFailures > 0;
         // Blocked files take priority and point to the installer. Release failures alone lead to a
         // retry.
-        return new RepairResult(blocked.Count == 0 && !flag2, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (flag2 ? "retry" : null), repaired.Count > 0);
+        return new RepairResult(blocked.Count == 0 && !hasFailures, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (hasFailures ? "retry" : null), repaired.Count > 0);
     }
 
     private async Task<(string message, int failures)> RepairGameFilesAsync(IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
