@@ -460,7 +460,7 @@ public sealed class GameIntegrityChecker
 
     internal static (string message, int failures) CollectRetailFailures(IReadOnlyList<ReleaseInfo> files, List<string> repaired, List<BlockedFile> blocked)
     {
-        List<ReleaseInfo> list2 = new List<ReleaseInfo>();
+        List<ReleaseInfo> otherFailures = new List<ReleaseInfo>();
         foreach (ReleaseInfo item in files)
         {
             if (item.IsActive)
@@ -468,42 +468,42 @@ public sealed class GameIntegrityChecker
                 repaired.Add("game/" + item.Title);
                 continue;
             }
-            string text2 = item.Owner;
+            string reason = item.Owner;
             // These four reasons are shown to the player as blocked files. Any other failure is
             // collected as a release failure.
-            if (text2 == Messages.kG() || text2 == Messages.kg() || text2 == Messages.kH() || text2 == Messages.kh())
+            if (reason == Messages.kG() || reason == Messages.kg() || reason == Messages.kH() || reason == Messages.kh())
             {
                 blocked.Add(new BlockedFile("game/" + item.Title, item.Owner));
             }
             else
             {
-                list2.Add(item);
+                otherFailures.Add(item);
             }
         }
         // Counts every failed item, including the blocked ones. Example: three failed, two with a
-        // blocking reason, gives num2 = 3 but failures = 1.
-        int num2 = files.Count((ReleaseInfo f) => !f.IsActive);
-        if (num2 == 0 && list2.Count == 0)
+        // blocking reason, gives failedCount = 3 but failures = 1.
+        int failedCount = files.Count((ReleaseInfo f) => !f.IsActive);
+        if (failedCount == 0 && otherFailures.Count == 0)
         {
             return (message: "", failures: 0);
         }
-        List<string> list3 = new List<string>(2);
-        if (num2 > 0)
+        List<string> parts = new List<string>(2);
+        if (failedCount > 0)
         {
-            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.IsActive).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
+            parts.Add(Messages.kI() + CountFiles(failedCount) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.IsActive).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
         }
-        if (list2.Count > 0)
+        if (otherFailures.Count > 0)
         {
             // Only the first unrecognised failure's note is shown. With three such failures the
             // message adds the note and a count of 2 more.
-            list3.Add(list2[0].Note ?? "");
-            if (list2.Count > 1)
+            parts.Add(otherFailures[0].Note ?? "");
+            if (otherFailures.Count > 1)
             {
-                list3.Add(Messages.bk() + (list2.Count - 1) + Messages.kJ());
+                parts.Add(Messages.bk() + (otherFailures.Count - 1) + Messages.kJ());
             }
         }
         // Empty parts, such as a missing note, are dropped before joining.
-        return (message: string.Join(Messages.bK(), list3.Where((string m) => m.Length > 0)), failures: list2.Count);
+        return (message: string.Join(Messages.bK(), parts.Where((string m) => m.Length > 0)), failures: otherFailures.Count);
     }
 
     private IReadOnlyList<PackageEntry> SelectFilesToRepair(UpdatePackage manifest, IReadOnlyList<string>? only, List<BlockedFile> blocked)
