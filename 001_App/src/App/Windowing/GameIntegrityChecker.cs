@@ -419,30 +419,28 @@ public sealed class GameIntegrityChecker
         {
             return (message: "", failures: 0);
         }
-        IReadOnlyList<string>? removeEntries;
+        IReadOnlyList<string>? gameOnly;
         if (only != null && only.Count != 0)
         {
             List<string> list = new List<string>();
             list.AddRange(only.Where((string name) => name.StartsWith("game/", StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring("game/".Length)));
-            IReadOnlyList<string> readOnlyList = list.AsReadOnly();
-            removeEntries = readOnlyList;
+            gameOnly = list.AsReadOnly();
         }
         else
         {
-            removeEntries = null;
+            gameOnly = null;
         }
-        IReadOnlyList<string>? only2 = removeEntries;
         // A selection with no "game/" entries skips the release sync entirely. Passing null here
         // would instead sync every release file. Entries are not trimmed or slash-normalised here,
         // unlike in SelectFilesToRepair.
-        if (only != null && only.Count > 0 && only2!.Count == 0)
+        if (only != null && only.Count > 0 && gameOnly!.Count == 0)
         {
             return (message: "", failures: 0);
         }
         ReleaseReport report;
         try
         {
-            report = await _gameFiles.SyncGameFiles(only2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            report = await _gameFiles.SyncGameFiles(gameOnly, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {
@@ -762,8 +760,7 @@ public sealed class GameIntegrityChecker
         Process[] processesByName = Process.GetProcessesByName(processName);
         try
         {
-            Process[] array = processesByName;
-            foreach (Process process in array)
+            foreach (Process process in processesByName)
             {
                 try
                 {
@@ -781,10 +778,9 @@ public sealed class GameIntegrityChecker
         }
         finally
         {
-            Process[] array = processesByName;
-            foreach (Process process2 in array)
+            foreach (Process process in processesByName)
             {
-                process2.Dispose();
+                process.Dispose();
             }
         }
     }
