@@ -196,7 +196,7 @@ public sealed class FileHashCache
         string archiveHash = GetCachedFileHash(install.ArchivePath()) ?? string.Empty;
         string contentHash = GetCachedFileHash(install.LanguagePath()) ?? string.Empty;
         string executableHash = GetExecutableHash();
-        string manifestHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
+        string gameExecutableHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
         string settingsHash = GetCachedFileHash(install.SettingsPath()) ?? string.Empty;
         string resourceHash = GetCachedFileHash(install.ConfigPath()) ?? string.Empty;
         string platform = versionSource.GetVersion();
@@ -206,7 +206,7 @@ public sealed class FileHashCache
             SourceHash = sourceHash,
             ContentHash = contentHash,
             ExecutableHash = executableHash,
-            ManifestHash = manifestHash,
+            GameExecutableHash = gameExecutableHash,
             SettingsHash = settingsHash,
             ResourceHash = resourceHash,
             Platform = platform,

@@ -56,15 +56,15 @@ public sealed class FingerprintReport
         }
     }
 
-    public required string ManifestHash
+    public required string GameExecutableHash
     {
         get
         {
-            return manifestHash;
+            return gameExecutableHash;
         }
         init
         {
-            manifestHash = value;
+            gameExecutableHash = value;
         }
     }
 
@@ -130,7 +130,7 @@ public sealed class FingerprintReport
 
     /// <summary>
     /// 40 is the length of a SHA-1 digest in hex. A missing file reported as an empty string
-    /// therefore fails this check. Platform must also be exactly 40 characters. ManifestHash,
+    /// therefore fails this check. Platform must also be exactly 40 characters. GameExecutableHash,
     /// SettingsHash, ResourceHash and Extra are not checked.
     /// </summary>
     public bool IsValid()
@@ -149,7 +149,7 @@ public sealed class FingerprintReport
 
     private readonly string executableHash;
 
-    private readonly string manifestHash;
+    private readonly string gameExecutableHash;
 
     private readonly string settingsHash;
 
