@@ -17,8 +17,8 @@ public static class AssetKinds
     public const string EngineKind = "engine";
     public const string NoneKind = "none";
 
-    /// <summary>判定给定的 game 值是否属于需要单独处理的资源分区。</summary>
-    public static bool IsAssetKind(string game) =>
-        game == Messages.AssetKindRules() || game == Messages.AssetKindTerrain()
-        || game == Messages.AssetKindArt() || game == Messages.AssetKindEngine() || game == Messages.AssetKindNone();
+    /// <summary>判定给定的 kind 值是否属于需要单独处理的资源分区。</summary>
+    public static bool IsAssetKind(string kind) =>
+        kind == Messages.AssetKindRules() || kind == Messages.AssetKindTerrain()
+        || kind == Messages.AssetKindArt() || kind == Messages.AssetKindEngine() || kind == Messages.AssetKindNone();
 }
