@@ -103,7 +103,7 @@ internal static class CryptoHelpers
 			{
 				value = ((value & 1) != 0) ? (3988292384u ^ (value >> 1)) : (value >> 1);
 			}
-			table[(int)index] = value;
+			table[index] = value;
 		}
 		return table;
 	}

@@ -109,7 +109,7 @@ public sealed class GameIntegrityChecker
         _packageSource = packageSource ?? throw new ArgumentNullException("packageSource");
         _log = log ?? throw new ArgumentNullException("log");
         // The process check is used unless a replacement is supplied.
-        _isGameRunning = gameIsRunning ?? new Func<bool>(IsGameRunning);
+        _isGameRunning = gameIsRunning ?? IsGameRunning;
     }
 
     public async Task<IntegrityCheckResult> VerifyAsync(CancellationToken cancellationToken = default(CancellationToken), IProgress<IntegrityProgress>? progress = null)
