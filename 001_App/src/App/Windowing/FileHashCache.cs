@@ -127,10 +127,6 @@ public sealed class FileHashCache
 
     private readonly object cacheLock = new object();
 
-    public FileHashCache()
-    {
-    }
-
     /// <summary>
     /// Returns null when the file does not exist. A cached hash is reused only while both the write
     /// time and the length match the file on disk. Any change to either forces a full rehash.

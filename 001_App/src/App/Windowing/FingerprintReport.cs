@@ -160,8 +160,4 @@ public sealed class FingerprintReport
     private readonly string osVersion;
 
     private readonly string label;
-
-    public FingerprintReport()
-    {
-    }
 }
