@@ -564,8 +564,8 @@ public sealed class GameIntegrityChecker
             {
                 return new BlockedFile(file.RelativePath, Messages.sA());
             }
-            VerifyResult m = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (m.Status != SyncRole.Primary)
+            VerifyResult verified = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            if (verified.Status != SyncRole.Primary)
             {
                 _log.WriteError(Messages.Ky() + file.RelativePath + Messages.sa(), null);
                 return new BlockedFile(file.RelativePath, Messages.kg());
@@ -671,25 +671,25 @@ public sealed class GameIntegrityChecker
         {
             return (manifest: null, manifestError: "couldn't reach the update server");
         }
-        FetchResult item = await _fetcher.FetchAsync(_localVersion, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        if (item.Error != null || item.Content == null)
+        FetchResult fetched = await _fetcher.FetchAsync(_localVersion, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (fetched.Error != null || fetched.Content == null)
         {
-            return (manifest: null, manifestError: item.Error ?? "no update file");
+            return (manifest: null, manifestError: fetched.Error ?? "no update file");
         }
-        UpdatePackage? file = _packageSource.Parse(item.Content, out var reason);
-        if (file == null)
+        UpdatePackage? package = _packageSource.Parse(fetched.Content, out var reason);
+        if (package == null)
         {
-            _log.WriteError("local: couldn't read the update info from " + item.Url + (" — " + reason), null);
+            _log.WriteError("local: couldn't read the update info from " + fetched.Url + (" — " + reason), null);
             return (manifest: null, manifestError: "couldn't read the update info (" + reason + ")");
         }
         // The manifest must be for exactly this version (ordinal comparison). A manifest for
         // another version is rejected, not used.
-        if (!string.Equals(file.Version, _localVersion, StringComparison.Ordinal))
+        if (!string.Equals(package.Version, _localVersion, StringComparison.Ordinal))
         {
-            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + file.Version);
+            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + package.Version);
             return (manifest: null, manifestError: "update info for " + _localVersion + Messages.SN());
         }
-        return (manifest: file, manifestError: null);
+        return (manifest: package, manifestError: null);
     }
 
     private string ToFullPath(string relativePath)
