@@ -208,7 +208,7 @@ public sealed class GameIntegrityChecker
             {
                 continue;
             }
-            string path = "game/" + item.GetName();
+            string path = GamePathPrefix + item.GetName();
             string fileStatus = item.GetPath();
             string status;
             if (fileStatus == "ok")
@@ -423,7 +423,7 @@ public sealed class GameIntegrityChecker
         if (only != null && only.Count != 0)
         {
             List<string> list = new List<string>();
-            list.AddRange(only.Where((string name) => name.StartsWith("game/", StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring("game/".Length)));
+            list.AddRange(only.Where((string name) => name.StartsWith(GamePathPrefix, StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring(GamePathPrefix.Length)));
             gameOnly = list.AsReadOnly();
         }
         else
@@ -463,7 +463,7 @@ public sealed class GameIntegrityChecker
         {
             if (item.IsActive)
             {
-                repaired.Add("game/" + item.Title);
+                repaired.Add(GamePathPrefix + item.Title);
                 continue;
             }
             string reason = item.Owner;
@@ -471,7 +471,7 @@ public sealed class GameIntegrityChecker
             // collected as a release failure.
             if (reason == Messages.kG() || reason == Messages.kg() || reason == Messages.kH() || reason == Messages.kh())
             {
-                blocked.Add(new BlockedFile("game/" + item.Title, item.Owner));
+                blocked.Add(new BlockedFile(GamePathPrefix + item.Title, item.Owner));
             }
             else
             {
@@ -526,9 +526,9 @@ public sealed class GameIntegrityChecker
         {
             // Null becomes empty, and backslashes become slashes, before matching.
             string text = (item ?? string.Empty).Trim().Replace('\\', '/');
-            if (text.StartsWith("game/", StringComparison.OrdinalIgnoreCase))
+            if (text.StartsWith(GamePathPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                string relative = text.Substring("game/".Length, text.Length - "game/".Length);
+                string relative = text.Substring(GamePathPrefix.Length, text.Length - GamePathPrefix.Length);
                 CoreFile? coreFile = KnownFiles.FirstOrDefault((CoreFile c) => c.Name.Equals(relative, StringComparison.OrdinalIgnoreCase));
                 // A "game/" name with no manifest path can't be restored from the manifest.
                 if (coreFile?.ManifestPath == null)
