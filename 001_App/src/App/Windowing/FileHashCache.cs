@@ -127,10 +127,6 @@ public sealed class FileHashCache
 
     private readonly object cacheLock = new object();
 
-    public FileHashCache()
-    {
-    }
-
     /// <summary>
     /// Returns null when the file does not exist. A cached hash is reused only while both the write
     /// time and the length match the file on disk. Any change to either forces a full rehash.
@@ -194,9 +190,9 @@ public sealed class FileHashCache
         // property gets a non-null value.
         string sourceHash = GetCachedFileHash(install.LocalCopyPath()) ?? string.Empty;
         string archiveHash = GetCachedFileHash(install.ArchivePath()) ?? string.Empty;
-        string contentHash = GetCachedFileHash(install.LogPath()) ?? string.Empty;
+        string contentHash = GetCachedFileHash(install.LanguagePath()) ?? string.Empty;
         string executableHash = GetExecutableHash();
-        string manifestHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
+        string gameExecutableHash = GetCachedFileHash(install.ExecutablePath()) ?? string.Empty;
         string settingsHash = GetCachedFileHash(install.SettingsPath()) ?? string.Empty;
         string resourceHash = GetCachedFileHash(install.ConfigPath()) ?? string.Empty;
         string platform = versionSource.GetVersion();
@@ -206,7 +202,7 @@ public sealed class FileHashCache
             SourceHash = sourceHash,
             ContentHash = contentHash,
             ExecutableHash = executableHash,
-            ManifestHash = manifestHash,
+            GameExecutableHash = gameExecutableHash,
             SettingsHash = settingsHash,
             ResourceHash = resourceHash,
             Platform = platform,

@@ -80,36 +80,36 @@ public sealed class GameIntegrityChecker
 
     private readonly ManifestUpdater? _gameFiles;
 
-    public static readonly IReadOnlyList<MergeConflict> KnownFiles = Array.AsReadOnly(new MergeConflict[]
+    public static readonly IReadOnlyList<CoreFile> KnownFiles = Array.AsReadOnly(new CoreFile[]
     {
-        new MergeConflict("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
-        new MergeConflict("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new MergeConflict("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
-        new MergeConflict("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new MergeConflict("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
-        new MergeConflict("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
-        new MergeConflict("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
-        new MergeConflict("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
-        new MergeConflict("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
-        new MergeConflict(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
+        new CoreFile("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
+        new CoreFile("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new CoreFile("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
+        new CoreFile("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new CoreFile("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
+        new CoreFile("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
+        new CoreFile("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
+        new CoreFile("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
+        new CoreFile("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
+        new CoreFile(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
-    public GameIntegrityChecker(GameInstall updateSource, string gameDir, string localVersion, IAsyncFetcher archive, IMerger retailRepair, PackageSource installerExtractor, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
+    public GameIntegrityChecker(GameInstall install, string gameDir, string localVersion, IAsyncFetcher fetcher, IMerger merger, PackageSource packageSource, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
     {
         _gameFiles = gameFiles;
         _useGitHubGameFiles = useGitHubGameFilesForPlayerOnlyRepair;
-        _install = updateSource ?? throw new ArgumentNullException("updateSource");
+        _install = install ?? throw new ArgumentNullException("install");
         // Normalised once so every joined path shares the same absolute root. A null argument
         // throws.
         _gameDir = Path.GetFullPath(gameDir ?? throw new ArgumentNullException("gameDir"));
         // A null version becomes empty, and the manifest version must then also be empty.
         _localVersion = localVersion ?? string.Empty;
-        _fetcher = archive ?? throw new ArgumentNullException("archive");
-        _merger = retailRepair ?? throw new ArgumentNullException("retailRepair");
-        _packageSource = installerExtractor ?? throw new ArgumentNullException("installerExtractor");
+        _fetcher = fetcher ?? throw new ArgumentNullException("fetcher");
+        _merger = merger ?? throw new ArgumentNullException("merger");
+        _packageSource = packageSource ?? throw new ArgumentNullException("packageSource");
         _log = log ?? throw new ArgumentNullException("log");
         // The process check is used unless a replacement is supplied.
-        _isGameRunning = gameIsRunning ?? new Func<bool>(IsGameRunning);
+        _isGameRunning = gameIsRunning ?? IsGameRunning;
     }
 
     public async Task<IntegrityCheckResult> VerifyAsync(CancellationToken cancellationToken = default(CancellationToken), IProgress<IntegrityProgress>? progress = null)
@@ -155,26 +155,26 @@ public sealed class GameIntegrityChecker
     private async Task<List<ValidationIssue>> CheckCoreFilesAsync(UpdatePackage? manifest, CancellationToken cancellationToken, IProgress<IntegrityProgress>? progress = null, int startIndex = 0, int expected = 0)
     {
         List<ValidationIssue> files = new List<ValidationIssue>(KnownFiles.Count);
-        foreach (MergeConflict coreFile in KnownFiles)
+        foreach (CoreFile coreFile in KnownFiles)
         {
-            progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), "game/" + coreFile.BasePath));
+            progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), GamePathPrefix + coreFile.Name));
             // Core files live under the install path, not the game directory used for manifest
             // files.
-            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
+            string gameFilePath = Path.Combine(_install.InstallPath(), coreFile.Name);
             // Core files without a manifest path, or with no manifest, are only checked for
             // existence. Such files report a size of 0 expected.
             PackageEntry? entry = (coreFile.ManifestPath == null) ? null : FindEntry(manifest, coreFile.ManifestPath);
             if (entry != null)
             {
                 VerifyResult result = await UpdateService.VerifyFileAsync(gameFilePath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                files.Add(new ValidationIssue("game/" + coreFile.BasePath, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.TheirsPath, result.Error, coreFile.Strategy, (result.Status == SyncRole.Verified) ? "" : Messages.Sg(), null));
+                files.Add(new ValidationIssue(GamePathPrefix + coreFile.Name, StatusFor(result.Status), result.ExpectedSize, result.ActualSize, Messages.oV(), true, coreFile.Description, result.Error, coreFile.Category, (result.Status == SyncRole.Verified) ? "" : Messages.Sg(), null));
                 continue;
             }
             FileInfo fileInfo = new FileInfo(gameFilePath);
             bool exists = fileInfo.Exists;
-            // A missing core file whose strategy is Messages.Kj() gets no "could_not_restore"
+            // A missing core file whose category is Messages.Kj() gets no "could_not_restore"
             // reason, because reinstalling from the installer is the only remedy.
-            files.Add(new ValidationIssue("game/" + coreFile.BasePath, exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.OursPath, false, coreFile.TheirsPath, exists ? null : ((!(coreFile.Strategy == Messages.Kj())) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.Strategy, exists ? "" : ((!(coreFile.Strategy == Messages.Kj())) ? "could_not_restore" : ""), (string?)null));
+            files.Add(new ValidationIssue(GamePathPrefix + coreFile.Name, exists ? "ok" : Messages.KJ(), 0L, exists ? fileInfo.Length : 0, coreFile.Source, false, coreFile.Description, exists ? null : ((coreFile.Category != Messages.Kj()) ? "It couldn't be re-downloaded from the project. Reinstall the game from the installer." : "The installer comes with the game itself. Reinstall the game from the installer."), coreFile.Category, exists ? "" : ((coreFile.Category != Messages.Kj()) ? "could_not_restore" : ""), null));
         }
         return files;
     }
@@ -208,7 +208,7 @@ public sealed class GameIntegrityChecker
             {
                 continue;
             }
-            string path = "game/" + item.GetName();
+            string path = GamePathPrefix + item.GetName();
             string fileStatus = item.GetPath();
             string status;
             if (fileStatus == "ok")
@@ -329,10 +329,8 @@ public sealed class GameIntegrityChecker
         if (_useGitHubGameFiles)
         {
             _log.WriteWarning("repair: game isn't installed; fetching game files from the project's GitHub release.");
-            (string filesVersion, int filesFailures) tuple = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            string item = tuple.filesVersion;
-            int item2 = tuple.filesFailures;
-            return new RepairResult(blocked.Count == 0 && repaired.Count > 0 && item2 == 0, repaired, blocked, Messages.SS() + ((item.Length > 0) ? item : Messages.Ss()), Messages.ST(), repaired.Count > 0);
+            (string version, int failures) = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            return new RepairResult(blocked.Count == 0 && repaired.Count > 0 && failures == 0, repaired, blocked, Messages.SS() + ((version.Length > 0) ? version : Messages.Ss()), Messages.ST(), repaired.Count > 0);
         }
         // Checked before anything is downloaded or written, because the game holds its own files
         // open.
@@ -341,14 +339,12 @@ public sealed class GameIntegrityChecker
             _log.WriteWarning("repair: the game is running, so it can't be fixed yet.");
             return new RepairResult(false, repaired, blocked, "Close the game first — the game's own files are in use right now, so they can't be fixed. Once the game is closed, run the fix again.", "retry_when_closed", false);
         }
-        (UpdatePackage?, string?) tuple2 = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        UpdatePackage? item3 = tuple2.Item1;
-        string? item4 = tuple2.Item2;
-        if (item3 == null)
+        (UpdatePackage? manifest, string? manifestError) = await LoadManifestAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (manifest == null)
         {
-            return new RepairResult(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + item4 + ").Check your internet connection and try the fix again.", "could_not_check", false);
+            return new RepairResult(false, repaired, blocked, "Fixing stopped: couldn't get the game's update info (" + manifestError + ").Check your internet connection and try the fix again.", "could_not_check", false);
         }
-        IReadOnlyList<PackageEntry> files = SelectFilesToRepair(item3, only, blocked);
+        IReadOnlyList<PackageEntry> files = SelectFilesToRepair(manifest, only, blocked);
         int done = 0;
         foreach (PackageEntry current in files)
         {
@@ -375,38 +371,35 @@ public sealed class GameIntegrityChecker
         }
         // Must run after the manifest loop. Core files are copied from their manifest copy under
         // the game directory, and that copy only verifies once the loop above has restored it.
-        await RepairCoreFilesAsync(item3, only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        (string filesVersion, int filesFailures) tuple3 = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        string item5 = tuple3.filesVersion;
-        int item6 = tuple3.filesFailures;
+        await RepairCoreFilesAsync(manifest, only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        (string filesVersion, int filesFailures) = await RepairGameFilesAsync(only, repaired, blocked, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         progress?.Report(new IntegrityProgress("Repairing…", files.Count, files.Count, null));
-        _log.WriteInfo(string.Format("{0}{1}{2}{3}{4}{5}{6}", "repair finished: ", repaired.Count, " fixed, ", blocked.Count, " need attention, ", item6, " optional game files couldn't start."));
-        return BuildRepairResult(repaired, blocked, item5, item6);
+        _log.WriteInfo("repair finished: " + repaired.Count + " fixed, " + blocked.Count + " need attention, " + filesFailures + " optional game files couldn't start.");
+        return BuildRepairResult(repaired, blocked, filesVersion, filesFailures);
     }
 
     internal static RepairResult BuildRepairResult(List<string> repaired, List<BlockedFile> blocked, string filesVersion, int filesFailures)
     {
         // Any blocked file whose reason equals Messages.kh() adds the note below to the summary.
-        bool flag = blocked.Any((BlockedFile f) => f.Reason == Messages.kh());
-        string str;
+        bool anyInUse = blocked.Any((BlockedFile f) => f.Reason == Messages.kh());
+        string text;
         if (blocked.Count != 0)
         {
             if (repaired.Count != 0)
             {
                 // At most five blocked names are listed, here and below.
-                str = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path))) + Messages.Ks();
+                text = Messages.kB() + CountFiles(repaired.Count) + Messages.jf() + blocked.Count + Messages.kb() + Messages.bk() + string.Join(Messages.cL(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path))) + Messages.Ks();
             }
             else
             {
-                str = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path) + Messages.q() + f.Reason + Messages.R())) + Messages.at();
+                text = Messages.kC() + CountFiles(blocked.Count) + Messages.aO() + string.Join(Messages.jf(), blocked.Take(5).Select((BlockedFile f) => FileName(f.Path) + Messages.q() + f.Reason + Messages.R())) + Messages.at();
             }
         }
         else
         {
-            str = ((repaired.Count == 0) ? ((filesFailures > 0) ? "Fixing couldn't finish: the optional game files from GitHub didn't come through. Check your internet connection and try again." : "Your game files are already up to date — nothing to fix.") : (Messages.kB() + CountFiles(repaired.Count) + Messages.kc()));
+            text = ((repaired.Count == 0) ? ((filesFailures > 0) ? "Fixing couldn't finish: the optional game files from GitHub didn't come through. Check your internet connection and try again." : "Your game files are already up to date — nothing to fix.") : (Messages.kB() + CountFiles(repaired.Count) + Messages.kc()));
         }
-        string text = str;
-        if (flag)
+        if (anyInUse)
         {
             text += " These files are now yours — future game patches won't change them, and the launcher won't repair them again.";
         }
@@ -414,10 +407,10 @@ public sealed class GameIntegrityChecker
         {
             text = text + Messages.bK() + filesVersion;
         }
-        bool flag2 = filesFailures > 0;
+        bool hasFailures = filesFailures > 0;
         // Blocked files take priority and point to the installer. Release failures alone lead to a
         // retry.
-        return new RepairResult(blocked.Count == 0 && !flag2, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (flag2 ? "retry" : null), repaired.Count > 0);
+        return new RepairResult(blocked.Count == 0 && !hasFailures, repaired, blocked, text, (blocked.Count > 0) ? "start_from_installer" : (hasFailures ? "retry" : null), repaired.Count > 0);
     }
 
     private async Task<(string message, int failures)> RepairGameFilesAsync(IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
@@ -426,30 +419,28 @@ public sealed class GameIntegrityChecker
         {
             return (message: "", failures: 0);
         }
-        IReadOnlyList<string>? removeEntries;
+        IReadOnlyList<string>? gameOnly;
         if (only != null && only.Count != 0)
         {
             List<string> list = new List<string>();
-            list.AddRange(only.Where((string name) => name.StartsWith("game/", StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring("game/".Length)));
-            IReadOnlyList<string> readOnlyList = list.AsReadOnly();
-            removeEntries = readOnlyList;
+            list.AddRange(only.Where((string name) => name.StartsWith(GamePathPrefix, StringComparison.OrdinalIgnoreCase)).Select((string name) => name.Substring(GamePathPrefix.Length)));
+            gameOnly = list.AsReadOnly();
         }
         else
         {
-            removeEntries = null;
+            gameOnly = null;
         }
-        IReadOnlyList<string>? only2 = removeEntries;
         // A selection with no "game/" entries skips the release sync entirely. Passing null here
         // would instead sync every release file. Entries are not trimmed or slash-normalised here,
         // unlike in SelectFilesToRepair.
-        if (only != null && only.Count > 0 && only2!.Count == 0)
+        if (only != null && only.Count > 0 && gameOnly!.Count == 0)
         {
             return (message: "", failures: 0);
         }
         ReleaseReport report;
         try
         {
-            report = await _gameFiles.SyncGameFiles(only2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            report = await _gameFiles.SyncGameFiles(gameOnly, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {
@@ -467,50 +458,50 @@ public sealed class GameIntegrityChecker
 
     internal static (string message, int failures) CollectRetailFailures(IReadOnlyList<ReleaseInfo> files, List<string> repaired, List<BlockedFile> blocked)
     {
-        List<ReleaseInfo> list2 = new List<ReleaseInfo>();
+        List<ReleaseInfo> otherFailures = new List<ReleaseInfo>();
         foreach (ReleaseInfo item in files)
         {
             if (item.Repaired)
             {
-                repaired.Add("game/" + item.Title);
+                repaired.Add(GamePathPrefix + item.Title);
                 continue;
             }
-            string text2 = item.Status;
+            string reason = item.Status;
             // These four reasons are shown to the player as blocked files. Any other failure is
             // collected as a release failure.
-            if (text2 == Messages.kG() || text2 == Messages.kg() || text2 == Messages.kH() || text2 == Messages.kh())
+            if (reason == Messages.kG() || reason == Messages.kg() || reason == Messages.kH() || reason == Messages.kh())
             {
-                blocked.Add(new BlockedFile("game/" + item.Title, item.Status));
+                blocked.Add(new BlockedFile(GamePathPrefix + item.Title, item.Status));
             }
             else
             {
-                list2.Add(item);
+                otherFailures.Add(item);
             }
         }
         // Counts every failed item, including the blocked ones. Example: three failed, two with a
-        // blocking reason, gives num2 = 3 but failures = 1.
-        int num2 = files.Count((ReleaseInfo f) => !f.Repaired);
-        if (num2 == 0 && list2.Count == 0)
+        // blocking reason, gives failedCount = 3 but failures = 1.
+        int failedCount = files.Count((ReleaseInfo f) => !f.Repaired);
+        if (failedCount == 0 && otherFailures.Count == 0)
         {
             return (message: "", failures: 0);
         }
-        List<string> list3 = new List<string>(2);
-        if (num2 > 0)
+        List<string> parts = new List<string>(2);
+        if (failedCount > 0)
         {
-            list3.Add(Messages.kI() + CountFiles(num2) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.Repaired).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
+            parts.Add(Messages.kI() + CountFiles(failedCount) + Messages.ki() + Messages.bk() + string.Join(Messages.cL(), files.Where((ReleaseInfo f) => !f.Repaired).Take(4).Select((ReleaseInfo f) => FileName(f.Title))) + Messages.Ks());
         }
-        if (list2.Count > 0)
+        if (otherFailures.Count > 0)
         {
             // Only the first unrecognised failure's note is shown. With three such failures the
             // message adds the note and a count of 2 more.
-            list3.Add(list2[0].Note ?? "");
-            if (list2.Count > 1)
+            parts.Add(otherFailures[0].Note ?? "");
+            if (otherFailures.Count > 1)
             {
-                list3.Add(Messages.bk() + (list2.Count - 1) + Messages.kJ());
+                parts.Add(Messages.bk() + (otherFailures.Count - 1) + Messages.kJ());
             }
         }
         // Empty parts, such as a missing note, are dropped before joining.
-        return (message: string.Join(Messages.bK(), list3.Where((string m) => m.Length > 0)), failures: list2.Count);
+        return (message: string.Join(Messages.bK(), parts.Where((string m) => m.Length > 0)), failures: otherFailures.Count);
     }
 
     private IReadOnlyList<PackageEntry> SelectFilesToRepair(UpdatePackage manifest, IReadOnlyList<string>? only, List<BlockedFile> blocked)
@@ -535,17 +526,17 @@ public sealed class GameIntegrityChecker
         {
             // Null becomes empty, and backslashes become slashes, before matching.
             string text = (item ?? string.Empty).Trim().Replace('\\', '/');
-            if (text.StartsWith("game/", StringComparison.OrdinalIgnoreCase))
+            if (text.StartsWith(GamePathPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                string relative = text.Substring("game/".Length, text.Length - "game/".Length);
-                MergeConflict? obj = KnownFiles.FirstOrDefault((MergeConflict c) => c.BasePath.Equals(relative, StringComparison.OrdinalIgnoreCase));
+                string relative = text.Substring(GamePathPrefix.Length, text.Length - GamePathPrefix.Length);
+                CoreFile? coreFile = KnownFiles.FirstOrDefault((CoreFile c) => c.Name.Equals(relative, StringComparison.OrdinalIgnoreCase));
                 // A "game/" name with no manifest path can't be restored from the manifest.
-                if (obj?.ManifestPath == null)
+                if (coreFile?.ManifestPath == null)
                 {
                     blocked.Add(new BlockedFile(text, Messages.kj()));
                     continue;
                 }
-                text = obj.ManifestPath;
+                text = coreFile.ManifestPath;
             }
             // Names the manifest doesn't list are blocked rather than dropped silently. The log
             // shows the name as given.
@@ -573,8 +564,8 @@ public sealed class GameIntegrityChecker
             {
                 return new BlockedFile(file.RelativePath, Messages.sA());
             }
-            VerifyResult m = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            if (m.Status != SyncRole.Verified)
+            VerifyResult verified = await UpdateService.VerifyFileAsync(path, file, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            if (verified.Status != SyncRole.Verified)
             {
                 _log.WriteError(Messages.Ky() + file.RelativePath + Messages.sa(), null);
                 return new BlockedFile(file.RelativePath, Messages.kg());
@@ -615,7 +606,7 @@ public sealed class GameIntegrityChecker
 
     private async Task RepairCoreFilesAsync(UpdatePackage manifest, IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
     {
-        foreach (MergeConflict coreFile in KnownFiles)
+        foreach (CoreFile coreFile in KnownFiles)
         {
             // Skips files with no manifest source and, when a selection is given, files not named
             // in it.
@@ -629,7 +620,7 @@ public sealed class GameIntegrityChecker
                 continue;
             }
             string sourcePath = ToFullPath(coreFile.ManifestPath);
-            string targetPath = Path.Combine(_install.InstallPath(), coreFile.BasePath);
+            string targetPath = Path.Combine(_install.InstallPath(), coreFile.Name);
             VerifyResult current = await UpdateService.VerifyFileAsync(targetPath, entry, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             if (current.Status == SyncRole.Verified)
             {
@@ -639,23 +630,23 @@ public sealed class GameIntegrityChecker
             // The source copy must match the manifest itself, or copying would spread a bad file.
             if (source.Status != SyncRole.Verified)
             {
-                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, Messages.SQ()));
+                blocked.Add(new BlockedFile(GamePathPrefix + coreFile.Name, Messages.SQ()));
                 continue;
             }
             try
             {
                 File.Copy(sourcePath, targetPath, overwrite: true);
-                repaired.Add("game/" + coreFile.BasePath);
-                _log.WriteInfo(Messages.Sq() + coreFile.BasePath + Messages.SR());
+                repaired.Add(GamePathPrefix + coreFile.Name);
+                _log.WriteInfo(Messages.Sq() + coreFile.Name + Messages.SR());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                blocked.Add(new BlockedFile("game/" + coreFile.BasePath, (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
+                blocked.Add(new BlockedFile(GamePathPrefix + coreFile.Name, (ex is UnauthorizedAccessException) ? Messages.kH() : Messages.kh()));
             }
         }
     }
 
-    private static bool IsRequested(IReadOnlyList<string> only, MergeConflict coreFile)
+    private static bool IsRequested(IReadOnlyList<string> only, CoreFile coreFile)
     {
         foreach (string item in only)
         {
@@ -665,7 +656,7 @@ public sealed class GameIntegrityChecker
             {
                 return true;
             }
-            if (text.Equals("game/" + coreFile.BasePath, StringComparison.OrdinalIgnoreCase))
+            if (text.Equals(GamePathPrefix + coreFile.Name, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -680,25 +671,25 @@ public sealed class GameIntegrityChecker
         {
             return (manifest: null, manifestError: "couldn't reach the update server");
         }
-        FetchResult item = await _fetcher.FetchAsync(_localVersion, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        if (item.Error != null || item.Content == null)
+        FetchResult fetched = await _fetcher.FetchAsync(_localVersion, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        if (fetched.Error != null || fetched.Content == null)
         {
-            return (manifest: null, manifestError: item.Error ?? "no update file");
+            return (manifest: null, manifestError: fetched.Error ?? "no update file");
         }
-        UpdatePackage? file = _packageSource.Parse(item.Content, out var reason);
-        if (file == null)
+        UpdatePackage? package = _packageSource.Parse(fetched.Content, out var reason);
+        if (package == null)
         {
-            _log.WriteError("local: couldn't read the update info from " + item.Url + (" — " + reason), null);
+            _log.WriteError("local: couldn't read the update info from " + fetched.Url + (" — " + reason), null);
             return (manifest: null, manifestError: "couldn't read the update info (" + reason + ")");
         }
         // The manifest must be for exactly this version (ordinal comparison). A manifest for
         // another version is rejected, not used.
-        if (!string.Equals(file.Version, _localVersion, StringComparison.Ordinal))
+        if (!string.Equals(package.Version, _localVersion, StringComparison.Ordinal))
         {
-            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + file.Version);
+            _log.WriteWarning("local: update info for " + _localVersion + " doesn't match " + package.Version);
             return (manifest: null, manifestError: "update info for " + _localVersion + Messages.SN());
         }
-        return (manifest: file, manifestError: null);
+        return (manifest: package, manifestError: null);
     }
 
     private string ToFullPath(string relativePath)
@@ -769,8 +760,7 @@ public sealed class GameIntegrityChecker
         Process[] processesByName = Process.GetProcessesByName(processName);
         try
         {
-            Process[] array = processesByName;
-            foreach (Process process in array)
+            foreach (Process process in processesByName)
             {
                 try
                 {
@@ -788,10 +778,9 @@ public sealed class GameIntegrityChecker
         }
         finally
         {
-            Process[] array = processesByName;
-            foreach (Process process2 in array)
+            foreach (Process process in processesByName)
             {
-                process2.Dispose();
+                process.Dispose();
             }
         }
     }
