@@ -3,7 +3,7 @@ namespace App.Windowing;
 /// <summary>
 /// Category is "ours" unless the caller passes another.
 /// </summary>
-public sealed record CoreFile(string Name, string Source, string ManifestPath, string Description, string Category = "ours");
+public sealed record MergeConflict(string Name, string Source, string ManifestPath, string Description, string Category = "ours");
 
 /// <summary>
 /// Two issues with all fields equal compare equal, as records.

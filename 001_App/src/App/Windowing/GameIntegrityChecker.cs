@@ -80,18 +80,18 @@ public sealed class GameIntegrityChecker
 
     private readonly ManifestUpdater? _gameFiles;
 
-    public static readonly IReadOnlyList<CoreFile> KnownFiles = Array.AsReadOnly(new CoreFile[]
+    public static readonly IReadOnlyList<MergeConflict> KnownFiles = Array.AsReadOnly(new MergeConflict[]
     {
-        new CoreFile("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
-        new CoreFile("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new CoreFile("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
-        new CoreFile("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
-        new CoreFile("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
-        new CoreFile("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
-        new CoreFile("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
-        new CoreFile("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
-        new CoreFile("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
-        new CoreFile(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
+        new MergeConflict("language.dat", Messages.kn(), null, "the game's language data", "restore_from_retail"),
+        new MergeConflict("HelpFilesEnglish.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new MergeConflict("MouseEventsFix.big", Messages.kn(), null, "the mouse-click fix", "restore_from_retail"),
+        new MergeConflict("MouseTooltipFix.big", Messages.kn(), null, Messages.kP(), "restore_from_retail"),
+        new MergeConflict("EnglishZH.big", Messages.kn(), null, "the game's text", "restore_from_retail"),
+        new MergeConflict("inidata.big", Messages.kn(), "wchange110", "a fix the game needs", Messages.kS()),
+        new MergeConflict("RA2MP.dll", Messages.ks(), null, "the multiplayer connector", Messages.Kj()),
+        new MergeConflict("RA2MP_Server.exe", Messages.ks(), null, "the server relauncher", Messages.Kj()),
+        new MergeConflict("RA2SkirmishWidescreenHD.dll", Messages.kn(), Messages.ku(), "the 4:3 fix", Messages.kS()),
+        new MergeConflict(Messages.v(), Messages.kn(), null, Messages.kv(), "restore_from_retail")
     });
 
     public GameIntegrityChecker(GameInstall install, string gameDir, string localVersion, IAsyncFetcher fetcher, IMerger merger, PackageSource packageSource, ILogSink log, Func<bool>? gameIsRunning = null, bool useGitHubGameFilesForPlayerOnlyRepair = false, ManifestUpdater? gameFiles = null)
@@ -155,7 +155,7 @@ public sealed class GameIntegrityChecker
     private async Task<List<ValidationIssue>> CheckCoreFilesAsync(UpdatePackage? manifest, CancellationToken cancellationToken, IProgress<IntegrityProgress>? progress = null, int startIndex = 0, int expected = 0)
     {
         List<ValidationIssue> files = new List<ValidationIssue>(KnownFiles.Count);
-        foreach (CoreFile coreFile in KnownFiles)
+        foreach (MergeConflict coreFile in KnownFiles)
         {
             progress?.Report(new IntegrityProgress("Checking files…", startIndex + files.Count, Math.Max(expected, startIndex + KnownFiles.Count), GamePathPrefix + coreFile.Name));
             // Core files live under the install path, not the game directory used for manifest
@@ -529,7 +529,7 @@ public sealed class GameIntegrityChecker
             if (text.StartsWith(GamePathPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 string relative = text.Substring(GamePathPrefix.Length, text.Length - GamePathPrefix.Length);
-                CoreFile? coreFile = KnownFiles.FirstOrDefault((CoreFile c) => c.Name.Equals(relative, StringComparison.OrdinalIgnoreCase));
+                MergeConflict? coreFile = KnownFiles.FirstOrDefault((MergeConflict c) => c.Name.Equals(relative, StringComparison.OrdinalIgnoreCase));
                 // A "game/" name with no manifest path can't be restored from the manifest.
                 if (coreFile?.ManifestPath == null)
                 {
@@ -606,7 +606,7 @@ public sealed class GameIntegrityChecker
 
     private async Task RepairCoreFilesAsync(UpdatePackage manifest, IReadOnlyList<string>? only, List<string> repaired, List<BlockedFile> blocked, CancellationToken cancellationToken)
     {
-        foreach (CoreFile coreFile in KnownFiles)
+        foreach (MergeConflict coreFile in KnownFiles)
         {
             // Skips files with no manifest source and, when a selection is given, files not named
             // in it.
@@ -646,7 +646,7 @@ public sealed class GameIntegrityChecker
         }
     }
 
-    private static bool IsRequested(IReadOnlyList<string> only, CoreFile coreFile)
+    private static bool IsRequested(IReadOnlyList<string> only, MergeConflict coreFile)
     {
         foreach (string item in only)
         {
