@@ -544,7 +544,7 @@ public sealed class SpawnSynchronizer
 
         byte[] bytes = await File.ReadAllBytesAsync(path, token).ConfigureAwait(false);
         // The five-byte ICPKT tag is checked, and at least 24 bytes are required.
-        if (bytes.Length < ReplayArchive.PackedHeaderLength || bytes[0] != (byte)'I' || bytes[1] != (byte)'C' || bytes[2] != (byte)'P' || bytes[3] != (byte)'K' || bytes[4] != (byte)'T')
+        if (bytes.Length < ReplayArchive.PackedHeaderLength || !bytes.AsSpan(0, ReplayArchive.PackedMagic.Length).SequenceEqual(ReplayArchive.PackedMagic))
         {
             log.WriteWarning(Messages.CU() + spawnId + Messages.pL() + path + Messages.pl());
             return false;
